@@ -246,6 +246,10 @@ public class AdsViewController : GenericViewController
         obj["redir_url"] = _redirUrlPhoto.text;
         obj["cpm"] = _cpmPhoto.text;
         obj["cpc"] = _cpcPhoto.text;
+        obj["enable"] = true;
+        obj["city"] = cityAdInput.text;
+        obj["country"] = string.Empty;
+        obj["administrativeArea"] = string.Empty;
 
         //Region
         if (cityAdInput.text.Length > 0)
@@ -314,6 +318,10 @@ public class AdsViewController : GenericViewController
         obj["redir_url"] = _redirUrlVideo.text;
         obj["cpm"] = _cpmVideo.text;
         obj["cpc"] = _cpcVideo.text;
+        obj["enable"] = true;
+        obj["city"] = cityAdInput.text;
+        obj["country"] = string.Empty;
+        obj["administrativeArea"] = string.Empty;
 
         //Region
         if (cityAdInput.text.Length > 0)
@@ -537,11 +545,13 @@ public class AdsViewController : GenericViewController
             adComponent.GetComponent<AdComponentController>().cpc.text = refreshedObj.GetString("cpc");
             adComponent.GetComponent<AdComponentController>().id.text = refreshedObj.GetString("_id");
 
-            // Views are only read if present. The "0" fallback below is applied only when clicks
-            // is missing, so an ad with clicks but no views keeps the prefab's view text.
             if (refreshedObj.Has("views"))
             {
                 adComponent.GetComponent<AdComponentController>().views.text = refreshedObj.GetString("views");
+            }
+            else
+            {
+                adComponent.GetComponent<AdComponentController>().views.text = "0";
             }
             if (refreshedObj.Has("clicks"))
             {
@@ -549,7 +559,6 @@ public class AdsViewController : GenericViewController
             }
             else
             {
-                adComponent.GetComponent<AdComponentController>().views.text = "0";
                 adComponent.GetComponent<AdComponentController>().clicks.text = "0";
             }
             adComponent.SetActive(true);

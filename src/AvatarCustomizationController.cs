@@ -160,7 +160,7 @@ public class AvatarCustomizationController : MonoBehaviour
         if(KiiUser.CurrentUser != null){
             KiiQuery allQuery = new KiiQuery();
 
-            KiiUser.CurrentUser.Bucket("purchases").Query(allQuery, delegate(KiiQueryResult<KiiObject> result, Exception e) {
+            KiiUser.CurrentUser.Bucket("Purchases").Query(allQuery, delegate(KiiQueryResult<KiiObject> result, Exception e) {
                 if(e != null){
                     appController.alertViewController.Hide();
                     return;
@@ -1346,10 +1346,6 @@ public class AvatarCustomizationController : MonoBehaviour
     /// hiding it. Switching gender later therefore shows a default outfit.
     /// </summary>
     private void LoadCustomization(AvatarCustomizationData data){
-        // Skin colour is applied before the gender is set, so it goes onto whichever body
-        // genderIsMale pointed to when this was called.
-        SetSkinColor(data.skinColor);
-
         if (!data.isMale){
             genderIsMale = false;
             femaleAvatarBody.gameObject.SetActive(true);
@@ -1571,6 +1567,7 @@ public class AvatarCustomizationController : MonoBehaviour
             femaleAvatarBody.gameObject.SetActive(false);
             #endregion
         }
+        SetSkinColor(data.skinColor);
         // Runs once on the active body to hide items that the loaded combination conflicts with.
         CheckCompatibility();
     }

@@ -113,7 +113,7 @@ public class BackOfficeLoginViewController : GenericViewController
     private void UserLogged(KiiUser user)
     {
         var query = new KiiQuery(KiiClause.And(KiiClause.Equals("admin", true), KiiClause.Equals("email", KiiUser.CurrentUser.Email)));
-        var bucket = Kii.Bucket("usrs");
+        var bucket = Kii.Bucket("Usrs");
 
         bucket.Query(query, (result, e) =>
         {
@@ -151,7 +151,7 @@ public class BackOfficeLoginViewController : GenericViewController
                 applicationController.alertViewController.Show();
                 break;
             case KiiHelper.TypeOfError.CONFLICT_EXCEPTION:
-                if (action == KiiHelper.ActionName.REGISTER)
+                if (action == KiiHelper.ActionName.SIGNUP)
                 {
                     applicationController.alertViewController.SetDescription("The user already exists");
                     applicationController.alertViewController.SetButton1("Accept", () =>
@@ -171,7 +171,7 @@ public class BackOfficeLoginViewController : GenericViewController
                 }
                 break;
             case KiiHelper.TypeOfError.CLOUD_EXCEPTION:
-                if (action == KiiHelper.ActionName.REGISTER)
+                if (action == KiiHelper.ActionName.SIGNUP)
                 {
                     applicationController.alertViewController.SetDescription("Registration failed");
                     applicationController.alertViewController.SetButton1("Accept", () =>

@@ -186,6 +186,7 @@ public class ChatListsViewController : GenericViewController
                 applicationController.chatListController.ListChats();
 
                 addContactButton.SetActive(true);
+                Contacts.LoadContactList(applicationController.contactController.FindUsers, onFailed);
             }
         }
     }
@@ -959,7 +960,7 @@ public class ChatListsViewController : GenericViewController
             verificatePhonePanel.SetActive(true);
 
             //Set custom fields for user
-            KiiHelper.CustomFields(new string[]{"phone_code"}, new object[]{phoneCode.text.Trim()});
+            KiiHelper.CustomFields(new string[]{"phone_code"}, new object[]{phoneCodeFix});
         });
     }
 
@@ -985,6 +986,7 @@ public class ChatListsViewController : GenericViewController
             KiiHelper.ListGroupsFromUser();
 
             addContactButton.SetActive(true);
+            Contacts.LoadContactList(applicationController.contactController.FindUsers, onFailed);
 
             // Refresh reloads the current user, so PhoneVerified reads true on the next OnEnable.
             KiiUser.CurrentUser.Refresh();

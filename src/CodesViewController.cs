@@ -163,7 +163,7 @@ public class CodesViewController : GenericViewController
 
     public void RefreshCodes()
     {
-        var bucket = Kii.Bucket("codes");
+        var bucket = Kii.Bucket("Codes");
         var query = new KiiQuery();
         query.SortByDesc("_modified");
 
@@ -180,7 +180,7 @@ public class CodesViewController : GenericViewController
 
     public void RefreshListOfUsers(Text inputString)
     {
-        var bucket = Kii.Bucket("usrs");
+        var bucket = Kii.Bucket("Usrs");
         filterDropValue = filterDrop.value;
         // With a null input all users are listed. A filter value of 0, or any other value not
         // handled below, runs no query, so the list stays as it was.
@@ -278,6 +278,11 @@ public class CodesViewController : GenericViewController
     private void CodeRetrieved(KiiQueryResult<KiiObject> obj)
     {
         Debug.Log("Tamaño obj: " + obj.Count);
+        foreach (GameObject clonedInfo in codeComponents)
+        {
+            Destroy(clonedInfo);
+        }
+        codeComponents.Clear();
         foreach (KiiObject item in obj)
         {
             GameObject clonedInfo = Instantiate(codeData, codePanelParent);

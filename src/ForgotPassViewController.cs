@@ -96,7 +96,7 @@ public class ForgotPassViewController : GenericViewController {
 	/// Every error path shows one OK alert; only the localized message differs.
 	/// </summary>
 	private void GotError(KiiHelper.TypeOfError error, KiiHelper.ActionName action){
-		if (error == KiiHelper.TypeOfError.ALREADY_EXIST) {
+		if (error == KiiHelper.TypeOfError.CONFLICT_EXCEPTION) {
 			applicationController.alertViewController.SetDescription (LocalizationManager.GetTranslation ("network_error"));
 			applicationController.alertViewController.SetButton1 (LocalizationManager.GetTranslation ("ok"), delegate() {applicationController.alertViewController.Hide();});
 			applicationController.alertViewController.Show ();

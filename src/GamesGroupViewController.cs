@@ -258,8 +258,8 @@ public class GamesGroupViewController : MonoBehaviour
                         betComponent.GetComponent<PlayedGameComponentController>().resultObject.SetActive(true);
                         if (refreshedObj.Has("final_min_temp"))
                         {
-                            betComponent.GetComponent<PlayedGameComponentController>().finalMaxTemperature.text = refreshedObj.GetInt("final_min_temp").ToString();
-                            betComponent.GetComponent<PlayedGameComponentController>().finalMinTemperature.text = refreshedObj.GetInt("final_max_temp").ToString();
+                            betComponent.GetComponent<PlayedGameComponentController>().finalMaxTemperature.text = refreshedObj.GetInt("final_max_temp").ToString();
+                            betComponent.GetComponent<PlayedGameComponentController>().finalMinTemperature.text = refreshedObj.GetInt("final_min_temp").ToString();
                             betComponent.GetComponent<PlayedGameComponentController>().finalPrecipitationQuestion.text = "";
 
                             if (refreshedObj.GetInt("final_rain") == 0)

@@ -48,6 +48,7 @@ public class GamesViewGroupController : GenericViewController {
     private void OnEnable() {
         KiiHelper.OnUserGroupsListed += GroupListed;
         KiiHelper.OnGroupCreated += GroupCreated;
+        KiiHelper.OnObjectRetrievedFromAppBucket += ObjectRetrieved;
 
         if (applicationController.userLogged) {
             // Old group rows are destroyed but listOfGames is never cleared, so the list keeps
@@ -74,6 +75,7 @@ public class GamesViewGroupController : GenericViewController {
     private void OnDisable() {
         KiiHelper.OnUserGroupsListed -= GroupListed;
         KiiHelper.OnGroupCreated -= GroupCreated;
+        KiiHelper.OnObjectRetrievedFromAppBucket -= ObjectRetrieved;
     }
 
     //------------------- CHAT -------------------
@@ -175,7 +177,7 @@ public class GamesViewGroupController : GenericViewController {
     /// Each component starts inactive and is shown only after its refresh callback fills it, so
     /// half-filled rows are never visible.
     /// </summary>
-    private void ObjectRetrieved(KiiQueryResult<KiiObject> bets) {
+    private void ObjectRetrieved(KiiQueryResult<KiiObject> bets, string bucketName) {
         foreach (KiiObject bet in bets) {
             GameObject go = Instantiate(betComponentPrefab, betComponentParent);
             go.SetActive(false);
@@ -269,10 +271,8 @@ public class GamesViewGroupController : GenericViewController {
                         }
 
                         if (refreshedObj.Has("final_min_temp")) {
-                            // The min value is written to the max field and the max value to the
-                            // min field.
-                            betComponent.GetComponent<PlayedGameComponentController>().finalMaxTemperature.text = refreshedObj.GetInt("final_min_temp").ToString();
-                            betComponent.GetComponent<PlayedGameComponentController>().finalMinTemperature.text = refreshedObj.GetInt("final_max_temp").ToString();
+                            betComponent.GetComponent<PlayedGameComponentController>().finalMaxTemperature.text = refreshedObj.GetInt("final_max_temp").ToString();
+                            betComponent.GetComponent<PlayedGameComponentController>().finalMinTemperature.text = refreshedObj.GetInt("final_min_temp").ToString();
                             betComponent.GetComponent<PlayedGameComponentController>().finalPrecipitationQuestion.text = string.Empty;
                             if (refreshedObj.GetInt("final_rain") == 0) {
                                 betComponent.GetComponent<PlayedGameComponentController>().finalPrecipitation.texture = ApplicationController.GetInstance().rainOff;

@@ -124,7 +124,7 @@ public class GroupsViewController  : GenericViewController
         // would still receive creation events.
         KiiHelper.OnObjectCreatedInAppBucket += CreatedCodeInAppBucket;
 
-        // The lists are never cleared, so later passes call Destroy again on objects already
+        // The lists are never cleared here, so later passes call Destroy again on objects already
         // destroyed.
         foreach (GameObject g in userComponents)
         {
@@ -221,7 +221,7 @@ public class GroupsViewController  : GenericViewController
     /// </summary>
     public void RefreshCodes()
     {
-        KiiBucket bucket = Kii.Bucket("codes");
+        KiiBucket bucket = Kii.Bucket("Codes");
         KiiQuery bucketquery = new KiiQuery();
 
         bucketquery.SortByDesc("_modified");
@@ -246,7 +246,7 @@ public class GroupsViewController  : GenericViewController
     public void RefreshListOfUsers(Text inputString)
     {
 
-        KiiBucket bucket = Kii.Bucket("usrs");
+        KiiBucket bucket = Kii.Bucket("Usrs");
 
         // The filter is read on each refresh, so paging reuses whatever filter the dropdown shows
         // now.
@@ -359,10 +359,14 @@ public class GroupsViewController  : GenericViewController
     private void CodeRetrieved(KiiQueryResult<KiiObject> obj)
     {
         Debug.Log("Tamaño obj: " + (obj).Count);
+        foreach (GameObject g in codeComponents)
+        {
+            Destroy(g);
+        }
+        codeComponents.Clear();
 
         foreach (KiiObject k in obj)
         {
-            // Each call adds rows without removing old ones. Rows are only destroyed in OnEnable.
             GameObject clonedInfo = Instantiate(codeData, codePanelParent);
             clonedInfo.GetComponent<CodeComponentController>().code.text = k.GetString("code");
             clonedInfo.GetComponent<CodeComponentController>().tag.text = k.GetString("tag");
@@ -648,7 +652,6 @@ public class GroupsViewController  : GenericViewController
     private void CreateNewCode(string code, string tag)
     {
         Debug.Log("CreateNewCode");
-        // The code is written to "Codes", while RefreshCodes reads from "codes".
         KiiHelper.CreateObjectInAppBucket("Codes", new string[]{"code", "tag"}, new string[]{code, tag});
     }
 

@@ -806,14 +806,15 @@ public class KiiHelper : MonoBehaviour
 
   static KiiObjectBodyDownloadCallback objectDownloaded = delegate (KiiObject downloadedObj, Stream s, Exception e)
   {
-    s.Close();
     if (e != null)
     {
+      s.Close();
       DetailedError(e, ActionName.DOWNLOAD_BODY);
       return;
     }
     if (OnObjectDownloaded != null)
       OnObjectDownloaded(downloadedObj, s);
+    s.Close();
   };
 
   static KiiObjectBodyProgressPercentageCallback objectDownloading = delegate (KiiObject downloadingObj, float progress)

@@ -39,7 +39,7 @@ public class LeftMenuViewController : GenericViewController, IBeginDragHandler, 
 			StartCoroutine(WaitToShowBanner());
 		}
 		keepAdMobHide = false;
-		if (navigationController.currentView.GetComponent<GenericViewController> ().name.Equals ("HOME_VIEW")) 
+		if (navigationController.currentView.GetComponent<GenericViewController> ().viewName.Equals ("HOME_VIEW")) 
 		{
 			applicationController.ignoreClicks = false;
 		}

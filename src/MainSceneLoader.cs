@@ -62,14 +62,14 @@ public class MainSceneLoader : MonoBehaviour
 	{
 		#if UNITY_ANDROID && !UNITY_EDITOR
 		AndroidPermissionsManager.RequestPermission (new string[]{STORAGE_PERMISSION, CAMERA_PERMISSION, LOCATION_PERMISSION}, new AndroidPermissionCallback (grantedPermission=>{
-			LoadScene();
 			PlayerPrefs.SetInt ("Permissions", 1);
+			LoadScene();
 		}, deniedPermission=>{
-			LoadScene();
 			PlayerPrefs.SetInt ("Permissions", 0);
-		}, deniedPermissionAndDontAskAgain=>{
 			LoadScene();
+		}, deniedPermissionAndDontAskAgain=>{
 			PlayerPrefs.SetInt ("Permissions", -1);
+			LoadScene();
 		}));
 		#endif
 	}

@@ -105,7 +105,7 @@ public class NewsViewController : GenericViewController
 
     void InitializeNew(){
         author.text = KiiUser.CurrentUser.Email;
-        date.text = DateTime.Now.ToShortDateString ();
+        date.text = DateTime.Now.ToString ("yyyy/MM/dd");
     }
 
     void OnEnable(){
@@ -123,6 +123,7 @@ public class NewsViewController : GenericViewController
         KiiHelper.OnUserTopicCreated += TopicCreated;
         KiiHelper.OnTopicSubscriptionChecked += TopicSubscriptionChecked;
         KiiHelper.OnTopicSubscribed += TopicSubscribed;
+        KiiHelper.OnObjectRetrievedFromAppBucket += ObjectRetrieved;
 
 
         AccuWeatherAPIController.AutoCompleteRetrieved += ShowListOfCities;
@@ -207,7 +208,7 @@ public class NewsViewController : GenericViewController
                     LoadNews ();
                     return;
                 }
-                ObjectRetrieved (result);
+                ObjectRetrieved (result, "News");
                 LoadFutureNews ();
             });
         }
@@ -226,13 +227,12 @@ public class NewsViewController : GenericViewController
             )));
         query.SortByDesc ("date");
         query.Limit = 10;
-        KiiHelper.RetrieveObjectsFromAppBucket(query, "News");
         Kii.Bucket("News").Query(query, (result, e) => {
             if(e != null){
                 LoadExpert();
                 return;
             }
-            ObjectRetrieved(result);
+            ObjectRetrieved(result, "News");
         });
     }
 
@@ -247,7 +247,6 @@ public class NewsViewController : GenericViewController
             )));
         query.SortByDesc ("date");
         query.Limit = 10;
-        KiiHelper.RetrieveObjectsFromAppBucket(query, "News");
         Kii.Bucket("News").Query(query, (result, e) => {
             if(e != null){
                 return;
@@ -314,6 +313,7 @@ public class NewsViewController : GenericViewController
         KiiHelper.OnUserTopicCreated -= TopicCreated;
         KiiHelper.OnTopicSubscriptionChecked -= TopicSubscriptionChecked;
         KiiHelper.OnTopicSubscribed -= TopicSubscribed;
+        KiiHelper.OnObjectRetrievedFromAppBucket -= ObjectRetrieved;
 
 
         AccuWeatherAPIController.AutoCompleteRetrieved -= ShowListOfCities;
@@ -335,6 +335,10 @@ public class NewsViewController : GenericViewController
         newObj ["text"] = textfield.text;
         newObj ["author"] = author.text;
         newObj ["region"] = region.text;
+        newObj ["language"] = PlayerPrefs.GetString ("NewsLanguage");
+        newObj ["city"] = region.text;
+        newObj ["country"] = string.Empty;
+        newObj ["administrativeArea"] = string.Empty;
         if (expert.isOn) {
             newObj ["expert"] = true;
         } else {
@@ -367,6 +371,7 @@ public class NewsViewController : GenericViewController
             obj2 ["text"] = textfield.text;
             obj2 ["author"] = author.text;
             obj2 ["region"] = region.text;
+            obj2 ["city"] = region.text;
 
             newsUpdated = true;
 
@@ -407,7 +412,7 @@ public class NewsViewController : GenericViewController
     void ObjectDownloaded(KiiObject obj, Stream stream){
     }
 
-    void ObjectRetrieved(KiiQueryResult<KiiObject> news){
+    void ObjectRetrieved(KiiQueryResult<KiiObject> news, string bucketName){
         foreach (var component in newsComponents) {
             Destroy (component);
         }

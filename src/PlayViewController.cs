@@ -71,7 +71,7 @@ public class PlayViewController : MonoBehaviour
                 pointsNumber.text = KiiUser.CurrentUser.GetInt("base_points") + "p";
             }
 
-            KiiObject obj = Kii.Bucket("config").NewKiiObject("7b556600-58d6-11e8-b7a2-06595e3e735b");
+            KiiObject obj = Kii.Bucket("Config").NewKiiObject("7b556600-58d6-11e8-b7a2-06595e3e735b");
             obj.Refresh((refreshedObj, e) =>
             {
                 if (e != null)

@@ -262,7 +262,7 @@ public class PlayedGameComponentController : MonoBehaviour {
 			Debug.Log ("RvalueMin:" + ApplicationController.GetInstance ().min2);
 			Debug.Log ("RvalueMax:" + ApplicationController.GetInstance ().max2);
 
-		} else {
+		} else if (guessedCorrectly == 3) {
 			randomWin = UnityEngine.Random.Range ((float)ApplicationController.GetInstance ().min3, (float)ApplicationController.GetInstance ().max3);
 			Debug.Log ("RvalueMin:" + ApplicationController.GetInstance ().min3);
 			Debug.Log ("RvalueMax:" + ApplicationController.GetInstance ().max3);

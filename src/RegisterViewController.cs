@@ -166,8 +166,8 @@ public class RegisterViewController : GenericViewController
 			applicationController.alertViewController.SetDescription(I2.Loc.LocalizationManager.GetTranslation("loading"));
             applicationController.alertViewController.Show();
 
-			KiiQuery query = new KiiQuery(KiiClause.Equals("code", codeInput.text.ToLower()));
-			Kii.Bucket("codes").Query(query, (result, e) =>
+			KiiQuery query = new KiiQuery(KiiClause.Equals("code", codeInput.text));
+			Kii.Bucket("Codes").Query(query, (result, e) =>
 			{
 				if (e != null)
 				{
@@ -502,7 +502,7 @@ public class RegisterViewController : GenericViewController
 
 		if (codeValid)
 		{
-			KiiHelper.CreateObjectInAppBucket("Usrs", new string[] { "admin", "role", "email", "userid", "code" }, new object[] { false, "user", KiiUser.CurrentUser.Email, KiiUser.CurrentUser.ID, codeInput.text.ToLower() });
+			KiiHelper.CreateObjectInAppBucket("Usrs", new string[] { "admin", "role", "email", "userid", "code" }, new object[] { false, "user", KiiUser.CurrentUser.Email, KiiUser.CurrentUser.ID, codeInput.text });
 
 		}
 		else
@@ -514,13 +514,13 @@ public class RegisterViewController : GenericViewController
 	void ObjectCreated(KiiObject obj)
     {
         // fill custom fields
-        KiiObject kiiobj = Kii.Bucket("config").NewKiiObject("7b556600-58d6-11e8-b7a2-06595e3e735b");
+        KiiObject kiiobj = Kii.Bucket("Config").NewKiiObject("7b556600-58d6-11e8-b7a2-06595e3e735b");
         kiiobj.Refresh((KiiObject refreshedObj, Exception e) => {
             if (e != null) { return; }
 
 			if (codeValid)
 			{
-				KiiHelper.CustomFields(new string[] { "base_points", "code" }, new object[] { kiiobj.GetInt("base_user_points"), codeInput.text.ToLower() });
+				KiiHelper.CustomFields(new string[] { "base_points", "code" }, new object[] { kiiobj.GetInt("base_user_points"), codeInput.text });
 			}
 			else
 			{
@@ -533,7 +533,7 @@ public class RegisterViewController : GenericViewController
     }
     void GotError(KiiHelper.TypeOfError error, KiiHelper.ActionName action)
     {
-        if (error == KiiHelper.TypeOfError.TIMEOUT_ERROR)
+        if (error == KiiHelper.TypeOfError.TIMEOUT)
         {
             // show error
             applicationController.alertViewController.SetDescription(I2.Loc.LocalizationManager.GetTranslation("network_error"));
@@ -555,7 +555,7 @@ public class RegisterViewController : GenericViewController
         }
         else if (error == KiiHelper.TypeOfError.CONFLICT_EXCEPTION)
         {
-            if (action == KiiHelper.ActionName.REGISTER)
+            if (action == KiiHelper.ActionName.SIGNUP)
             {
                 applicationController.alertViewController.SetDescription(I2.Loc.LocalizationManager.GetTranslation("user_already_exists"));
                 applicationController.alertViewController.SetButton1(I2.Loc.LocalizationManager.GetTranslation("ok"), () =>
@@ -578,7 +578,7 @@ public class RegisterViewController : GenericViewController
         else if (error == KiiHelper.TypeOfError.CLOUD_EXCEPTION)
         {
 
-            if (action == KiiHelper.ActionName.REGISTER)
+            if (action == KiiHelper.ActionName.SIGNUP)
             {
                 applicationController.alertViewController.SetDescription(I2.Loc.LocalizationManager.GetTranslation("registration_failed"));
                 applicationController.alertViewController.SetButton1(I2.Loc.LocalizationManager.GetTranslation("ok"), () =>

@@ -48,16 +48,16 @@ public class ShopItemPriceController : GenericViewController
 
 	private void SetView()
 	{
-		// Old rows are destroyed but the lists are never cleared, so they keep references to
-		// destroyed objects.
 		foreach (GameObject component in femComponents)
 		{
 			Destroy(component);
 		}
+		femComponents.Clear();
 		foreach (GameObject component in maleComponents)
 		{
 			Destroy(component);
 		}
+		maleComponents.Clear();
 		CreateFemaleComponents(shop);
 		CreateMaleComponents(shop);
 	}
@@ -110,10 +110,12 @@ public class ShopItemPriceController : GenericViewController
 		{
 			Destroy(component);
 		}
+		femComponents.Clear();
 		foreach (GameObject component in maleComponents)
 		{
 			Destroy(component);
 		}
+		maleComponents.Clear();
 	}
 
 	public void addNewItemtoFemScroll()
@@ -209,6 +211,7 @@ public class ShopItemPriceController : GenericViewController
 		{
 			Destroy(femCop);
 		}
+		femComponents.Clear();
 		applicationController.alertViewController.Hide();
 	} 
 
@@ -218,6 +221,7 @@ public class ShopItemPriceController : GenericViewController
 		{
 			Destroy(maleCop);
 		}
+		maleComponents.Clear();
 		applicationController.alertViewController.Hide();
 	}
 

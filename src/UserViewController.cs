@@ -162,7 +162,7 @@ public class UserViewController : GenericViewController
     {
         KiiQuery codequery = new KiiQuery();
         codequery.SortByDesc("_modified");
-        Kii.Bucket("codes")
+        Kii.Bucket("Codes")
             .Query(codequery, delegate (KiiQueryResult<KiiObject> result, Exception e)
             {
                 if (e != null)
@@ -184,7 +184,7 @@ public class UserViewController : GenericViewController
     public void RefreshListOfUsers(Text inputString)
     {
         KiiQuery queryStarting;
-        KiiBucket Bucket = Kii.Bucket("usrs");
+        KiiBucket Bucket = Kii.Bucket("Usrs");
         // The dropdown is read on every call, so paging with a saved search uses the filter
         // selected now. Value 0 matches no case and sends no query.
         filterDropValue = filterDrop.value;
@@ -278,6 +278,11 @@ public class UserViewController : GenericViewController
     private void CodeRetrieved(KiiQueryResult<KiiObject> obj)
     {
         Debug.Log("Tamaño obj: " + obj.Count);
+        foreach (GameObject component in codeComponents)
+        {
+            Destroy(component);
+        }
+        codeComponents.Clear();
         foreach (KiiObject code in obj)
         {
             GameObject clonedInfoUser = Instantiate(codeData, codePanelParent);
@@ -562,8 +567,6 @@ public class UserViewController : GenericViewController
     private void CreateNewCode(string code, string tag)
     {
         Debug.Log("CreateNewCode");
-        // The bucket name here is "Codes", but RefreshCodes queries "codes". Both strings are
-        // passed unchanged to the cloud SDK.
         KiiHelper.CreateObjectInAppBucket("Codes", new[] { "code", "tag" }, new[] { code, tag });
     }
 

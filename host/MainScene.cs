@@ -1,0 +1,257 @@
+// Stand-in for the main scene (Main.unity): the objects, structure and Inspector data the code relies on; the engine fills the rest.
+using System.Reflection;
+using UnityEngine;
+using UnityEngine.UI;
+using UnityEngine.PostProcessing;
+using MORPH3D;
+using MORPH3D.COSTUMING;
+using KiiCorp.Cloud.Unity;
+
+public static class MainScene
+{
+	public const string Name = "Main";
+
+	static GameObject Obj (string name, Component parent = null, bool active = true)
+	{
+		GameObject go = new GameObject (name);
+		if (parent != null) go.transform.SetParent (parent.transform, false);
+		go.SetActive (active);
+		return go;
+	}
+
+	static T Add<T> (string name, Component parent = null, bool active = true) where T : Component
+	{
+		return Obj (name, parent, active).AddComponent<T> ();
+	}
+
+	static T[] Many<T> (string name, Component parent, int n) where T : Component
+	{
+		T[] a = new T[n];
+		for (int i = 0; i < n; i++) a [i] = Add<T> (name + i, parent);
+		return a;
+	}
+
+	static Transform canvas;
+
+	// A view as the scene holds it: its viewName and viewType are serialized, so NavigationController finds
+	// it by name before its Awake has run.
+	static T View<T> (string name, string viewName, GenericViewController.ViewTypes type, bool active = false) where T : GenericViewController
+	{
+		T v = Add<T> (name, canvas, active);
+		v.viewName = viewName;
+		v.viewType = type;
+		return v;
+	}
+
+	static void Options (Dropdown d, params string[] texts)
+	{
+		foreach (string t in texts) d.options.Add (new Dropdown.OptionData (t));
+	}
+
+	static Dropdown Numbers (string name, Component parent, int from, int to)
+	{
+		Dropdown d = Add<Dropdown> (name, parent);
+		Options (d, "-");
+		for (int i = from; i <= to; i++) Options (d, i.ToString ("00"));
+		return d;
+	}
+
+	public static void Build ()
+	{
+		// Made first, so its Awake sets the instance the others' Awake reach.
+		ApplicationController app = Add<ApplicationController> (ApplicationController.gameObjectId);
+		app.gameObject.AddComponent<NavigationController> ();
+		Add<KiiPushPlugin> ("KiiPushPlugin");
+		Camera cam = Add<Camera> ("Main Camera");
+		cam.tag = "MainCamera";
+		cam.gameObject.AddComponent<MainCameraController> ();
+		cam.gameObject.AddComponent<PostProcessingBehaviour> ();
+		app.audioSource = Add<AudioSource> ("AudioSource");
+		// Prefabs: kept under an inactive root, so they run nothing; their clones come out active.
+		GameObject prefabs = Obj ("Prefabs", null, false);
+
+		// 3-D world: the avatar (activated by ApplicationController.Start) and the city backdrops.
+		app.world3D = Obj ("World3D");
+		AvatarCustomizationController avatar = Add<AvatarCustomizationController> ("Avatar", app.world3D.transform, false);
+		app.customizationController = avatar;
+		Wardrobe (avatar);
+		CountryController country = Add<CountryController> ("CountryController");
+		country.cityMonument = new GameObject[9];
+		country.cityMonument [0] = Obj ("DefaultMonument", app.world3D.transform);
+		string[] cities = { "Paris", "Rome", "London", "Madrid", "Barcelona", "NewYork", "Beijing", "Miami" };
+		for (int i = 1; i < 9; i++) country.cityMonument [i] = Obj (cities [i - 1], prefabs.transform);
+
+		// Rows the code reaches into below their root (a child Text of the add button).
+		ContactGroupListDataController contactRow = Add<ContactGroupListDataController> ("contactPanel", prefabs.transform);
+		contactRow.addButon = Add<Button> ("addButon", contactRow);
+		Add<Text> ("Text", contactRow.addButon);
+
+		// Overlays, hidden until shown.
+		Add<AlertViewController> ("AlertView", null, false);
+		Add<ResultsAlertViewController> ("ResultsAlertView", null, false);
+
+		// The bet panel and the top banner: always there.
+		PlayViewController play = Add<PlayViewController> ("PlayPanelScript");
+		play.pointsNumber = Add<Text> ("PointsText", play);
+		Add<TopBannerController> ("Banner");
+
+		// Views: hidden until NavigationController shows them; the bars and side menus stay up.
+		canvas = Obj ("Canvas").transform;
+		GenericViewController.ViewTypes whole = GenericViewController.ViewTypes.WHOLE_WINDOW;
+		GenericViewController.ViewTypes panel = GenericViewController.ViewTypes.CONTENT_PANEL;
+		GenericViewController.ViewTypes sequence = GenericViewController.ViewTypes.CONTENT_SEQUENCE;
+
+		RegisterViewController register = View<RegisterViewController> ("RegisterPanel", "REGISTER_VIEW", whole);
+		register.errorText = Add<Text> ("errorText", Obj ("ErrorPanel", register, false).transform);
+		register.signUpPanel = Obj ("SignUpPanel", register, false);
+		register.signInPanel = Obj ("SignInPanel", register, false);
+		register.codeView = Obj ("CodeView", register, false);
+		register.termsView = Obj ("TermsView", register, false);
+		register.termsView.AddComponent<TermsController> ();
+		register.emailInput = Add<InputField> ("emailInput", register);
+		ForgotPassViewController forgot = View<ForgotPassViewController> ("ForgotPassPanel", "FORGOT_PASS_VIEW", whole);
+		forgot.errorText = Add<Text> ("errorText", Obj ("ErrorPanel", forgot, false).transform);
+		forgot.emailInput = Add<InputField> ("emailInput", forgot);
+		forgot.primaryEmailInput = register.emailInput;
+		register.secondaryEmailInput = forgot.emailInput;
+		View<BackOfficeLoginViewController> ("BackOfficeLoginPanel", "BACKOFFICE_LOGIN", whole);
+		// The login screen is the first view: NavigationController.Start shows it after ApplicationController.Start.
+		app.GetComponent<NavigationController> ().currentView = register.gameObject;
+
+		View<TopMenuViewController> ("TitleMenu", "TOPMENU_VIEW", whole, true);
+		Add<BottomMenuViewController> ("BottomMenu", canvas);
+		View<LeftMenuViewController> ("LeftMenu", "LEFTMENU_VIEW", whole, true);
+		View<RightMenuViewController> ("RightMenu", "RIGHTMENU_VIEW", whole, true);
+
+		HomeViewController home = View<HomeViewController> ("HomePanel", "HOME_VIEW", panel);
+		Add<MainPanelViewController> ("MainPanel", home);
+		home.cityInputField = Add<InputField> ("CityInputField", home);
+		country.cityText = home.cityInputField;
+
+		GamesViewController games = View<GamesViewController> ("GamesPanel", "GAMES_VIEW", panel);
+		games.recordPanel = Add<GamesRecordViewController> ("RecordPanel", games).gameObject;
+		GamesViewGroupController groups = Add<GamesViewGroupController> ("GroupPanel", games, false);
+		groups.viewName = "GROUP_LISTS_VIEW";
+		groups.viewType = panel;
+		groups.contactPanel = contactRow.gameObject;
+		games.groupPanel = groups.gameObject;
+		GamesGroupViewController group = Add<GamesGroupViewController> ("GroupPanel", games, false);
+		group.contactPanel = contactRow.gameObject;
+		Add<Text> ("GroupPointsText", group);
+		games.groupGamesPanel = group.gameObject;
+		View<GroupsViewController> ("GroupsPanel", "GROUPS_LIST_VIEW", sequence);
+
+		ChatListsViewController chatLists = View<ChatListsViewController> ("ChatListsPanel", "CHAT_LISTS_VIEW", panel);
+		chatLists.chatPanelParent = Obj ("chatPanelParent", chatLists).transform;
+		ChatListController chatList = Add<ChatListController> ("ChatListController");
+		chatList.chatPanelParent = chatLists.chatPanelParent;
+		ChatViewController chat = View<ChatViewController> ("ChatPanel", "CHAT_VIEW", panel);
+		chat.bubbleParent = Add<ScrollRect> ("bubbleParent", chat).transform;
+		chat.rightBubble = Add<ChatBubbleController> ("rightBubble", prefabs.transform).gameObject;
+		Add<Image> ("Image", chat.rightBubble.transform);
+		chat.chatPanel = Obj ("chatPanel", chat);
+		ChatMemberViewController members = Add<ChatMemberViewController> ("MembersPanel", chat, false);
+		members.contactPanel = contactRow.gameObject;
+		chat.membersPanel = members.gameObject;
+		chat.buttons = new GameObject[3];
+		for (int i = 0; i < 3; i++) chat.buttons [i] = Add<Toggle> ("button" + i, chat).gameObject;
+		View<ContactViewController> ("ContactPanel", "CONTACT_VIEW", panel);
+
+		CustomizeViewController customize = View<CustomizeViewController> ("CustomizePanel", "CUSTOMIZE_VIEW", panel);
+		customize.jacketButtons = Many<Button> ("jacketButton", customize, 2);
+		customize.shirtButtons = Many<Button> ("shirtButton", customize, 2);
+		customize.pantButtons = Many<Button> ("pantButton", customize, 2);
+		customize.shoeButtons = Many<Button> ("shoeButton", customize, 2);
+		customize.world3D = app.world3D;
+		// The store sells the avatar packs 2-4 and the second hair of each body.
+		StoreViewController store = View<StoreViewController> ("StorePanel", "STORE_VIEW", panel);
+		string[] sold = { "female_avatar_2", "female_avatar_3", "female_avatar_4", "male_avatar_2", "male_avatar_3", "male_avatar_4", "female_hair_1", "male_hair_1" };
+		store.items = new GameObject[sold.Length];
+		for (int i = 0; i < sold.Length; i++) {
+			AvatarShopItemController item = Add<AvatarShopItemController> (sold [i], store);
+			item.itemName = sold [i];
+			item.female = sold [i].StartsWith ("female");
+			store.items [i] = item.gameObject;
+		}
+		View<ShopItemPriceController> ("ShopPricePanel", "SHOP_VIEW", sequence);
+
+		NewsViewController news = View<NewsViewController> ("Panel_news", "NEWS_VIEW", panel);
+		news.region = Add<InputField> ("Region", news);
+		View<NewsMainPanelViewController> ("NewsMainPanel", "NEWS_MAIN_PANEL", panel);
+		View<NewsStep1ViewController> ("NewsStep1Panel", "NEWSSTEP1_VIEW", sequence);
+		View<NewsStep2ViewController> ("NewsStep2Panel", "NEWSSTEP2_VIEW", sequence);
+		AddNewsViewController addNews = View<AddNewsViewController> ("AddNewsPanel", "ADDNEW_VIEW", whole);
+		addNews.region = Add<Dropdown> ("region", addNews);
+		Options (addNews.region, "All");
+
+		AdsViewController ads = View<AdsViewController> ("Panel_ads", "ADS_VIEW", sequence);
+		ads.cityAdInput = Add<InputField> ("CityAd", ads);
+		foreach (string f in new[] { "Photo", "Video" }) {
+			Dropdown d;
+			SetField (ads, "ageMin" + f, d = Add<Dropdown> ("ageMin" + f, ads));
+			Options (d, "0", "18", "25", "35", "50", "65");
+			SetField (ads, "ageMax" + f, d = Add<Dropdown> ("ageMax" + f, ads));
+			Options (d, "99", "25", "35", "50", "65");
+			SetField (ads, "sex" + f, d = Add<Dropdown> ("sex" + f, ads));
+			Options (d, "All", "Male", "Female");
+			SetField (ads, "weather" + f, d = Add<Dropdown> ("weather" + f, ads));
+			Options (d, "All", "Sunny", "Cloudy", "Rainy", "Snowy");
+		}
+
+		View<OptionsPanelViewController> ("OptionsPanel", "OPTIONS_VIEW", panel);
+		ProfileViewController profile = View<ProfileViewController> ("ProfilePanel", "PROFILE_VIEW", panel);
+		profile.playerTimesStars = Many<RawImage> ("playerTimesStar", profile, 5);
+		profile.wonPerStars = Many<RawImage> ("wonPerStar", profile, 5);
+		profile.tempPerStars = Many<RawImage> ("tempPerStar", profile, 5);
+		profile.rainPerStars = Many<RawImage> ("rainPerStar", profile, 5);
+		// Index 0 is the "not chosen" entry; the years are added by the view.
+		profile._birthdayDay = Numbers ("_birthdayDay", profile, 1, 31);
+		profile._birthdayMonth = Numbers ("_birthdayMonth", profile, 1, 12);
+		profile._birthdayYear = Numbers ("_birthdayYear", profile, 1, 0);
+
+		View<MenuPanelViewController> ("MenuPanel", "MENU_VIEW", sequence);
+		View<UserViewController> ("UserPanel", "USER_LIST_VIEW", sequence);
+		View<CodesViewController> ("CodesPanel", "CODES_VIEW", sequence);
+		AdminPointsViewController points = View<AdminPointsViewController> ("PointsPanel", "POINTS_VIEW", sequence);
+		points.tiers = Many<InputField> ("tier", points, 10);
+		points.ranks = Many<InputField> ("rank", points, 6);
+	}
+
+	// Female and male bodies with a few blank items a slot (an item's ID is its name): items 0 and 1 of each
+	// slot are starter pack 1, item 2 is pack 2; hair 0 is always owned, hair 1 is sold in the store.
+	static void Wardrobe (AvatarCustomizationController avatar)
+	{
+		foreach (bool male in new[] { false, true }) {
+			string g = male ? "male" : "female";
+			M3DCharacterManager body = Add<M3DCharacterManager> (male ? "MaleAvatar" : "FemaleAvatar", avatar);
+			body.gameObject.AddComponent<AvatarCharacterController> ();
+			body.gameObject.AddComponent<SetCharacterAudioSource> ();
+			CIhair[] hair = { Add<CIhair> (male ? "a11c8ddb-3b96-4b87-b178-794138bcd242" : "a30d2f75-014f-4d4e-9fbc-106673d0315b", body), Add<CIhair> (g + "_hair_1", body) };
+			CIclothing[][] slots = new CIclothing[5][];
+			string[] names = { "jacket", "shirt", "pants", "shoeL", "shoeR" };
+			for (int s = 0; s < 5; s++) slots [s] = Many<CIclothing> (g + "_" + names [s] + "_", body, 3);
+			CIclothing[] pack1 = new CIclothing[10], pack2 = new CIclothing[5];
+			for (int s = 0; s < 5; s++) {
+				pack1 [2 * s] = slots [s] [0];
+				pack1 [2 * s + 1] = slots [s] [1];
+				pack2 [s] = slots [s] [2];
+			}
+			SetField (avatar, g + "AvatarBody", body);
+			SetField (avatar, g + "Materials", Obj (g + "Materials", body));
+			SetField (avatar, g + "Hair", hair);
+			SetField (avatar, g + "Jacket", slots [0]);
+			SetField (avatar, g + "Shirt", slots [1]);
+			SetField (avatar, g + "Pants", slots [2]);
+			SetField (avatar, g + "ShoesL", slots [3]);
+			SetField (avatar, g + "ShoesR", slots [4]);
+			SetField (avatar, g + "Avatar1Items", pack1);
+			SetField (avatar, g + "Avatar2Items", pack2);
+		}
+		SetField (avatar, "color", new[] { new Color (1f, 0.87f, 0.77f), new Color (0.87f, 0.67f, 0.5f), new Color (0.6f, 0.42f, 0.3f), new Color (0.36f, 0.24f, 0.16f) });
+	}
+
+	static void SetField (object o, string field, object value)
+	{
+		o.GetType ().GetField (field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).SetValue (o, value);
+	}
+}

@@ -1,0 +1,5 @@
+/// <summary>
+/// Marks a screen handled by NavigationController.
+/// </summary>
+public interface iGenericViewController {
+}

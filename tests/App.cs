@@ -1,0 +1,72 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+/// The app as the README starts it: the web stand-in on a free local port, a fresh data folder, the host's
+/// scenes. Each test starts the app anew with App.Start() and types commands with App.Run().
+public static class App
+{
+	public static readonly string Root = FindRoot();
+	public static readonly string DataDir = Path.Combine(Path.GetTempPath(), "game-tests-" + Environment.ProcessId);
+	static Process web;
+	/// What the app printed since Start: the host's lines and the log.
+	public static StringWriter Output = new StringWriter();
+
+	static string FindRoot()
+	{
+		string dir = AppContext.BaseDirectory;
+		while (!Directory.Exists(Path.Combine(dir, "stubs", "web")))
+			dir = Path.GetDirectoryName(dir);
+		return dir;
+	}
+
+	static void StartWeb()
+	{
+		if (web != null)
+			return;
+		TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+		probe.Start();
+		int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+		probe.Stop();
+		string dll = Path.Combine(Root, "stubs", "web", "bin", "Debug", "net10.0", "Web.dll");
+		web = Process.Start(new ProcessStartInfo("dotnet", "\"" + dll + "\" --port " + port) { RedirectStandardOutput = true, UseShellExecute = false });
+		web.StandardOutput.ReadLine();
+		AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { web.Kill(); } catch { } };
+		Environment.SetEnvironmentVariable("GAME_WEB_URL", "http://127.0.0.1:" + port);
+		Environment.SetEnvironmentVariable("GAME_DATA_DIR", DataDir);
+	}
+
+	/// A fresh app: empty data folder (so the Kii store is made from its seed), then the host's start.
+	public static string Start(Action<string> prepare = null)
+	{
+		StartWeb();
+		Engine.Reset();
+		if (Directory.Exists(DataDir))
+			Directory.Delete(DataDir, true);
+		Directory.CreateDirectory(DataDir);
+		if (prepare != null)
+			prepare(DataDir);
+		Output = new StringWriter();
+		Console.SetOut(Output);
+		HostApp.Start(Output);
+		return Output.ToString();
+	}
+
+	/// Typed commands, one a line; returns what they printed.
+	public static string Run(string commands)
+	{
+		StringBuilder sb = new StringBuilder();
+		foreach (string line in commands.Split('\n')) {
+			if (line.Trim().Length > 0)
+				sb.Append(HostApp.Execute(line.Trim()));
+		}
+		return sb.ToString();
+	}
+}
