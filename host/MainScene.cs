@@ -118,6 +118,7 @@ public static class MainScene
 		// The login screen is the first view: NavigationController.Start shows it after ApplicationController.Start.
 		app.GetComponent<NavigationController> ().currentView = register.gameObject;
 
+		View<GenericViewController> ("OverlayModal", "OVERLAYMODAL_VIEW", whole);
 		View<TopMenuViewController> ("TitleMenu", "TOPMENU_VIEW", whole, true);
 		Add<BottomMenuViewController> ("BottomMenu", canvas);
 		View<LeftMenuViewController> ("LeftMenu", "LEFTMENU_VIEW", whole, true);
@@ -215,6 +216,16 @@ public static class MainScene
 		AdminPointsViewController points = View<AdminPointsViewController> ("PointsPanel", "POINTS_VIEW", sequence);
 		points.tiers = Many<InputField> ("tier", points, 10);
 		points.ranks = Many<InputField> ("rank", points, 6);
+
+		// The right menu slides the screens it names in and out.
+		RightMenuViewController right = canvas.Find ("RightMenu").GetComponent<RightMenuViewController> ();
+		right.panels = new GameObject[6];
+		string[] slid = { "ProfilePanel", "ChatListsPanel", "GamesPanel", "Panel_news", "OptionsPanel", "ChatPanel" };
+		for (int i = 0; i < slid.Length; i++) right.panels [i] = canvas.Find (slid [i]).gameObject;
+
+		// Developer harnesses, off until switched on (`call KiiTester.SetActive true`): on, they chain cloud steps.
+		Add<KiiTester> ("KiiTester", null, false);
+		Add<TempPanelController> ("TempPanel", null, false);
 	}
 
 	// Female and male bodies with a few blank items a slot (an item's ID is its name): items 0 and 1 of each

@@ -230,7 +230,7 @@ public static class HostApp
 			}
 		}
 		string[] a = args.Length == 0 ? new string[0] : args.Split(' ');
-		IEnumerable<object> owners = target is GameObject ? ((GameObject)target).GetComponents<Component>().Cast<object>() : new[] { target };
+		IEnumerable<object> owners = target is GameObject ? ((GameObject)target).GetComponents<Component>().Cast<object>().Append(target) : new[] { target };
 		foreach (object o in owners) {
 			if (o == null)
 				continue;

@@ -59,6 +59,14 @@ public static class App
 		return Output.ToString();
 	}
 
+	/// Signs a new user up on the login screen, as the player types it; the home view opens.
+	public static string SignUp(string email, string password = "pass1234")
+	{
+		return Run("call RegisterViewController.GoToSignUpPanel\nset RegisterViewController.emailInput " + email
+			+ "\ncall RegisterViewController.ValidateEmail\nset RegisterViewController.passwordInput " + password
+			+ "\ncall RegisterViewController.ValidatePass\ncall RegisterViewController.SignUp");
+	}
+
 	/// Typed commands, one a line; returns what they printed.
 	public static string Run(string commands)
 	{

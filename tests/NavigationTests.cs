@@ -1,0 +1,85 @@
+using UnityEngine;
+using Xunit;
+
+public class NavigationTests
+{
+	static string Current()
+	{
+		return Object.FindObjectOfType<NavigationController>().currentView.GetComponent<GenericViewController>().viewName;
+	}
+
+	[Fact]
+	public void MenusGoFromViewToViewAndBack()
+	{
+		App.Start();
+		App.SignUp("nav@example.com");
+		Assert.Equal("HOME_VIEW", Current());
+		App.Run("call TopMenuViewController.OnMenuButton");
+		LeftMenuViewController left = Object.FindObjectOfType<LeftMenuViewController>();
+		Assert.True(left.GetComponent<Animator>().GetBool("slide_in"));
+		Assert.True(ApplicationController.GetInstance().ignoreClicks);
+
+		App.Run("call LeftMenuViewController.GoToProfile");
+		Assert.Equal("PROFILE_VIEW", Current());
+		Assert.False(GameObject.Find("HomePanel"));
+		App.Run("call LeftMenuViewController.GoToNews");
+		Assert.Equal("NEWS_VIEW", Current());
+		Assert.Equal("PROFILE_VIEW", Object.FindObjectOfType<NavigationController>().previousView.GetComponent<GenericViewController>().viewName);
+		App.Run("call NavigationController.Back");
+		Assert.Equal("PROFILE_VIEW", Current());
+		App.Run("call LeftMenuViewController.GoToWeather");
+		Assert.Equal("HOME_VIEW", Current());
+
+		App.Run("call TopMenuViewController.OnMenuButton\ncall LeftMenuViewController.Back");
+		Assert.False(ApplicationController.GetInstance().ignoreClicks);
+		Assert.True(left.GetComponent<Animator>().GetBool("slide_out"));
+	}
+
+	[Fact]
+	public void EveryViewNameTheMenusUseReachesAView()
+	{
+		App.Start();
+		App.SignUp("views@example.com");
+		foreach (string name in new[] { "CHAT_LISTS_VIEW", "GAMES_VIEW", "STORE_VIEW", "CUSTOMIZE_VIEW", "OPTIONS_VIEW", "OVERLAYMODAL_VIEW", "HOME_VIEW" }) {
+			App.Run("call NavigationController.GoTo " + name);
+			Assert.Equal(name, Current());
+		}
+	}
+
+	[Fact]
+	public void RightMenuSlidesOneScreenInAndTheOthersOut()
+	{
+		App.Start();
+		App.SignUp("right@example.com");
+		App.Run("call RightMenuViewController.GoToNews");
+		GameObject news = Object.FindObjectsOfType<NewsViewController>(true)[0].gameObject;
+		Assert.True(news.activeSelf);
+		Assert.True(news.GetComponent<Animator>().GetBool("slide_in"));
+		App.Run("call RightMenuViewController.GoHome\nwait 1");
+		Assert.False(news.activeSelf);
+		Assert.False(ApplicationController.GetInstance().ignoreClicks);
+	}
+
+	[Fact]
+	public void OptionsAreKeptInPlayerPrefsAndShownOnTheToggles()
+	{
+		App.Start();
+		App.SignUp("options@example.com");
+		Assert.Equal("en", PlayerPrefs.GetString("MainLanguage"));
+		Assert.Equal(1, PlayerPrefs.GetInt("Metrics"));
+		App.Run("call LeftMenuViewController.GoToOptions\ncall OptionsPanelViewController.SetLanguageSpanish\ncall OptionsPanelViewController.SetImperialScale\ncall OptionsPanelViewController.SetGenderMale");
+		Assert.Equal("es-es", PlayerPrefs.GetString("AccuWeatherLanguage"));
+		Assert.Equal("es", PlayerPrefs.GetString("OpenWeatherChannelLanguage"));
+		Assert.Equal(0, PlayerPrefs.GetInt("Metrics"));
+		Assert.Equal(1, PlayerPrefs.GetInt("Male"));
+		App.Run("call OptionsPanelViewController.SetLanguageChinese\ncall OptionsPanelViewController.SetCelsiusScale\ncall OptionsPanelViewController.SetGenderFemale");
+		Assert.Equal("zh_cn", PlayerPrefs.GetString("OpenWeatherChannelLanguage"));
+		Assert.Equal(1, PlayerPrefs.GetInt("Metrics"));
+
+		App.Run("call LeftMenuViewController.GoToWeather\ncall LeftMenuViewController.GoToOptions");
+		OptionsPanelViewController options = Object.FindObjectOfType<OptionsPanelViewController>();
+		Assert.True(options.chineseToggle.isOn);
+		Assert.True(options.celsiusToggle.isOn);
+		Assert.True(options.femaleToggle.isOn);
+	}
+}
