@@ -103,6 +103,8 @@ public class AccuWeatherAPIController : MonoBehaviour {
                 // the conversion yields a default, not an exception.
                 app.countryController.currentLat = cityData["GeoPosition"]["Latitude"];
                 app.countryController.currentLon = cityData["GeoPosition"]["Longitude"];     
+                app.countryController.geoCountry = cityData["Country"]["ID"];
+                app.countryController.geoAdArea = cityData["AdministrativeArea"]["ID"];
 
                 if(CityLatLonGot != null)
                     CityLatLonGot();

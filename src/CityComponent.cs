@@ -30,6 +30,7 @@ public class CityComponent : MonoBehaviour {
         AccuWeatherAPIController.CityLatLonGot -= CityLatLonGot;
 
         ApplicationController.GetInstance().countryController.currentCityName = cityName.text;
+        ApplicationController.GetInstance().countryController.geoCity = cityName.text;
 
         cityInputField = GameObject.Find("CityInputField");
 		cityInputField.GetComponent<InputField> ().text = cityName.text;
