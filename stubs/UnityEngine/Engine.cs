@@ -18,7 +18,7 @@ namespace UnityEngine
 		static readonly List<Action> posted = new List<Action> ();
 		static readonly List<KeyValuePair<Object, float>> destroys = new List<KeyValuePair<Object, float>> ();
 		static readonly Dictionary<string, Action> scenes = new Dictionary<string, Action> ();
-		static readonly Dictionary<string, MethodInfo> methods = new Dictionary<string, MethodInfo> ();
+		static readonly Dictionary<(Type, string), MethodInfo> methods = new Dictionary<(Type, string), MethodInfo> ();
 		static readonly List<Component> fillQueue = new List<Component> ();
 		static List<Behaviour> held = new List<Behaviour> ();
 		static int holding;
@@ -135,7 +135,7 @@ namespace UnityEngine
 		// Lifecycle
 		internal static MethodInfo Method (Type type, string name)
 		{
-			string key = type.FullName + "." + name;
+			var key = (type, name);
 			MethodInfo m;
 			if (methods.TryGetValue (key, out m)) return m;
 			for (Type t = type; m == null && t != null && t != typeof (MonoBehaviour); t = t.BaseType)
