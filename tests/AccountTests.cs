@@ -1,0 +1,171 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text.Json.Nodes;
+using KiiCorp.Cloud.Storage;
+using UnityEngine;
+using Xunit;
+
+/// J2-J7: version gate and token login, sign up (with an invite code), log in, terms, forgot password,
+/// back-office login, from the login screen the host starts on.
+public class AccountTests
+{
+	const string MinVersionId = "7bcfed30-58d6-11e8-b7a2-06595e3e735b";
+
+	static JsonObject Store()
+	{
+		return JsonNode.Parse(File.ReadAllText(Path.Combine(App.DataDir, "kii.json"))).AsObject();
+	}
+
+	/// A start on the seed store with edits, e.g. a user, a code or an admin record.
+	static void StartWith(Action<JsonObject> edit, string token = null)
+	{
+		App.Start(dir => {
+			JsonObject store = JsonNode.Parse(File.ReadAllText(Path.Combine(App.Root, "stubs", "Kii", "seed.json"))).AsObject();
+			edit(store);
+			File.WriteAllText(Path.Combine(dir, "kii.json"), store.ToJsonString());
+			if (token != null)
+				File.WriteAllText(Path.Combine(dir, "user.dat"), "{\"token\":\"" + token + "\"}");
+		});
+	}
+
+	static void AddUser(JsonObject store, string email, string pass, bool admin)
+	{
+		string id = "u-" + email;
+		store["users"] = new JsonObject { [id] = new JsonObject { ["emailAddress"] = email, ["userID"] = id, ["password"] = pass, ["token"] = "t-" + email } };
+		store["buckets"]["buckets/Usrs"] = new JsonObject { ["r1"] = new JsonObject { ["_id"] = "r1", ["admin"] = admin, ["role"] = "user", ["email"] = email, ["userid"] = id } };
+	}
+
+	static string SignUp(string email, string pass, string code = null)
+	{
+		return App.Run("call RegisterViewController.GoToSignUpPanel\nset RegisterPanel.emailInput " + email + "\ncall RegisterViewController.ValidateEmail\n" +
+			"set RegisterPanel.passwordInput " + pass + "\ncall RegisterViewController.ValidatePass\ncall RegisterViewController.OpenCodeView\n" +
+			(code != null ? "set RegisterPanel.codeInput " + code + "\n" : "") + "call RegisterViewController.CheckCode\nshow ErrorPanel\nshow AlertView");
+	}
+
+	static bool Shown(string name)
+	{
+		return App.Run("show " + name).StartsWith(name + " (shown)");
+	}
+
+	static JsonObject User(string email)
+	{
+		return Store()["users"].AsObject().Select(p => p.Value.AsObject()).Single(u => (string)u["emailAddress"] == email);
+	}
+
+	// J3 then J2, and issue #4: sign up writes Usrs and base_points from Config; a new start logs in again
+	// with the stored token (KiiHelper.LoginWithToken) after reading Config MinAppVersion, and goes home.
+	[Fact]
+	public void SignUpWritesUsrsAndBasePointsThenTheStoredTokenLogsInAgain()
+	{
+		App.Start();
+		SignUp("ann@example.com", "secret123");
+		Assert.True(Shown("HomePanel"));
+		Assert.Equal(1000, (int)User("ann@example.com")["base_points"]);
+		JsonObject usrs = Store()["buckets"]["buckets/Usrs"].AsObject().Single().Value.AsObject();
+		Assert.Equal("ann@example.com", (string)usrs["email"]);
+		Assert.False((bool)usrs["admin"]);
+		string kii = File.ReadAllText(Path.Combine(App.DataDir, "kii.json")), token = File.ReadAllText(Path.Combine(App.DataDir, "user.dat"));
+		App.Start(dir => { File.WriteAllText(Path.Combine(dir, "kii.json"), kii); File.WriteAllText(Path.Combine(dir, "user.dat"), token); });
+		Assert.True(Shown("HomePanel"));
+		Assert.False(Shown("RegisterPanel"));
+		Assert.Equal("ann@example.com", KiiUser.CurrentUser.Email);
+	}
+
+	// J2 gate: a MinAppVersion above the app's (1.6) shows new_version and the stored token is not used.
+	[Fact]
+	public void AMinAppVersionAboveTheAppsShowsNewVersionAndStaysOnTheLoginScreen()
+	{
+		StartWith(s => {
+			AddUser(s, "ann@example.com", "secret123", false);
+			s["buckets"]["buckets/Config"][MinVersionId]["MinAppVersion"] = 1.7;
+		}, "t-ann@example.com");
+		Assert.Contains("A new version of the app is available", App.Run("show AlertView"));
+		Assert.True(Shown("RegisterPanel"));
+		Assert.False(Shown("HomePanel"));
+	}
+
+	// J3 with an invite code as CodesViewController writes it (capitals kept): found signs up with the
+	// code; not found shows code_not_found and makes no user.
+	[Theory]
+	[InlineData("Xy7QbZ2k", true)]
+	[InlineData("NOPE1234", false)]
+	public void AnInviteCodeSignsUpWhenFoundAndIsRefusedWhenNot(string typed, bool found)
+	{
+		StartWith(s => s["buckets"]["buckets/Codes"] = new JsonObject { ["c1"] = new JsonObject { ["_id"] = "c1", ["code"] = "Xy7QbZ2k", ["tag"] = "friends" } });
+		string screen = SignUp("bob@example.com", "bobpass99", typed);
+		Assert.Equal(found, Shown("HomePanel"));
+		if (found) {
+			Assert.Equal("Xy7QbZ2k", (string)User("bob@example.com")["code"]);
+			Assert.Equal("Xy7QbZ2k", (string)Store()["buckets"]["buckets/Usrs"].AsObject().Single().Value["code"]);
+		} else {
+			Assert.Contains("The invitation code was not found", screen);
+			Assert.Empty(Store()["users"].AsObject());
+		}
+	}
+
+	// J3 mistakes: the errorText term, and nothing is signed up.
+	[Theory]
+	[InlineData("bad-mail", "secret123", "The e-mail is not valid")]
+	[InlineData("ann@example.com", "ab", "The password is not valid")]
+	public void ABadEmailOrPasswordShowsTheErrorAndSignsNoOneUp(string email, string pass, string error)
+	{
+		App.Start();
+		Assert.Contains(error, SignUp(email, pass));
+		Assert.Empty(Store()["users"].AsObject());
+		Assert.False(Shown("HomePanel"));
+	}
+
+	// J4: a wrong password shows user_pass_mismatch; the right one goes home and stores the token.
+	[Theory]
+	[InlineData("wrong999", false)]
+	[InlineData("secret123", true)]
+	public void LogInGoesHomeOnlyWithTheRightPassword(string pass, bool ok)
+	{
+		StartWith(s => AddUser(s, "ann@example.com", "secret123", false));
+		string screen = App.Run("call RegisterViewController.GoToSignInPanel\nset RegisterPanel.emailInput ann@example.com\ncall RegisterViewController.ValidateEmail\n" +
+			"set RegisterPanel.passwordInput " + pass + "\ncall RegisterViewController.ValidatePass\ncall RegisterViewController.Login\nshow AlertView");
+		Assert.Equal(ok, Shown("HomePanel"));
+		Assert.Equal(!ok, screen.Contains("The user name and password don't match"));
+		Assert.Equal(ok, File.Exists(Path.Combine(App.DataDir, "user.dat")));
+	}
+
+	// J5: the sign-up/sign-in panels switch; the terms are read from bucket "terms" once per opening.
+	[Fact]
+	public void PanelsSwitchAndTheTermsShowOnceEachTimeTheyOpen()
+	{
+		App.Start();
+		App.Run("call RegisterViewController.GoToSignUpPanel\ncall RegisterViewController.GoToSignInPanel");
+		Assert.True(Shown("SignInPanel"));
+		Assert.False(Shown("SignUpPanel"));
+		App.Run("call RegisterViewController.OpenTermsView\ncall RegisterViewController.CloseTermsView\ncall RegisterViewController.OpenTermsView");
+		string terms = App.Run("show TermsView");
+		Assert.Single(System.Text.RegularExpressions.Regex.Matches(terms, "Terms of use: predictions are a game"));
+	}
+
+	// J6: a bad e-mail disables the send button; a good one records the reset mail for that e-mail.
+	[Fact]
+	public void ForgotPasswordRecordsTheResetMailForTheTypedEmail()
+	{
+		StartWith(s => AddUser(s, "ann@example.com", "secret123", false));
+		App.Run("set RegisterPanel.emailInput nomail\ncall RegisterViewController.GoToForgotPass\ncall ForgotPassViewController.ValidateEmail");
+		Assert.Contains("The e-mail is not valid", App.Run("show ForgotPassPanel"));
+		Assert.False(UnityEngine.Object.FindObjectOfType<ForgotPassViewController>().forgotButton.interactable);
+		App.Run("set ForgotPassPanel.emailInput ann@example.com\ncall ForgotPassViewController.ValidateEmail\ncall ForgotPassViewController.ForgotPass");
+		Assert.Contains("check your inbox", App.Run("show AlertView"));
+		Assert.Equal("ann@example.com", (string)Store()["mail"].AsArray().Single()["to"]);
+	}
+
+	// J7: only a user whose Usrs record has admin true reaches MENU_VIEW.
+	[Theory]
+	[InlineData(true)]
+	[InlineData(false)]
+	public void BackOfficeLoginOpensTheMenuOnlyForAnAdmin(bool admin)
+	{
+		StartWith(s => AddUser(s, "ann@example.com", "secret123", admin));
+		App.Run("call NavigationController.GoTo BACKOFFICE_LOGIN\nset BackOfficeLoginPanel.emailInput ann@example.com\n" +
+			"set BackOfficeLoginPanel.passwordInput secret123\ncall BackOfficeLoginViewController.Login");
+		Assert.Equal(admin, Shown("MenuPanel"));
+		Assert.Equal(admin, ApplicationController.GetInstance().adminMode);
+	}
+}
