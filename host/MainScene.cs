@@ -139,7 +139,11 @@ public static class MainScene
 		group.contactPanel = contactRow.gameObject;
 		Add<Text> ("GroupPointsText", group);
 		games.groupGamesPanel = group.gameObject;
-		View<GroupsViewController> ("GroupsPanel", "GROUPS_LIST_VIEW", sequence);
+		// The back-office user row: its role dropdown holds 0 admin, 1 expert, 2 superAdmin.
+		UserComponentController userRow = Add<UserComponentController> ("userData", prefabs.transform);
+		userRow.changeRole = Add<Dropdown> ("changeRole", userRow);
+		Options (userRow.changeRole, "admin", "expert", "superAdmin");
+		AdminList (View<GroupsViewController> ("GroupsPanel", "GROUPS_LIST_VIEW", sequence), "GroupsSearch", userRow);
 
 		ChatListsViewController chatLists = View<ChatListsViewController> ("ChatListsPanel", "CHAT_LISTS_VIEW", panel);
 		chatLists.chatPanelParent = Obj ("chatPanelParent", chatLists).transform;
@@ -210,11 +214,25 @@ public static class MainScene
 		profile._birthdayYear = Numbers ("_birthdayYear", profile, 1, 0);
 
 		View<MenuPanelViewController> ("MenuPanel", "MENU_VIEW", sequence);
-		View<UserViewController> ("UserPanel", "USER_LIST_VIEW", sequence);
-		View<CodesViewController> ("CodesPanel", "CODES_VIEW", sequence);
+		AdminList (View<UserViewController> ("UserPanel", "USER_LIST_VIEW", sequence), "UserSearch", userRow);
+		AdminList (View<CodesViewController> ("CodesPanel", "CODES_VIEW", sequence), "CodesSearch", userRow);
 		AdminPointsViewController points = View<AdminPointsViewController> ("PointsPanel", "POINTS_VIEW", sequence);
 		points.tiers = Many<InputField> ("tier", points, 10);
 		points.ranks = Many<InputField> ("rank", points, 6);
+	}
+
+	// A back-office user list: the header row its redraw keeps (child 0), the row prefab, the filter
+	// (1 e-mail, 2 role, 3 code) and the search text its search box hands to RefreshListOfUsers.
+	static void AdminList (Component view, string search, UserComponentController row)
+	{
+		Transform list = Obj ("usersPanelParent", view).transform;
+		Obj ("header", list);
+		SetField (view, "usersPanelParent", list);
+		SetField (view, "userData", row.gameObject);
+		Dropdown filter = Add<Dropdown> ("filterDrop", view);
+		Options (filter, "-", "Email", "Role", "Code");
+		SetField (view, "filterDrop", filter);
+		Add<Text> (search, view);
 	}
 
 	// Female and male bodies with a few blank items a slot (an item's ID is its name): items 0 and 1 of each

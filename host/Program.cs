@@ -204,6 +204,10 @@ public static class HostApp
 			return Enum.Parse(type, value);
 		if (type == typeof(DateTime))
 			return DateTime.Parse(value, CultureInfo.InvariantCulture);
+		if (typeof(Component).IsAssignableFrom(type)) {
+			object o = FindObject(value);
+			return o is GameObject ? ((GameObject)o).GetComponent(type) : o;
+		}
 		return System.Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
 	}
 

@@ -16,7 +16,8 @@ public class CodeComponentController : MonoBehaviour {
     {
         #if UNITY_WEBGL && !UNITY_EDITOR
                         _webGlBridge.CopyToClipboard(code.text);
-
+        #else
+                        ClipboardHelper.clipBoard = code.text;
         #endif
     }
 }

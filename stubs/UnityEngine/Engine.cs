@@ -398,7 +398,7 @@ namespace UnityEngine
 			foreach (FieldInfo f in Fields (from.GetType (), false)) {
 				if (f.IsStatic || f.IsLiteral || (f.DeclaringType == typeof (Transform) && f.Name == "parentTr")) continue;
 				Type ft = f.FieldType;
-				bool plain = ft.IsValueType || ft == typeof (string) || typeof (Object).IsAssignableFrom (ft) || ft.IsArray;
+				bool plain = ft.IsValueType || ft == typeof (string) || typeof (Object).IsAssignableFrom (ft) || ft.IsArray || (f.IsPublic && ft.IsGenericType && ft.GetGenericTypeDefinition () == typeof (List<>));
 				if (IsApp (f.DeclaringType) ? !Serialized (f) : !plain) continue;
 				f.SetValue (to, Remap (f.GetValue (from), map));
 			}

@@ -24,7 +24,8 @@ namespace UnityEngine
 
 	public class GUIUtility
 	{
-		internal static string systemCopyBuffer { get; set; }
+		static string copied;
+		internal static string systemCopyBuffer { get { return copied; } set { copied = value; Debug.Log ("Clipboard: " + value); } }
 	}
 
 }
