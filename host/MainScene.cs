@@ -119,7 +119,7 @@ public static class MainScene
 		app.GetComponent<NavigationController> ().currentView = register.gameObject;
 
 		View<TopMenuViewController> ("TitleMenu", "TOPMENU_VIEW", whole, true);
-		Add<BottomMenuViewController> ("BottomMenu", canvas);
+		Add<BottomMenuViewController> ("BottomMenu", canvas).chatsBadge = Obj ("chatsBadge", canvas, false);
 		View<LeftMenuViewController> ("LeftMenu", "LEFTMENU_VIEW", whole, true);
 		View<RightMenuViewController> ("RightMenu", "RIGHTMENU_VIEW", whole, true);
 
@@ -143,13 +143,27 @@ public static class MainScene
 
 		ChatListsViewController chatLists = View<ChatListsViewController> ("ChatListsPanel", "CHAT_LISTS_VIEW", panel);
 		chatLists.chatPanelParent = Obj ("chatPanelParent", chatLists).transform;
+		// The phone panels, hidden until the view asks for a phone or its code.
+		chatLists.enterPhonePanel = Obj ("enterPhonePanel", chatLists, false);
+		chatLists.phoneCode = Add<InputField> ("phoneCode", chatLists.enterPhonePanel.transform);
+		chatLists.phoneNumber = Add<InputField> ("phoneNumber", chatLists.enterPhonePanel.transform);
+		chatLists.verificatePhonePanel = Obj ("verificatePhonePanel", chatLists, false);
+		chatLists.phoneVerification = Add<InputField> ("phoneVerification", chatLists.verificatePhonePanel.transform);
 		ChatListController chatList = Add<ChatListController> ("ChatListController");
 		chatList.chatPanelParent = chatLists.chatPanelParent;
+		// A chat row: its unread mark hidden until a listing shows it.
+		FriendChatPanelViewController chatRow = Add<FriendChatPanelViewController> ("friendChatPanel", prefabs.transform);
+		chatRow.pendingCircle = Obj ("pendingCircle", chatRow, false);
+		chatLists.chatPanel = chatList.chatPanel = chatRow.gameObject;
 		ChatViewController chat = View<ChatViewController> ("ChatPanel", "CHAT_VIEW", panel);
 		chat.bubbleParent = Add<ScrollRect> ("bubbleParent", chat).transform;
 		chat.rightBubble = Add<ChatBubbleController> ("rightBubble", prefabs.transform).gameObject;
 		Add<Image> ("Image", chat.rightBubble.transform);
 		chat.chatPanel = Obj ("chatPanel", chat);
+		chat.imagePanel = Obj ("imagePanel", chat, false);
+		chat.imageToShow = Add<RawImage> ("imageToShow", chat.imagePanel.transform);
+		// The open chat's row: a blank one until a row is clicked (not the row prefab).
+		chat.currentFriend = Add<FriendChatPanelViewController> ("currentFriend", chat, false);
 		ChatMemberViewController members = Add<ChatMemberViewController> ("MembersPanel", chat, false);
 		members.contactPanel = contactRow.gameObject;
 		chat.membersPanel = members.gameObject;

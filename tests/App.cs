@@ -43,12 +43,13 @@ public static class App
 		Environment.SetEnvironmentVariable("GAME_DATA_DIR", DataDir);
 	}
 
-	/// A fresh app: empty data folder (so the Kii store is made from its seed), then the host's start.
-	public static string Start(Action<string> prepare = null)
+	/// A fresh app: empty data folder (so the Kii store is made from its seed), then the host's start;
+	/// with keep, the data folder of the last start is kept (the same device started again).
+	public static string Start(Action<string> prepare = null, bool keep = false)
 	{
 		StartWeb();
 		Engine.Reset();
-		if (Directory.Exists(DataDir))
+		if (!keep && Directory.Exists(DataDir))
 			Directory.Delete(DataDir, true);
 		Directory.CreateDirectory(DataDir);
 		if (prepare != null)
