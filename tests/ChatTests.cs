@@ -162,7 +162,7 @@ public class ChatTests
 		Assert.Contains("shortMessage: Second from Bob", App.Run("show ChatListsPanel"));
 		Assert.True(Of<FriendChatPanelViewController>("friendChatPanel(Clone)").pendingCircle.activeSelf);
 		string chat = App.Run("call friendChatPanel(Clone).OnClick\nshow ChatPanel");
-		Assert.True(chat.IndexOf("Hello Ann") < chat.IndexOf("Second from Bob"));
+		Assert.Matches("chatMessage: Hello Ann[\\s\\S]*chatMessage: Second from Bob", chat);
 		string gid = Records("buckets/groups_" + Id(Ann)).Single()["group_id"].ToString();
 		Send("Hi Bob");
 		chat = Send("Second from Ann");
