@@ -182,7 +182,8 @@ public static class MainScene
 		View<NewsStep2ViewController> ("NewsStep2Panel", "NEWSSTEP2_VIEW", sequence);
 		AddNewsViewController addNews = View<AddNewsViewController> ("AddNewsPanel", "ADDNEW_VIEW", whole);
 		addNews.region = Add<Dropdown> ("region", addNews);
-		Options (addNews.region, "All");
+		// The first region is all places: blank, as the readers ask for it.
+		Options (addNews.region, "", "Paris");
 
 		AdsViewController ads = View<AdsViewController> ("Panel_ads", "ADS_VIEW", sequence);
 		ads.cityAdInput = Add<InputField> ("CityAd", ads);

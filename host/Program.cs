@@ -94,11 +94,16 @@ public static class HostApp
 		return result;
 	}
 
-	/// OBJECT is a GameObject name (active ones first) or a component type name.
+	/// OBJECT is a GameObject name (active ones first; NAME[N] is the Nth active one, from 0, as rows of a list) or a component type name.
 	static object FindObject(string name)
 	{
 		GameObject[] all = UnityEngine.Object.FindObjectsOfType<GameObject>(true);
-		GameObject go = all.FirstOrDefault(g => g.name == name && g.activeInHierarchy) ?? all.FirstOrDefault(g => g.name == name);
+		int n = 0, b = name.LastIndexOf('[');
+		if (b > 0 && name.EndsWith("]")) {
+			n = int.Parse(name.Substring(b + 1, name.Length - b - 2));
+			name = name.Substring(0, b);
+		}
+		GameObject go = all.Where(g => g.name == name && g.activeInHierarchy).Skip(n).FirstOrDefault() ?? (n == 0 ? all.FirstOrDefault(g => g.name == name) : null);
 		if (go != null)
 			return go;
 		foreach (GameObject g in all)
@@ -202,6 +207,10 @@ public static class HostApp
 			return value;
 		if (type.IsEnum)
 			return Enum.Parse(type, value);
+		if (type == typeof(GameObject)) {
+			object o = FindObject(value);
+			return o is Component ? ((Component)o).gameObject : o;
+		}
 		if (type == typeof(DateTime))
 			return DateTime.Parse(value, CultureInfo.InvariantCulture);
 		return System.Convert.ChangeType(value, type, CultureInfo.InvariantCulture);

@@ -87,6 +87,11 @@ public class AddNewsViewController : GenericViewController {
 		obj ["author"]											= author.text;
 		regionValue												= region.value;
 		obj	["region"]											= region.options [regionValue].text;
+		obj ["language"]										= PlayerPrefs.GetString ("NewsLanguage");
+		obj ["city"]											= region.options [regionValue].text;
+		obj ["country"]											= string.Empty;
+		obj ["administrativeArea"]								= string.Empty;
+		obj ["expert"]											= false;
 		// The "body" flag marks news items that will get an uploaded image.
 		if (imageUpload) {
 			obj ["body"]										= true;

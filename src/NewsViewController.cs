@@ -646,6 +646,8 @@ public class NewsViewController : GenericViewController
         buttonUpdatePhoto.gameObject.SetActive (false);
         newsCreated = false;
         newsUpdated = false;
+        imageUpload = false;
+        imageUpdate = false;
         applicationController.alertViewController.Hide ();
         expert.isOn = false;
     }

@@ -142,13 +142,14 @@ namespace KiiCorp.Cloud.Storage
 			}, (o, e) => callback(this, e));
 		}
 
-		// A published body is the body file itself, read through a file:// URL.
+		// A published body is the body file itself, read through a file:// URL; like the server's links, each
+		// ends in its own token after the last dot (the query, which file:// reads skip).
 		public void PublishBody(KiiObjectPublishCallback callback)
 		{
 			KiiStore.Run(() =>
 			{
 				if (id == null || !File.Exists(BodyPath)) throw new NotFoundException("OBJECT_BODY_NOT_FOUND " + id);
-				return new Uri(Path.GetFullPath(BodyPath)).AbsoluteUri;
+				return new Uri(Path.GetFullPath(BodyPath)).AbsoluteUri + "?s." + KiiStore.NewId();
 			}, (url, e) => callback(this, url, e));
 		}
 

@@ -1,0 +1,194 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
+using VoxelBusters.NativePlugins;
+using Xunit;
+
+/// News (J26, J27): the back office writes news items, readers read them by place, language and tab.
+public class NewsTests
+{
+	const string Admin = "call NavigationController.GoTo BACKOFFICE_LOGIN\nset BackOfficeLoginViewController.emailInput admin@news.cc\n"
+		+ "set BackOfficeLoginViewController.passwordInput secret1\ncall BackOfficeLoginViewController.Login\n";
+	const string Reader = "set RegisterViewController.emailInput reader@news.cc\nset RegisterViewController.passwordInput secret1\n"
+		+ "call RegisterViewController.ValidateEmail\ncall RegisterViewController.ValidatePass\ncall RegisterViewController.Login\n";
+	static readonly string Today = DateTime.Now.ToString("yyyy/MM/dd");
+	static string StorePath { get { return Path.Combine(App.DataDir, "kii.json"); } }
+
+	/// The seed store with an admin and a reader (and their Usrs records), plus the given News records.
+	static void Start(params JsonObject[] news)
+	{
+		Open(JsonNode.Parse(File.ReadAllText(Path.Combine(App.Root, "stubs", "Kii", "seed.json"))).AsObject(), news);
+	}
+
+	static void Open(JsonObject store, params JsonObject[] news)
+	{
+		store["users"] ??= JsonNode.Parse("{\"adm\":{\"userID\":\"adm\",\"emailAddress\":\"admin@news.cc\",\"password\":\"secret1\",\"token\":\"t1\"},"
+			+ "\"rdr\":{\"userID\":\"rdr\",\"emailAddress\":\"reader@news.cc\",\"password\":\"secret1\",\"token\":\"t2\"}}");
+		JsonObject buckets = store["buckets"].AsObject();
+		buckets["buckets/Usrs"] ??= JsonNode.Parse("{\"u1\":{\"_id\":\"u1\",\"admin\":true,\"email\":\"admin@news.cc\"},\"u2\":{\"_id\":\"u2\",\"admin\":false,\"email\":\"reader@news.cc\"}}");
+		buckets["buckets/News"] ??= new JsonObject();
+		foreach (JsonObject n in news)
+			buckets["buckets/News"][(string)n["title"]] = n;
+		string bodies = Path.Combine(App.DataDir, "kii_bodies"), kept = App.DataDir + "-bodies";
+		if (Directory.Exists(kept))
+			Directory.Delete(kept, true);
+		if (Directory.Exists(bodies))
+			Directory.Move(bodies, kept);
+		NotificationService.scheduled.Clear();
+		App.Start(dir => {
+			File.WriteAllText(StorePath, store.ToJsonString());
+			if (Directory.Exists(kept))
+				Directory.Move(kept, Path.Combine(dir, "kii_bodies"));
+		});
+	}
+
+	/// The same store opened on another device (a fresh start).
+	static void Reopen(Action<JsonObject> edit = null)
+	{
+		JsonObject store = Store();
+		if (edit != null)
+			edit(store);
+		Open(store);
+	}
+
+	static JsonObject News(string title, string date = null, string city = "", bool expert = false, string language = "English", string country = "", string area = "")
+	{
+		return new JsonObject { ["_id"] = title, ["title"] = title, ["description"] = "about " + title, ["date"] = date ?? Today, ["language"] = language,
+			["city"] = city, ["country"] = country, ["administrativeArea"] = area, ["expert"] = expert };
+	}
+
+	static JsonObject Store() { return JsonNode.Parse(File.ReadAllText(StorePath)).AsObject(); }
+
+	static JsonObject Item(string title)
+	{
+		return Store()["buckets"]["buckets/News"].AsObject().Select(p => p.Value.AsObject()).Single(o => (string)o["title"] == title);
+	}
+
+	/// The news list as shown: the titles of its rows, in order.
+	static string[] Titles()
+	{
+		return Regex.Matches(App.Run("show newsPanelParent"), "newsTitleText: (.*)").Select(m => m.Groups[1].Value).ToArray();
+	}
+
+	static string Picture(int width, int height)
+	{
+		string path = Path.Combine(Path.GetTempPath(), "news-" + width + "x" + height + ".png");
+		using (FileStream f = File.Create(path))
+			new StbImageWriteSharp.ImageWriter().WritePng(new byte[width * height * 3], width, height, StbImageWriteSharp.ColorComponents.RedGreenBlue, f);
+		return path;
+	}
+
+	static int Reminders(string title) { return NotificationService.scheduled.Count(n => n.AndroidProperties.ContentTitle == title); }
+
+	[Fact]
+	public void AdminCreatesListsAndEditsNewsWithImagesThatAReaderThenReads()
+	{
+		Start();
+		App.Run(Admin + "call NavigationController.GoTo NEWS_VIEW\nset NewsViewController.title Storm week\nset NewsViewController.description Rain\n"
+			+ "pick " + Picture(16, 12) + "\ncall NewsViewController.SelectImage\ncall NewsViewController.CreateNew\nwait 3\n"
+			+ "set NewsViewController.title Paris sun\nset Region Par\ncall NewsViewController.SearchForCities\ncall cityComponent(Clone).OnSelectCity\n"
+			+ "pick " + Picture(16, 12) + "\ncall NewsViewController.SelectImage\ncall NewsViewController.CreateNew\nwait 3\ncall NewsViewController.LoadNews");
+		string[] rows = Titles();
+		Assert.Equal(new[] { "Paris sun", "Storm week" }, rows.OrderBy(t => t));
+		Assert.Equal(2, Regex.Matches(App.Run("show newsPanelParent"), "picture 16x12").Count);
+		Assert.Equal("Paris", (string)Item("Paris sun")["city"]);
+		Assert.Equal("", (string)Item("Storm week")["city"]);
+
+		App.Run("call NewsViewController.OnItemClicked newsPanel(Clone)[" + Array.IndexOf(rows, "Paris sun") + "]\nset NewsViewController.description Sun all week\n"
+			+ "pick " + Picture(20, 10) + "\ncall NewsViewController.SelectImage\ncall NewsViewController.UpdateNews\nwait 3");
+		Assert.Equal("Sun all week", (string)Item("Paris sun")["description"]);
+		Assert.Equal("Paris", (string)Item("Paris sun")["city"]);
+
+		Reopen();
+		App.Run(Reader + "set CountryController.geoCity Paris\ncall LeftMenuViewController.GoToNews");
+		string screen = App.Run("show newsPanelParent");
+		Assert.Contains("Sun all week", screen);
+		Assert.Contains("picture 20x10", screen);
+		Assert.Contains("picture 16x12", screen);
+	}
+
+	[Fact]
+	public void ReaderReadsNewsOpensItsLinkAndGetsTheReminderOfAFutureItem()
+	{
+		JsonObject linked = News("Storm week");
+		linked["redir_url"] = "example.com/storm";
+		Start(linked, News("Heat wave", DateTime.Now.AddDays(3).ToString("yyyy/MM/dd")));
+		App.Run(Reader + "call LeftMenuViewController.GoToNews");
+		Assert.Equal(new[] { "Storm week" }, Titles());
+		Assert.Equal(1, Reminders("Heat wave"));
+
+		App.Run("call newsPanel(Clone)[0].OnClick");
+		Assert.Contains("OpenURL: http://example.com/storm", App.Output.ToString());
+		Assert.Equal(1, (int)Item("Storm week")["clicks"]);
+		Assert.Contains("newsNotifications", Store()["subscriptions"]["rdr"].ToJsonString());
+	}
+
+	[Theory]
+	[InlineData("Paris", "FR", "IDF", false, "All places,In Paris,In France,In Ile-de-France")]
+	[InlineData("Madrid", "ES", "MD", false, "All places")]
+	[InlineData("Paris", "FR", "IDF", true, "Para todos")]
+	public void ReadersSeeTheNewsForTheirPlaceAndLanguage(string city, string country, string area, bool spanish, string expected)
+	{
+		Start(News("All places"), News("In Paris", city: "Paris"), News("In France", country: "FR"), News("In Ile-de-France", area: "FR-IDF"),
+			News("Para todos", language: "Spanish"));
+		App.Run(Reader + (spanish ? "call ApplicationController.SetLanguageSpanish\n" : "") + "set CountryController.geoCity " + city
+			+ "\nset CountryController.geoCountry " + country + "\nset CountryController.geoAdArea " + area + "\ncall LeftMenuViewController.GoToNews");
+		Assert.Equal(expected.Split(',').OrderBy(t => t), Titles().OrderBy(t => t));
+	}
+
+	[Fact]
+	public void TheExpertTabShowsOnlyExpertNewsAndTheGeneralTabTheRest()
+	{
+		Start(News("General"), News("For experts", expert: true));
+		App.Run(Reader + "call LeftMenuViewController.GoToNews");
+		Assert.Equal(new[] { "General" }, Titles());
+		App.Run("call NewsViewController.LoadExpert");
+		Assert.Equal(new[] { "For experts" }, Titles());
+	}
+
+	[Fact]
+	public void FutureNewsGetOneReminderPerDateHoweverOftenTheNewsAreOpened()
+	{
+		string soon = DateTime.Now.AddDays(2).ToString("yyyy/MM/dd");
+		Start(News("Eclipse", soon), News("Eclipse party", soon), News("Heat wave", DateTime.Now.AddDays(5).ToString("yyyy/MM/dd")));
+		App.Run(Reader + "call LeftMenuViewController.GoToNews\ncall LeftMenuViewController.GoToWeather\ncall LeftMenuViewController.GoToNews");
+		Assert.Equal(1, Reminders("Eclipse") + Reminders("Eclipse party"));
+		Assert.Equal(1, Reminders("Heat wave"));
+		Assert.Empty(Titles());
+	}
+
+	[Fact]
+	public void NewsCreatedOrEditedWithoutANewImageKeepTheImageTheyHave()
+	{
+		Start();
+		App.Run(Admin + "call NavigationController.GoTo NEWS_VIEW\nset NewsViewController.title Storm week\npick " + Picture(16, 12)
+			+ "\ncall NewsViewController.SelectImage\ncall NewsViewController.CreateNew\nwait 3\n"
+			+ "set NewsViewController.title Calm day\ncall NewsViewController.CreateNew\nwait 3\ncall NewsViewController.LoadNews");
+		string url = (string)Item("Storm week")["url"];
+		Assert.Null(Item("Calm day")["url"]);
+
+		App.Run("call NewsViewController.OnItemClicked newsPanel(Clone)[" + Array.IndexOf(Titles(), "Storm week") + "]\n"
+			+ "set NewsViewController.title Storm weekend\ncall NewsViewController.UpdateNews\nwait 3");
+		Assert.Equal(url, (string)Item("Storm weekend")["url"]);
+		Assert.Null(Item("Calm day")["body"]);
+	}
+
+	[Fact]
+	public void TheOldAddNewsScreenWritesNewsThatReachReadersAndTheStepScreensFollowEachOther()
+	{
+		Start();
+		App.Run(Admin + "call NavigationController.GoTo NEWS_MAIN_PANEL\ncall NavigationController.GoTo NEWSSTEP1_VIEW\ncall NewsStep1ViewController.GoToNewsStep2");
+		Assert.Contains("NewsStep2Panel (shown)", App.Run("show NewsStep2Panel"));
+		Assert.Contains("NewsStep1Panel (hidden)", App.Run("show NewsStep1Panel"));
+
+		App.Run("call NavigationController.GoTo ADDNEW_VIEW\nset AddNewsViewController.title Old screen news\ncall AddNewsViewController.CreateNew\nwait 3\n"
+			+ "set AddNewsViewController.title Old screen Paris\nset AddNewsViewController.region 1\ncall AddNewsViewController.CreateNew\nwait 3");
+		Assert.Equal(Today, (string)Item("Old screen news")["date"]);
+
+		Reopen();
+		App.Run(Reader + "set CountryController.geoCity Paris\ncall LeftMenuViewController.GoToNews");
+		Assert.Equal(new[] { "Old screen news", "Old screen Paris" }, Titles().OrderBy(t => t));
+	}
+}
