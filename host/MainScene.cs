@@ -186,6 +186,10 @@ public static class MainScene
 
 		AdsViewController ads = View<AdsViewController> ("Panel_ads", "ADS_VIEW", sequence);
 		ads.cityAdInput = Add<InputField> ("CityAd", ads);
+		// The filter button passes the typed code's Text; option 1 filters by promo code.
+		Add<Text> ("FilterText", ads);
+		ads.filterDrop = Add<Dropdown> ("filterDrop", ads);
+		Options (ads.filterDrop, "-", "Code", "-", "-");
 		foreach (string f in new[] { "Photo", "Video" }) {
 			Dropdown d;
 			SetField (ads, "ageMin" + f, d = Add<Dropdown> ("ageMin" + f, ads));

@@ -204,6 +204,11 @@ public static class HostApp
 			return Enum.Parse(type, value);
 		if (type == typeof(DateTime))
 			return DateTime.Parse(value, CultureInfo.InvariantCulture);
+		if (typeof(UnityEngine.Object).IsAssignableFrom(type)) {
+			object o = FindObject(value);
+			GameObject go = o as GameObject ?? ((Component)o).gameObject;
+			return type == typeof(GameObject) ? go : go.GetComponent(type);
+		}
 		return System.Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
 	}
 

@@ -259,6 +259,7 @@ public class PlayViewController : MonoBehaviour
                             ApplicationController.GetInstance().alertViewController.Hide();
                             return;
                         }
+                        ApplicationController.GetInstance().DailyBonusClaimed = true;
                         foreach (KiiObject gObj in result)
                         {
                             if (gObj.Has("last_played"))
