@@ -207,15 +207,12 @@ public static class HostApp
 			return value;
 		if (type.IsEnum)
 			return Enum.Parse(type, value);
-		if (type == typeof(GameObject)) {
-			object o = FindObject(value);
-			return o is Component ? ((Component)o).gameObject : o;
-		}
 		if (type == typeof(DateTime))
 			return DateTime.Parse(value, CultureInfo.InvariantCulture);
-		if (typeof(Component).IsAssignableFrom(type)) {
+		if (typeof(UnityEngine.Object).IsAssignableFrom(type)) {
 			object o = FindObject(value);
-			return o is GameObject ? ((GameObject)o).GetComponent(type) : o;
+			GameObject go = o as GameObject ?? ((Component)o).gameObject;
+			return type == typeof(GameObject) ? go : go.GetComponent(type);
 		}
 		return System.Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
 	}
