@@ -163,14 +163,15 @@ public static class MainScene
 		customize.pantButtons = Many<Button> ("pantButton", customize, 2);
 		customize.shoeButtons = Many<Button> ("shoeButton", customize, 2);
 		customize.world3D = app.world3D;
-		// The store sells the avatar packs 2-4 and the second hair of each body.
+		// The store sells the avatar packs 2-4 and the second hair of each body (items named shop_ITEM).
 		StoreViewController store = View<StoreViewController> ("StorePanel", "STORE_VIEW", panel);
 		string[] sold = { "female_avatar_2", "female_avatar_3", "female_avatar_4", "male_avatar_2", "male_avatar_3", "male_avatar_4", "female_hair_1", "male_hair_1" };
 		store.items = new GameObject[sold.Length];
 		for (int i = 0; i < sold.Length; i++) {
-			AvatarShopItemController item = Add<AvatarShopItemController> (sold [i], store);
+			AvatarShopItemController item = Add<AvatarShopItemController> ("shop_" + sold [i], store);
 			item.itemName = sold [i];
 			item.female = sold [i].StartsWith ("female");
+			Add<Text> ("title", item).text = sold [i];
 			store.items [i] = item.gameObject;
 		}
 		View<ShopItemPriceController> ("ShopPricePanel", "SHOP_VIEW", sequence);
@@ -204,6 +205,10 @@ public static class MainScene
 		profile.wonPerStars = Many<RawImage> ("wonPerStar", profile, 5);
 		profile.tempPerStars = Many<RawImage> ("tempPerStar", profile, 5);
 		profile.rainPerStars = Many<RawImage> ("rainPerStar", profile, 5);
+		// The gender toggles: each passes itself on change, and its name is the gender stored.
+		profile._genderMale = Add<Toggle> ("Male", profile);
+		profile._genderFemale = Add<Toggle> ("Female", profile);
+		foreach (Toggle t in new[] { profile._genderMale, profile._genderFemale }) t.onValueChanged.AddListener (on => profile.SetCurrentGender (t));
 		// Index 0 is the "not chosen" entry; the years are added by the view.
 		profile._birthdayDay = Numbers ("_birthdayDay", profile, 1, 31);
 		profile._birthdayMonth = Numbers ("_birthdayMonth", profile, 1, 12);
@@ -230,6 +235,8 @@ public static class MainScene
 			CIclothing[][] slots = new CIclothing[5][];
 			string[] names = { "jacket", "shirt", "pants", "shoeL", "shoeR" };
 			for (int s = 0; s < 5; s++) slots [s] = Many<CIclothing> (g + "_" + names [s] + "_", body, 3);
+			// Pack 2 holds an item the compatibility rules name: the female dress hides jacket and pants, the male jacket the shirt.
+			(male ? slots [0] [2] : slots [1] [2]).name = male ? "8fa0e7a8-c36e-45bf-85a0-46557145c35c" : "d9362e05-ee8d-4c0d-9e04-81f1dbf7e8a9";
 			CIclothing[] pack1 = new CIclothing[10], pack2 = new CIclothing[5];
 			for (int s = 0; s < 5; s++) {
 				pack1 [2 * s] = slots [s] [0];

@@ -254,7 +254,7 @@ public class ProfileViewController : GenericViewController
         }
 
         // Any value other than "Male", including a missing one, selects the female toggle.
-        if (user.GetString ("gender").Equals ("Male"))
+        if (user.Has ("gender") && user.GetString ("gender").Equals ("Male"))
         {
             _genderMale.isOn = true;
             _genderFemale.isOn = false;

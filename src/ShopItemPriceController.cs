@@ -170,6 +170,7 @@ public class ShopItemPriceController : GenericViewController
 				{
 				}
 				// Rows are removed after saving whether or not the save succeeded.
+				applicationController.shop = updateObj;
 				FemSaved();
 			});
 		});
@@ -200,6 +201,7 @@ public class ShopItemPriceController : GenericViewController
 				if (e2 != null)
 				{
 				}
+				applicationController.shop = updateObj;
 				MaleSaved();
 			});
 		});

@@ -1,0 +1,238 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text.Json.Nodes;
+using MORPH3D.COSTUMING;
+using UnityEngine;
+using Xunit;
+
+/// J28-J31: dress the avatar (saved on leave, restored at start), the store, the pack-price editor, the profile.
+public class AvatarTests
+{
+	const string SignUp = "set RegisterPanel.emailInput ann@test.cc\nset RegisterViewController.passwordInput secret1\n" +
+		"call RegisterViewController.ValidateEmail\ncall RegisterViewController.ValidatePass\ncall RegisterViewController.SignUp\n";
+
+	static JsonObject Kii()
+	{
+		return JsonNode.Parse(File.ReadAllText(Path.Combine(App.DataDir, "kii.json"))).AsObject();
+	}
+
+	static JsonObject User()
+	{
+		return Kii()["users"].AsObject().First().Value.AsObject();
+	}
+
+	static JsonObject Bucket(JsonObject kii, string name)
+	{
+		return kii["buckets"].AsObject().First(b => b.Key.EndsWith("/" + name)).Value.AsObject();
+	}
+
+	static void EditKii(string dir, Action<JsonObject> edit)
+	{
+		string file = Path.Combine(dir, "kii.json");
+		JsonObject kii = JsonNode.Parse(File.ReadAllText(File.Exists(file) ? file : Path.Combine(AppContext.BaseDirectory, "seed.json"))).AsObject();
+		edit(kii);
+		File.WriteAllText(file, kii.ToJsonString());
+	}
+
+	static bool Worn(string id)
+	{
+		return UnityEngine.Object.FindObjectsOfType<CostumeItem>(true).First(c => c.ID == id).isVisible;
+	}
+
+	/// The app started again on the data it left (prefs, customization.dat, the Kii store, the login token).
+	static void Restart(Action<string> change = null)
+	{
+		string keep = App.DataDir + "-keep";
+		if (Directory.Exists(keep))
+			Directory.Delete(keep, true);
+		Directory.CreateDirectory(keep);
+		foreach (string f in Directory.GetFiles(App.DataDir))
+			File.Copy(f, Path.Combine(keep, Path.GetFileName(f)));
+		App.Start(dir => {
+			foreach (string f in Directory.GetFiles(keep))
+				File.Copy(f, Path.Combine(dir, Path.GetFileName(f)));
+			if (change != null)
+				change(dir);
+		});
+		App.Run("wait 3");
+	}
+
+	static void SignedUp(Action<string> prepare = null)
+	{
+		App.Start(prepare);
+		App.Run(SignUp);
+	}
+
+	[Fact]
+	public void DressedAvatarIsSavedOnLeavingAndRestoredAtTheNextStart()
+	{
+		SignedUp();
+		App.Run("call LeftMenuViewController.GoToCustomize\ncall CustomizeViewController.ChangeJacket\ncall CustomizeViewController.SetSkinColor 2\ncall LeftMenuViewController.GoToWeather");
+		Assert.True(File.Exists(Path.Combine(App.DataDir, "customization.dat")));
+		JsonObject saved = Bucket(Kii(), "UserAvatar").First().Value.AsObject();
+		Assert.Equal("female_jacket_1", (string)saved["jacket"]);
+		Assert.Equal(2, (int)saved["skinColor"]);
+		Assert.False((bool)saved["avatarIsMale"]);
+		Assert.EndsWith((string)saved["_id"], (string)User()["AvatarUri"]);
+
+		Restart();
+		Assert.True(Worn("female_jacket_1"));
+		Assert.False(Worn("female_jacket_0"));
+		AvatarCustomizationController avatar = ApplicationController.GetInstance().customizationController;
+		Assert.Equal(0.6f, avatar.femaleMaterials.GetComponent<SkinnedMeshRenderer>().materials[0].color.r);
+	}
+
+	[Theory]
+	[InlineData(true)]
+	[InlineData(false)]
+	public void RestoresFromTheFileAloneOrFromTheCloudAlone(bool fromFile)
+	{
+		SignedUp();
+		App.Run("call LeftMenuViewController.GoToCustomize\ncall CustomizeViewController.SetMaleAvatar\ncall CustomizeViewController.SetSkinColor 3\ncall CustomizeViewController.ChangeJacket\ncall LeftMenuViewController.GoToWeather");
+		Restart(dir => {
+			if (fromFile)
+				EditKii(dir, kii => kii["users"].AsObject().First().Value.AsObject().Remove("AvatarUri"));
+			else
+				File.Delete(Path.Combine(dir, "customization.dat"));
+		});
+		Assert.True(Worn("male_jacket_0"));
+		AvatarCustomizationController avatar = ApplicationController.GetInstance().customizationController;
+		Assert.True(avatar.genderIsMale);
+		Assert.Equal(0.36f, avatar.maleMaterials.GetComponent<SkinnedMeshRenderer>().materials[0].color.r);
+		Assert.Equal(1, PlayerPrefs.GetInt("Male"));
+		Assert.True(File.Exists(Path.Combine(App.DataDir, "customization.dat")));
+	}
+
+	[Fact]
+	public void BuyingAnItemWithPointsUnlocksItInTheCustomizeScreen()
+	{
+		SignedUp();
+		string store = App.Run("call LeftMenuViewController.GoToStore\nshow StorePanel");
+		Assert.Contains("title: female_hair_1\n      priceLabel: 50p", store);
+		App.Run("call shop_female_hair_1.OnClick");
+		Assert.Equal(950, (int)User()["base_points"]);
+		Assert.True((bool)Bucket(Kii(), "Purchases").First().Value["female_hair_1"]);
+		AvatarShopItemController item = GameObject.Find("shop_female_hair_1").GetComponent<AvatarShopItemController>();
+		Assert.True(item.owned);
+		Assert.False(item.button.interactable);
+		Assert.Equal("", item.priceLabel.text);
+
+		App.Run("call LeftMenuViewController.GoToCustomize\ncall CustomizeViewController.ChangeHair");
+		Assert.True(Worn("female_hair_1"));
+	}
+
+	[Theory]
+	[InlineData(true)]
+	[InlineData(false)]
+	public void APackOwnedOrNotDecidesWhichClothesTheArrowsReach(bool bought)
+	{
+		SignedUp();
+		if (bought)
+			App.Run("call LeftMenuViewController.GoToStore\ncall shop_female_avatar_2.OnClick");
+		App.Run("call LeftMenuViewController.GoToCustomize\ncall CustomizeViewController.ChangeJacket\ncall CustomizeViewController.ChangeJacket\ncall CustomizeViewController.ChangeHair");
+		Assert.Equal(bought, Worn("female_jacket_2"));
+		Assert.False(Worn("female_jacket_1"));
+		Assert.True(Worn("a30d2f75-014f-4d4e-9fbc-106673d0315b"));
+	}
+
+	[Fact]
+	public void TooFewPointsBuysNothing()
+	{
+		SignedUp(dir => EditKii(dir, kii => Bucket(kii, "Config")["7b556600-58d6-11e8-b7a2-06595e3e735b"]["base_user_points"] = 60));
+		App.Run("call LeftMenuViewController.GoToStore\ncall shop_female_avatar_2.OnClick");
+		Assert.Contains("description: You don't have enough points", App.Run("show AlertView"));
+		Assert.Equal(60, (int)User()["base_points"]);
+		Assert.All(Kii()["buckets"].AsObject().Where(b => b.Key.EndsWith("/Purchases")), b => Assert.Empty(b.Value.AsObject()));
+	}
+
+	[Fact]
+	public void WearingAnOwnedAvatarKeepsItAndGoesHome()
+	{
+		SignedUp();
+		App.Run("call LeftMenuViewController.GoToStore\ncall shop_male_avatar_2.OnClick\ncall shop_male_avatar_2.OnClick");
+		Assert.Equal("male_avatar_2", (string)User()["current_avatar"]);
+		Assert.Equal(1, PlayerPrefs.GetInt("Male"));
+		Assert.NotNull(ApplicationController.GetInstance().currentAvatar);
+		Assert.Contains("HomePanel (shown)", App.Run("show HomePanel"));
+	}
+
+	[Fact]
+	public void TheDressHidesJacketAndPantsButKeepsShoes()
+	{
+		SignedUp();
+		App.Run("call LeftMenuViewController.GoToStore\ncall shop_female_avatar_2.OnClick\ncall LeftMenuViewController.GoToCustomize");
+		App.Run("call CustomizeViewController.ChangeShirt\ncall CustomizeViewController.ChangeShirt");
+		Assert.True(Worn("d9362e05-ee8d-4c0d-9e04-81f1dbf7e8a9"));
+		Assert.False(Worn("female_jacket_0"));
+		Assert.False(Worn("female_pants_0"));
+		Assert.True(Worn("female_shoeL_0"));
+	}
+
+	[Fact]
+	public void AdminEditsAPackPriceInTheShopView()
+	{
+		SignedUp();
+		EditKii(App.DataDir, kii => Bucket(kii, "Usrs").First().Value["admin"] = true);
+		App.Run("call NavigationController.GoTo BACKOFFICE_LOGIN\nset BackOfficeLoginPanel.emailInput ann@test.cc\n" +
+			"set BackOfficeLoginPanel.passwordInput secret1\ncall BackOfficeLoginViewController.Login\ncall NavigationController.GoTo SHOP_VIEW");
+		string rows = App.Run("show ShopPricePanel");
+		Assert.Contains("avatartitle: female_avatar_4\n        price: [100]", rows);
+		Assert.Contains("avatartitle: male_avatar_4", rows);
+		App.Run("set femPanel(Clone).price 250p\ncall ShopItemPriceController.SaveFemAvatars");
+		Assert.Equal(250, (int)Bucket(Kii(), "Config")["7b72b200-58d6-11e8-abe0-0258171566e9"]["female_avatar_1"]);
+		Assert.DoesNotContain("female_avatar", App.Run("show ShopPricePanel"));
+		// A second save has no rows left to write: the destroyed ones are gone.
+		int logged = App.Output.ToString().Length;
+		App.Run("call ShopItemPriceController.SaveFemAvatars");
+		Assert.DoesNotContain("Exception", App.Output.ToString().Substring(logged));
+		rows = App.Run("call NavigationController.GoTo MENU_VIEW\ncall NavigationController.GoTo SHOP_VIEW\nshow ShopPricePanel");
+		Assert.Contains("avatartitle: female_avatar_1\n        price: [250]", rows);
+	}
+
+	[Fact]
+	public void ProfileShowsStatsSavesEditsAndDownloadsThePicture()
+	{
+		SignedUp();
+		Restart(dir => EditKii(dir, kii => {
+			JsonObject u = kii["users"].AsObject().First().Value.AsObject();
+			u["total_points"] = 400;
+			u["total_plays"] = 10;
+			u["total_wins"] = 5;
+		}));
+		string picture = Path.Combine(App.DataDir, "me.png");
+		using (FileStream png = File.Create(picture))
+			new StbImageWriteSharp.ImageWriter().WritePng(new byte[40 * 30 * 3], 40, 30, StbImageWriteSharp.ColorComponents.RedGreenBlue, png);
+		string year = (1990 - DateTime.Now.Year + 101).ToString();
+		string screen = App.Run("call LeftMenuViewController.GoToProfile\nshow ProfilePanel");
+		Assert.Contains("league: League 3", screen);
+		Assert.Contains("points: 400m", screen);
+		Assert.Contains("wonPer: 50%", screen);
+		Assert.Contains("Male: [ ]\n    Female: [x]", screen);
+		Assert.DoesNotContain("no field gender", App.Output.ToString());
+		App.Run("set ProfilePanel._alias Annie\nset Male true\nset ProfilePanel._birthdayDay 15\nset ProfilePanel._birthdayMonth 6\n" +
+			"set ProfilePanel._birthdayYear " + year + "\npick " + picture + "\ncall ProfileViewController.OnPickImagePress\ncall LeftMenuViewController.GoToWeather");
+		JsonObject user = User();
+		Assert.Equal("Annie", (string)user["displayName"]);
+		Assert.Equal("Male", (string)user["gender"]);
+		Assert.Equal("15/06/1990", (string)user["birthday"]);
+		string id = ((string)user["picture_object_uri"]).Split('/').Last();
+
+		screen = App.Run("call LeftMenuViewController.GoToProfile\nshow ProfilePanel");
+		Assert.True(File.Exists(Path.Combine(App.DataDir, id)));
+		Assert.Contains("profilePicture: picture 40x30", screen);
+		Assert.Contains("Male: [x]\n    Female: [ ]", screen);
+		Assert.Contains("_birthdayYear: <1990>", screen);
+	}
+
+	[Fact]
+	public void InvalidBirthdayIsNotSaved()
+	{
+		SignedUp();
+		App.Run("call LeftMenuViewController.GoToProfile\nset ProfilePanel._alias Annie\nset ProfilePanel._birthdayDay 31\n" +
+			"set ProfilePanel._birthdayMonth 2\nset ProfilePanel._birthdayYear 90\ncall LeftMenuViewController.GoToWeather");
+		Assert.Contains("description: The date is not valid", App.Run("show AlertView"));
+		Assert.False(User().ContainsKey("birthday"));
+		Assert.False(User().ContainsKey("displayName"));
+	}
+}
