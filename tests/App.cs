@@ -49,6 +49,10 @@ public static class App
 	{
 		StartWeb();
 		Engine.Reset();
+		// A new process: the app's static events start with no handlers.
+		foreach (Type type in typeof(KiiHelper).Assembly.GetTypes())
+			foreach (System.Reflection.EventInfo e in type.GetEvents(System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic))
+				type.GetField(e.Name, System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)?.SetValue(null, null);
 		if (!keep && Directory.Exists(DataDir))
 			Directory.Delete(DataDir, true);
 		Directory.CreateDirectory(DataDir);
