@@ -90,8 +90,8 @@ public static class MainScene
 		Add<AlertViewController> ("AlertView", null, false);
 		Add<ResultsAlertViewController> ("ResultsAlertView", null, false);
 
-		// The bet panel and the top banner: always there.
-		PlayViewController play = Add<PlayViewController> ("PlayPanelScript");
+		// The bet panel (shown with the home screen, then always there) and the top banner.
+		PlayViewController play = Add<PlayViewController> ("PlayPanelScript", null, false);
 		play.pointsNumber = Add<Text> ("PointsText", play);
 		Add<TopBannerController> ("Banner");
 

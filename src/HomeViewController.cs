@@ -31,6 +31,7 @@ public class HomeViewController : GenericViewController {
 		AccuWeatherAPIController.OnDataRetrieved += AccuDataRetrieved;
 		OpenWeatherAPIController.OnDataRetrieved += OpenDataRetrieved;
 		AccuWeatherAPIController.AutoCompleteRetrieved += ShowCities;
+		applicationController.homePlayController.gameObject.SetActive (true);
 		// The tutorial opens until it has been closed once; the ad banner waits for that too.
 		if (PlayerPrefs.GetInt ("Tutorial") == 0) {
 			OpenTutorial ();
