@@ -130,7 +130,8 @@ public static class MainScene
 
 		GamesViewController games = View<GamesViewController> ("GamesPanel", "GAMES_VIEW", panel);
 		games.recordPanel = Add<GamesRecordViewController> ("RecordPanel", games).gameObject;
-		GamesViewGroupController groups = Add<GamesViewGroupController> ("GroupPanel", games, false);
+		// The groups list stays up when a new group sends the player to the chats (its GroupCreated runs then).
+		GamesViewGroupController groups = Add<GamesViewGroupController> ("GroupPanel", canvas, false);
 		groups.viewName = "GROUP_LISTS_VIEW";
 		groups.viewType = panel;
 		groups.contactPanel = contactRow.gameObject;
@@ -139,6 +140,7 @@ public static class MainScene
 		group.contactPanel = contactRow.gameObject;
 		Add<Text> ("GroupPointsText", group);
 		games.groupGamesPanel = group.gameObject;
+		groups.gamesPanel = group.gameObject;
 		View<GroupsViewController> ("GroupsPanel", "GROUPS_LIST_VIEW", sequence);
 
 		ChatListsViewController chatLists = View<ChatListsViewController> ("ChatListsPanel", "CHAT_LISTS_VIEW", panel);

@@ -56,6 +56,7 @@ public class GamesViewGroupController : GenericViewController {
             foreach (GameObject go in listOfGames) {
                 Destroy(go);
             }
+            KiiHelper.ListGroupsFromUser();
 
             // The tutorial alert is shown only the first time; the PlayerPrefs key marks it as
             // seen, whatever its value.

@@ -250,6 +250,7 @@ public class PlayViewController : MonoBehaviour
                     //found data
                     DateTime currentTime = DateTime.Now;
                     currentTime = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddMilliseconds(Convert.ToDouble(refreshedUpdatedObj.GetString("_modified")));
+                    ApplicationController.GetInstance().currentTime = currentTime;
                     KiiGroup group = KiiGroup.CreateByUri(new Uri(uri));
                     KiiQuery query = new KiiQuery();
                     group.Bucket("info").Query(query, ((result, e3) =>
@@ -306,7 +307,7 @@ public class PlayViewController : MonoBehaviour
                             }
                             else
                             {
-                                AddPoints(String.Format("{0:yyyy-MM-dd}", currentTime), 0, null);
+                                AddPoints(String.Format("{0:yyyy-MM-dd}", currentTime), 0, gObj);
                             }
                         }
                         if (result.Count == 0)
