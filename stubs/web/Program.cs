@@ -339,10 +339,13 @@ static class Web {
 		var data = new JsonArray();
 		if (day <= LocalNow(offset).Date) {
 			Day d = DayAt(lat, lon, day);
-			data.Add(new JsonObject {
+			var o = new JsonObject {
 				["time"] = At(day, offset).ToUnixTimeSeconds(), ["summary"] = Phrase(d.Cond, lang), ["icon"] = DarkIcon[d.Cond],
-				["precipProbability"] = d.Prob / 100.0, ["temperatureHigh"] = Unit(d.Max, unit), ["temperatureLow"] = Unit(d.Min, unit)
-			});
+				["precipProbability"] = d.Prob / 100.0
+			};
+			// Far from every station (open sea) the day has no measured temperatures.
+			if (Dist(Nearest(lat, lon), lat, lon) < 5) { o["temperatureHigh"] = Unit(d.Max, unit); o["temperatureLow"] = Unit(d.Min, unit); }
+			data.Add(o);
 		}
 		return new JsonObject {
 			["latitude"] = lat, ["longitude"] = lon, ["timezone"] = Nearest(lat, lon).Tz, ["offset"] = offset,

@@ -1,0 +1,322 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Text.Json.Nodes;
+using KiiCorp.Cloud.Storage;
+using UnityEngine;
+using VoxelBusters.NativePlugins;
+using Xunit;
+
+/// Bets and groups (J12-J19): a player signed up through RegisterViewController, a city picked on the home screen.
+public class BetTests
+{
+	const string Madrid = "40.4168,-3.7038";
+	static string me;
+
+	static void SignUp()
+	{
+		NotificationService.scheduled.Clear();
+		App.Start(dir => {
+			JsonNode kii = JsonNode.Parse(File.ReadAllText(Path.Combine(App.Root, "stubs", "Kii", "seed.json")));
+			kii["users"] = JsonNode.Parse("{\"bob-id\":{\"emailAddress\":\"bob@b.cc\",\"userID\":\"bob-id\",\"password\":\"bobpass\",\"phoneNumber\":\"+34600111222\",\"phoneNumberVerified\":true},"
+				+ "\"cat-id\":{\"emailAddress\":\"cat@b.cc\",\"userID\":\"cat-id\",\"password\":\"catpass\",\"phoneNumber\":\"+34600333444\",\"phoneNumberVerified\":true}}");
+			File.WriteAllText(Path.Combine(dir, "kii.json"), kii.ToJsonString());
+		});
+		App.Run("set RegisterPanel.emailInput a@b.cc\ncall RegisterViewController.ValidateEmail\nset RegisterPanel.passwordInput secret123\n"
+			+ "call RegisterViewController.ValidatePass\ncall RegisterViewController.SignUp");
+		me = KiiUser.CurrentUser.ID;
+	}
+
+	static void PickCity()
+	{
+		App.Run("call LeftMenuViewController.GoToWeather\nset CityInputField.text Mad\ncall HomeViewController.SearchCity\ncall cityComponent(Clone).OnClick");
+	}
+
+	static JsonNode Kii()
+	{
+		return JsonNode.Parse(File.ReadAllText(Path.Combine(App.DataDir, "kii.json")));
+	}
+
+	static void Edit(Action<JsonNode> change)
+	{
+		JsonNode kii = Kii();
+		change(kii);
+		File.WriteAllText(Path.Combine(App.DataDir, "kii.json"), kii.ToJsonString());
+	}
+
+	static JsonNode Bucket(string name)
+	{
+		return Kii()["buckets"][name] ?? new JsonObject();
+	}
+
+	static JsonNode Only(string bucket)
+	{
+		return Bucket(bucket).AsObject().Single().Value;
+	}
+
+	static int BasePoints()
+	{
+		return (int)Kii()["users"][me]["base_points"];
+	}
+
+	static string Alert()
+	{
+		return App.Run("show AlertView");
+	}
+
+	/// A finished bet (its day over) of 10 tickets for 100 points. The user's last_login, which the results copy
+	/// and no app code writes (the backend keeps it), is seeded too and read back by the SDK.
+	static void SeedBet(string day, int min, int max, bool rain, string latLon = Madrid, int timeDiff = 0, string groupUri = null)
+	{
+		Edit(kii => {
+			kii["users"][me]["last_login"] = Day(0);
+			JsonObject bets = (JsonObject)(kii["buckets"]["buckets/Bets"] ?? (kii["buckets"]["buckets/Bets"] = new JsonObject()));
+			string id = Guid.NewGuid().ToString();
+			JsonObject bet = new JsonObject { ["ticket_number"] = 10, ["points"] = 100, ["min_temperature"] = min, ["max_temperature"] = max,
+				["precipitations"] = rain, ["location"] = "Madrid", ["latitude"] = latLon.Split(',')[0], ["longitude"] = latLon.Split(',')[1],
+				["date"] = "", ["new_date"] = day, ["metric"] = "C", ["user"] = me, ["time_diff"] = timeDiff, ["_id"] = id, ["_created"] = 1, ["_modified"] = 1 };
+			if (groupUri != null) {
+				bet["group_name"] = "Friends";
+				bet["group_uri"] = groupUri;
+			}
+			bets[id] = bet;
+		});
+		KiiUser.CurrentUser.Refresh();
+	}
+
+	/// A group "Friends" of the player and Bob with its info record (points, tier, last played, jackpot...).
+	static string SeedGroup(string info)
+	{
+		Edit(kii => {
+			kii["groups"]["g1"] = JsonNode.Parse("{\"name\":\"Group:Friends\",\"owner\":\"" + me + "\",\"members\":[\"" + me + "\",\"bob-id\"]}");
+			kii["buckets"]["groups/g1/buckets/info"] = JsonNode.Parse("{\"i1\":{\"_id\":\"i1\",\"group_name\":\"Group:Friends\"" + info + "}}");
+		});
+		return "kiicloud://groups/g1";
+	}
+
+	static JsonNode GroupInfo()
+	{
+		return Bucket("groups/g1/buckets/info")["i1"];
+	}
+
+	/// The measured day at Madrid from the web stand-in, as the app reads it.
+	static (int min, int max, bool rain) PastDay(DateTime day)
+	{
+		long t = (long)(day.Date.AddHours(12) - new DateTime(1970, 1, 1)).TotalSeconds;
+		string url = Environment.GetEnvironmentVariable("GAME_WEB_URL") + "/api.darksky.net/forecast//" + Madrid + "," + t + "?units=si";
+		JsonNode d = JsonNode.Parse(new HttpClient().GetStringAsync(url).Result)["daily"]["data"][0];
+		string icon = (string)d["icon"];
+		return ((int)(double)d["temperatureLow"], (int)(double)d["temperatureHigh"], icon == "rain" || icon == "snow" || icon == "sleet");
+	}
+
+	static void ClickRow<T>(Func<T, bool> which, Action<T> click) where T : Component
+	{
+		click(UnityEngine.Object.FindObjectsOfType<T>().First(which));
+		Engine.RunUntilIdle();
+	}
+
+	static void ClickBet(string day)
+	{
+		ClickRow<PlayedGameComponentController>(r => r.date.text == day, r => r.OnClick());
+	}
+
+	static string Day(int fromToday)
+	{
+		return DateTime.UtcNow.Date.AddDays(fromToday).ToString("yyyy-MM-dd");
+	}
+
+	[Fact]
+	public void IndividualBetIsPaidFromBasePointsWithAReminder()
+	{
+		SignUp();
+		App.Run("call PlayViewController.PlayButton\ncall PlayViewController.PlayButton");
+		Assert.Contains("Please choose a location first", Alert());
+		PickCity();
+		App.Run("call PlayViewController.PlayButton");
+		Assert.Contains("Your prediction has been added to your plays", Alert());
+		JsonNode bet = Only("buckets/Bets");
+		Assert.Equal("10 100 Madrid " + me, bet["ticket_number"] + " " + bet["points"] + " " + bet["location"] + " " + bet["user"]);
+		Assert.Equal(900, BasePoints());
+		Assert.Contains(NotificationService.scheduled, n => n.AndroidProperties.ContentTitle == "Prediction finished");
+	}
+
+	[Fact]
+	public void ChangingAnOpenBetChargesOnlyTheExtraTicketsAndNeedsThePoints()
+	{
+		SignUp();
+		PickCity();
+		App.Run("call PlayViewController.PlayButton\ncall PlayViewController.PlayButton\ncall LeftMenuViewController.GoToGames");
+		ClickBet(Day(0));
+		App.Run("set PlayViewController.tickets 200\ncall PlayViewController.PlayButton");
+		Assert.Contains("You don't have enough points", Alert());
+		App.Run("call AlertView.button1\nset PlayViewController.tickets 30\ncall PlayViewController.PlayButton");
+		Assert.Equal("30 300", Only("buckets/Bets")["ticket_number"] + " " + Only("buckets/Bets")["points"]);
+		Assert.Equal(700, BasePoints());
+	}
+
+	[Fact]
+	public void HistoryShowsOpenBetsWithCountdownsAndFinishedOnes()
+	{
+		SignUp();
+		PickCity();
+		App.Run("call PlayViewController.PlayButton\ncall PlayViewController.PlayButton");
+		SeedBet(Day(-1), 2, 15, false);
+		string screen = App.Run("call LeftMenuViewController.GoToGames\nshow RecordPanel");
+		Assert.Matches(@"remainingTime: 00d \d\dh \d\dm \d\ds", screen);
+		Assert.Contains("remainingTime: Finished", screen);
+		Assert.Contains("playingStatusAndPoints: Playing", screen);
+		string later = App.Run("wait 3\nshow RecordPanel");
+		Assert.NotEqual(screen.Split('\n').First(l => l.Contains("00d")), later.Split('\n').First(l => l.Contains("00d")));
+		App.Run("call GamesRecordViewController.SetGroupMode");
+		Assert.DoesNotContain("remainingTime", App.Run("show RecordPanel"));
+	}
+
+	[Theory]
+	[InlineData(0)]
+	[InlineData(1)]
+	[InlineData(2)]
+	[InlineData(3)]
+	public void AFinishedBetPaysItsPointsTimesTheHitRate(int hits)
+	{
+		SignUp();
+		var day = PastDay(DateTime.UtcNow.AddDays(-1));
+		SeedBet(Day(-1), hits > 0 ? day.min : day.min + 20, hits > 1 ? day.max : day.max + 20, hits > 2 ? day.rain : !day.rain);
+		App.Run("call LeftMenuViewController.GoToGames");
+		ClickBet(Day(-1));
+		string results = App.Run("show ResultsAlertView");
+		Assert.Contains(hits == 0 ? "You didn't get any of the predictions right" : "You got " + hits + " predictions right and won " + hits * 100 + " points!", results);
+		Assert.Contains("finalMinTemp: " + day.min, results);
+		Assert.Equal(1000 + hits * 100, BasePoints());
+		Assert.Equal(hits * 100, (int)Only("buckets/Usrs")["total_points"]);
+		Assert.Equal(hits + " won", (string)Only("buckets/Bets")["status"]);
+		Assert.Contains("Won: " + hits + " of 3 right", App.Run("show RecordPanel"));
+	}
+
+	[Fact]
+	public void MissingTemperaturesRefundTwiceThePointsAndNoDataExpiresTheBet()
+	{
+		SignUp();
+		SeedBet(Day(-2), 4, 10, false, "0,-140");
+		SeedBet(Day(1), 4, 10, false, Madrid, 48);
+		App.Run("call LeftMenuViewController.GoToGames");
+		ClickBet(Day(-2));
+		Assert.Contains("Your 200 points have been returned", Alert());
+		Assert.Equal(1200, BasePoints());
+		App.Run("call AlertView.button1");
+		ClickBet(Day(1));
+		Assert.Contains("There is no weather data for this day", Alert());
+		Assert.Equal(1200, BasePoints());
+		Assert.Equal("Expired", (string)Bucket("buckets/Bets").AsObject().Single(b => (string)b.Value["new_date"] == Day(1)).Value["status"]);
+	}
+
+	[Fact]
+	public void AWonGroupBetGoesToTheGroupJackpot()
+	{
+		SignUp();
+		string uri = SeedGroup(",\"jackpot\":50,\"total_points\":50");
+		var day = PastDay(DateTime.UtcNow.AddDays(-1));
+		SeedBet(Day(-1), day.min, day.max, !day.rain, Madrid, 0, uri);
+		App.Run("call LeftMenuViewController.GoToGames\ncall GamesRecordViewController.SetGroupMode");
+		ClickBet(Day(-1));
+		Assert.Equal("250 250", GroupInfo()["jackpot"] + " " + GroupInfo()["total_points"]);
+		Assert.Equal(200, (int)Only("buckets/groups")["total_points"]);
+		Assert.Equal(1000, BasePoints());
+		foreach (string screen in new[] { App.Run("call GamesViewController.SetGroupPanel\nshow GroupPanel"), App.Run("call groupsPanel(Clone).OnClick\nshow GamesPanel") }) {
+			Assert.Contains("finalMinTemperature: " + day.min + "\n", screen);
+			Assert.Contains("finalMaxTemperature: " + day.max + "\n", screen);
+		}
+	}
+
+	[Fact]
+	public void CreatingAGroupFromContactsNeedsAContactAndAName()
+	{
+		SignUp();
+		MakeGroup();
+		JsonNode group = Kii()["groups"].AsObject().Single().Value;
+		Assert.Equal("Group:Friends " + me + ",bob-id", group["name"] + " " + string.Join(",", group["members"].AsArray()));
+		Assert.Equal("Group:Friends", (string)Only("buckets/groups")["group_name"]);
+		string list = App.Run("call LeftMenuViewController.GoToGames\ncall GamesViewController.SetGroupPanel\nshow GroupPanel");
+		Assert.Contains("groupName: Friends", list);
+		Assert.Contains("league: League 1", list);
+	}
+
+	/// Phone verified through the chat list (so the phone book is matched), then a group made on the games screen.
+	static void MakeGroup()
+	{
+		string book = Path.Combine(App.DataDir, "contacts.csv");
+		File.WriteAllText(book, "Bob,600 111 222\n");
+		Environment.SetEnvironmentVariable("GAME_CONTACTS", book);
+		App.Run("call LeftMenuViewController.GoToChats\nset ChatListsPanel.phoneCode 34\nset ChatListsPanel.phoneNumber 600000001\ncall ChatListsViewController.SetPhone");
+		string code = (string)Kii()["mail"].AsArray().Last()["text"];
+		App.Run("set ChatListsPanel.phoneVerification " + code.Substring(5) + "\ncall ChatListsViewController.VerifyPhone\n"
+			+ "call LeftMenuViewController.GoToGames\ncall GamesViewController.SetGroupPanel\ncall GamesViewGroupController.CreateGroup");
+		Assert.Contains("There is no contact selected", Alert());
+		App.Run("call AlertView.button1\ncall contactPanel(Clone).AddUserToGroup\ncall GamesViewGroupController.CreateGroup");
+		Assert.Contains("There is no group name", Alert());
+		App.Run("call AlertView.button1\nset GroupPanel.titleInput Friends\ncall GamesViewGroupController.CreateGroup");
+		File.WriteAllText(book, "Cat,+34600333444\nBob,600 111 222\n");
+	}
+
+	[Fact]
+	public void AGroupsPanelShowsItsBetsAddsAMemberAndLeaves()
+	{
+		SignUp();
+		MakeGroup();
+		string uri = "kiicloud://groups/" + Kii()["groups"].AsObject().Single().Key;
+		SeedBet(Day(1), 2, 15, false, Madrid, 0, uri);
+		App.Run("call LeftMenuViewController.GoToChats\ncall LeftMenuViewController.GoToGames\ncall GamesViewController.SetGroupPanel\ncall groupsPanel(Clone).OnClick");
+		Assert.Contains("groupUri: " + uri, App.Run("show GamesPanel"));
+		App.Run("call GamesGroupViewController.ShowAddNewContactPanel\ncall contactPanel(Clone).AddNewUserToGroup\ncall GamesGroupViewController.UpdateGroup");
+		Assert.Contains("cat-id", Kii()["groups"].AsObject().Single().Value["members"].ToJsonString());
+		App.Run("call GamesGroupViewController.SalirGrupo");
+		Assert.Equal("[\"bob-id\",\"cat-id\"]", Kii()["groups"].AsObject().Single().Value["members"].ToJsonString());
+	}
+
+	[Fact]
+	public void PlayingForAGroupGivesTheDailyBonusAndAGroupBetIsPaidFromTheGroupWallet()
+	{
+		SignUp();
+		SeedGroup("");
+		PickCity();
+		App.Run("call PlayViewController.ShowGroups");
+		ClickRow<GroupComponent>(r => r.groupName.text == "Friends", r => r.OnClick());
+		Assert.Contains("Daily group bonus: you get 100 points", Alert());
+		Assert.Equal("100 " + Day(0) + " 0", GroupInfo()[me] + " " + GroupInfo()["last_played"] + " " + GroupInfo()["current_tier"]);
+		App.Run("call AlertView.button1\ncall PlayViewController.PlayButton\nset PlayViewController.tickets 20\ncall PlayViewController.PlayButton");
+		Assert.Contains("You don't have enough points", Alert());
+		App.Run("call AlertView.button1\nset PlayViewController.tickets 10\ncall PlayViewController.PlayButton");
+		Assert.Equal("kiicloud://groups/g1 100", Only("buckets/Bets")["group_uri"] + " " + Only("buckets/Bets")["points"]);
+		Assert.Equal(0, (int)GroupInfo()[me]);
+		Assert.Equal(1000, BasePoints());
+		Assert.Contains(NotificationService.scheduled, n => n.AndroidProperties.ContentTitle == "It's Sunday");
+		Assert.Contains("groupName: Friends", App.Run("call LeftMenuViewController.GoToGames\ncall GamesRecordViewController.SetGroupMode\nshow RecordPanel"));
+	}
+
+	[Theory]
+	[InlineData(-1, 1, 200)]
+	[InlineData(-3, 2, 100)]
+	[InlineData(0, 2, 40)]
+	public void TheDailyGroupBonusFollowsTheStreak(int lastPlayed, int tier, int points)
+	{
+		SignUp();
+		SeedGroup(",\"" + me + "\":40,\"last_played\":\"" + Day(lastPlayed) + "\",\"current_tier\":" + tier);
+		App.Run("call PlayViewController.SetGroup Friends kiicloud://groups/g1");
+		Assert.Contains("PointsText: " + points + "p", App.Run("show PlayPanelScript"));
+		Assert.Equal(points, (int)GroupInfo()[me]);
+	}
+
+	[Fact]
+	public void OnSundayTheJackpotIsSharedAmongTheMembers()
+	{
+		SignUp();
+		SeedGroup(",\"last_played\":\"" + Day(-1) + "\",\"current_tier\":0,\"jackpot\":300,\"next_sunday\":\"" + Day(-3) + "\"");
+		// A player who has won before (CheckUserPoints reads the user's total_points without a fallback).
+		Edit(kii => kii["users"][me]["total_points"] = 40);
+		KiiUser.CurrentUser.Refresh();
+		App.Run("call PlayViewController.SetGroup Friends kiicloud://groups/g1");
+		Assert.Equal("150 0 " + Day(-3), GroupInfo()["weekly_bonus"] + " " + GroupInfo()["jackpot"] + " " + GroupInfo()["prev_sunday"]);
+		Assert.Equal("1150 190", BasePoints() + " " + Kii()["users"][me]["total_points"]);
+		Assert.Equal(DayOfWeek.Sunday, DateTime.Parse((string)GroupInfo()["next_sunday"]).DayOfWeek);
+	}
+}
