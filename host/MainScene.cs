@@ -90,8 +90,8 @@ public static class MainScene
 		Add<AlertViewController> ("AlertView", null, false);
 		Add<ResultsAlertViewController> ("ResultsAlertView", null, false);
 
-		// The bet panel and the top banner: always there.
-		PlayViewController play = Add<PlayViewController> ("PlayPanelScript");
+		// The bet panel (shown with the home screen, then always there) and the top banner.
+		PlayViewController play = Add<PlayViewController> ("PlayPanelScript", null, false);
 		play.pointsNumber = Add<Text> ("PointsText", play);
 		Add<TopBannerController> ("Banner");
 
@@ -131,7 +131,8 @@ public static class MainScene
 
 		GamesViewController games = View<GamesViewController> ("GamesPanel", "GAMES_VIEW", panel);
 		games.recordPanel = Add<GamesRecordViewController> ("RecordPanel", games).gameObject;
-		GamesViewGroupController groups = Add<GamesViewGroupController> ("GroupPanel", games, false);
+		// The groups list stays up when a new group sends the player to the chats (its GroupCreated runs then).
+		GamesViewGroupController groups = Add<GamesViewGroupController> ("GroupPanel", canvas, false);
 		groups.viewName = "GROUP_LISTS_VIEW";
 		groups.viewType = panel;
 		groups.contactPanel = contactRow.gameObject;
@@ -140,6 +141,7 @@ public static class MainScene
 		group.contactPanel = contactRow.gameObject;
 		Add<Text> ("GroupPointsText", group);
 		games.groupGamesPanel = group.gameObject;
+		groups.gamesPanel = group.gameObject;
 		// The back-office user row: its role dropdown holds 0 admin, 1 expert, 2 superAdmin.
 		UserComponentController userRow = Add<UserComponentController> ("userData", prefabs.transform);
 		userRow.changeRole = Add<Dropdown> ("changeRole", userRow);
