@@ -153,8 +153,8 @@ public class AdminTests
 		Assert.Equal("15 90", config["7bb141a0-58d6-11e8-abe0-0258171566e9"]["TierUser0"] + " " + config["7b91d2c0-58d6-11e8-b7a2-06595e3e735b"]["TierGroup4"]);
 		string store = File.ReadAllText(Path.Combine(App.DataDir, "kii.json"));
 		App.Start(dir => File.WriteAllText(Path.Combine(dir, "kii.json"), store));
-		App.Run("set RegisterPanel.emailInput new@meteo.cc\ncall RegisterViewController.ValidateEmail\nset RegisterPanel.passwordInput secret123\n" +
-			"call RegisterViewController.ValidatePass\ncall RegisterViewController.SignUp");
+		App.SignUp("new@meteo.cc", "secret123");
+		Assert.Contains("PLAY FOR 50 POINTS", App.Run("call PlayViewController.PlayGroupButton\nshow PlayPanelScript"));
 		JsonNode users = JsonNode.Parse(File.ReadAllText(Path.Combine(App.DataDir, "kii.json")))["users"];
 		Assert.Equal(700, (int)users.AsObject().Single(u => (string)u.Value["emailAddress"] == "new@meteo.cc").Value["base_points"]);
 	}

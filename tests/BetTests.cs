@@ -65,12 +65,10 @@ public class BetTests
 		return App.Run("show AlertView");
 	}
 
-	/// A finished bet (its day over) of 10 tickets for 100 points. The user's last_login, which the results copy
-	/// and no app code writes (the backend keeps it), is seeded too and read back by the SDK.
+	/// A finished bet (its day over) of 10 tickets for 100 points.
 	static void SeedBet(string day, int min, int max, bool rain, string latLon = Madrid, int timeDiff = 0, string groupUri = null)
 	{
 		Edit(kii => {
-			kii["users"][me]["last_login"] = Day(0);
 			JsonObject bets = (JsonObject)(kii["buckets"]["buckets/Bets"] ?? (kii["buckets"]["buckets/Bets"] = new JsonObject()));
 			string id = Guid.NewGuid().ToString();
 			JsonObject bet = new JsonObject { ["ticket_number"] = 10, ["points"] = 100, ["min_temperature"] = min, ["max_temperature"] = max,

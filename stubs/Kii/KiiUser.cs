@@ -46,6 +46,14 @@ namespace KiiCorp.Cloud.Storage
 			return u;
 		}
 
+		// The server keeps the day of the user's last login (or sign-up) in the user's "last_login" field.
+		static KiiUser LoggedIn(string id)
+		{
+			Record(id)["last_login"] = DateTime.UtcNow.ToString("yyyy-MM-dd");
+			KiiStore.Save();
+			return Load(id);
+		}
+
 		void Fill()
 		{
 			data = (JsonObject)Record(id).DeepClone();
@@ -111,6 +119,7 @@ namespace KiiCorp.Cloud.Storage
 				rec["password"] = password;
 				rec["token"] = KiiStore.NewId();
 				rec["_created"] = KiiStore.Now();
+				rec["last_login"] = DateTime.UtcNow.ToString("yyyy-MM-dd");
 				if (phone != null) { rec["phoneNumberVerified"] = false; SendPhoneCode(rec); }
 				KiiStore.Section("users")[id] = rec;
 				KiiStore.Save();
@@ -127,7 +136,7 @@ namespace KiiCorp.Cloud.Storage
 			{
 				string id = FindIdentifier(identifier);
 				if (id == null || KiiStore.Str(Record(id)["password"]) != password) throw new BadRequestException("invalid_grant");
-				current = Load(id);
+				current = LoggedIn(id);
 				token = KiiStore.Str(Record(id)["token"]);
 				return current;
 			}, (u, e) => callback(u, e));
@@ -139,7 +148,7 @@ namespace KiiCorp.Cloud.Storage
 			{
 				string id = FindId("token", accessToken);
 				if (id == null) throw new UnauthorizedException("invalid_token");
-				current = Load(id);
+				current = LoggedIn(id);
 				token = accessToken;
 				return current;
 			}, (u, e) => callback(u, e));
