@@ -490,6 +490,7 @@ public class RegisterViewController : GenericViewController
 
 		applicationController.userLogged = true;
 		
+		applicationController.alertViewController.Hide();
 		GoToRegisterPanel();
 		navigationController.GoTo("HOME_VIEW");
     }
@@ -527,6 +528,7 @@ public class RegisterViewController : GenericViewController
 				KiiHelper.CustomFields(new string[] { "base_points" }, new object[] { kiiobj.GetInt("base_user_points") });
 			}
 
+			applicationController.alertViewController.Hide();
 			GoToRegisterPanel();
 			navigationController.GoTo("HOME_VIEW");
         });

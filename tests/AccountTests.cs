@@ -61,6 +61,7 @@ public class AccountTests
 		App.Start();
 		SignUp("ann@example.com", "secret123");
 		Assert.True(Shown("HomePanel"));
+		Assert.False(Shown("AlertView"));
 		Assert.Equal(1000, (int)User("ann@example.com")["base_points"]);
 		JsonObject usrs = Store()["buckets"]["buckets/Usrs"].AsObject().Single().Value.AsObject();
 		Assert.Equal("ann@example.com", (string)usrs["email"]);
@@ -68,6 +69,7 @@ public class AccountTests
 		string kii = File.ReadAllText(Path.Combine(App.DataDir, "kii.json")), token = File.ReadAllText(Path.Combine(App.DataDir, "user.dat"));
 		App.Start(dir => { File.WriteAllText(Path.Combine(dir, "kii.json"), kii); File.WriteAllText(Path.Combine(dir, "user.dat"), token); });
 		Assert.True(Shown("HomePanel"));
+		Assert.False(Shown("AlertView"));
 		Assert.False(Shown("RegisterPanel"));
 		Assert.Equal("ann@example.com", KiiUser.CurrentUser.Email);
 	}
