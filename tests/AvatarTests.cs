@@ -9,9 +9,6 @@ using Xunit;
 /// J28-J31: dress the avatar (saved on leave, restored at start), the store, the pack-price editor, the profile.
 public class AvatarTests
 {
-	const string SignUp = "set RegisterPanel.emailInput ann@test.cc\nset RegisterViewController.passwordInput secret1\n" +
-		"call RegisterViewController.ValidateEmail\ncall RegisterViewController.ValidatePass\ncall RegisterViewController.SignUp\n";
-
 	static JsonObject Kii()
 	{
 		return JsonNode.Parse(File.ReadAllText(Path.Combine(App.DataDir, "kii.json"))).AsObject();
@@ -61,7 +58,7 @@ public class AvatarTests
 	static void SignedUp(Action<string> prepare = null)
 	{
 		App.Start(prepare);
-		App.Run(SignUp);
+		App.SignUp("ann@test.cc", "secret1");
 	}
 
 	[Fact]

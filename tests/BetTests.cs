@@ -23,8 +23,7 @@ public class BetTests
 				+ "\"cat-id\":{\"emailAddress\":\"cat@b.cc\",\"userID\":\"cat-id\",\"password\":\"catpass\",\"phoneNumber\":\"+34600333444\",\"phoneNumberVerified\":true}}");
 			File.WriteAllText(Path.Combine(dir, "kii.json"), kii.ToJsonString());
 		});
-		App.Run("set RegisterPanel.emailInput a@b.cc\ncall RegisterViewController.ValidateEmail\nset RegisterPanel.passwordInput secret123\n"
-			+ "call RegisterViewController.ValidatePass\ncall RegisterViewController.SignUp");
+		App.SignUp("a@b.cc", "secret123");
 		me = KiiUser.CurrentUser.ID;
 	}
 

@@ -7,8 +7,6 @@ using Xunit;
 
 public class HomeTests
 {
-	const string SignUp = "set RegisterPanel.emailInput home@b.cc\ncall RegisterViewController.ValidateEmail\nset RegisterPanel.passwordInput secret123\ncall RegisterViewController.ValidatePass\ncall RegisterViewController.SignUp\n";
-
 	static ApplicationController Ac { get { return ApplicationController.GetInstance(); } }
 	static HomeViewController Home { get { return Ac.home; } }
 
@@ -22,7 +20,7 @@ public class HomeTests
 	public void SearchTwoCitiesPickOneShowsItsForecastSkyAndBackdrop()
 	{
 		App.Start();
-		App.Run(SignUp);
+		App.SignUp("home@b.cc");
 		Assert.True(Home.tutorialPanel.activeSelf);
 		Assert.Equal("Please choose a location first", Home.predictionText.text);
 		App.Run("call HomeViewController.CloseTutorial");
@@ -56,7 +54,7 @@ public class HomeTests
 	public void UnitsFollowTheOptionForTodayAndLaterDays()
 	{
 		App.Start();
-		App.Run(SignUp);
+		App.SignUp("home@b.cc");
 		Pick("mad");
 		int[] c = { Degrees(Home.maxTemperatureText), Degrees(Home.minTemperatureText) };
 		App.Run("call HomeViewController.NextDay");
@@ -77,7 +75,8 @@ public class HomeTests
 	public void LanguageNamesTheCityAndTheWeather(string setLanguage, string typed, string city, string weathers, string backdrop)
 	{
 		App.Start();
-		App.Run(SignUp + "call NavigationController.GoTo OPTIONS_VIEW\ncall OptionsPanelViewController." + setLanguage + "\ncall NavigationController.GoTo HOME_VIEW");
+		App.SignUp("home@b.cc");
+		App.Run("call NavigationController.GoTo OPTIONS_VIEW\ncall OptionsPanelViewController." + setLanguage + "\ncall NavigationController.GoTo HOME_VIEW");
 		Pick(typed);
 		Assert.StartsWith(city + " ", Home.predictionText.text);
 		Assert.Contains(Home.weatherText.text, weathers.Split('|'));
@@ -90,7 +89,7 @@ public class HomeTests
 	public void UnknownCityShowsNoRowsAndUnknownKeyChangesNothing()
 	{
 		App.Start();
-		App.Run(SignUp);
+		App.SignUp("home@b.cc");
 		Assert.DoesNotContain("cityName:", Search("zzz"));
 		PlayerPrefs.SetString("search1value", "Atlantis");
 		PlayerPrefs.SetString("search1key", "9999");
