@@ -100,6 +100,7 @@ public class ContactController : MonoBehaviour
                 correctPhone = "+34" + correctPhone;
             }
         }
+        ApplicationController.GetInstance().contactsDictionary[correctPhone] = contact.Name;
 
         //if the number already exists in the contact list we break the function
         foreach (ContactData user in contactList)

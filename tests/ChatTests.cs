@@ -232,13 +232,13 @@ public class ChatTests
 		MakePicture(30, 30);
 		LogIn(Bob, d => Group(d, Bob));
 		App.Run("call friendChatPanel(Clone).OnClick\ncall ChatViewController.SetMembersView");
-		Assert.Contains("contactName: +34600333444", App.Run("show MembersPanel"));
+		Assert.Contains("contactName: Bob", App.Run("show MembersPanel"));
 		Assert.True(Of<ChatMemberViewController>("MembersPanel").addButton.activeSelf);
 		Assert.Contains("contactName: Ann", App.Run("call ChatMemberViewController.ShowAddNewContactPanel\nshow MembersPanel"));
 		string members = App.Run("call contactPanel(Clone).AddNewUserToGroupFromChat\nshow MembersPanel");
 		Assert.Contains(Id(Ann), Kii()["groups"]["g1"]["members"].ToJsonString());
 		Assert.Equal("g1", (string)Records("buckets/groups_" + Id(Ann)).Last()["group_id"]);
-		Assert.Contains("contactName: +34600111222", members);
+		Assert.Contains("contactName: Ann\n        phone: Last played", members);
 		App.Run("pick " + Path.Combine(App.DataDir, "..", "chat-tests.png") + "\ncall ChatMemberViewController.UploadImage\nwait 1");
 		Assert.Equal("image/jpg", (string)Records("groups/g1/buckets/info").Single()["_bodyType"]);
 		App.Run("call ChatMemberViewController.SalirGrupo\nwait 1");
@@ -258,7 +258,7 @@ public class ChatTests
 		App.Start(null, true);
 		App.Run("call LeftMenuViewController.GoToChats");
 		FriendChatPanelViewController row = Of<FriendChatPanelViewController>(created);
-		Assert.Equal("+34600111222", row.contactName.text);
+		Assert.Equal("Ann", row.contactName.text);
 		Assert.Equal("Hello Ann", row.shortMessage.text);
 	}
 }
