@@ -112,6 +112,7 @@ public static class MainScene
 		ForgotPassViewController forgot = View<ForgotPassViewController> ("ForgotPassPanel", "FORGOT_PASS_VIEW", whole);
 		forgot.errorText = Add<Text> ("errorText", Obj ("ErrorPanel", forgot, false).transform);
 		forgot.emailInput = Add<InputField> ("emailInput", forgot);
+		forgot.emailText = forgot.emailInput.textComponent = Add<Text> ("Text", forgot.emailInput);
 		forgot.primaryEmailInput = register.emailInput;
 		register.secondaryEmailInput = forgot.emailInput;
 		View<BackOfficeLoginViewController> ("BackOfficeLoginPanel", "BACKOFFICE_LOGIN", whole);

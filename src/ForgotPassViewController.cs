@@ -84,7 +84,8 @@ public class ForgotPassViewController : GenericViewController {
 		// GotError then replaces its text.
 		applicationController.alertViewController.SetDescription (LocalizationManager.GetTranslation ("sending_email"));
 		applicationController.alertViewController.Show ();
-		KiiHelper.ResetPassword (emailInput.text, KiiUser.NotificationMethod.EMAIL);
+		// The address is read from emailText rather than from emailInput.
+		KiiHelper.ResetPassword (emailText.text, KiiUser.NotificationMethod.EMAIL);
 	}
 
 	public void GoBack(){

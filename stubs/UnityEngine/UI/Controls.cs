@@ -42,6 +42,8 @@ namespace UnityEngine.UI
 
 		string m_Text = "";
 		public OnChangeEvent onValueChanged = new OnChangeEvent ();
+		// The child Text that shows what is typed.
+		public Text textComponent;
 
 		public string text {
 			get { return m_Text; }
@@ -49,6 +51,7 @@ namespace UnityEngine.UI
 				if (value == null) value = "";
 				if (m_Text == value) return;
 				m_Text = value;
+				if (textComponent != null) textComponent.text = m_Text;
 				onValueChanged.Invoke (m_Text);
 			}
 		}
