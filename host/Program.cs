@@ -163,12 +163,15 @@ public static class HostApp
 	static string Set(string path, string value)
 	{
 		string[] p = path.Split('.');
-		object target = Resolve(p, p.Length);
-		if (p.Length == 1 && target is GameObject) {
-			object ui = UiOf((GameObject)target);
-			if (ui != null)
-				target = ui;
-		}
+		object target = FindObject(p[0]), owner = null;
+		MemberInfo m = null;
+		if (p.Length > 1) {
+			object parent = Resolve(p, p.Length - 1);
+			if (!Step(parent, p[p.Length - 1], out owner, out m))
+				throw new Exception("no member " + path);
+			target = Get(owner, m);
+		} else if (target is GameObject)
+			target = UiOf((GameObject)target) ?? target;
 		if (target is InputField)
 			((InputField)target).text = value;
 		else if (target is Text)
@@ -179,19 +182,12 @@ public static class HostApp
 			((Dropdown)target).value = int.Parse(value);
 		else if (target is TMPro.TMP_Text)
 			((TMPro.TMP_Text)target).text = value;
-		else {
-			object owner;
-			MemberInfo m;
-			object parent = Resolve(p, p.Length - 1);
-			if (!Step(parent, p[p.Length - 1], out owner, out m))
-				throw new Exception("no member " + path);
-			Type type = m is FieldInfo ? ((FieldInfo)m).FieldType : ((PropertyInfo)m).PropertyType;
-			object v = Convert(value, type);
-			if (m is FieldInfo)
-				((FieldInfo)m).SetValue(owner, v);
-			else
-				((PropertyInfo)m).SetValue(owner, v);
-		}
+		else if (m == null)
+			throw new Exception("nothing to set on " + path);
+		else if (m is FieldInfo)
+			((FieldInfo)m).SetValue(owner, Convert(value, ((FieldInfo)m).FieldType));
+		else
+			((PropertyInfo)m).SetValue(owner, Convert(value, ((PropertyInfo)m).PropertyType));
 		return "";
 	}
 

@@ -38,6 +38,7 @@ public static class App
 		string dll = Path.Combine(Root, "stubs", "web", "bin", "Debug", "net10.0", "Web.dll");
 		web = Process.Start(new ProcessStartInfo("dotnet", "\"" + dll + "\" --port " + port) { RedirectStandardOutput = true, UseShellExecute = false });
 		web.StandardOutput.ReadLine();
+		web.StandardOutput.BaseStream.CopyToAsync(Stream.Null);
 		AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { web.Kill(); } catch { } };
 		Environment.SetEnvironmentVariable("GAME_WEB_URL", "http://127.0.0.1:" + port);
 		Environment.SetEnvironmentVariable("GAME_DATA_DIR", DataDir);
@@ -53,6 +54,13 @@ public static class App
 		foreach (Type type in typeof(KiiHelper).Assembly.GetTypes())
 			foreach (System.Reflection.EventInfo e in type.GetEvents(System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic))
 				type.GetField(e.Name, System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)?.SetValue(null, null);
+		// ... no one is logged in, and the device has kept nothing.
+		foreach (string field in new[] { "current", "token" })
+			typeof(KiiCorp.Cloud.Storage.KiiUser).GetField(field, System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, null);
+		VoxelBusters.NativePlugins.NotificationService.scheduled.Clear();
+		GoogleAnalyticsV3.hits.Clear();
+		NativeToolkit.NextPick = null;
+		Contacts.ContactsList.Clear();
 		if (!keep && Directory.Exists(DataDir))
 			Directory.Delete(DataDir, true);
 		Directory.CreateDirectory(DataDir);
