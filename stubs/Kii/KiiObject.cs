@@ -25,7 +25,7 @@ namespace KiiCorp.Cloud.Storage
 
 		string BodyPath { get { return Path.Combine(KiiStore.BodyDir, id); } }
 
-		JsonObject Objects { get { return KiiStore.Child(KiiStore.Section("buckets"), bucket); } }
+		JsonObject Objects { get { return KiiStore.Bucket(bucket); } }
 
 		JsonObject Record()
 		{
@@ -177,7 +177,7 @@ namespace KiiCorp.Cloud.Storage
 		{
 			KiiStore.Run(() =>
 			{
-				var list = KiiStore.Child(KiiStore.Section("buckets"), key).Where(p => query.clause == null || query.clause.test(p.Value.AsObject()));
+				var list = KiiStore.Bucket(key).Where(p => query.clause == null || query.clause.test(p.Value.AsObject()));
 				if (query.sortField != null)
 					list = query.descending ? list.OrderByDescending(p => p.Value[query.sortField], KiiClause.Order) : list.OrderBy(p => p.Value[query.sortField], KiiClause.Order);
 				if (query.Limit > 0) list = list.Take(query.Limit);

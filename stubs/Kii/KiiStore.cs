@@ -41,6 +41,13 @@ namespace KiiCorp.Cloud.Storage
 
 		internal static JsonObject Section(string name) { return Root[name].AsObject(); }
 
+		// A bucket's objects; a user's or a group's buckets need a logged-in user, as on the server.
+		internal static JsonObject Bucket(string key)
+		{
+			if (!key.StartsWith("buckets/") && KiiUser.CurrentUser == null) throw new UnauthorizedException("LOGIN_REQUIRED");
+			return Child(Section("buckets"), key);
+		}
+
 		internal static JsonObject Child(JsonObject parent, string key)
 		{
 			if (parent[key] == null) parent[key] = new JsonObject();
