@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using System.Linq;
 using System.Text.Json.Nodes;
@@ -11,23 +10,6 @@ using Xunit;
 public class AccountTests
 {
 	const string MinVersionId = "7bcfed30-58d6-11e8-b7a2-06595e3e735b";
-
-	static JsonObject Store()
-	{
-		return JsonNode.Parse(File.ReadAllText(Path.Combine(App.DataDir, "kii.json"))).AsObject();
-	}
-
-	/// A start on the seed store with edits, e.g. a user, a code or an admin record.
-	static void StartWith(Action<JsonObject> edit, string token = null)
-	{
-		App.Start(dir => {
-			JsonObject store = JsonNode.Parse(File.ReadAllText(Path.Combine(App.Root, "stubs", "Kii", "seed.json"))).AsObject();
-			edit(store);
-			File.WriteAllText(Path.Combine(dir, "kii.json"), store.ToJsonString());
-			if (token != null)
-				File.WriteAllText(Path.Combine(dir, "user.dat"), "{\"token\":\"" + token + "\"}");
-		});
-	}
 
 	static void AddUser(JsonObject store, string email, string pass, bool admin)
 	{
@@ -50,7 +32,7 @@ public class AccountTests
 
 	static JsonObject User(string email)
 	{
-		return Store()["users"].AsObject().Select(p => p.Value.AsObject()).Single(u => (string)u["emailAddress"] == email);
+		return App.Store()["users"].AsObject().Select(p => p.Value.AsObject()).Single(u => (string)u["emailAddress"] == email);
 	}
 
 	// J3 then J2, and issue #4: sign up writes Usrs and base_points from Config; a new start logs in again
@@ -63,7 +45,7 @@ public class AccountTests
 		Assert.True(Shown("HomePanel"));
 		Assert.False(Shown("AlertView"));
 		Assert.Equal(1000, (int)User("ann@example.com")["base_points"]);
-		JsonObject usrs = Store()["buckets"]["buckets/Usrs"].AsObject().Single().Value.AsObject();
+		JsonObject usrs = App.Store()["buckets"]["buckets/Usrs"].AsObject().Single().Value.AsObject();
 		Assert.Equal("ann@example.com", (string)usrs["email"]);
 		Assert.False((bool)usrs["admin"]);
 		string kii = File.ReadAllText(Path.Combine(App.DataDir, "kii.json")), token = File.ReadAllText(Path.Combine(App.DataDir, "user.dat"));
@@ -78,10 +60,10 @@ public class AccountTests
 	[Fact]
 	public void AMinAppVersionAboveTheAppsShowsNewVersionAndStaysOnTheLoginScreen()
 	{
-		StartWith(s => {
+		App.StartWith(s => {
 			AddUser(s, "ann@example.com", "secret123", false);
 			s["buckets"]["buckets/Config"][MinVersionId]["MinAppVersion"] = 1.7;
-		}, "t-ann@example.com");
+		}, dir => File.WriteAllText(Path.Combine(dir, "user.dat"), "{\"token\":\"t-ann@example.com\"}"));
 		Assert.Contains("A new version of the app is available", App.Run("show AlertView"));
 		Assert.True(Shown("RegisterPanel"));
 		Assert.False(Shown("HomePanel"));
@@ -94,15 +76,15 @@ public class AccountTests
 	[InlineData("NOPE1234", false)]
 	public void AnInviteCodeSignsUpWhenFoundAndIsRefusedWhenNot(string typed, bool found)
 	{
-		StartWith(s => s["buckets"]["buckets/Codes"] = new JsonObject { ["c1"] = new JsonObject { ["_id"] = "c1", ["code"] = "Xy7QbZ2k", ["tag"] = "friends" } });
+		App.StartWith(s => s["buckets"]["buckets/Codes"] = new JsonObject { ["c1"] = new JsonObject { ["_id"] = "c1", ["code"] = "Xy7QbZ2k", ["tag"] = "friends" } });
 		string screen = SignUp("bob@example.com", "bobpass99", typed);
 		Assert.Equal(found, Shown("HomePanel"));
 		if (found) {
 			Assert.Equal("Xy7QbZ2k", (string)User("bob@example.com")["code"]);
-			Assert.Equal("Xy7QbZ2k", (string)Store()["buckets"]["buckets/Usrs"].AsObject().Single().Value["code"]);
+			Assert.Equal("Xy7QbZ2k", (string)App.Store()["buckets"]["buckets/Usrs"].AsObject().Single().Value["code"]);
 		} else {
 			Assert.Contains("The invitation code was not found", screen);
-			Assert.Empty(Store()["users"].AsObject());
+			Assert.Empty(App.Store()["users"].AsObject());
 		}
 	}
 
@@ -114,7 +96,7 @@ public class AccountTests
 	{
 		App.Start();
 		Assert.Contains(error, SignUp(email, pass));
-		Assert.Empty(Store()["users"].AsObject());
+		Assert.Empty(App.Store()["users"].AsObject());
 		Assert.False(Shown("HomePanel"));
 	}
 
@@ -124,9 +106,8 @@ public class AccountTests
 	[InlineData("secret123", true)]
 	public void LogInGoesHomeOnlyWithTheRightPassword(string pass, bool ok)
 	{
-		StartWith(s => AddUser(s, "ann@example.com", "secret123", false));
-		string screen = App.Run("call RegisterViewController.GoToSignInPanel\nset RegisterPanel.emailInput ann@example.com\ncall RegisterViewController.ValidateEmail\n" +
-			"set RegisterPanel.passwordInput " + pass + "\ncall RegisterViewController.ValidatePass\ncall RegisterViewController.Login\nshow AlertView");
+		App.StartWith(s => AddUser(s, "ann@example.com", "secret123", false));
+		string screen = App.LogIn("ann@example.com", pass) + App.Run("show AlertView");
 		Assert.Equal(ok, Shown("HomePanel"));
 		Assert.Equal(!ok, screen.Contains("The user name and password don't match"));
 		Assert.Equal(ok, File.Exists(Path.Combine(App.DataDir, "user.dat")));
@@ -149,13 +130,13 @@ public class AccountTests
 	[Fact]
 	public void ForgotPasswordRecordsTheResetMailForTheTypedEmail()
 	{
-		StartWith(s => AddUser(s, "ann@example.com", "secret123", false));
+		App.StartWith(s => AddUser(s, "ann@example.com", "secret123", false));
 		App.Run("set RegisterPanel.emailInput nomail\ncall RegisterViewController.GoToForgotPass\ncall ForgotPassViewController.ValidateEmail");
 		Assert.Contains("The e-mail is not valid", App.Run("show ForgotPassPanel"));
 		Assert.False(UnityEngine.Object.FindObjectOfType<ForgotPassViewController>().forgotButton.interactable);
 		App.Run("set ForgotPassPanel.emailInput ann@example.com\ncall ForgotPassViewController.ValidateEmail\ncall ForgotPassViewController.ForgotPass");
 		Assert.Contains("check your inbox", App.Run("show AlertView"));
-		Assert.Equal("ann@example.com", (string)Store()["mail"].AsArray().Single()["to"]);
+		Assert.Equal("ann@example.com", (string)App.Store()["mail"].AsArray().Single()["to"]);
 	}
 
 	// J7: only a user whose Usrs record has admin true reaches MENU_VIEW.
@@ -164,9 +145,8 @@ public class AccountTests
 	[InlineData(false)]
 	public void BackOfficeLoginOpensTheMenuOnlyForAnAdmin(bool admin)
 	{
-		StartWith(s => AddUser(s, "ann@example.com", "secret123", admin));
-		App.Run("call NavigationController.GoTo BACKOFFICE_LOGIN\nset BackOfficeLoginPanel.emailInput ann@example.com\n" +
-			"set BackOfficeLoginPanel.passwordInput secret123\ncall BackOfficeLoginViewController.Login");
+		App.StartWith(s => AddUser(s, "ann@example.com", "secret123", admin));
+		App.BackOfficeLogin("ann@example.com", "secret123");
 		Assert.Equal(admin, Shown("MenuPanel"));
 		Assert.Equal(admin, ApplicationController.GetInstance().adminMode);
 	}

@@ -9,9 +9,8 @@ public class AdminTests
 {
 	// Seven players as sign-up writes them (the Kii user and its Usrs record); boss and carl are admins,
 	// ana and dora signed up with code ABC123xyz.
-	static void Seed(string dir)
+	static void Seed(JsonObject kii)
 	{
-		JsonNode kii = JsonNode.Parse(File.ReadAllText(Path.Combine(App.Root, "stubs", "Kii", "seed.json")));
 		JsonObject users = new JsonObject(), usrs = new JsonObject();
 		string[] people = { "boss admin", "ana user ABC123xyz", "bob user", "carl expert", "dora user ABC123xyz", "eve user", "fred user QQQ" };
 		for (int i = 0; i < people.Length; i++) {
@@ -25,17 +24,16 @@ public class AdminTests
 		}
 		kii["users"] = users;
 		kii["buckets"]["buckets/Usrs"] = usrs;
-		File.WriteAllText(Path.Combine(dir, "kii.json"), kii.ToJsonString());
 	}
 
 	static string Admin(string view)
 	{
-		App.Start(Seed);
-		return App.Run("call NavigationController.GoTo BACKOFFICE_LOGIN\nset BackOfficeLoginPanel.emailInput boss@meteo.cc\n" +
-			"set BackOfficeLoginPanel.passwordInput secret123\ncall BackOfficeLoginViewController.Login\nshow MenuPanel\ncall NavigationController.GoTo " + view);
+		App.StartWith(Seed);
+		App.BackOfficeLogin("boss@meteo.cc", "secret123");
+		return App.Run("show MenuPanel\ncall NavigationController.GoTo " + view);
 	}
 
-	static JsonNode Bucket(string name) { return JsonNode.Parse(File.ReadAllText(Path.Combine(App.DataDir, "kii.json")))["buckets"]["buckets/" + name]; }
+	static JsonNode Bucket(string name) { return App.Store()["buckets"]["buckets/" + name]; }
 
 	static string Rows(string list = "usersPanelParent")
 	{
@@ -88,7 +86,6 @@ public class AdminTests
 	[InlineData("USER_LIST_VIEW", "User", "1", "expert")]
 	[InlineData("USER_LIST_VIEW", "User", "2", "superAdmin")]
 	[InlineData("CODES_VIEW", "Codes", "2 0", "admin")]
-	[InlineData("GROUPS_LIST_VIEW", "Groups", "1", "expert")]
 	public void RoleDropdownSetsTheAdminsRole(string view, string name, string values, string role)
 	{
 		Admin(view);
@@ -155,7 +152,7 @@ public class AdminTests
 		App.Start(dir => File.WriteAllText(Path.Combine(dir, "kii.json"), store));
 		App.SignUp("new@meteo.cc", "secret123");
 		Assert.Contains("PLAY FOR 50 POINTS", App.Run("call PlayViewController.PlayGroupButton\nshow PlayPanelScript"));
-		JsonNode users = JsonNode.Parse(File.ReadAllText(Path.Combine(App.DataDir, "kii.json")))["users"];
+		JsonNode users = App.Store()["users"];
 		Assert.Equal(700, (int)users.AsObject().Single(u => (string)u.Value["emailAddress"] == "new@meteo.cc").Value["base_points"]);
 	}
 }

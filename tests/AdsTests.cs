@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
-using StbImageWriteSharp;
 using UnityEngine;
 using Xunit;
 
@@ -11,8 +10,6 @@ using Xunit;
 /// clicks; the admin ads screen (create with the size check and a city, list, promo-code filter).
 public class AdsTests
 {
-	const string Admin = "call NavigationController.GoTo BACKOFFICE_LOGIN\nset BackOfficeLoginPanel.emailInput admin@meteo.cc\n" +
-		"set BackOfficeLoginPanel.passwordInput admin123\ncall BackOfficeLoginViewController.Login\ncall NavigationController.GoTo ADS_VIEW\n";
 	static readonly string[] Weathers = { "All", "Sunny", "Cloudy", "Rainy", "Snowy" };
 	static int modified = 1;
 
@@ -20,58 +17,44 @@ public class AdsTests
 	/// country, is set by hand: the home screen does not set it yet).
 	static string Player(string city, string country, string extra = "")
 	{
-		return App.Run("call NavigationController.GoTo REGISTER_VIEW\nset RegisterPanel.emailInput ana@meteo.cc\ncall RegisterViewController.ValidateEmail\n" +
-			"set RegisterPanel.passwordInput ana12345\ncall RegisterViewController.ValidatePass\ncall RegisterViewController.Login\n" +
-			"call HomeViewController.CloseTutorial\n" + extra + "set CountryController.geoCity " + city + "\nset CountryController.geoCountry " + country + "\nset CityInputField " + city +
+		App.LogIn("ana@meteo.cc", "ana12345");
+		return App.Run("call HomeViewController.CloseTutorial\n" + extra + "set CountryController.geoCity " + city + "\nset CountryController.geoCountry " + country + "\nset CityInputField " + city +
 			"\ncall HomeViewController.SearchCity\ncall cityComponent(Clone).OnClick\nshow Banner");
 	}
 
-	static string File(string name) { return Path.Combine(App.DataDir, name); }
-
-	static JsonObject[] Records(string bucket)
+	/// The back office's ads screen, where the admin types the commands.
+	static string Admin(string commands)
 	{
-		JsonNode b = JsonNode.Parse(System.IO.File.ReadAllText(File("kii.json")))["buckets"]["buckets/" + bucket];
-		return b == null ? new JsonObject[0] : b.AsObject().Select(p => p.Value.AsObject()).ToArray();
+		App.BackOfficeLogin("admin@meteo.cc", "admin123");
+		return App.Run("call NavigationController.GoTo ADS_VIEW\n" + commands);
 	}
 
-	static JsonObject Ad(string title) { return Records("Ads").Single(a => (string)a["title"] == title); }
-
-	static void Png(string dir, string name, int w, int h)
-	{
-		using (FileStream f = System.IO.File.Create(Path.Combine(dir, name)))
-			new ImageWriter().WritePng(new byte[w * h * 3], w, h, ColorComponents.RedGreenBlue, f);
-	}
+	static JsonObject Ad(string title) { return App.Records("buckets/Ads").Single(a => (string)a["title"] == title); }
 
 	/// An ad as the admin screen writes it, with its picture as body.
-	static void AddAd(JsonObject store, string dir, string title, string type, string weather, string city, string url)
+	static void AddAd(JsonObject store, string title, string type, string weather, string city, string url)
 	{
 		JsonObject ads = (store["buckets"]["buckets/Ads"] ?? (store["buckets"]["buckets/Ads"] = new JsonObject())).AsObject();
 		ads[title] = new JsonObject { ["_id"] = title, ["_created"] = 1, ["_modified"] = modified++, ["type"] = type, ["title"] = title,
 			["redir_url"] = url, ["enable"] = true, ["city"] = city, ["country"] = "", ["administrativeArea"] = "", ["weather"] = weather,
 			["region"] = city == "" ? "All" : city, ["cpm"] = "", ["cpc"] = "", ["_bodyType"] = "image/jpeg",
-			["url"] = new Uri(Path.Combine(dir, "kii_bodies", title)).AbsoluteUri };
-		Directory.CreateDirectory(Path.Combine(dir, "kii_bodies"));
-		System.IO.File.Copy(Path.Combine(dir, "banner.png"), Path.Combine(dir, "kii_bodies", title));
+			["url"] = new Uri(Path.Combine(App.DataDir, "kii_bodies", title)).AbsoluteUri };
+		Directory.CreateDirectory(Path.Combine(App.DataDir, "kii_bodies"));
+		File.Copy(App.Png(320, 50), Path.Combine(App.DataDir, "kii_bodies", title));
 	}
 
-	/// A start with an admin, the player ana (promo code PROMO7, in group g1), the pictures and a video to pick.
-	static void StartWith(Action<JsonObject, string> edit = null)
+	/// A start with an admin, the player ana (promo code PROMO7, in group g1) and a video to pick.
+	static void StartWith(Action<JsonObject> edit = null)
 	{
-		App.Start(dir => {
-			JsonObject s = JsonNode.Parse(System.IO.File.ReadAllText(Path.Combine(App.Root, "stubs", "Kii", "seed.json"))).AsObject();
+		App.StartWith(s => {
 			s["users"] = new JsonObject {
 				["u-admin"] = new JsonObject { ["userID"] = "u-admin", ["emailAddress"] = "admin@meteo.cc", ["password"] = "admin123", ["token"] = "t1" },
 				["u-ana"] = new JsonObject { ["userID"] = "u-ana", ["emailAddress"] = "ana@meteo.cc", ["password"] = "ana12345", ["token"] = "t2", ["code"] = "PROMO7" } };
 			s["buckets"]["buckets/Usrs"] = new JsonObject { ["r1"] = new JsonObject { ["_id"] = "r1", ["admin"] = true, ["role"] = "admin", ["email"] = "admin@meteo.cc", ["userid"] = "u-admin" } };
 			s["groups"] = new JsonObject { ["g1"] = new JsonObject { ["name"] = "group_Sun", ["owner"] = "u-ana", ["members"] = new JsonArray("u-ana"), ["_created"] = 1 } };
-			Png(dir, "banner.png", 320, 50);
-			Png(dir, "square.png", 300, 300);
-			Png(dir, "bus.png", 172, 220);
-			System.IO.File.WriteAllBytes(Path.Combine(dir, "ad.mp4"), new byte[300]);
 			if (edit != null)
-				edit(s, dir);
-			System.IO.File.WriteAllText(Path.Combine(dir, "kii.json"), s.ToJsonString());
-		});
+				edit(s);
+		}, dir => File.WriteAllBytes(Path.Combine(dir, "ad.mp4"), new byte[300]));
 	}
 
 	// J34: the admin makes a banner (accepted size) for rain in a picked city, a bus ad and a video ad for all
@@ -80,12 +63,12 @@ public class AdsTests
 	public void AdminCreatesBannerBusAdAndVideoAndListsThem()
 	{
 		StartWith();
-		string screen = App.Run(Admin + "set Panel_ads._titlePhoto Umbrellas\nset Panel_ads._redirUrlPhoto umbrellas.example.com\nset Panel_ads.weatherPhoto 3\n" +
+		string screen = Admin("set Panel_ads._titlePhoto Umbrellas\nset Panel_ads._redirUrlPhoto umbrellas.example.com\nset Panel_ads.weatherPhoto 3\n" +
 			"set CityAd Madr\ncall AdsViewController.SearchForCities\ncall cityComponent(Clone).OnSelectAdCity\n" +
-			"pick " + File("banner.png") + "\ncall AdsViewController.SelectImage\ncall AdsViewController.UploadBanner\nwait 3\n" +
+			"pick " + App.Png(320, 50) + "\ncall AdsViewController.SelectImage\ncall AdsViewController.UploadBanner\nwait 3\n" +
 			"set Panel_ads._titlePhoto Bus\nset Panel_ads._redirUrlPhoto https://bus.example.com\nset Panel_ads.bushAd true\n" +
-			"pick " + File("bus.png") + "\ncall AdsViewController.SelectImage\ncall AdsViewController.UploadBanner\nwait 3\n" +
-			"set Panel_ads._titleVideo Clip\nset Panel_ads._redirUrlVideo clip.example.com\npick " + File("ad.mp4") + "\n" +
+			"pick " + App.Png(172, 220) + "\ncall AdsViewController.SelectImage\ncall AdsViewController.UploadBanner\nwait 3\n" +
+			"set Panel_ads._titleVideo Clip\nset Panel_ads._redirUrlVideo clip.example.com\npick " + Path.Combine(App.DataDir, "ad.mp4") + "\n" +
 			"call AdsViewController.SelectVideo\ncall AdsViewController.UploadAdVideo\nwait 3\n" +
 			"call NavigationController.GoTo MENU_VIEW\ncall NavigationController.GoTo ADS_VIEW\nshow Panel_ads");
 		JsonObject banner = Ad("Umbrellas"), bus = Ad("Bus"), video = Ad("Clip");
@@ -110,7 +93,7 @@ public class AdsTests
 	public void BannerOfAnotherSizeIsSavedWithoutItsPicture()
 	{
 		StartWith();
-		App.Run(Admin + "set Panel_ads._titlePhoto Square\npick " + File("square.png") + "\ncall AdsViewController.SelectImage\ncall AdsViewController.UploadBanner\nwait 3");
+		Admin("set Panel_ads._titlePhoto Square\npick " + App.Png(300, 300) + "\ncall AdsViewController.SelectImage\ncall AdsViewController.UploadBanner\nwait 3");
 		Assert.Null(Ad("Square")["_bodyType"]);
 		Assert.DoesNotContain("300 by 300", App.Output.ToString());
 		Assert.DoesNotContain("Banner created", App.Output.ToString());
@@ -122,11 +105,11 @@ public class AdsTests
 	[Fact]
 	public void PlayerSeesTheAdsForTheWeatherAndPlaceCountsViewsAndAClickOpensTheLink()
 	{
-		StartWith((s, dir) => {
+		StartWith(s => {
 			foreach (string w in Weathers.Skip(1))
-				AddAd(s, dir, w, "banner", w, "Madrid", w.ToLower() + ".example.com");
-			AddAd(s, dir, "Bus", "bushAd", "All", "", "https://bus.example.com");
-			AddAd(s, dir, "Clip", "video", "All", "", "clip.example.com");
+				AddAd(s, w, "banner", w, "Madrid", w.ToLower() + ".example.com");
+			AddAd(s, "Bus", "bushAd", "All", "", "https://bus.example.com");
+			AddAd(s, "Clip", "video", "All", "", "clip.example.com");
 		});
 		string banner = Player("Madrid", "ES");
 		string sky = ApplicationController.GetInstance().weatherController.currentWeather.ToString();
@@ -140,9 +123,9 @@ public class AdsTests
 		Assert.Contains("OpenURL: https://bus.example.com", App.Output.ToString());
 		Assert.Equal(2, (int)Ad(weather)["views"]);
 		Assert.Equal(1, (int)Ad(weather)["clicks"]);
-		JsonObject perCode = Records("ClicksViewsPerCode").Single(r => (string)r["ad_id"] == weather);
+		JsonObject perCode = App.Records("buckets/ClicksViewsPerCode").Single(r => (string)r["ad_id"] == weather);
 		Assert.Equal(new[] { "PROMO7", "2", "1" }, new[] { "code", "views", "clicks" }.Select(k => perCode[k].ToString()));
-		Assert.Equal(3, Records("ClicksViewsPerCode").Length);
+		Assert.Equal(3, App.Records("buckets/ClicksViewsPerCode").Length);
 	}
 
 	// J33 place and weather: away from Madrid, none of its banners shows; with none for today's sky, the
@@ -150,10 +133,10 @@ public class AdsTests
 	[Fact]
 	public void PlayerElsewhereSeesTheBannerForAllPlacesAndAnyWeather()
 	{
-		StartWith((s, dir) => {
+		StartWith(s => {
 			foreach (string w in Weathers)
-				AddAd(s, dir, w, "banner", w, "Madrid", "madrid.example.com");
-			AddAd(s, dir, "Everywhere", "banner", "All", "", "everywhere.example.com");
+				AddAd(s, w, "banner", w, "Madrid", "madrid.example.com");
+			AddAd(s, "Everywhere", "banner", "All", "", "everywhere.example.com");
 		});
 		Player("Paris", "FR");
 		App.Run("call TopBannerController.onBannerClicked bannerImage");
@@ -166,14 +149,14 @@ public class AdsTests
 	[Fact]
 	public void PromoCodeFilterListsThatCodesViewsAndClicks()
 	{
-		StartWith((s, dir) => {
-			AddAd(s, dir, "Umbrellas", "banner", "Rainy", "", "umbrellas.example.com");
-			AddAd(s, dir, "Bus", "bushAd", "All", "", "bus.example.com");
+		StartWith(s => {
+			AddAd(s, "Umbrellas", "banner", "Rainy", "", "umbrellas.example.com");
+			AddAd(s, "Bus", "bushAd", "All", "", "bus.example.com");
 			s["buckets"]["buckets/ClicksViewsPerCode"] = new JsonObject {
 				["c1"] = new JsonObject { ["_id"] = "c1", ["code"] = "PROMO7", ["ad_id"] = "Umbrellas", ["views"] = 4, ["clicks"] = 2 },
 				["c2"] = new JsonObject { ["_id"] = "c2", ["code"] = "OTHER", ["ad_id"] = "Bus", ["views"] = 9 } };
 		});
-		string screen = App.Run(Admin + "set FilterText PROMO\nset Panel_ads.filterDrop 1\ncall AdsViewController.Filter FilterText\nshow Panel_ads");
+		string screen = Admin("set FilterText PROMO\nset Panel_ads.filterDrop 1\ncall AdsViewController.Filter FilterText\nshow Panel_ads");
 		string rows = screen.Substring(screen.IndexOf("filterAdInput"));
 		Assert.Equal(new[] { "filterAdInput: []", "code: PROMO7", "title: Umbrellas", "url: umbrellas.example.com", "clicks: 2", "views: 4", "type: banner", "region: All" },
 			rows.Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0 && !l.StartsWith("cpm") && !l.StartsWith("cpc")));

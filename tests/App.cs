@@ -1,9 +1,11 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.Json.Nodes;
 using UnityEngine;
 using Xunit;
 
@@ -70,6 +72,63 @@ public static class App
 		Console.SetOut(Output);
 		HostApp.Start(Output);
 		return Output.ToString();
+	}
+
+	/// A fresh app on the seed store (stubs/Kii/seed.json) with edits, e.g. users or records; prepare adds other files.
+	public static string StartWith(Action<JsonObject> edit, Action<string> prepare = null)
+	{
+		return Start(dir => {
+			JsonObject store = JsonNode.Parse(File.ReadAllText(Path.Combine(Root, "stubs", "Kii", "seed.json"))).AsObject();
+			edit(store);
+			File.WriteAllText(Path.Combine(dir, "kii.json"), store.ToJsonString());
+			if (prepare != null)
+				prepare(dir);
+		});
+	}
+
+	/// The Kii store, kii.json in the data folder.
+	public static JsonObject Store()
+	{
+		return JsonNode.Parse(File.ReadAllText(Path.Combine(DataDir, "kii.json"))).AsObject();
+	}
+
+	/// Changes the Kii store in the data folder.
+	public static void EditStore(Action<JsonObject> edit)
+	{
+		JsonObject store = Store();
+		edit(store);
+		File.WriteAllText(Path.Combine(DataDir, "kii.json"), store.ToJsonString());
+	}
+
+	/// The records of a bucket ("buckets/Ads", "groups/g1/buckets/info"); none when it does not exist.
+	public static JsonObject[] Records(string bucket)
+	{
+		JsonNode b = Store()["buckets"][bucket];
+		return b == null ? new JsonObject[0] : b.AsObject().Select(p => p.Value.AsObject()).ToArray();
+	}
+
+	/// A black PNG picture of that size, next to the data folder; returns its path.
+	public static string Png(int width, int height)
+	{
+		string path = DataDir + "-" + width + "x" + height + ".png";
+		using (FileStream f = File.Create(path))
+			new StbImageWriteSharp.ImageWriter().WritePng(new byte[width * height * 3], width, height, StbImageWriteSharp.ColorComponents.RedGreenBlue, f);
+		return path;
+	}
+
+	/// Logs a player in on the login screen, as the player types it.
+	public static string LogIn(string email, string password)
+	{
+		return Run("call RegisterViewController.GoToSignInPanel\nset RegisterViewController.emailInput " + email
+			+ "\ncall RegisterViewController.ValidateEmail\nset RegisterViewController.passwordInput " + password
+			+ "\ncall RegisterViewController.ValidatePass\ncall RegisterViewController.Login");
+	}
+
+	/// Logs in to the back office, as the admin types it; an admin's menu opens.
+	public static string BackOfficeLogin(string email, string password)
+	{
+		return Run("call NavigationController.GoTo BACKOFFICE_LOGIN\nset BackOfficeLoginPanel.emailInput " + email
+			+ "\nset BackOfficeLoginPanel.passwordInput " + password + "\ncall BackOfficeLoginViewController.Login");
 	}
 
 	/// Signs a new user up on the login screen, as the player types it; the home view opens.

@@ -9,27 +9,14 @@ using Xunit;
 /// J28-J31: dress the avatar (saved on leave, restored at start), the store, the pack-price editor, the profile.
 public class AvatarTests
 {
-	static JsonObject Kii()
-	{
-		return JsonNode.Parse(File.ReadAllText(Path.Combine(App.DataDir, "kii.json"))).AsObject();
-	}
-
 	static JsonObject User()
 	{
-		return Kii()["users"].AsObject().First().Value.AsObject();
+		return App.Store()["users"].AsObject().First().Value.AsObject();
 	}
 
 	static JsonObject Bucket(JsonObject kii, string name)
 	{
 		return kii["buckets"].AsObject().First(b => b.Key.EndsWith("/" + name)).Value.AsObject();
-	}
-
-	static void EditKii(string dir, Action<JsonObject> edit)
-	{
-		string file = Path.Combine(dir, "kii.json");
-		JsonObject kii = JsonNode.Parse(File.ReadAllText(File.Exists(file) ? file : Path.Combine(AppContext.BaseDirectory, "seed.json"))).AsObject();
-		edit(kii);
-		File.WriteAllText(file, kii.ToJsonString());
 	}
 
 	static bool Worn(string id)
@@ -40,24 +27,16 @@ public class AvatarTests
 	/// The app started again on the data it left (prefs, customization.dat, the Kii store, the login token).
 	static void Restart(Action<string> change = null)
 	{
-		string keep = App.DataDir + "-keep";
-		if (Directory.Exists(keep))
-			Directory.Delete(keep, true);
-		Directory.CreateDirectory(keep);
-		foreach (string f in Directory.GetFiles(App.DataDir))
-			File.Copy(f, Path.Combine(keep, Path.GetFileName(f)));
-		App.Start(dir => {
-			foreach (string f in Directory.GetFiles(keep))
-				File.Copy(f, Path.Combine(dir, Path.GetFileName(f)));
-			if (change != null)
-				change(dir);
-		});
+		App.Start(change, keep: true);
 		App.Run("wait 3");
 	}
 
-	static void SignedUp(Action<string> prepare = null)
+	static void SignedUp(Action<JsonObject> edit = null)
 	{
-		App.Start(prepare);
+		if (edit != null)
+			App.StartWith(edit);
+		else
+			App.Start();
 		App.SignUp("ann@test.cc", "secret1");
 	}
 
@@ -67,7 +46,7 @@ public class AvatarTests
 		SignedUp();
 		App.Run("call LeftMenuViewController.GoToCustomize\ncall CustomizeViewController.ChangeJacket\ncall CustomizeViewController.SetSkinColor 2\ncall LeftMenuViewController.GoToWeather");
 		Assert.True(File.Exists(Path.Combine(App.DataDir, "customization.dat")));
-		JsonObject saved = Bucket(Kii(), "UserAvatar").First().Value.AsObject();
+		JsonObject saved = Bucket(App.Store(), "UserAvatar").First().Value.AsObject();
 		Assert.Equal("female_jacket_1", (string)saved["jacket"]);
 		Assert.Equal(2, (int)saved["skinColor"]);
 		Assert.False((bool)saved["avatarIsMale"]);
@@ -89,7 +68,7 @@ public class AvatarTests
 		App.Run("call LeftMenuViewController.GoToCustomize\ncall CustomizeViewController.SetMaleAvatar\ncall CustomizeViewController.SetSkinColor 3\ncall CustomizeViewController.ChangeJacket\ncall LeftMenuViewController.GoToWeather");
 		Restart(dir => {
 			if (fromFile)
-				EditKii(dir, kii => kii["users"].AsObject().First().Value.AsObject().Remove("AvatarUri"));
+				App.EditStore(kii => kii["users"].AsObject().First().Value.AsObject().Remove("AvatarUri"));
 			else
 				File.Delete(Path.Combine(dir, "customization.dat"));
 		});
@@ -109,7 +88,7 @@ public class AvatarTests
 		Assert.Contains("title: female_hair_1\n      priceLabel: 50p", store);
 		App.Run("call shop_female_hair_1.OnClick");
 		Assert.Equal(950, (int)User()["base_points"]);
-		Assert.True((bool)Bucket(Kii(), "Purchases").First().Value["female_hair_1"]);
+		Assert.True((bool)Bucket(App.Store(), "Purchases").First().Value["female_hair_1"]);
 		AvatarShopItemController item = GameObject.Find("shop_female_hair_1").GetComponent<AvatarShopItemController>();
 		Assert.True(item.owned);
 		Assert.False(item.button.interactable);
@@ -136,11 +115,11 @@ public class AvatarTests
 	[Fact]
 	public void TooFewPointsBuysNothing()
 	{
-		SignedUp(dir => EditKii(dir, kii => Bucket(kii, "Config")["7b556600-58d6-11e8-b7a2-06595e3e735b"]["base_user_points"] = 60));
+		SignedUp(kii => Bucket(kii, "Config")["7b556600-58d6-11e8-b7a2-06595e3e735b"]["base_user_points"] = 60);
 		App.Run("call LeftMenuViewController.GoToStore\ncall shop_female_avatar_2.OnClick");
 		Assert.Contains("description: You don't have enough points", App.Run("show AlertView"));
 		Assert.Equal(60, (int)User()["base_points"]);
-		Assert.All(Kii()["buckets"].AsObject().Where(b => b.Key.EndsWith("/Purchases")), b => Assert.Empty(b.Value.AsObject()));
+		Assert.All(App.Store()["buckets"].AsObject().Where(b => b.Key.EndsWith("/Purchases")), b => Assert.Empty(b.Value.AsObject()));
 	}
 
 	[Fact]
@@ -170,14 +149,14 @@ public class AvatarTests
 	public void AdminEditsAPackPriceInTheShopView()
 	{
 		SignedUp();
-		EditKii(App.DataDir, kii => Bucket(kii, "Usrs").First().Value["admin"] = true);
-		App.Run("call NavigationController.GoTo BACKOFFICE_LOGIN\nset BackOfficeLoginPanel.emailInput ann@test.cc\n" +
-			"set BackOfficeLoginPanel.passwordInput secret1\ncall BackOfficeLoginViewController.Login\ncall NavigationController.GoTo SHOP_VIEW");
+		App.EditStore(kii => Bucket(kii, "Usrs").First().Value["admin"] = true);
+		App.BackOfficeLogin("ann@test.cc", "secret1");
+		App.Run("call NavigationController.GoTo SHOP_VIEW");
 		string rows = App.Run("show ShopPricePanel");
 		Assert.Contains("avatartitle: female_avatar_4\n        price: [100]", rows);
 		Assert.Contains("avatartitle: male_avatar_4", rows);
 		App.Run("set femPanel(Clone).price 250p\ncall ShopItemPriceController.SaveFemAvatars");
-		Assert.Equal(250, (int)Bucket(Kii(), "Config")["7b72b200-58d6-11e8-abe0-0258171566e9"]["female_avatar_1"]);
+		Assert.Equal(250, (int)Bucket(App.Store(), "Config")["7b72b200-58d6-11e8-abe0-0258171566e9"]["female_avatar_1"]);
 		Assert.DoesNotContain("female_avatar", App.Run("show ShopPricePanel"));
 		// A second save has no rows left to write: the destroyed ones are gone.
 		int logged = App.Output.ToString().Length;
@@ -191,15 +170,13 @@ public class AvatarTests
 	public void ProfileShowsStatsSavesEditsAndDownloadsThePicture()
 	{
 		SignedUp();
-		Restart(dir => EditKii(dir, kii => {
+		Restart(dir => App.EditStore(kii => {
 			JsonObject u = kii["users"].AsObject().First().Value.AsObject();
 			u["total_points"] = 400;
 			u["total_plays"] = 10;
 			u["total_wins"] = 5;
 		}));
-		string picture = Path.Combine(App.DataDir, "me.png");
-		using (FileStream png = File.Create(picture))
-			new StbImageWriteSharp.ImageWriter().WritePng(new byte[40 * 30 * 3], 40, 30, StbImageWriteSharp.ColorComponents.RedGreenBlue, png);
+		string picture = App.Png(40, 30);
 		string year = (1990 - DateTime.Now.Year + 101).ToString();
 		string screen = App.Run("call LeftMenuViewController.GoToProfile\nshow ProfilePanel");
 		Assert.Contains("league: League 3", screen);

@@ -16,13 +16,8 @@ public class BetTests
 
 	static void SignUp()
 	{
-		NotificationService.scheduled.Clear();
-		App.Start(dir => {
-			JsonNode kii = JsonNode.Parse(File.ReadAllText(Path.Combine(App.Root, "stubs", "Kii", "seed.json")));
-			kii["users"] = JsonNode.Parse("{\"bob-id\":{\"emailAddress\":\"bob@b.cc\",\"userID\":\"bob-id\",\"password\":\"bobpass\",\"phoneNumber\":\"+34600111222\",\"phoneNumberVerified\":true},"
-				+ "\"cat-id\":{\"emailAddress\":\"cat@b.cc\",\"userID\":\"cat-id\",\"password\":\"catpass\",\"phoneNumber\":\"+34600333444\",\"phoneNumberVerified\":true}}");
-			File.WriteAllText(Path.Combine(dir, "kii.json"), kii.ToJsonString());
-		});
+		App.StartWith(kii => kii["users"] = JsonNode.Parse("{\"bob-id\":{\"emailAddress\":\"bob@b.cc\",\"userID\":\"bob-id\",\"password\":\"bobpass\",\"phoneNumber\":\"+34600111222\",\"phoneNumberVerified\":true},"
+			+ "\"cat-id\":{\"emailAddress\":\"cat@b.cc\",\"userID\":\"cat-id\",\"password\":\"catpass\",\"phoneNumber\":\"+34600333444\",\"phoneNumberVerified\":true}}"));
 		App.SignUp("a@b.cc", "secret123");
 		me = KiiUser.CurrentUser.ID;
 	}
@@ -32,31 +27,14 @@ public class BetTests
 		App.Run("call LeftMenuViewController.GoToWeather\nset CityInputField.text Mad\ncall HomeViewController.SearchCity\ncall cityComponent(Clone).OnClick");
 	}
 
-	static JsonNode Kii()
-	{
-		return JsonNode.Parse(File.ReadAllText(Path.Combine(App.DataDir, "kii.json")));
-	}
-
-	static void Edit(Action<JsonNode> change)
-	{
-		JsonNode kii = Kii();
-		change(kii);
-		File.WriteAllText(Path.Combine(App.DataDir, "kii.json"), kii.ToJsonString());
-	}
-
-	static JsonNode Bucket(string name)
-	{
-		return Kii()["buckets"][name] ?? new JsonObject();
-	}
-
 	static JsonNode Only(string bucket)
 	{
-		return Bucket(bucket).AsObject().Single().Value;
+		return App.Records(bucket).Single();
 	}
 
 	static int BasePoints()
 	{
-		return (int)Kii()["users"][me]["base_points"];
+		return (int)App.Store()["users"][me]["base_points"];
 	}
 
 	static string Alert()
@@ -67,7 +45,7 @@ public class BetTests
 	/// A finished bet (its day over) of 10 tickets for 100 points.
 	static void SeedBet(string day, int min, int max, bool rain, string latLon = Madrid, int timeDiff = 0, string groupUri = null)
 	{
-		Edit(kii => {
+		App.EditStore(kii => {
 			JsonObject bets = (JsonObject)(kii["buckets"]["buckets/Bets"] ?? (kii["buckets"]["buckets/Bets"] = new JsonObject()));
 			string id = Guid.NewGuid().ToString();
 			JsonObject bet = new JsonObject { ["ticket_number"] = 10, ["points"] = 100, ["min_temperature"] = min, ["max_temperature"] = max,
@@ -85,7 +63,7 @@ public class BetTests
 	/// A group "Friends" of the player and Bob with its info record (points, tier, last played, jackpot...).
 	static string SeedGroup(string info)
 	{
-		Edit(kii => {
+		App.EditStore(kii => {
 			kii["groups"]["g1"] = JsonNode.Parse("{\"name\":\"Group:Friends\",\"owner\":\"" + me + "\",\"members\":[\"" + me + "\",\"bob-id\"]}");
 			kii["buckets"]["groups/g1/buckets/info"] = JsonNode.Parse("{\"i1\":{\"_id\":\"i1\",\"group_name\":\"Group:Friends\"" + info + "}}");
 		});
@@ -94,7 +72,7 @@ public class BetTests
 
 	static JsonNode GroupInfo()
 	{
-		return Bucket("groups/g1/buckets/info")["i1"];
+		return App.Store()["buckets"]["groups/g1/buckets/info"]["i1"];
 	}
 
 	/// The measured day at Madrid from the web stand-in, as the app reads it.
@@ -204,7 +182,7 @@ public class BetTests
 		ClickBet(Day(1));
 		Assert.Contains("There is no weather data for this day", Alert());
 		Assert.Equal(1200, BasePoints());
-		Assert.Equal("Expired", (string)Bucket("buckets/Bets").AsObject().Single(b => (string)b.Value["new_date"] == Day(1)).Value["status"]);
+		Assert.Equal("Expired", (string)App.Records("buckets/Bets").Single(b => (string)b["new_date"] == Day(1))["status"]);
 	}
 
 	[Fact]
@@ -230,7 +208,7 @@ public class BetTests
 	{
 		SignUp();
 		MakeGroup();
-		JsonNode group = Kii()["groups"].AsObject().Single().Value;
+		JsonNode group = App.Store()["groups"].AsObject().Single().Value;
 		Assert.Equal("Group:Friends " + me + ",bob-id", group["name"] + " " + string.Join(",", group["members"].AsArray()));
 		Assert.Equal("Group:Friends", (string)Only("buckets/groups")["group_name"]);
 		string list = App.Run("call LeftMenuViewController.GoToGames\ncall GamesViewController.SetGroupPanel\nshow GroupPanel");
@@ -245,7 +223,7 @@ public class BetTests
 		File.WriteAllText(book, "Bob,600 111 222\n");
 		Environment.SetEnvironmentVariable("GAME_CONTACTS", book);
 		App.Run("call LeftMenuViewController.GoToChats\nset ChatListsPanel.phoneCode 34\nset ChatListsPanel.phoneNumber 600000001\ncall ChatListsViewController.SetPhone");
-		string code = (string)Kii()["mail"].AsArray().Last()["text"];
+		string code = (string)App.Store()["mail"].AsArray().Last()["text"];
 		App.Run("set ChatListsPanel.phoneVerification " + code.Substring(5) + "\ncall ChatListsViewController.VerifyPhone\n"
 			+ "call LeftMenuViewController.GoToGames\ncall GamesViewController.SetGroupPanel\ncall GamesViewGroupController.CreateGroup");
 		Assert.Contains("There is no contact selected", Alert());
@@ -260,14 +238,14 @@ public class BetTests
 	{
 		SignUp();
 		MakeGroup();
-		string uri = "kiicloud://groups/" + Kii()["groups"].AsObject().Single().Key;
+		string uri = "kiicloud://groups/" + App.Store()["groups"].AsObject().Single().Key;
 		SeedBet(Day(1), 2, 15, false, Madrid, 0, uri);
 		App.Run("call LeftMenuViewController.GoToChats\ncall LeftMenuViewController.GoToGames\ncall GamesViewController.SetGroupPanel\ncall groupsPanel(Clone).OnClick");
 		Assert.Contains("groupUri: " + uri, App.Run("show GamesPanel"));
 		App.Run("call GamesGroupViewController.ShowAddNewContactPanel\ncall contactPanel(Clone).AddNewUserToGroup\ncall GamesGroupViewController.UpdateGroup");
-		Assert.Contains("cat-id", Kii()["groups"].AsObject().Single().Value["members"].ToJsonString());
+		Assert.Contains("cat-id", App.Store()["groups"].AsObject().Single().Value["members"].ToJsonString());
 		App.Run("call GamesGroupViewController.SalirGrupo");
-		Assert.Equal("[\"bob-id\",\"cat-id\"]", Kii()["groups"].AsObject().Single().Value["members"].ToJsonString());
+		Assert.Equal("[\"bob-id\",\"cat-id\"]", App.Store()["groups"].AsObject().Single().Value["members"].ToJsonString());
 	}
 
 	[Fact]
@@ -309,11 +287,11 @@ public class BetTests
 		SignUp();
 		SeedGroup(",\"last_played\":\"" + Day(-1) + "\",\"current_tier\":0,\"jackpot\":300,\"next_sunday\":\"" + Day(-3) + "\"");
 		// A player who has won before (CheckUserPoints reads the user's total_points without a fallback).
-		Edit(kii => kii["users"][me]["total_points"] = 40);
+		App.EditStore(kii => kii["users"][me]["total_points"] = 40);
 		KiiUser.CurrentUser.Refresh();
 		App.Run("call PlayViewController.SetGroup Friends kiicloud://groups/g1");
 		Assert.Equal("150 0 " + Day(-3), GroupInfo()["weekly_bonus"] + " " + GroupInfo()["jackpot"] + " " + GroupInfo()["prev_sunday"]);
-		Assert.Equal("1150 190", BasePoints() + " " + Kii()["users"][me]["total_points"]);
+		Assert.Equal("1150 190", BasePoints() + " " + App.Store()["users"][me]["total_points"]);
 		Assert.Equal(DayOfWeek.Sunday, DateTime.Parse((string)GroupInfo()["next_sunday"]).DayOfWeek);
 	}
 }

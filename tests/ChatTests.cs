@@ -12,26 +12,14 @@ public class ChatTests
 	const string Ann = "ann@b.cc", Bob = "bob@b.cc";
 	static readonly string Book = Path.Combine(Path.GetTempPath(), "chat-tests-contacts.csv");
 
-	static JsonObject Kii() { return JsonNode.Parse(File.ReadAllText(Path.Combine(App.DataDir, "kii.json"))).AsObject(); }
-
-	static string Id(string email) { return Kii()["users"].AsObject().First(u => (string)u.Value["emailAddress"] == email).Key; }
-
-	static JsonObject[] Records(string bucket)
-	{
-		JsonNode b = Kii()["buckets"][bucket];
-		return b == null ? new JsonObject[0] : b.AsObject().Select(p => p.Value.AsObject()).ToArray();
-	}
+	static string Id(string email) { return App.Store()["users"].AsObject().First(u => (string)u.Value["emailAddress"] == email).Key; }
 
 	static T Of<T>(string name) where T : Component { return GameObject.Find(name).GetComponent<T>(); }
 
-	static string Account(string email)
+	static void SignUp(string email)
 	{
-		return "set RegisterPanel.emailInput " + email + "\nset RegisterViewController.passwordInput secret123\ncall RegisterViewController.ValidateEmail\ncall RegisterViewController.ValidatePass\n";
-	}
-
-	static string SignUp(string email)
-	{
-		return App.Run(Account(email) + "call RegisterViewController.SignUp\ncall LeftMenuViewController.GoToChats\ncall AlertViewController.Hide");
+		App.SignUp(email, "secret123");
+		App.Run("call LeftMenuViewController.GoToChats\ncall AlertViewController.Hide");
 	}
 
 	static string SetPhone(string code, string number)
@@ -42,20 +30,21 @@ public class ChatTests
 	/// The code the last phone SMS carried, as the player reads it.
 	static string Verify(string code = null)
 	{
-		code = code ?? ((string)Kii()["mail"].AsArray().Last()["text"]).Substring(5);
+		code = code ?? ((string)App.Store()["mail"].AsArray().Last()["text"]).Substring(5);
 		return App.Run("set ChatListsViewController.phoneVerification " + code + "\ncall ChatListsViewController.VerifyPhone\nwait 2\nshow AlertView");
 	}
 
 	/// Another player on the device: the last one's login and the device caches are gone, this one logs in.
-	static void LogIn(string email, Action<string> prepare = null)
+	static void LogIn(string email, Action prepare = null)
 	{
 		App.Start(d => {
 			foreach (string f in new[] { "user.dat", "chats", "contacts" })
 				File.Delete(Path.Combine(d, f));
 			if (prepare != null)
-				prepare(d);
+				prepare();
 		}, true);
-		App.Run(Account(email) + "call RegisterViewController.Login\ncall LeftMenuViewController.GoToChats\nwait 2");
+		App.LogIn(email, "secret123");
+		App.Run("call LeftMenuViewController.GoToChats\nwait 2");
 	}
 
 	/// Ann and Bob signed up with verified phones; Bob is logged in, his chat list open.
@@ -79,21 +68,15 @@ public class ChatTests
 	}
 
 	/// A group chat "Group:Friends" owned by Bob, with its rows in the members' chat lists and its info record.
-	static void Group(string dir, params string[] members)
+	static void Group(params string[] members)
 	{
-		JsonObject kii = JsonNode.Parse(File.ReadAllText(Path.Combine(dir, "kii.json"))).AsObject();
-		string bob = kii["users"].AsObject().First(u => (string)u.Value["emailAddress"] == Bob).Key;
-		kii["groups"]["g1"] = new JsonObject { ["name"] = "Group:Friends", ["owner"] = bob, ["members"] = new JsonArray(members.Select(m => (JsonNode)kii["users"].AsObject().First(u => (string)u.Value["emailAddress"] == m).Key).ToArray()), ["_created"] = 1 };
-		foreach (JsonNode id in kii["groups"]["g1"]["members"].AsArray())
-			kii["buckets"]["buckets/groups_" + id] = new JsonObject { ["r"] = new JsonObject { ["_id"] = "r", ["group_id"] = "g1", ["group_name"] = "Group:Friends", ["_created"] = 1, ["_modified"] = 1 } };
-		kii["buckets"]["groups/g1/buckets/info"] = new JsonObject { ["i"] = new JsonObject { ["_id"] = "i", ["group_name"] = "Group:Friends", ["_created"] = 1 } };
-		File.WriteAllText(Path.Combine(dir, "kii.json"), kii.ToJsonString());
-	}
-
-	static void MakePicture(int width, int height)
-	{
-		using (FileStream f = File.Create(Path.Combine(App.DataDir, "..", "chat-tests.png")))
-			new StbImageWriteSharp.ImageWriter().WritePng(new byte[width * height * 3], width, height, StbImageWriteSharp.ColorComponents.RedGreenBlue, f);
+		App.EditStore(kii => {
+			string bob = kii["users"].AsObject().First(u => (string)u.Value["emailAddress"] == Bob).Key;
+			kii["groups"]["g1"] = new JsonObject { ["name"] = "Group:Friends", ["owner"] = bob, ["members"] = new JsonArray(members.Select(m => (JsonNode)kii["users"].AsObject().First(u => (string)u.Value["emailAddress"] == m).Key).ToArray()), ["_created"] = 1 };
+			foreach (JsonNode id in kii["groups"]["g1"]["members"].AsArray())
+				kii["buckets"]["buckets/groups_" + id] = new JsonObject { ["r"] = new JsonObject { ["_id"] = "r", ["group_id"] = "g1", ["group_name"] = "Group:Friends", ["_created"] = 1, ["_modified"] = 1 } };
+			kii["buckets"]["groups/g1/buckets/info"] = new JsonObject { ["i"] = new JsonObject { ["_id"] = "i", ["group_name"] = "Group:Friends", ["_created"] = 1 } };
+		});
 	}
 
 	[Fact]
@@ -105,13 +88,13 @@ public class ChatTests
 		SetPhone("34", "600111222");
 		Assert.Contains("KII SMS to +34600111222", App.Output.ToString());
 		Assert.True(GameObject.Find("verificatePhonePanel").activeSelf);
-		JsonNode user = Kii()["users"][Id(Ann)];
+		JsonNode user = App.Store()["users"][Id(Ann)];
 		Assert.Equal("+34600111222", (string)user["phoneNumber"]);
 		Assert.Equal("+34", (string)user["phone_code"]);
 		Assert.Contains("The verification code is not valid", Verify("0000"));
 		App.Run("call AlertViewController.Hide");
 		Verify();
-		Assert.True((bool)Kii()["users"][Id(Ann)]["phoneNumberVerified"]);
+		Assert.True((bool)App.Store()["users"][Id(Ann)]["phoneNumberVerified"]);
 		Assert.False(GameObject.Find("ChatListsPanel").transform.Find("verificatePhonePanel").gameObject.activeSelf);
 		Assert.True(File.Exists(Path.Combine(App.DataDir, "chats")));
 	}
@@ -124,7 +107,7 @@ public class ChatTests
 		App.Start();
 		SignUp(Ann);
 		Assert.Contains(alert, SetPhone(code, number));
-		Assert.Null(Kii()["users"][Id(Ann)]["phoneNumber"]);
+		Assert.Null(App.Store()["users"][Id(Ann)]["phoneNumber"]);
 	}
 
 	[Fact]
@@ -140,15 +123,15 @@ public class ChatTests
 		Assert.False(GameObject.Find("ChatPanel").transform.Find("topMenu").gameObject.activeSelf);
 		string[] ids = { Id(Ann), Id(Bob) };
 		Array.Sort(ids, string.CompareOrdinal);
-		Assert.Equal(ids[0] + ids[1], (string)Records("buckets/Chats").Single()["chat_name"]);
+		Assert.Equal(ids[0] + ids[1], (string)App.Records("buckets/Chats").Single()["chat_name"]);
 		Send("Hello Ann");
 		LogIn(Ann);
 		list = App.Run("call ChatListsViewController.LoadContactView\nshow ChatListsPanel");
 		Assert.Contains("contactName: Bob", list);
 		App.Run("call ContactListDataController.GoToChat");
 		Assert.Contains("chatMessage: Hello Ann", App.Run("show ChatPanel"));
-		Assert.Single(Kii()["groups"].AsObject());
-		Assert.Single(Records("buckets/Chats"));
+		Assert.Single(App.Store()["groups"].AsObject());
+		Assert.Single(App.Records("buckets/Chats"));
 	}
 
 	[Fact]
@@ -163,7 +146,7 @@ public class ChatTests
 		Assert.True(Of<FriendChatPanelViewController>("friendChatPanel(Clone)").pendingCircle.activeSelf);
 		string chat = App.Run("call friendChatPanel(Clone).OnClick\nshow ChatPanel");
 		Assert.Matches("chatMessage: Hello Ann[\\s\\S]*chatMessage: Second from Bob", chat);
-		string gid = Records("buckets/groups_" + Id(Ann)).Single()["group_id"].ToString();
+		string gid = App.Records("buckets/groups_" + Id(Ann)).Single()["group_id"].ToString();
 		Send("Hi Bob");
 		chat = Send("Second from Ann");
 		Assert.Contains("KII PUSH to topic groups/" + gid + "/topics/notifications", App.Output.ToString());
@@ -171,7 +154,7 @@ public class ChatTests
 		Assert.Contains("Destroying chats", App.Output.ToString().Substring(App.Output.ToString().LastIndexOf("KII PUSH")));
 		App.Run("call LeftMenuViewController.GoToChats");
 		Assert.False(Of<FriendChatPanelViewController>("friendChatPanel(Clone)").pendingCircle.activeSelf);
-		Assert.False((bool)Records("buckets/groups_" + Id(Ann)).Single()["unread"]);
+		Assert.False((bool)App.Records("buckets/groups_" + Id(Ann)).Single()["unread"]);
 		LogIn(Bob);
 		Assert.Contains("shortMessage: Second from Ann", App.Run("show ChatListsPanel"));
 		Assert.True(Of<FriendChatPanelViewController>("friendChatPanel(Clone)").pendingCircle.activeSelf);
@@ -198,13 +181,12 @@ public class ChatTests
 	public void PictureIsSentAndShownFullSize()
 	{
 		TwoPlayers();
-		MakePicture(40, 20);
 		App.Run("call ChatListsViewController.LoadContactView\ncall ContactListDataController.GoToChat");
 		Send("Look");
 		App.Run("call LeftMenuViewController.GoToChats\ncall friendChatPanel(Clone).OnClick");
-		string chat = App.Run("pick " + Path.Combine(App.DataDir, "..", "chat-tests.png") + "\ncall ChatViewController.OnPickImagePress\nwait 1\nshow ChatPanel");
+		string chat = App.Run("pick " + App.Png(40, 20) + "\ncall ChatViewController.OnPickImagePress\nwait 1\nshow ChatPanel");
 		Assert.Contains("image: picture 40x20", chat);
-		JsonObject sent = Records("groups/" + Records("buckets/Chats").Single()["chat_uri"].ToString().Split('/')[^1] + "/buckets/chat").Single(o => o["image"] != null);
+		JsonObject sent = App.Records("groups/" + App.Records("buckets/Chats").Single()["chat_uri"].ToString().Split('/')[^1] + "/buckets/chat").Single(o => o["image"] != null);
 		Assert.Equal("image/jpg", (string)sent["_bodyType"]);
 		Assert.NotNull(sent["url"]);
 		Assert.Contains("imageToShow: picture 40x20", App.Run("call image\nshow imagePanel"));
@@ -214,7 +196,7 @@ public class ChatTests
 	public void GroupChatShowsItsMenuAndPlaysThisGroup()
 	{
 		TwoPlayers();
-		LogIn(Bob, d => Group(d, Bob, Ann));
+		LogIn(Bob, () => Group(Bob, Ann));
 		Assert.Contains("contactName: Friends", App.Run("show ChatListsPanel"));
 		App.Run("call friendChatPanel(Clone).OnClick");
 		Assert.True(GameObject.Find("ChatPanel").transform.Find("topMenu").gameObject.activeSelf);
@@ -229,21 +211,20 @@ public class ChatTests
 	public void GroupMembersAreListedAContactAddedThePictureSetAndTheGroupLeft()
 	{
 		TwoPlayers();
-		MakePicture(30, 30);
-		LogIn(Bob, d => Group(d, Bob));
+		LogIn(Bob, () => Group(Bob));
 		App.Run("call friendChatPanel(Clone).OnClick\ncall ChatViewController.SetMembersView");
 		Assert.Contains("contactName: Bob", App.Run("show MembersPanel"));
 		Assert.True(Of<ChatMemberViewController>("MembersPanel").addButton.activeSelf);
 		Assert.Contains("contactName: Ann", App.Run("call ChatMemberViewController.ShowAddNewContactPanel\nshow MembersPanel"));
 		string members = App.Run("call contactPanel(Clone).AddNewUserToGroupFromChat\nshow MembersPanel");
-		Assert.Contains(Id(Ann), Kii()["groups"]["g1"]["members"].ToJsonString());
-		Assert.Equal("g1", (string)Records("buckets/groups_" + Id(Ann)).Last()["group_id"]);
+		Assert.Contains(Id(Ann), App.Store()["groups"]["g1"]["members"].ToJsonString());
+		Assert.Equal("g1", (string)App.Records("buckets/groups_" + Id(Ann)).Last()["group_id"]);
 		Assert.Contains("contactName: Ann\n        phone: Last played", members);
-		App.Run("pick " + Path.Combine(App.DataDir, "..", "chat-tests.png") + "\ncall ChatMemberViewController.UploadImage\nwait 1");
-		Assert.Equal("image/jpg", (string)Records("groups/g1/buckets/info").Single()["_bodyType"]);
+		App.Run("pick " + App.Png(30, 30) + "\ncall ChatMemberViewController.UploadImage\nwait 1");
+		Assert.Equal("image/jpg", (string)App.Records("groups/g1/buckets/info").Single()["_bodyType"]);
 		App.Run("call ChatMemberViewController.SalirGrupo\nwait 1");
-		Assert.DoesNotContain(Id(Bob), Kii()["groups"]["g1"]["members"].ToJsonString());
-		Assert.Empty(Records("buckets/groups_" + Id(Bob)));
+		Assert.DoesNotContain(Id(Bob), App.Store()["groups"]["g1"]["members"].ToJsonString());
+		Assert.Empty(App.Records("buckets/groups_" + Id(Bob)));
 		Assert.Equal("CHAT_LISTS_VIEW", Of<NavigationController>("AppController").currentView.GetComponent<GenericViewController>().viewName);
 	}
 
@@ -254,7 +235,7 @@ public class ChatTests
 		App.Run("call ChatListsViewController.LoadContactView\ncall ContactListDataController.GoToChat");
 		Send("Hello Ann");
 		App.Run("call LeftMenuViewController.GoToChats\ncall ChatListsViewController.ListChats\nwait 3");
-		string created = Records("groups/" + Records("buckets/Chats").Single()["chat_uri"].ToString().Split('/')[^1] + "/buckets/chat").Single()["_created"].ToString();
+		string created = App.Records("groups/" + App.Records("buckets/Chats").Single()["chat_uri"].ToString().Split('/')[^1] + "/buckets/chat").Single()["_created"].ToString();
 		App.Start(null, true);
 		App.Run("call LeftMenuViewController.GoToChats");
 		FriendChatPanelViewController row = Of<FriendChatPanelViewController>(created);

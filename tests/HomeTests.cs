@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Text.Json.Nodes;
 using UnityEngine;
@@ -110,7 +109,7 @@ public class HomeTests
 		App.Run("set AccuWeatherAPIController.cityCode x\ncall AccuWeatherAPIController.GetCityCode");
 		Assert.Contains("City found", App.Output.ToString());
 		Assert.Equal("1002", Ac.acuWeatherController.cityCode);
-		JsonObject codes = JsonNode.Parse(File.ReadAllText(Path.Combine(App.DataDir, "kii.json")))["buckets"]["buckets/AccuCityCode"].AsObject();
+		JsonObject codes = App.Store()["buckets"]["buckets/AccuCityCode"].AsObject();
 		Assert.Equal("41.38 2.17 1002", string.Join(" ", codes.Select(r => r.Value["lat"] + " " + r.Value["lon"] + " " + r.Value["cityCode"])));
 	}
 

@@ -9,48 +9,34 @@ using Xunit;
 /// News (J26, J27): the back office writes news items, readers read them by place, language and tab.
 public class NewsTests
 {
-	const string Admin = "call NavigationController.GoTo BACKOFFICE_LOGIN\nset BackOfficeLoginViewController.emailInput admin@news.cc\n"
-		+ "set BackOfficeLoginViewController.passwordInput secret1\ncall BackOfficeLoginViewController.Login\n";
-	const string Reader = "set RegisterViewController.emailInput reader@news.cc\nset RegisterViewController.passwordInput secret1\n"
-		+ "call RegisterViewController.ValidateEmail\ncall RegisterViewController.ValidatePass\ncall RegisterViewController.Login\n";
 	static readonly string Today = DateTime.Now.ToString("yyyy/MM/dd");
-	static string StorePath { get { return Path.Combine(App.DataDir, "kii.json"); } }
+
+	static void Admin(string commands) { App.BackOfficeLogin("admin@news.cc", "secret1"); App.Run(commands); }
+
+	static void Reader(string commands) { App.LogIn("reader@news.cc", "secret1"); App.Run(commands); }
 
 	/// The seed store with an admin and a reader (and their Usrs records), plus the given News records.
 	static void Start(params JsonObject[] news)
 	{
-		Open(JsonNode.Parse(File.ReadAllText(Path.Combine(App.Root, "stubs", "Kii", "seed.json"))).AsObject(), news);
-	}
-
-	static void Open(JsonObject store, params JsonObject[] news)
-	{
-		store["users"] ??= JsonNode.Parse("{\"adm\":{\"userID\":\"adm\",\"emailAddress\":\"admin@news.cc\",\"password\":\"secret1\",\"token\":\"t1\"},"
-			+ "\"rdr\":{\"userID\":\"rdr\",\"emailAddress\":\"reader@news.cc\",\"password\":\"secret1\",\"token\":\"t2\"}}");
-		JsonObject buckets = store["buckets"].AsObject();
-		buckets["buckets/Usrs"] ??= JsonNode.Parse("{\"u1\":{\"_id\":\"u1\",\"admin\":true,\"email\":\"admin@news.cc\"},\"u2\":{\"_id\":\"u2\",\"admin\":false,\"email\":\"reader@news.cc\"}}");
-		buckets["buckets/News"] ??= new JsonObject();
-		foreach (JsonObject n in news)
-			buckets["buckets/News"][(string)n["title"]] = n;
-		string bodies = Path.Combine(App.DataDir, "kii_bodies"), kept = App.DataDir + "-bodies";
-		if (Directory.Exists(kept))
-			Directory.Delete(kept, true);
-		if (Directory.Exists(bodies))
-			Directory.Move(bodies, kept);
-		NotificationService.scheduled.Clear();
-		App.Start(dir => {
-			File.WriteAllText(StorePath, store.ToJsonString());
-			if (Directory.Exists(kept))
-				Directory.Move(kept, Path.Combine(dir, "kii_bodies"));
+		App.StartWith(store => {
+			store["users"] = JsonNode.Parse("{\"adm\":{\"userID\":\"adm\",\"emailAddress\":\"admin@news.cc\",\"password\":\"secret1\",\"token\":\"t1\"},"
+				+ "\"rdr\":{\"userID\":\"rdr\",\"emailAddress\":\"reader@news.cc\",\"password\":\"secret1\",\"token\":\"t2\"}}");
+			JsonObject buckets = store["buckets"].AsObject();
+			buckets["buckets/Usrs"] = JsonNode.Parse("{\"u1\":{\"_id\":\"u1\",\"admin\":true,\"email\":\"admin@news.cc\"},\"u2\":{\"_id\":\"u2\",\"admin\":false,\"email\":\"reader@news.cc\"}}");
+			buckets["buckets/News"] = new JsonObject();
+			foreach (JsonObject n in news)
+				buckets["buckets/News"][(string)n["title"]] = n;
 		});
 	}
 
-	/// The same store opened on another device (a fresh start).
-	static void Reopen(Action<JsonObject> edit = null)
+	/// The same store opened on another device (a fresh start): of the data folder, only the Kii store and its bodies stay.
+	static void Reopen()
 	{
-		JsonObject store = Store();
-		if (edit != null)
-			edit(store);
-		Open(store);
+		App.Start(dir => {
+			foreach (string f in Directory.GetFiles(dir))
+				if (Path.GetFileName(f) != "kii.json")
+					File.Delete(f);
+		}, keep: true);
 	}
 
 	static JsonObject News(string title, string date = null, string city = "", bool expert = false, string language = "English", string country = "", string area = "")
@@ -59,11 +45,9 @@ public class NewsTests
 			["city"] = city, ["country"] = country, ["administrativeArea"] = area, ["expert"] = expert };
 	}
 
-	static JsonObject Store() { return JsonNode.Parse(File.ReadAllText(StorePath)).AsObject(); }
-
 	static JsonObject Item(string title)
 	{
-		return Store()["buckets"]["buckets/News"].AsObject().Select(p => p.Value.AsObject()).Single(o => (string)o["title"] == title);
+		return App.Store()["buckets"]["buckets/News"].AsObject().Select(p => p.Value.AsObject()).Single(o => (string)o["title"] == title);
 	}
 
 	/// The news list as shown: the titles of its rows, in order.
@@ -72,24 +56,16 @@ public class NewsTests
 		return Regex.Matches(App.Run("show newsPanelParent"), "newsTitleText: (.*)").Select(m => m.Groups[1].Value).ToArray();
 	}
 
-	static string Picture(int width, int height)
-	{
-		string path = Path.Combine(Path.GetTempPath(), "news-" + width + "x" + height + ".png");
-		using (FileStream f = File.Create(path))
-			new StbImageWriteSharp.ImageWriter().WritePng(new byte[width * height * 3], width, height, StbImageWriteSharp.ColorComponents.RedGreenBlue, f);
-		return path;
-	}
-
 	static int Reminders(string title) { return NotificationService.scheduled.Count(n => n.AndroidProperties.ContentTitle == title); }
 
 	[Fact]
 	public void AdminCreatesListsAndEditsNewsWithImagesThatAReaderThenReads()
 	{
 		Start();
-		App.Run(Admin + "call NavigationController.GoTo NEWS_VIEW\nset NewsViewController.title Storm week\nset NewsViewController.description Rain\n"
-			+ "pick " + Picture(16, 12) + "\ncall NewsViewController.SelectImage\ncall NewsViewController.CreateNew\nwait 3\n"
+		Admin("call NavigationController.GoTo NEWS_VIEW\nset NewsViewController.title Storm week\nset NewsViewController.description Rain\n"
+			+ "pick " + App.Png(16, 12) + "\ncall NewsViewController.SelectImage\ncall NewsViewController.CreateNew\nwait 3\n"
 			+ "set NewsViewController.title Paris sun\nset Region Par\ncall NewsViewController.SearchForCities\ncall cityComponent(Clone).OnSelectCity\n"
-			+ "pick " + Picture(16, 12) + "\ncall NewsViewController.SelectImage\ncall NewsViewController.CreateNew\nwait 3\ncall NewsViewController.LoadNews");
+			+ "pick " + App.Png(16, 12) + "\ncall NewsViewController.SelectImage\ncall NewsViewController.CreateNew\nwait 3\ncall NewsViewController.LoadNews");
 		string[] rows = Titles();
 		Assert.Equal(new[] { "Paris sun", "Storm week" }, rows.OrderBy(t => t));
 		Assert.Equal(2, Regex.Matches(App.Run("show newsPanelParent"), "picture 16x12").Count);
@@ -97,12 +73,12 @@ public class NewsTests
 		Assert.Equal("", (string)Item("Storm week")["city"]);
 
 		App.Run("call NewsViewController.OnItemClicked newsPanel(Clone)[" + Array.IndexOf(rows, "Paris sun") + "]\nset NewsViewController.description Sun all week\n"
-			+ "pick " + Picture(20, 10) + "\ncall NewsViewController.SelectImage\ncall NewsViewController.UpdateNews\nwait 3");
+			+ "pick " + App.Png(20, 10) + "\ncall NewsViewController.SelectImage\ncall NewsViewController.UpdateNews\nwait 3");
 		Assert.Equal("Sun all week", (string)Item("Paris sun")["description"]);
 		Assert.Equal("Paris", (string)Item("Paris sun")["city"]);
 
 		Reopen();
-		App.Run(Reader + "set CountryController.geoCity Paris\ncall LeftMenuViewController.GoToNews");
+		Reader("set CountryController.geoCity Paris\ncall LeftMenuViewController.GoToNews");
 		string screen = App.Run("show newsPanelParent");
 		Assert.Contains("Sun all week", screen);
 		Assert.Contains("picture 20x10", screen);
@@ -115,14 +91,14 @@ public class NewsTests
 		JsonObject linked = News("Storm week");
 		linked["redir_url"] = "example.com/storm";
 		Start(linked, News("Heat wave", DateTime.Now.AddDays(3).ToString("yyyy/MM/dd")));
-		App.Run(Reader + "call LeftMenuViewController.GoToNews");
+		Reader("call LeftMenuViewController.GoToNews");
 		Assert.Equal(new[] { "Storm week" }, Titles());
 		Assert.Equal(1, Reminders("Heat wave"));
 
 		App.Run("call newsPanel(Clone)[0].OnClick");
 		Assert.Contains("OpenURL: http://example.com/storm", App.Output.ToString());
 		Assert.Equal(1, (int)Item("Storm week")["clicks"]);
-		Assert.Contains("newsNotifications", Store()["subscriptions"]["rdr"].ToJsonString());
+		Assert.Contains("newsNotifications", App.Store()["subscriptions"]["rdr"].ToJsonString());
 	}
 
 	[Theory]
@@ -133,7 +109,7 @@ public class NewsTests
 	{
 		Start(News("All places"), News("In Paris", city: "Paris"), News("In France", country: "FR"), News("In Ile-de-France", area: "FR-IDF"),
 			News("Para todos", language: "Spanish"));
-		App.Run(Reader + (spanish ? "call ApplicationController.SetLanguageSpanish\n" : "") + "set CountryController.geoCity " + city
+		Reader((spanish ? "call ApplicationController.SetLanguageSpanish\n" : "") + "set CountryController.geoCity " + city
 			+ "\nset CountryController.geoCountry " + country + "\nset CountryController.geoAdArea " + area + "\ncall LeftMenuViewController.GoToNews");
 		Assert.Equal(expected.Split(',').OrderBy(t => t), Titles().OrderBy(t => t));
 	}
@@ -142,7 +118,7 @@ public class NewsTests
 	public void TheExpertTabShowsOnlyExpertNewsAndTheGeneralTabTheRest()
 	{
 		Start(News("General"), News("For experts", expert: true));
-		App.Run(Reader + "call LeftMenuViewController.GoToNews");
+		Reader("call LeftMenuViewController.GoToNews");
 		Assert.Equal(new[] { "General" }, Titles());
 		App.Run("call NewsViewController.LoadExpert");
 		Assert.Equal(new[] { "For experts" }, Titles());
@@ -153,7 +129,7 @@ public class NewsTests
 	{
 		string soon = DateTime.Now.AddDays(2).ToString("yyyy/MM/dd");
 		Start(News("Eclipse", soon), News("Eclipse party", soon), News("Heat wave", DateTime.Now.AddDays(5).ToString("yyyy/MM/dd")));
-		App.Run(Reader + "call LeftMenuViewController.GoToNews\ncall LeftMenuViewController.GoToWeather\ncall LeftMenuViewController.GoToNews");
+		Reader("call LeftMenuViewController.GoToNews\ncall LeftMenuViewController.GoToWeather\ncall LeftMenuViewController.GoToNews");
 		Assert.Equal(1, Reminders("Eclipse") + Reminders("Eclipse party"));
 		Assert.Equal(1, Reminders("Heat wave"));
 		Assert.Empty(Titles());
@@ -163,7 +139,7 @@ public class NewsTests
 	public void NewsCreatedOrEditedWithoutANewImageKeepTheImageTheyHave()
 	{
 		Start();
-		App.Run(Admin + "call NavigationController.GoTo NEWS_VIEW\nset NewsViewController.title Storm week\npick " + Picture(16, 12)
+		Admin("call NavigationController.GoTo NEWS_VIEW\nset NewsViewController.title Storm week\npick " + App.Png(16, 12)
 			+ "\ncall NewsViewController.SelectImage\ncall NewsViewController.CreateNew\nwait 3\n"
 			+ "set NewsViewController.title Calm day\ncall NewsViewController.CreateNew\nwait 3\ncall NewsViewController.LoadNews");
 		string url = (string)Item("Storm week")["url"];
@@ -179,7 +155,7 @@ public class NewsTests
 	public void TheOldAddNewsScreenWritesNewsThatReachReadersAndTheStepScreensFollowEachOther()
 	{
 		Start();
-		App.Run(Admin + "call NavigationController.GoTo NEWS_MAIN_PANEL\ncall NavigationController.GoTo NEWSSTEP1_VIEW\ncall NewsStep1ViewController.GoToNewsStep2");
+		Admin("call NavigationController.GoTo NEWS_MAIN_PANEL\ncall NavigationController.GoTo NEWSSTEP1_VIEW\ncall NewsStep1ViewController.GoToNewsStep2");
 		Assert.Contains("NewsStep2Panel (shown)", App.Run("show NewsStep2Panel"));
 		Assert.Contains("NewsStep1Panel (hidden)", App.Run("show NewsStep1Panel"));
 
@@ -188,7 +164,7 @@ public class NewsTests
 		Assert.Equal(Today, (string)Item("Old screen news")["date"]);
 
 		Reopen();
-		App.Run(Reader + "set CountryController.geoCity Paris\ncall LeftMenuViewController.GoToNews");
+		Reader("set CountryController.geoCity Paris\ncall LeftMenuViewController.GoToNews");
 		Assert.Equal(new[] { "Old screen news", "Old screen Paris" }, Titles().OrderBy(t => t));
 	}
 }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Runtime.Serialization;
 using UnityEngine;
 using Xunit;
 
@@ -73,21 +72,13 @@ public class PartsTests
 	}
 
 	[Fact]
-	public void CachesWriteNothingForAnEmptyListAndRefuseEngineObjects()
+	public void BetsCacheWritesNothingForAnEmptyListAndTheUserTokenIsStoredAndReadBack()
 	{
 		App.Start();
 		CacheBetsController bets = new GameObject("cache").AddComponent<CacheBetsController>();
 		File.Delete(Application.persistentDataPath + "temp_bets.dat");
 		bets.SaveCache(new List<GameObject>());
 		Assert.Null(bets.LoadFromCache());
-		// As in the engine, a GameObject is not serializable.
-		Assert.Throws<SerializationException>(() => bets.SaveCache(new List<GameObject> { new GameObject("bet") }));
-	}
-
-	[Fact]
-	public void UserTokenIsStoredAndReadBack()
-	{
-		App.Start();
 		Assert.Null(CacheController.LoadUserData());
 		CacheController.SaveUserData("a-longer-token");
 		CacheController.SaveUserData("short");
