@@ -295,7 +295,11 @@ public static class MainScene
 				pack2 [s] = slots [s] [2];
 			}
 			SetField (avatar, g + "AvatarBody", body);
-			SetField (avatar, g + "Materials", Obj (g + "Materials", body));
+			// The mesh's material slots SetSkinColor paints: skin is 0 and 1 on the female, 0 and 2 on the male.
+			SkinnedMeshRenderer skin = Add<SkinnedMeshRenderer> (g + "Materials", body);
+			skin.materials = new Material[male ? 3 : 2];
+			for (int i = 0; i < skin.materials.Length; i++) skin.materials [i] = new Material ((Shader)null);
+			SetField (avatar, g + "Materials", skin.gameObject);
 			SetField (avatar, g + "Hair", hair);
 			SetField (avatar, g + "Jacket", slots [0]);
 			SetField (avatar, g + "Shirt", slots [1]);

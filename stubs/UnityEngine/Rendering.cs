@@ -22,12 +22,8 @@ namespace UnityEngine
 	public class Renderer : Component
 	{
 		public Material sharedMaterial = new Material ((Shader)null);
-		Material[] mats;
 		public Material material { get { return sharedMaterial; } set { sharedMaterial = value; } }
-		public Material[] materials {
-			get { return mats ?? (mats = new Material[] { sharedMaterial, new Material ((Shader)null), new Material ((Shader)null) }); }
-			set { mats = value; }
-		}
+		public Material[] materials = new Material[0];
 	}
 
 	public class MeshRenderer : Renderer { }
