@@ -15,7 +15,7 @@ public class AndroidPermissionsManager
 			foreach (string p in permissionNames) {
 				granted.Add (p);
 				Debug.Log ("Permission granted: " + p);
-				callback.OnPermissionGranted (p);
+				if (callback.onGranted != null) callback.onGranted (p);
 			}
 		});
 	}
@@ -23,15 +23,13 @@ public class AndroidPermissionsManager
 
 public class AndroidPermissionCallback
 {
-	readonly Action<string> onGranted;
+	internal readonly Action<string> onGranted;
 
 	public AndroidPermissionCallback (Action<string> onGrantedCallback, Action<string> onDeniedCallback, Action<string> onDeniedAndDontAskAgainCallback)
 	{
 		// The device stand-in never denies, so only the granted callback is kept.
 		onGranted = onGrantedCallback;
 	}
-
-	public virtual void OnPermissionGranted (string permissionName) { if (onGranted != null) onGranted (permissionName); }
 }
 
 // Named by RegisterViewController's permissionQueue; nothing in it is used.

@@ -8,14 +8,8 @@ namespace I2.Loc
 	public static class LocalizationManager
 	{
 		static Dictionary<string, string> terms;
-		static string language = "English", code = "en-US";
 
-		public static string CurrentLanguage {
-			get { return language; }
-			set { language = value; code = value == "Spanish" ? "es" : value == "Chinese" ? "zh" : "en"; }
-		}
-
-		public static string CurrentLanguageCode { get { return code; } }
+		public static string CurrentLanguageCode { get { return "en-US"; } }
 
 		// Like I2, an unknown term gives null.
 		public static string GetTranslation (string Term)

@@ -7,14 +7,9 @@ namespace I2.Loc
 {
 	public class Localize : MonoBehaviour
 	{
-		string mTerm;
-
-		public string Term { get { return mTerm; } set { SetTerm (value); } }
-
 		// GetComponents, not GetComponent: the engine stand-in's GetComponent adds what is missing.
 		public void SetTerm (string primary)
 		{
-			mTerm = primary;
 			string text = LocalizationManager.GetTranslation (primary);
 			Text[] texts = GetComponents<Text> ();
 			TextMeshProUGUI[] tmps = GetComponents<TextMeshProUGUI> ();

@@ -34,7 +34,7 @@ namespace KiiCorp.Cloud.Storage
 {
 	public abstract class ReceivedMessage
 	{
-		public enum MessageType { PUSH_TO_APP, PUSH_TO_USER, DIRECT_PUSH, KII_NOTIFICATION, KII_MESSAGE }
+		public enum MessageType { PUSH_TO_USER, KII_NOTIFICATION, KII_MESSAGE }
 
 		public abstract MessageType PushMessageType { get; }
 	}

@@ -7,7 +7,7 @@ using System.Text.Json.Nodes;
 
 namespace KiiCorp.Cloud.Storage
 {
-	public enum FieldType { STRING, INTEGER, DECIMAL, BOOLEAN }
+	public enum FieldType { STRING }
 
 	public class KiiQuery
 	{
@@ -61,18 +61,7 @@ namespace KiiCorp.Cloud.Storage
 
 		public static KiiClause HasField(string key, FieldType type)
 		{
-			return new KiiClause(o =>
-			{
-				if (!(o[key] is JsonValue)) return false;
-				JsonValueKind k = o[key].GetValueKind();
-				switch (type)
-				{
-					case FieldType.STRING: return k == JsonValueKind.String;
-					case FieldType.BOOLEAN: return k == JsonValueKind.True || k == JsonValueKind.False;
-					case FieldType.INTEGER: return k == JsonValueKind.Number && KiiStore.Dbl(o[key]) % 1 == 0;
-					default: return k == JsonValueKind.Number;
-				}
-			});
+			return new KiiClause(o => o[key] is JsonValue && o[key].GetValueKind() == JsonValueKind.String);
 		}
 
 		public static KiiClause And(params KiiClause[] clauses) { return new KiiClause(o => clauses.All(c => c.test(o))); }

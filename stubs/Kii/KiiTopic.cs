@@ -111,7 +111,7 @@ namespace KiiCorp.Cloud.Storage
 
 	public class KiiPushInstallation
 	{
-		public enum DeviceType { ANDROID, IOS }
+		public enum DeviceType { IOS }
 
 		string user;
 		bool development;
@@ -131,7 +131,7 @@ namespace KiiCorp.Cloud.Storage
 
 	public enum TopicAction { SUBSCRIBE_TO_TOPIC, SEND_MESSAGE_TO_TOPIC }
 
-	public enum ACLOperation { GRANT, REVOKE }
+	public enum ACLOperation { GRANT }
 
 	public class KiiAnyAuthenticatedUser : KiiSubject
 	{
@@ -154,8 +154,8 @@ namespace KiiCorp.Cloud.Storage
 			{
 				string who = subject is KiiUser ? ((KiiUser)subject).ID : "ANY_AUTHENTICATED_USER";
 				JsonArray acl = KiiStore.Root["acl"].AsArray();
-				foreach (JsonNode n in acl.Where(n => KiiStore.Str(n["target"]) == target && KiiStore.Str(n["action"]) == action.ToString() && KiiStore.Str(n["subject"]) == who).ToList()) acl.Remove(n);
-				if (operation == ACLOperation.GRANT) acl.Add(new JsonObject { ["target"] = target, ["action"] = action.ToString(), ["subject"] = who });
+				if (!acl.Any(n => KiiStore.Str(n["target"]) == target && KiiStore.Str(n["action"]) == action.ToString() && KiiStore.Str(n["subject"]) == who))
+					acl.Add(new JsonObject { ["target"] = target, ["action"] = action.ToString(), ["subject"] = who });
 				KiiStore.Save();
 				return this;
 			}, (r, e) => callback(this, e));

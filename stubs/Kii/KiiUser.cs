@@ -11,7 +11,7 @@ namespace KiiCorp.Cloud.Storage
 
 	public class KiiUser : KiiBaseObject, KiiSubject
 	{
-		public enum NotificationMethod { EMAIL, SMS, SMS_PIN }
+		public enum NotificationMethod { EMAIL }
 
 		static readonly string[] Secret = { "password", "token", "phoneCode", "resetPin" };
 		static KiiUser current;
@@ -173,10 +173,7 @@ namespace KiiCorp.Cloud.Storage
 				JsonObject rec = Record(id);
 				string pin = new Random().Next(100000, 1000000).ToString();
 				rec["resetPin"] = pin;
-				if (method == NotificationMethod.EMAIL)
-					KiiStore.Send("MAIL", KiiStore.Str(rec["emailAddress"]), "reset your password with code " + pin);
-				else
-					KiiStore.Send("SMS", KiiStore.Str(rec["phoneNumber"]), "code " + pin);
+				KiiStore.Send("MAIL", KiiStore.Str(rec["emailAddress"]), "reset your password with code " + pin);
 				KiiStore.Save();
 			}, e => callback(e));
 		}

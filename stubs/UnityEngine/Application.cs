@@ -4,9 +4,9 @@ using System.IO;
 
 namespace UnityEngine
 {
-	public enum RuntimePlatform { WindowsEditor = 7, IPhonePlayer = 8, Android = 11 }
-	public enum LogType { Error, Assert, Warning, Log, Exception }
-	public enum SystemLanguage { English = 10, Japanese = 22, Spanish = 34, Chinese = 6 }
+	public enum RuntimePlatform { Android = 11 }
+	public enum LogType { Error, Warning = 2, Log, Exception }
+	public enum SystemLanguage { English = 10, Japanese = 22 }
 
 	public static class Application
 	{

@@ -1,5 +1,4 @@
 // Stand-in for the Unity engine's Component, Behaviour and MonoBehaviour (lifecycle run by Engine).
-using System;
 using System.Collections;
 using System.Collections.Generic;
 
@@ -15,13 +14,9 @@ namespace UnityEngine
 		public string tag { get { return go.tag; } set { go.tag = value; } }
 
 		public T GetComponent<T> () { return go.GetComponent<T> (); }
-		public Component GetComponent (Type type) { return go.GetComponent (type); }
-		public Component GetComponent (string type) { return go.GetComponent (type); }
 		public T[] GetComponents<T> () { return go.GetComponents<T> (); }
-		public T[] GetComponentsInChildren<T> () { return go.GetComponentsInChildren<T> (); }
 		public T[] GetComponentsInChildren<T> (bool includeInactive) { return go.GetComponentsInChildren<T> (includeInactive); }
 		public T GetComponentInChildren<T> () { return go.GetComponentInChildren<T> (); }
-		public T GetComponentInChildren<T> (bool includeInactive) { return go.GetComponentInChildren<T> (includeInactive); }
 		public T GetComponentInParent<T> () { return go.GetComponentInParent<T> (); }
 	}
 
@@ -63,11 +58,6 @@ namespace UnityEngine
 			Coroutine c = StartCoroutine (e);
 			if (c != null) c.methodName = methodName;
 			return c;
-		}
-		public void StopCoroutine (Coroutine routine) { if (routine != null) routine.Stop (); }
-		public void StopCoroutine (IEnumerator routine)
-		{
-			foreach (Coroutine c in coroutines.ToArray ()) if (c.routine == routine) c.Stop ();
 		}
 		public void StopCoroutine (string methodName)
 		{

@@ -10,7 +10,6 @@ namespace UnityEngine
 	public sealed class Coroutine : YieldInstruction
 	{
 		internal readonly MonoBehaviour owner;
-		internal readonly IEnumerator routine;
 		internal string methodName;
 		internal bool done, atEndOfFrame;
 		internal float resumeAt;
@@ -21,7 +20,6 @@ namespace UnityEngine
 		internal Coroutine (MonoBehaviour owner, IEnumerator routine)
 		{
 			this.owner = owner;
-			this.routine = routine;
 			stack.Push (routine);
 		}
 

@@ -15,8 +15,8 @@ namespace UnityEngine
 		internal static readonly List<Coroutine> coroutines = new List<Coroutine> ();
 		internal static int wwwInFlight;
 		internal static string pendingScene;
+		internal static readonly List<Object> destroys = new List<Object> ();
 		static readonly List<Action> posted = new List<Action> ();
-		static readonly List<KeyValuePair<Object, float>> destroys = new List<KeyValuePair<Object, float>> ();
 		static readonly Dictionary<string, Action> scenes = new Dictionary<string, Action> ();
 		static readonly Dictionary<(Type, string), MethodInfo> methods = new Dictionary<(Type, string), MethodInfo> ();
 		static readonly List<Component> fillQueue = new List<Component> ();
@@ -61,11 +61,9 @@ namespace UnityEngine
 				pendingScene = null;
 				LoadSceneNow (s);
 			}
-			foreach (var d in destroys.ToArray ())
-				if (d.Value <= Time.time) {
-					destroys.Remove (d);
-					DestroyNow (d.Key);
-				}
+			Object[] ended = destroys.ToArray ();
+			destroys.Clear ();
+			foreach (Object o in ended) DestroyNow (o);
 		}
 
 		static void StepCoroutines (bool endOfFrame)
@@ -211,11 +209,6 @@ namespace UnityEngine
 		}
 
 		// Destroy
-		internal static void QueueDestroy (Object obj, float t)
-		{
-			destroys.Add (new KeyValuePair<Object, float> (obj, Time.time + t));
-		}
-
 		internal static void DestroyNow (Object obj)
 		{
 			if (obj.destroyed) return;
@@ -270,11 +263,6 @@ namespace UnityEngine
 				if (type.IsInstanceOfType (c) && !c.destroyed) yield return c;
 			foreach (Transform t in go.transform.children.ToArray ())
 				foreach (Component c in InChildren (t.gameObject, type, includeInactive)) yield return c;
-		}
-
-		internal static Type FindType (string name)
-		{
-			return typeof (Engine).Assembly.GetTypes ().FirstOrDefault (t => t.Name == name && typeof (Component).IsAssignableFrom (t));
 		}
 
 		// Field filling, as a scene or prefab would have them set
@@ -350,7 +338,7 @@ namespace UnityEngine
 		}
 
 		// Instantiate
-		internal static Object Clone (Object original, Transform parent, bool worldPositionStays, Vector3? position, Quaternion? rotation)
+		internal static Object Clone (Object original, Transform parent)
 		{
 			if (original == null) throw new ArgumentException ("The Object you want to instantiate is null.");
 			GameObject src = original is Component ? ((Component)original).gameObject : original as GameObject;
@@ -365,9 +353,7 @@ namespace UnityEngine
 			copy.name = src.name + "(Clone)";
 			foreach (var p in map)
 				if (p.Key is Component) CopyFields ((Component)p.Key, (Component)p.Value, map);
-			if (parent != null) copy.transform.SetParent (parent, worldPositionStays);
-			if (position.HasValue) copy.transform.position = position.Value;
-			if (rotation.HasValue) copy.transform.rotation = rotation.Value;
+			if (parent != null) copy.transform.SetParent (parent, false);
 			Release ();
 			return map [original];
 		}

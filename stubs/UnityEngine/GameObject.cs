@@ -56,19 +56,10 @@ namespace UnityEngine
 			if (c != null || type.IsAbstract || type.IsInterface || !typeof (Component).IsAssignableFrom (type)) return c;
 			return Engine.AddFilled (this, type);
 		}
-		public Component GetComponent (string type)
-		{
-			Component c = components.FirstOrDefault (x => x.GetType ().Name == type && !x.destroyed);
-			if (c != null) return c;
-			Type t = Engine.FindType (type);
-			return t == null ? null : GetComponent (t);
-		}
 		public T[] GetComponents<T> () { return components.Where (x => x is T && !x.destroyed).Cast<T> ().ToArray (); }
 
-		public T[] GetComponentsInChildren<T> () { return GetComponentsInChildren<T> (false); }
 		public T[] GetComponentsInChildren<T> (bool includeInactive) { return Engine.InChildren (this, typeof (T), includeInactive).Cast<T> ().ToArray (); }
-		public T GetComponentInChildren<T> () { return GetComponentInChildren<T> (false); }
-		public T GetComponentInChildren<T> (bool includeInactive) { return (T)(object)Engine.InChildren (this, typeof (T), includeInactive).FirstOrDefault (); }
+		public T GetComponentInChildren<T> () { return (T)(object)Engine.InChildren (this, typeof (T), false).FirstOrDefault (); }
 		public T GetComponentInParent<T> ()
 		{
 			for (Transform t = tr; t != null; t = t.parent) {

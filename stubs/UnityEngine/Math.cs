@@ -18,7 +18,6 @@ namespace UnityEngine
 	{
 		public float x, y, z;
 		public Vector3 (float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-		public Vector3 (float x, float y) : this (x, y, 0f) { }
 		public static Vector3 zero { get { return new Vector3 (0f, 0f, 0f); } }
 		public static Vector3 one { get { return new Vector3 (1f, 1f, 1f); } }
 		public static Vector3 operator + (Vector3 a, Vector3 b) { return new Vector3 (a.x + b.x, a.y + b.y, a.z + b.z); }
@@ -47,7 +46,6 @@ namespace UnityEngine
 			double r = Math.PI / 360.0, cx = Math.Cos (e.x * r), sx = Math.Sin (e.x * r), cy = Math.Cos (e.y * r), sy = Math.Sin (e.y * r), cz = Math.Cos (e.z * r), sz = Math.Sin (e.z * r);
 			return new Quaternion ((float)(sx * cy * cz + cx * sy * sz), (float)(cx * sy * cz - sx * cy * sz), (float)(cx * cy * sz - sx * sy * cz), (float)(cx * cy * cz + sx * sy * sz));
 		}
-		public static Quaternion Euler (float x, float y, float z) { return Euler (new Vector3 (x, y, z)); }
 		public Vector3 eulerAngles {
 			get {
 				double sx = 2.0 * (w * x - y * z);

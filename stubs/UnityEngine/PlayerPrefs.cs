@@ -16,10 +16,8 @@ namespace UnityEngine
 				prefs = new Dictionary<string, object> ();
 				if (File.Exists (FilePath))
 					foreach (var p in JsonSerializer.Deserialize<Dictionary<string, JsonElement>> (File.ReadAllText (FilePath))) {
-						int i;
 						if (p.Value.ValueKind == JsonValueKind.String) prefs [p.Key] = p.Value.GetString ();
-						else if (p.Value.TryGetInt32 (out i)) prefs [p.Key] = i;
-						else prefs [p.Key] = p.Value.GetSingle ();
+						else prefs [p.Key] = p.Value.GetInt32 ();
 					}
 				return prefs;
 			}
@@ -27,13 +25,10 @@ namespace UnityEngine
 
 		static void Set (string key, object value) { Prefs [key] = value; Save (); }
 		public static void SetInt (string key, int value) { Set (key, value); }
-		public static void SetFloat (string key, float value) { Set (key, value); }
 		public static void SetString (string key, string value) { Set (key, value ?? ""); }
 		public static int GetInt (string key, int defaultValue = 0) { object v; return Prefs.TryGetValue (key, out v) && v is int ? (int)v : defaultValue; }
-		public static float GetFloat (string key, float defaultValue = 0f) { object v; return Prefs.TryGetValue (key, out v) && v is float ? (float)v : defaultValue; }
 		public static string GetString (string key, string defaultValue = "") { object v; return Prefs.TryGetValue (key, out v) && v is string ? (string)v : defaultValue; }
 		public static bool HasKey (string key) { return Prefs.ContainsKey (key); }
-		public static void DeleteKey (string key) { Prefs.Remove (key); Save (); }
 		public static void DeleteAll () { Prefs.Clear (); Save (); }
 		public static void Save () { File.WriteAllText (FilePath, JsonSerializer.Serialize (Prefs, new JsonSerializerOptions { WriteIndented = true })); }
 		internal static void Reload () { prefs = null; }

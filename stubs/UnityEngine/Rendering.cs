@@ -1,8 +1,8 @@
 // Stand-in for the Unity engine's cameras, lights, renderers, meshes, physics bodies and audio: keep values, draw nothing.
 namespace UnityEngine
 {
-	public enum HideFlags { None = 0, DontSave = 52 }
-	public enum ForceMode { Force = 0, Acceleration = 5, Impulse = 1, VelocityChange = 2 }
+	public enum HideFlags { DontSave = 52 }
+	public enum ForceMode { Acceleration = 5 }
 
 	public sealed class Camera : Behaviour
 	{
@@ -35,7 +35,7 @@ namespace UnityEngine
 		public void SetBlendShapeWeight (int index, float value) { weights [index] = value; }
 	}
 
-	public enum TextAnchor { UpperLeft, MiddleCenter = 4 }
+	public enum TextAnchor { MiddleCenter = 4 }
 
 	public sealed class TextMesh : Component
 	{
@@ -62,8 +62,5 @@ namespace UnityEngine
 
 	public sealed class AudioClip : Object { }
 
-	public sealed class AudioSource : Behaviour
-	{
-		public AudioClip clip;
-	}
+	public sealed class AudioSource : Behaviour { }
 }

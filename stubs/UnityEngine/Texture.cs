@@ -54,11 +54,10 @@ namespace UnityEngine
 			return data;
 		}
 
-		public byte[] EncodeToJPG () { return EncodeToJPG (75); }
-		public byte[] EncodeToJPG (int quality)
+		public byte[] EncodeToJPG ()
 		{
 			MemoryStream ms = new MemoryStream ();
-			new ImageWriter ().WriteJpg (Rgba (), w, h, StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha, ms, quality);
+			new ImageWriter ().WriteJpg (Rgba (), w, h, StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha, ms, 75);
 			return ms.ToArray ();
 		}
 

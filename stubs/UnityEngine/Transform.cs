@@ -11,7 +11,6 @@ namespace UnityEngine
 
 		public Vector3 localPosition;
 		public Quaternion localRotation = Quaternion.identity;
-		public Vector3 localScale = Vector3.one;
 
 		public Vector3 position {
 			get { return parentTr == null ? localPosition : parentTr.position + localPosition; }
@@ -24,7 +23,6 @@ namespace UnityEngine
 		public int childCount { get { return children.Count; } }
 
 		public Transform parent { get { return parentTr; } set { SetParent (value, true); } }
-		public void SetParent (Transform p) { SetParent (p, true); }
 		public void SetParent (Transform p, bool worldPositionStays)
 		{
 			if (p == parentTr) return;
@@ -48,7 +46,6 @@ namespace UnityEngine
 			return t;
 		}
 
-		public int GetSiblingIndex () { return parentTr == null ? 0 : parentTr.children.IndexOf (this); }
 		public void SetSiblingIndex (int index)
 		{
 			if (parentTr == null) return;
@@ -64,7 +61,6 @@ namespace UnityEngine
 	public sealed class RectTransform : Transform
 	{
 		public Vector2 sizeDelta = new Vector2 (100f, 100f);
-		public Vector2 anchoredPosition;
 		public Rect rect { get { return new Rect (-sizeDelta.x / 2f, -sizeDelta.y / 2f, sizeDelta.x, sizeDelta.y); } }
 	}
 }

@@ -76,7 +76,6 @@ namespace UnityEngine
 		internal AssetBundle (string[] lines) { scenes = lines.Select (l => l.Trim ()).Where (l => l.EndsWith (".unity")).ToArray (); }
 		public bool isStreamedSceneAssetBundle { get { return scenes.Length > 0; } }
 		public string[] GetAllScenePaths () { return (string[])scenes.Clone (); }
-		public void Unload (bool unloadAllLoadedObjects) { }
 	}
 
 	public static class Caching
