@@ -37,6 +37,14 @@ namespace KiiCorp.Cloud.Storage
 			return new JsonOrg.JsonArray((JsonArray)a.DeepClone());
 		}
 
+		// Takes a stored record's fields, with no local changes.
+		internal void Fill(JsonObject record)
+		{
+			data = (JsonObject)record.DeepClone();
+			dirty.Clear();
+			removed.Clear();
+		}
+
 		// Writes the local changes into a stored record.
 		internal void ApplyTo(JsonObject record)
 		{

@@ -30,12 +30,7 @@ namespace KiiCorp.Cloud.Storage
 
 		public static KiiGroup CreateByUri(Uri uri) { return GroupWithID(uri.ToString().Split('/').Last()); }
 
-		JsonObject Record()
-		{
-			JsonNode n = id == null ? null : KiiStore.Section("groups")[id];
-			if (n == null) throw new NotFoundException("GROUP_NOT_FOUND " + id);
-			return n.AsObject();
-		}
+		JsonObject Record() { return KiiStore.Record(KiiStore.Section("groups"), id, "GROUP_NOT_FOUND"); }
 
 		void Fill(JsonObject rec)
 		{
@@ -82,7 +77,7 @@ namespace KiiCorp.Cloud.Storage
 				if (id == null) { Create(KiiStore.NewId()); return this; }
 				JsonArray members = Record()["members"].AsArray();
 				foreach (string m in adds) if (!members.Any(n => KiiStore.Str(n) == m)) members.Add(m);
-				foreach (string m in removes) foreach (JsonNode n in members.Where(n => KiiStore.Str(n) == m).ToList()) members.Remove(n);
+				foreach (string m in removes) KiiStore.RemoveValue(members, m);
 				adds.Clear();
 				removes.Clear();
 				KiiStore.Save();

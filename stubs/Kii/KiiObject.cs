@@ -27,23 +27,10 @@ namespace KiiCorp.Cloud.Storage
 
 		JsonObject Objects { get { return KiiStore.Bucket(bucket); } }
 
-		JsonObject Record()
-		{
-			JsonNode n = id == null ? null : Objects[id];
-			if (n == null) throw new NotFoundException("OBJECT_NOT_FOUND " + id);
-			return n.AsObject();
-		}
-
-		internal KiiObject Fill(JsonObject rec)
-		{
-			data = (JsonObject)rec.DeepClone();
-			dirty.Clear();
-			removed.Clear();
-			return this;
-		}
+		JsonObject Record() { return KiiStore.Record(Objects, id, "OBJECT_NOT_FOUND"); }
 
 		// Creates the object, or writes the changed fields (all fields when whole) into the stored one.
-		KiiObject Store(bool whole)
+		void Store(bool whole)
 		{
 			JsonObject rec;
 			long now = KiiStore.Now();
@@ -70,18 +57,18 @@ namespace KiiCorp.Cloud.Storage
 			}
 			rec["_modified"] = now;
 			KiiStore.Save();
-			return Fill(rec);
+			Fill(rec);
 		}
 
 		public void Save() { Store(false); }
 
-		public void Save(KiiObjectCallback callback) { KiiStore.Run(() => Store(false), (o, e) => callback(this, e)); }
+		public void Save(KiiObjectCallback callback) { KiiStore.Run(() => Store(false), e => callback(this, e)); }
 
 		public void Save(bool overwrite, KiiObjectCallback callback) { Save(callback); }
 
-		public void SaveAllFields(bool overwrite, KiiObjectCallback callback) { KiiStore.Run(() => Store(true), (o, e) => callback(this, e)); }
+		public void SaveAllFields(bool overwrite, KiiObjectCallback callback) { KiiStore.Run(() => Store(true), e => callback(this, e)); }
 
-		public void Refresh(KiiObjectCallback callback) { KiiStore.Run(() => Fill(Record()), (o, e) => callback(this, e)); }
+		public void Refresh(KiiObjectCallback callback) { KiiStore.Run(() => Fill(Record()), e => callback(this, e)); }
 
 		public void Delete(KiiObjectCallback callback)
 		{
@@ -105,8 +92,8 @@ namespace KiiCorp.Cloud.Storage
 				rec["_bodyType"] = contentType;
 				rec["_modified"] = KiiStore.Now();
 				KiiStore.Save();
-				return Fill(rec);
-			}, (o, e) =>
+				Fill(rec);
+			}, e =>
 			{
 				if (e == null && progress != null) progress(this, 1f);
 				callback(this, e);
@@ -138,8 +125,8 @@ namespace KiiCorp.Cloud.Storage
 				File.Delete(BodyPath);
 				rec.Remove("_bodyType");
 				KiiStore.Save();
-				return Fill(rec);
-			}, (o, e) => callback(this, e));
+				Fill(rec);
+			}, e => callback(this, e));
 		}
 
 		// A published body is the body file itself, read through a file:// URL; like the server's links, each
@@ -182,7 +169,12 @@ namespace KiiCorp.Cloud.Storage
 					list = query.descending ? list.OrderByDescending(p => p.Value[query.sortField], KiiClause.Order) : list.OrderBy(p => p.Value[query.sortField], KiiClause.Order);
 				if (query.Limit > 0) list = list.Take(query.Limit);
 				KiiQueryResult<KiiObject> result = new KiiQueryResult<KiiObject>();
-				foreach (var p in list) result.Add(new KiiObject(key, p.Key).Fill(p.Value.AsObject()));
+				foreach (var p in list)
+				{
+					KiiObject o = new KiiObject(key, p.Key);
+					o.Fill(p.Value.AsObject());
+					result.Add(o);
+				}
 				return result;
 			}, (r, e) => callback(r, e));
 		}

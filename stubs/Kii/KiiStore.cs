@@ -2,6 +2,7 @@
 using System;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -46,6 +47,19 @@ namespace KiiCorp.Cloud.Storage
 		{
 			if (!key.StartsWith("buckets/") && KiiUser.CurrentUser == null) throw new UnauthorizedException("LOGIN_REQUIRED");
 			return Child(Section("buckets"), key);
+		}
+
+		// A stored user, group or object by id; none (or no id) is the server's not-found error.
+		internal static JsonObject Record(JsonObject section, string id, string notFound)
+		{
+			JsonNode n = id == null ? null : section[id];
+			if (n == null) throw new NotFoundException(notFound + " " + id);
+			return n.AsObject();
+		}
+
+		internal static void RemoveValue(JsonArray a, string value)
+		{
+			foreach (JsonNode n in a.Where(n => Str(n) == value).ToList()) a.Remove(n);
 		}
 
 		internal static JsonObject Child(JsonObject parent, string key)

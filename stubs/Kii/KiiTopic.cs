@@ -96,8 +96,7 @@ namespace KiiCorp.Cloud.Storage
 			KiiStore.Run(() =>
 			{
 				if (!Has(user, target.Key)) throw new NotFoundException("PUSH_SUBSCRIPTION_NOT_FOUND");
-				JsonArray list = KiiStore.Section("subscriptions")[user].AsArray();
-				list.Remove(list.First(n => KiiStore.Str(n) == target.Key));
+				KiiStore.RemoveValue(KiiStore.Section("subscriptions")[user].AsArray(), target.Key);
 				KiiStore.Save();
 				return target;
 			}, (t, e) => callback(target, e));

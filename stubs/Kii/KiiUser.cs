@@ -32,12 +32,7 @@ namespace KiiCorp.Cloud.Storage
 
 		string Text(string key) { return data[key] == null ? null : KiiStore.Str(data[key]); }
 
-		static JsonObject Record(string id)
-		{
-			JsonNode n = id == null ? null : KiiStore.Section("users")[id];
-			if (n == null) throw new NotFoundException("USER_NOT_FOUND " + id);
-			return n.AsObject();
-		}
+		static JsonObject Record(string id) { return KiiStore.Record(KiiStore.Section("users"), id, "USER_NOT_FOUND"); }
 
 		static KiiUser Load(string id)
 		{
@@ -56,10 +51,8 @@ namespace KiiCorp.Cloud.Storage
 
 		void Fill()
 		{
-			data = (JsonObject)Record(id).DeepClone();
+			Fill(Record(id));
 			foreach (string k in Secret) data.Remove(k);
-			dirty.Clear();
-			removed.Clear();
 		}
 
 		static string FindId(string field, string value)
@@ -282,11 +275,7 @@ namespace KiiCorp.Cloud.Storage
 			{
 				Record(id);
 				KiiStore.Section("users").Remove(id);
-				foreach (var g in KiiStore.Section("groups"))
-				{
-					JsonArray m = g.Value["members"].AsArray();
-					foreach (JsonNode n in m.Where(n => KiiStore.Str(n) == id).ToList()) m.Remove(n);
-				}
+				foreach (var g in KiiStore.Section("groups")) KiiStore.RemoveValue(g.Value["members"].AsArray(), id);
 				KiiStore.Save();
 				if (current != null && current.id == id) { current = null; token = null; }
 			}, e => callback(e));

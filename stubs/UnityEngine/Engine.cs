@@ -225,24 +225,29 @@ namespace UnityEngine
 				Behaviour b = (Behaviour)c;
 				Sleep (b);
 				if (b is MonoBehaviour) ((MonoBehaviour)b).StopAllCoroutines ();
-				if (b.awoken) Call (b, "OnDestroy");
-				behaviours.Remove (b);
 			}
-			if (c != null) c.go.components.Remove (c);
+			if (c != null) {
+				Ended (c);
+				c.go.components.Remove (c);
+			}
 			obj.destroyed = true;
 		}
 
 		static void DestroyTree (GameObject go)
 		{
 			foreach (Transform t in go.transform.children.ToArray ()) DestroyTree (t.gameObject);
-			foreach (Component c in go.components.ToArray ()) {
-				Behaviour b = c as Behaviour;
-				if (b != null && b.awoken) Call (b, "OnDestroy");
-				if (b != null) behaviours.Remove (b);
-				c.destroyed = true;
-			}
+			foreach (Component c in go.components.ToArray ()) Ended (c);
 			go.destroyed = true;
 			objects.Remove (go);
+		}
+
+		// OnDestroy (if it woke), then out of the frame loop.
+		static void Ended (Component c)
+		{
+			Behaviour b = c as Behaviour;
+			if (b != null && b.awoken) Call (b, "OnDestroy");
+			if (b != null) behaviours.Remove (b);
+			c.destroyed = true;
 		}
 
 		// Finding
@@ -272,7 +277,7 @@ namespace UnityEngine
 			return ns == null || ns == "Singular" || ns.EndsWith (".Examples") || ns.StartsWith ("Nordarex");
 		}
 
-		static bool Serialized (FieldInfo f)
+		internal static bool Serialized (FieldInfo f)
 		{
 			return !f.IsStatic && !f.IsInitOnly && !f.IsLiteral && !f.IsDefined (typeof (NonSerializedAttribute), false)
 				&& (f.IsPublic || f.IsDefined (typeof (SerializeField), false));
@@ -315,12 +320,7 @@ namespace UnityEngine
 
 		static Object Blank (Component owner, string name, Type type)
 		{
-			if (type == typeof (GameObject)) {
-				GameObject g = new GameObject (name);
-				g.transform.SetParent (owner.transform, false);
-				return g;
-			}
-			if (!typeof (Component).IsAssignableFrom (type)) {
+			if (type != typeof (GameObject) && !typeof (Component).IsAssignableFrom (type)) {
 				Object o = (Object)Activator.CreateInstance (type, true);
 				o.name = name;
 				return o;
@@ -334,7 +334,7 @@ namespace UnityEngine
 			}
 			GameObject child = new GameObject (name);
 			child.transform.SetParent (owner.transform, false);
-			return child.AddComponent (type);
+			return type == typeof (GameObject) ? child : (Object)child.AddComponent (type);
 		}
 
 		// Instantiate

@@ -12,7 +12,7 @@ namespace UnityEngine
 		static IEnumerable<FieldInfo> Fields (Type t)
 		{
 			foreach (FieldInfo f in t.GetFields (BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
-				if (!f.IsInitOnly && (f.IsPublic || f.IsDefined (typeof (SerializeField), false)) && !f.IsDefined (typeof (NonSerializedAttribute), false)) yield return f;
+				if (Engine.Serialized (f)) yield return f;
 		}
 
 		public static string ToJson (object obj)
