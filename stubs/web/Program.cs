@@ -32,13 +32,13 @@ class Status : Exception {
 }
 
 class City {
-	public string Key, CC, AreaId, AreaName, Tz;
+	public string Key, CC, AreaId;
 	public string[] Names;
 	public double Lat, Lon, Offset;
 	public City(string[] f) {
-		Key = f[0]; Names = new[] { f[1], f[2], f[3] }; CC = f[4]; AreaId = f[5]; AreaName = f[6];
-		Lat = double.Parse(f[7], CultureInfo.InvariantCulture); Lon = double.Parse(f[8], CultureInfo.InvariantCulture);
-		Offset = double.Parse(f[9], CultureInfo.InvariantCulture); Tz = f[10];
+		Key = f[0]; Names = new[] { f[1], f[2], f[3] }; CC = f[4]; AreaId = f[5];
+		Lat = double.Parse(f[6], CultureInfo.InvariantCulture); Lon = double.Parse(f[7], CultureInfo.InvariantCulture);
+		Offset = double.Parse(f[8], CultureInfo.InvariantCulture);
 	}
 }
 
@@ -55,29 +55,22 @@ static class Web {
 	static readonly string[] Phrases = { "Sunny|Soleado|晴", "Cloudy|Nublado|多云", "Rain|Lluvia|雨", "Snow|Nieve|雪" };
 	static readonly string[] Category = { "sunny", "cloudy", "rain", "snow" };
 	static readonly int[] AccuIcon = { 1, 7, 18, 22 };
-	static readonly int[] OwmId = { 800, 804, 500, 600 };
 	static readonly string[] OwmMain = { "Clear", "Clouds", "Rain", "Snow" };
-	static readonly string[] OwmIcon = { "01d", "04d", "10d", "13d" };
 	static readonly string[] DarkIcon = { "clear-day", "cloudy", "rain", "snow" };
-	static readonly Dictionary<string, string> Countries = new Dictionary<string, string> {
-		["ES"] = "Spain|España|西班牙", ["US"] = "United States|Estados Unidos|美国", ["CN"] = "China|China|中国",
-		["MX"] = "Mexico|México|墨西哥", ["GB"] = "United Kingdom|Reino Unido|英国", ["FR"] = "France|Francia|法国",
-		["IT"] = "Italy|Italia|意大利"
-	};
 	static readonly City[] Cities = new[] {
-		"1001|Madrid|Madrid|马德里|ES|MD|Comunidad de Madrid|40.4168|-3.7038|1|Europe/Madrid",
-		"1002|Barcelona|Barcelona|巴塞罗那|ES|CT|Cataluña|41.3874|2.1686|1|Europe/Madrid",
-		"1003|Seville|Sevilla|塞维利亚|ES|AN|Andalucía|37.3891|-5.9845|1|Europe/Madrid",
-		"1004|New York|Nueva York|纽约|US|NY|New York|40.7128|-74.0060|-5|America/New_York",
-		"1005|Miami|Miami|迈阿密|US|FL|Florida|25.7617|-80.1918|-5|America/New_York",
-		"1006|Los Angeles|Los Ángeles|洛杉矶|US|CA|California|34.0522|-118.2437|-8|America/Los_Angeles",
-		"1007|Beijing|Pekín|北京|CN|BJ|Beijing|39.9042|116.4074|8|Asia/Shanghai",
-		"1008|Shanghai|Shanghái|上海|CN|SH|Shanghai|31.2304|121.4737|8|Asia/Shanghai",
-		"1009|Mexico City|Ciudad de México|墨西哥城|MX|CMX|Ciudad de México|19.4326|-99.1332|-6|America/Mexico_City",
-		"1010|Guadalajara|Guadalajara|瓜达拉哈拉|MX|JAL|Jalisco|20.6597|-103.3496|-6|America/Mexico_City",
-		"1011|London|Londres|伦敦|GB|LND|London|51.5074|-0.1278|0|Europe/London",
-		"1012|Paris|París|巴黎|FR|IDF|Île-de-France|48.8566|2.3522|1|Europe/Paris",
-		"1013|Rome|Roma|罗马|IT|62|Lazio|41.9028|12.4964|1|Europe/Rome"
+		"1001|Madrid|Madrid|马德里|ES|MD|40.4168|-3.7038|1",
+		"1002|Barcelona|Barcelona|巴塞罗那|ES|CT|41.3874|2.1686|1",
+		"1003|Seville|Sevilla|塞维利亚|ES|AN|37.3891|-5.9845|1",
+		"1004|New York|Nueva York|纽约|US|NY|40.7128|-74.0060|-5",
+		"1005|Miami|Miami|迈阿密|US|FL|25.7617|-80.1918|-5",
+		"1006|Los Angeles|Los Ángeles|洛杉矶|US|CA|34.0522|-118.2437|-8",
+		"1007|Beijing|Pekín|北京|CN|BJ|39.9042|116.4074|8",
+		"1008|Shanghai|Shanghái|上海|CN|SH|31.2304|121.4737|8",
+		"1009|Mexico City|Ciudad de México|墨西哥城|MX|CMX|19.4326|-99.1332|-6",
+		"1010|Guadalajara|Guadalajara|瓜达拉哈拉|MX|JAL|20.6597|-103.3496|-6",
+		"1011|London|Londres|伦敦|GB|LND|51.5074|-0.1278|0",
+		"1012|Paris|París|巴黎|FR|IDF|48.8566|2.3522|1",
+		"1013|Rome|Roma|罗马|IT|62|41.9028|12.4964|1"
 	}.Select(l => new City(l.Split('|'))).ToArray();
 
 	public static void Handle(HttpListenerContext ctx, string root) {
@@ -164,10 +157,16 @@ static class Web {
 		return Cities.OrderBy(c => Dist(c, lat, lon)).First();
 	}
 
+	// The table city near a place (its weather station); none far from every one (open sea).
+	static City Station(double lat, double lon) {
+		City c = Nearest(lat, lon);
+		return Dist(c, lat, lon) < 5 ? c : null;
+	}
+
 	// Hours from UTC: the nearby table city's, else by longitude.
 	static double Offset(double lat, double lon) {
-		City c = Nearest(lat, lon);
-		return Dist(c, lat, lon) < 5 ? c.Offset : Math.Round(lon / 15);
+		City c = Station(lat, lon);
+		return c != null ? c.Offset : Math.Round(lon / 15);
 	}
 
 	static DateTime LocalNow(double offset) {
@@ -207,21 +206,15 @@ static class Web {
 
 	static JsonObject Location(City c, int lang) {
 		return new JsonObject {
-			["Key"] = c.Key, ["Type"] = "City", ["LocalizedName"] = c.Names[lang], ["EnglishName"] = c.Names[0],
-			["name"] = c.Names[lang], ["lat"] = c.Lat.ToString(Inv), ["lon"] = c.Lon.ToString(Inv),
-			["Country"] = new JsonObject { ["ID"] = c.CC, ["LocalizedName"] = Countries[c.CC].Split('|')[lang] },
-			["AdministrativeArea"] = new JsonObject { ["ID"] = c.AreaId, ["LocalizedName"] = c.AreaName },
-			["TimeZone"] = new JsonObject { ["Name"] = c.Tz, ["GmtOffset"] = c.Offset },
+			["Key"] = c.Key, ["name"] = c.Names[lang], ["lat"] = c.Lat.ToString(Inv), ["lon"] = c.Lon.ToString(Inv),
+			["Country"] = new JsonObject { ["ID"] = c.CC },
+			["AdministrativeArea"] = new JsonObject { ["ID"] = c.AreaId },
 			["GeoPosition"] = new JsonObject { ["Latitude"] = c.Lat, ["Longitude"] = c.Lon }
 		};
 	}
 
 	static JsonObject AccuTemp(double c, bool metric) {
-		return new JsonObject { ["Value"] = Unit(c, metric ? 0 : 1), ["Unit"] = metric ? "C" : "F", ["UnitType"] = metric ? 17 : 18 };
-	}
-
-	static JsonObject AccuPhase(Day d, int lang) {
-		return new JsonObject { ["Icon"] = AccuIcon[d.Cond], ["IconPhrase"] = Phrase(d.Cond, lang), ["HasPrecipitation"] = d.Cond >= 2, ["PrecipitationProbability"] = d.Prob };
+		return new JsonObject { ["Value"] = Unit(c, metric ? 0 : 1) };
 	}
 
 	static JsonNode Accu(string rest, Dictionary<string, string> q) {
@@ -267,11 +260,9 @@ static class Web {
 		var daily = new JsonArray();
 		for (int i = 0; i < days; i++) {
 			Day d = DayAt(city.Lat, city.Lon, now.Date.AddDays(i));
-			DateTimeOffset at = At(now.Date.AddDays(i).AddHours(7), city.Offset);
 			daily.Add(new JsonObject {
-				["Date"] = at.ToString("yyyy-MM-ddTHH:mm:sszzz", Inv), ["EpochDate"] = at.ToUnixTimeSeconds(),
 				["Temperature"] = new JsonObject { ["Minimum"] = AccuTemp(d.Min, metric), ["Maximum"] = AccuTemp(d.Max, metric) },
-				["Day"] = AccuPhase(d, lang), ["Night"] = AccuPhase(d, lang)
+				["Day"] = new JsonObject { ["IconPhrase"] = Phrase(d.Cond, lang), ["PrecipitationProbability"] = d.Prob }
 			});
 		}
 		int cond = DayAt(city.Lat, city.Lon, now.Date).Cond;
@@ -286,15 +277,13 @@ static class Web {
 		string units = Get(q, "units");
 		int unit = units == "metric" ? 0 : units == "imperial" ? 1 : 2;
 		double lat, lon;
-		City city;
 		if (q.ContainsKey("lat")) {
 			if (!TryD(Get(q, "lat"), out lat) || !TryD(Get(q, "lon"), out lon)) throw new Status(400, "wrong latitude or longitude");
-			city = Nearest(lat, lon);
 		}
 		else {
 			string[] p = Get(q, "q").Split(',');
 			string cc = p.Length > 1 ? p[1].Trim() : "";
-			city = Cities.FirstOrDefault(c => c.Names.Any(n => Same(n, p[0].Trim())) && (cc == "" || c.CC.Equals(cc, StringComparison.OrdinalIgnoreCase)))
+			City city = Cities.FirstOrDefault(c => c.Names.Any(n => Same(n, p[0].Trim())) && (cc == "" || c.CC.Equals(cc, StringComparison.OrdinalIgnoreCase)))
 				?? throw new Status(404, "city not found");
 			lat = city.Lat;
 			lon = city.Lon;
@@ -307,21 +296,12 @@ static class Web {
 			DateTime t = start.AddHours(3 * i), local = t.AddHours(offset);
 			Day d = DayAt(lat, lon, local.Date);
 			list.Add(new JsonObject {
-				["dt"] = new DateTimeOffset(t).ToUnixTimeSeconds(),
-				["main"] = new JsonObject { ["temp"] = Unit(TempAt(d, local.Hour), unit), ["temp_min"] = Unit(d.Min, unit), ["temp_max"] = Unit(d.Max, unit), ["humidity"] = 40 + d.Prob / 2 },
-				["weather"] = new JsonArray(new JsonObject { ["id"] = OwmId[d.Cond], ["main"] = OwmMain[d.Cond], ["description"] = Phrase(d.Cond, lang), ["icon"] = OwmIcon[d.Cond] }),
-				["wind"] = new JsonObject { ["speed"] = Math.Round(unit == 1 ? d.Wind * 0.621 : d.Wind / 3.6, 1), ["deg"] = d.Deg },
-				["pop"] = d.Prob / 100.0,
+				["main"] = new JsonObject { ["temp"] = Unit(TempAt(d, local.Hour), unit), ["temp_min"] = Unit(d.Min, unit), ["temp_max"] = Unit(d.Max, unit) },
+				["weather"] = new JsonArray(new JsonObject { ["main"] = OwmMain[d.Cond], ["description"] = Phrase(d.Cond, lang) }),
 				["dt_txt"] = t.ToString("yyyy-MM-dd HH:mm:ss", Inv)
 			});
 		}
-		return new JsonObject {
-			["cod"] = "200", ["message"] = 0, ["cnt"] = 40, ["list"] = list,
-			["city"] = new JsonObject {
-				["id"] = int.Parse(city.Key), ["name"] = city.Names[lang], ["coord"] = new JsonObject { ["lat"] = lat, ["lon"] = lon },
-				["country"] = city.CC, ["timezone"] = (int)(offset * 3600)
-			}
-		};
+		return new JsonObject { ["list"] = list };
 	}
 
 	// /forecast/{key}/{lat},{lon}[,{unix time or yyyy-MM-ddTHH:mm:ss}]: the day holding that time, nothing for a future day.
@@ -335,21 +315,14 @@ static class Web {
 		day = day.Date;
 		string units = Get(q, "units").ToLowerInvariant();
 		int unit = units == "si" || units == "ca" || units == "uk2" || units == "metric" ? 0 : 1;
-		int lang = Lang(Get(q, "lang"));
 		var data = new JsonArray();
 		if (day <= LocalNow(offset).Date) {
 			Day d = DayAt(lat, lon, day);
-			var o = new JsonObject {
-				["time"] = At(day, offset).ToUnixTimeSeconds(), ["summary"] = Phrase(d.Cond, lang), ["icon"] = DarkIcon[d.Cond],
-				["precipProbability"] = d.Prob / 100.0
-			};
+			var o = new JsonObject { ["time"] = At(day, offset).ToUnixTimeSeconds(), ["icon"] = DarkIcon[d.Cond] };
 			// Far from every station (open sea) the day has no measured temperatures.
-			if (Dist(Nearest(lat, lon), lat, lon) < 5) { o["temperatureHigh"] = Unit(d.Max, unit); o["temperatureLow"] = Unit(d.Min, unit); }
+			if (Station(lat, lon) != null) { o["temperatureHigh"] = Unit(d.Max, unit); o["temperatureLow"] = Unit(d.Min, unit); }
 			data.Add(o);
 		}
-		return new JsonObject {
-			["latitude"] = lat, ["longitude"] = lon, ["timezone"] = Nearest(lat, lon).Tz, ["offset"] = offset,
-			["daily"] = new JsonObject { ["data"] = data }
-		};
+		return new JsonObject { ["daily"] = new JsonObject { ["data"] = data } };
 	}
 }
