@@ -1,4 +1,4 @@
-// Stand-in for small Unity engine services: Input (nothing pressed), Resources, GUIUtility clipboard, and namespaces the code imports.
+// Stand-in for small Unity engine services: KeyCode and Input (nothing pressed), Resources, RenderSettings, GUIUtility clipboard, and namespaces the code imports (Assertions, SocialPlatforms, VR.WSA.WebCam).
 namespace UnityEngine
 {
 	public enum KeyCode { UpArrow = 273, DownArrow = 274 }

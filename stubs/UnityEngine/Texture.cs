@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine's textures, sprites, materials and fonts (Texture2D keeps real pixels).
+// Stand-in for the Unity engine's textures, shaders, materials and fonts (Texture2D keeps real pixels).
 using System;
 using System.IO;
 using StbImageSharp;
