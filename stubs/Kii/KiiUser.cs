@@ -11,7 +11,7 @@ namespace KiiCorp.Cloud.Storage
 
 	public class KiiUser : KiiBaseObject, KiiSubject
 	{
-		public enum NotificationMethod { EMAIL, SMS, SMS_PIN }
+		public enum NotificationMethod { EMAIL }
 
 		static readonly string[] Secret = { "password", "token", "phoneCode", "resetPin" };
 		static KiiUser current;
@@ -32,12 +32,7 @@ namespace KiiCorp.Cloud.Storage
 
 		string Text(string key) { return data[key] == null ? null : KiiStore.Str(data[key]); }
 
-		static JsonObject Record(string id)
-		{
-			JsonNode n = id == null ? null : KiiStore.Section("users")[id];
-			if (n == null) throw new NotFoundException("USER_NOT_FOUND " + id);
-			return n.AsObject();
-		}
+		static JsonObject Record(string id) { return KiiStore.Record(KiiStore.Section("users"), id, "USER_NOT_FOUND"); }
 
 		static KiiUser Load(string id)
 		{
@@ -56,10 +51,8 @@ namespace KiiCorp.Cloud.Storage
 
 		void Fill()
 		{
-			data = (JsonObject)Record(id).DeepClone();
+			Fill(Record(id));
 			foreach (string k in Secret) data.Remove(k);
-			dirty.Clear();
-			removed.Clear();
 		}
 
 		static string FindId(string field, string value)
@@ -173,10 +166,7 @@ namespace KiiCorp.Cloud.Storage
 				JsonObject rec = Record(id);
 				string pin = new Random().Next(100000, 1000000).ToString();
 				rec["resetPin"] = pin;
-				if (method == NotificationMethod.EMAIL)
-					KiiStore.Send("MAIL", KiiStore.Str(rec["emailAddress"]), "reset your password with code " + pin);
-				else
-					KiiStore.Send("SMS", KiiStore.Str(rec["phoneNumber"]), "code " + pin);
+				KiiStore.Send("MAIL", KiiStore.Str(rec["emailAddress"]), "reset your password with code " + pin);
 				KiiStore.Save();
 			}, e => callback(e));
 		}
@@ -285,11 +275,7 @@ namespace KiiCorp.Cloud.Storage
 			{
 				Record(id);
 				KiiStore.Section("users").Remove(id);
-				foreach (var g in KiiStore.Section("groups"))
-				{
-					JsonArray m = g.Value["members"].AsArray();
-					foreach (JsonNode n in m.Where(n => KiiStore.Str(n) == id).ToList()) m.Remove(n);
-				}
+				foreach (var g in KiiStore.Section("groups")) KiiStore.RemoveValue(g.Value["members"].AsArray(), id);
 				KiiStore.Save();
 				if (current != null && current.id == id) { current = null; token = null; }
 			}, e => callback(e));

@@ -15,8 +15,8 @@ namespace UnityEngine
 		internal static readonly List<Coroutine> coroutines = new List<Coroutine> ();
 		internal static int wwwInFlight;
 		internal static string pendingScene;
+		internal static readonly List<Object> destroys = new List<Object> ();
 		static readonly List<Action> posted = new List<Action> ();
-		static readonly List<KeyValuePair<Object, float>> destroys = new List<KeyValuePair<Object, float>> ();
 		static readonly Dictionary<string, Action> scenes = new Dictionary<string, Action> ();
 		static readonly Dictionary<(Type, string), MethodInfo> methods = new Dictionary<(Type, string), MethodInfo> ();
 		static readonly List<Component> fillQueue = new List<Component> ();
@@ -61,11 +61,9 @@ namespace UnityEngine
 				pendingScene = null;
 				LoadSceneNow (s);
 			}
-			foreach (var d in destroys.ToArray ())
-				if (d.Value <= Time.time) {
-					destroys.Remove (d);
-					DestroyNow (d.Key);
-				}
+			Object[] ended = destroys.ToArray ();
+			destroys.Clear ();
+			foreach (Object o in ended) DestroyNow (o);
 		}
 
 		static void StepCoroutines (bool endOfFrame)
@@ -211,11 +209,6 @@ namespace UnityEngine
 		}
 
 		// Destroy
-		internal static void QueueDestroy (Object obj, float t)
-		{
-			destroys.Add (new KeyValuePair<Object, float> (obj, Time.time + t));
-		}
-
 		internal static void DestroyNow (Object obj)
 		{
 			if (obj.destroyed) return;
@@ -232,24 +225,29 @@ namespace UnityEngine
 				Behaviour b = (Behaviour)c;
 				Sleep (b);
 				if (b is MonoBehaviour) ((MonoBehaviour)b).StopAllCoroutines ();
-				if (b.awoken) Call (b, "OnDestroy");
-				behaviours.Remove (b);
 			}
-			if (c != null) c.go.components.Remove (c);
+			if (c != null) {
+				Ended (c);
+				c.go.components.Remove (c);
+			}
 			obj.destroyed = true;
 		}
 
 		static void DestroyTree (GameObject go)
 		{
 			foreach (Transform t in go.transform.children.ToArray ()) DestroyTree (t.gameObject);
-			foreach (Component c in go.components.ToArray ()) {
-				Behaviour b = c as Behaviour;
-				if (b != null && b.awoken) Call (b, "OnDestroy");
-				if (b != null) behaviours.Remove (b);
-				c.destroyed = true;
-			}
+			foreach (Component c in go.components.ToArray ()) Ended (c);
 			go.destroyed = true;
 			objects.Remove (go);
+		}
+
+		// OnDestroy (if it woke), then out of the frame loop.
+		static void Ended (Component c)
+		{
+			Behaviour b = c as Behaviour;
+			if (b != null && b.awoken) Call (b, "OnDestroy");
+			if (b != null) behaviours.Remove (b);
+			c.destroyed = true;
 		}
 
 		// Finding
@@ -272,11 +270,6 @@ namespace UnityEngine
 				foreach (Component c in InChildren (t.gameObject, type, includeInactive)) yield return c;
 		}
 
-		internal static Type FindType (string name)
-		{
-			return typeof (Engine).Assembly.GetTypes ().FirstOrDefault (t => t.Name == name && typeof (Component).IsAssignableFrom (t));
-		}
-
 		// Field filling, as a scene or prefab would have them set
 		static bool IsApp (Type t)
 		{
@@ -284,7 +277,7 @@ namespace UnityEngine
 			return ns == null || ns == "Singular" || ns.EndsWith (".Examples") || ns.StartsWith ("Nordarex");
 		}
 
-		static bool Serialized (FieldInfo f)
+		internal static bool Serialized (FieldInfo f)
 		{
 			return !f.IsStatic && !f.IsInitOnly && !f.IsLiteral && !f.IsDefined (typeof (NonSerializedAttribute), false)
 				&& (f.IsPublic || f.IsDefined (typeof (SerializeField), false));
@@ -327,12 +320,7 @@ namespace UnityEngine
 
 		static Object Blank (Component owner, string name, Type type)
 		{
-			if (type == typeof (GameObject)) {
-				GameObject g = new GameObject (name);
-				g.transform.SetParent (owner.transform, false);
-				return g;
-			}
-			if (!typeof (Component).IsAssignableFrom (type)) {
+			if (type != typeof (GameObject) && !typeof (Component).IsAssignableFrom (type)) {
 				Object o = (Object)Activator.CreateInstance (type, true);
 				o.name = name;
 				return o;
@@ -346,11 +334,11 @@ namespace UnityEngine
 			}
 			GameObject child = new GameObject (name);
 			child.transform.SetParent (owner.transform, false);
-			return child.AddComponent (type);
+			return type == typeof (GameObject) ? child : (Object)child.AddComponent (type);
 		}
 
 		// Instantiate
-		internal static Object Clone (Object original, Transform parent, bool worldPositionStays, Vector3? position, Quaternion? rotation)
+		internal static Object Clone (Object original, Transform parent)
 		{
 			if (original == null) throw new ArgumentException ("The Object you want to instantiate is null.");
 			GameObject src = original is Component ? ((Component)original).gameObject : original as GameObject;
@@ -365,9 +353,7 @@ namespace UnityEngine
 			copy.name = src.name + "(Clone)";
 			foreach (var p in map)
 				if (p.Key is Component) CopyFields ((Component)p.Key, (Component)p.Value, map);
-			if (parent != null) copy.transform.SetParent (parent, worldPositionStays);
-			if (position.HasValue) copy.transform.position = position.Value;
-			if (rotation.HasValue) copy.transform.rotation = rotation.Value;
+			if (parent != null) copy.transform.SetParent (parent, false);
 			Release ();
 			return map [original];
 		}

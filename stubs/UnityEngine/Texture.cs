@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine's textures, sprites, materials and fonts (Texture2D keeps real pixels).
+// Stand-in for the Unity engine's textures, shaders, materials and fonts (Texture2D keeps real pixels).
 using System;
 using System.IO;
 using StbImageSharp;
@@ -54,11 +54,10 @@ namespace UnityEngine
 			return data;
 		}
 
-		public byte[] EncodeToJPG () { return EncodeToJPG (75); }
-		public byte[] EncodeToJPG (int quality)
+		public byte[] EncodeToJPG ()
 		{
 			MemoryStream ms = new MemoryStream ();
-			new ImageWriter ().WriteJpg (Rgba (), w, h, StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha, ms, quality);
+			new ImageWriter ().WriteJpg (Rgba (), w, h, StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha, ms, 75);
 			return ms.ToArray ();
 		}
 
