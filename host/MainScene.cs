@@ -48,6 +48,14 @@ public static class MainScene
 		foreach (string t in texts) d.options.Add (new Dropdown.OptionData (t));
 	}
 
+	// Toggles of which one at a time is on.
+	static void Group (Component parent, params Toggle[] toggles)
+	{
+		ToggleGroup g = Add<ToggleGroup> ("group", parent);
+		g.toggles = toggles;
+		foreach (Toggle t in toggles) t.group = g;
+	}
+
 	static Dropdown Numbers (string name, Component parent, int from, int to)
 	{
 		Dropdown d = Add<Dropdown> (name, parent);
@@ -226,7 +234,10 @@ public static class MainScene
 			Options (d, "All", "Sunny", "Cloudy", "Rainy", "Snowy");
 		}
 
-		View<OptionsPanelViewController> ("OptionsPanel", "OPTIONS_VIEW", panel);
+		OptionsPanelViewController options = View<OptionsPanelViewController> ("OptionsPanel", "OPTIONS_VIEW", panel);
+		Group (options, options.spanishToggle = Add<Toggle> ("spanishToggle", options), options.englishToggle = Add<Toggle> ("englishToggle", options), options.chineseToggle = Add<Toggle> ("chineseToggle", options));
+		Group (options, options.celsiusToggle = Add<Toggle> ("celsiusToggle", options), options.imperialToggle = Add<Toggle> ("imperialToggle", options));
+		Group (options, options.maleToggle = Add<Toggle> ("maleToggle", options), options.femaleToggle = Add<Toggle> ("femaleToggle", options));
 		ProfileViewController profile = View<ProfileViewController> ("ProfilePanel", "PROFILE_VIEW", panel);
 		profile.playerTimesStars = Many<RawImage> ("playerTimesStar", profile, 5);
 		profile.wonPerStars = Many<RawImage> ("wonPerStar", profile, 5);
@@ -236,6 +247,7 @@ public static class MainScene
 		profile._genderMale = Add<Toggle> ("Male", profile);
 		profile._genderFemale = Add<Toggle> ("Female", profile);
 		foreach (Toggle t in new[] { profile._genderMale, profile._genderFemale }) t.onValueChanged.AddListener (on => profile.SetCurrentGender (t));
+		Group (profile, profile._genderMale, profile._genderFemale);
 		// Index 0 is the "not chosen" entry; the years are added by the view.
 		profile._birthdayDay = Numbers ("_birthdayDay", profile, 1, 31);
 		profile._birthdayMonth = Numbers ("_birthdayMonth", profile, 1, 12);

@@ -78,8 +78,8 @@ public class NavigationTests
 
 		App.Run("call LeftMenuViewController.GoToWeather\ncall LeftMenuViewController.GoToOptions");
 		OptionsPanelViewController options = Object.FindObjectOfType<OptionsPanelViewController>();
-		Assert.True(options.chineseToggle.isOn);
-		Assert.True(options.celsiusToggle.isOn);
-		Assert.True(options.femaleToggle.isOn);
+		Assert.Equal(new[] { false, false, true }, new[] { options.spanishToggle.isOn, options.englishToggle.isOn, options.chineseToggle.isOn });
+		Assert.Equal(new[] { true, false }, new[] { options.celsiusToggle.isOn, options.imperialToggle.isOn });
+		Assert.Equal(new[] { false, true }, new[] { options.maleToggle.isOn, options.femaleToggle.isOn });
 	}
 }

@@ -24,15 +24,25 @@ namespace UnityEngine.UI
 
 		bool m_IsOn;
 		public ToggleEvent onValueChanged = new ToggleEvent ();
+		// Switching a toggle of a group on switches the group's others off.
+		public ToggleGroup group;
 
 		public bool isOn {
 			get { return m_IsOn; }
 			set {
 				if (m_IsOn == value) return;
 				m_IsOn = value;
+				if (value && group != null)
+					foreach (Toggle t in group.toggles)
+						if (t != this) t.isOn = false;
 				onValueChanged.Invoke (m_IsOn);
 			}
 		}
+	}
+
+	public class ToggleGroup : MonoBehaviour
+	{
+		public Toggle[] toggles = new Toggle[0];
 	}
 
 	public class InputField : Selectable
