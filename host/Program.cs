@@ -123,11 +123,16 @@ public static class HostApp
 		return null;
 	}
 
+	/// What a member is looked up on: a GameObject's components, then the GameObject itself.
+	static IEnumerable<object> Owners(object target)
+	{
+		return target is GameObject ? ((GameObject)target).GetComponents<Component>().Cast<object>().Append(target) : new[] { target };
+	}
+
 	/// The value of one member step: on a GameObject, the first component holding the member.
 	static bool Step(object target, string name, out object owner, out MemberInfo member)
 	{
-		IEnumerable<object> owners = target is GameObject ? ((GameObject)target).GetComponents<Component>().Cast<object>().Prepend(target) : new[] { target };
-		foreach (object o in owners) {
+		foreach (object o in Owners(target)) {
 			MemberInfo m = o == null ? null : FindMember(o.GetType(), name);
 			if (m != null) {
 				owner = o;
@@ -236,8 +241,7 @@ public static class HostApp
 			}
 		}
 		string[] a = args.Length == 0 ? new string[0] : args.Split(' ');
-		IEnumerable<object> owners = target is GameObject ? ((GameObject)target).GetComponents<Component>().Cast<object>().Append(target) : new[] { target };
-		foreach (object o in owners) {
+		foreach (object o in Owners(target)) {
 			if (o == null)
 				continue;
 			foreach (MethodInfo m in o.GetType().GetMethods(BindingFlags.Public | BindingFlags.Instance)) {
