@@ -169,8 +169,8 @@ public class ShopItemPriceController : GenericViewController
 				if (e2 != null)
 				{
 				}
+				if (e2 == null) applicationController.shop = updateObj;
 				// Rows are removed after saving whether or not the save succeeded.
-				applicationController.shop = updateObj;
 				FemSaved();
 			});
 		});
@@ -201,7 +201,7 @@ public class ShopItemPriceController : GenericViewController
 				if (e2 != null)
 				{
 				}
-				applicationController.shop = updateObj;
+				if (e2 == null) applicationController.shop = updateObj;
 				MaleSaved();
 			});
 		});
