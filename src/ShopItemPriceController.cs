@@ -169,7 +169,10 @@ public class ShopItemPriceController : GenericViewController
 				if (e2 != null)
 				{
 				}
-				if (e2 == null) applicationController.shop = updateObj;
+				else
+				{
+					applicationController.shop = updateObj;
+				}
 				// Rows are removed after saving whether or not the save succeeded.
 				FemSaved();
 			});
@@ -201,7 +204,10 @@ public class ShopItemPriceController : GenericViewController
 				if (e2 != null)
 				{
 				}
-				if (e2 == null) applicationController.shop = updateObj;
+				else
+				{
+					applicationController.shop = updateObj;
+				}
 				MaleSaved();
 			});
 		});

@@ -60,7 +60,6 @@ public static class App
 		foreach (string field in new[] { "current", "token" })
 			typeof(KiiCorp.Cloud.Storage.KiiUser).GetField(field, System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, null);
 		VoxelBusters.NativePlugins.NotificationService.scheduled.Clear();
-		GoogleAnalyticsV3.hits.Clear();
 		NativeToolkit.NextPick = null;
 		Contacts.ContactsList.Clear();
 		if (!keep && Directory.Exists(DataDir))

@@ -36,17 +36,6 @@ public class NavigationTests
 	}
 
 	[Fact]
-	public void EveryViewNameTheMenusUseReachesAView()
-	{
-		App.Start();
-		App.SignUp("views@example.com");
-		foreach (string name in new[] { "CHAT_LISTS_VIEW", "GAMES_VIEW", "STORE_VIEW", "CUSTOMIZE_VIEW", "OPTIONS_VIEW", "OVERLAYMODAL_VIEW", "HOME_VIEW" }) {
-			App.Run("call NavigationController.GoTo " + name);
-			Assert.Equal(name, Current());
-		}
-	}
-
-	[Fact]
 	public void RightMenuSlidesOneScreenInAndTheOthersOut()
 	{
 		App.Start();

@@ -4,15 +4,12 @@ using UnityEngine;
 
 public class GoogleAnalyticsV3 : MonoBehaviour
 {
-	public static List<string> hits = new List<string> ();
-
 	public void StartSession () { Hit ("session start"); }
 	public void LogScreen (AppViewHitBuilder builder) { Hit ("screen " + builder); }
 	public void LogEvent (EventHitBuilder builder) { Hit ("event " + builder); }
 
 	static void Hit (string hit)
 	{
-		hits.Add (hit);
 		Debug.Log ("Analytics: " + hit);
 	}
 }

@@ -5,10 +5,7 @@ namespace KiiCorp.Cloud.Storage
 {
 	public class CloudException : Exception
 	{
-		public int Status { get; private set; }
-		public string Body { get; private set; }
-
-		public CloudException(int status, string body) : base("HTTP " + status + " " + body) { Status = status; Body = body; }
+		public CloudException(int status, string body) : base("HTTP " + status + " " + body) { }
 	}
 
 	public class BadRequestException : CloudException { public BadRequestException(string body) : base(400, body) { } }

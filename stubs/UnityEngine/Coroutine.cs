@@ -90,18 +90,4 @@ namespace UnityEngine
 		public bool MoveNext () { return keepWaiting; }
 		public void Reset () { }
 	}
-
-	public sealed class WaitUntil : CustomYieldInstruction
-	{
-		readonly Func<bool> predicate;
-		public WaitUntil (Func<bool> predicate) { this.predicate = predicate; }
-		public override bool keepWaiting { get { return !predicate (); } }
-	}
-
-	public sealed class WaitWhile : CustomYieldInstruction
-	{
-		readonly Func<bool> predicate;
-		public WaitWhile (Func<bool> predicate) { this.predicate = predicate; }
-		public override bool keepWaiting { get { return predicate (); } }
-	}
 }

@@ -1,8 +1,7 @@
-// Stand-in for the web services the app calls (Kii bundle download, AccuWeather, OpenWeatherMap, DarkSky, static files): a local HTTP server.
+// Stand-in for the web services the app calls (Kii bundle download, AccuWeather, OpenWeatherMap, DarkSky): a local HTTP server.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
@@ -12,18 +11,16 @@ using System.Text.Json.Nodes;
 using System.Threading;
 
 int port = 5080;
-string root = null;
 for (int i = 0; i + 1 < args.Length; i++) {
 	if (args[i] == "--port") port = int.Parse(args[i + 1]);
-	if (args[i] == "--root") root = Path.GetFullPath(args[i + 1]);
 }
 var listener = new HttpListener();
 listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
 listener.Start();
-Console.WriteLine("Web stand-in listening on http://127.0.0.1:" + port + "/" + (root != null ? " (static root " + root + ")" : ""));
+Console.WriteLine("Web stand-in listening on http://127.0.0.1:" + port + "/");
 while (true) {
 	HttpListenerContext ctx = listener.GetContext();
-	ThreadPool.QueueUserWorkItem(_ => Web.Handle(ctx, root));
+	ThreadPool.QueueUserWorkItem(_ => Web.Handle(ctx));
 }
 
 class Status : Exception {
@@ -43,8 +40,8 @@ class City {
 }
 
 class Day {
-	public double Min, Max, Wind;
-	public int Cond, Prob, Deg;
+	public double Min, Max;
+	public int Cond, Prob;
 }
 
 static class Web {
@@ -54,7 +51,6 @@ static class Web {
 	// Conditions: 0 sunny, 1 cloudy, 2 rain, 3 snow. Phrases en|es|zh.
 	static readonly string[] Phrases = { "Sunny|Soleado|晴", "Cloudy|Nublado|多云", "Rain|Lluvia|雨", "Snow|Nieve|雪" };
 	static readonly string[] Category = { "sunny", "cloudy", "rain", "snow" };
-	static readonly int[] AccuIcon = { 1, 7, 18, 22 };
 	static readonly string[] OwmMain = { "Clear", "Clouds", "Rain", "Snow" };
 	static readonly string[] DarkIcon = { "clear-day", "cloudy", "rain", "snow" };
 	static readonly City[] Cities = new[] {
@@ -73,7 +69,7 @@ static class Web {
 		"1013|Rome|Roma|罗马|IT|62|41.9028|12.4964|1"
 	}.Select(l => new City(l.Split('|'))).ToArray();
 
-	public static void Handle(HttpListenerContext ctx, string root) {
+	public static void Handle(HttpListenerContext ctx) {
 		int status = 200;
 		string type = "application/json; charset=utf-8";
 		byte[] body;
@@ -100,16 +96,7 @@ static class Web {
 			else if (host == "dataservice.accuweather.com") json = Accu(rest, q);
 			else if (host == "api.openweathermap.org" && rest == "/data/2.5/forecast") json = Owm(q);
 			else if (host == "api.darksky.net" && rest.StartsWith("/forecast/")) json = Dark(rest, q);
-			else {
-				string file = root == null ? null : Path.GetFullPath(Path.Combine(root, path.TrimStart('/')));
-				if (file == null || !file.StartsWith(root) || !File.Exists(file)) throw new Status(404, "Not found");
-				type = Path.GetExtension(file).ToLowerInvariant() switch {
-					".png" => "image/png", ".jpg" or ".jpeg" => "image/jpeg", ".json" => "application/json",
-					".txt" => "text/plain; charset=utf-8", ".html" => "text/html; charset=utf-8", ".mp4" => "video/mp4",
-					_ => "application/octet-stream"
-				};
-				body = File.ReadAllBytes(file);
-			}
+			else throw new Status(404, "Not found");
 			if (json != null) body = Encoding.UTF8.GetBytes(json.ToJsonString(Opts));
 		}
 		catch (Exception ex) {
@@ -142,10 +129,6 @@ static class Web {
 
 	static bool TryD(string s, out double d) {
 		return double.TryParse(s.Trim(), NumberStyles.Float, Inv, out d);
-	}
-
-	static bool Same(string a, string b) {
-		return Inv.CompareInfo.Compare(a, b, Loose) == 0;
 	}
 
 	static double Dist(City c, double lat, double lon) {
@@ -189,7 +172,7 @@ static class Web {
 	static Day DayAt(double lat, double lon, DateTime date) {
 		double mean = 32 - 0.4 * Math.Abs(lat) + 0.18 * lat * Math.Cos(2 * Math.PI * (date.DayOfYear - 196) / 365.25) + (H(lat, lon, date, 1) - 0.5) * 6;
 		double amp = 3 + 3 * H(lat, lon, date, 2), h = H(lat, lon, date, 0);
-		var d = new Day { Min = mean - amp, Max = mean + amp, Wind = 5 + 20 * H(lat, lon, date, 4), Deg = (int)(360 * H(lat, lon, date, 5)) };
+		var d = new Day { Min = mean - amp, Max = mean + amp };
 		d.Cond = h < 0.45 ? 0 : h < 0.72 ? 1 : d.Max < 3 ? 3 : 2;
 		d.Prob = new[] { 0, 10, 60, 60 }[d.Cond] + (int)(H(lat, lon, date, 3) * (d.Cond == 0 ? 10 : d.Cond == 1 ? 30 : 40));
 		return d;
@@ -237,38 +220,14 @@ static class Web {
 		City city = Cities.FirstOrDefault(c => c.Key == key) ?? throw new Status(404, "Unknown location key " + key);
 		if (rest == "/locations/v1/" + key) return Location(city, lang);
 		DateTime now = LocalNow(city.Offset);
-		if (rest == "/forecasts/v1/hourly/12hour/" + key) {
-			var hours = new JsonArray();
-			for (int i = 1; i <= 12; i++) {
-				DateTime t = now.Date.AddHours(now.Hour + i);
-				Day d = DayAt(city.Lat, city.Lon, t.Date);
-				DateTimeOffset at = At(t, city.Offset);
-				hours.Add(new JsonObject {
-					["DateTime"] = at.ToString("yyyy-MM-ddTHH:mm:sszzz", Inv), ["EpochDateTime"] = at.ToUnixTimeSeconds(),
-					["WeatherIcon"] = AccuIcon[d.Cond], ["IconPhrase"] = Phrase(d.Cond, lang), ["HasPrecipitation"] = d.Cond >= 2,
-					["IsDaylight"] = t.Hour >= 7 && t.Hour < 20, ["Temperature"] = AccuTemp(TempAt(d, t.Hour), metric),
-					["PrecipitationProbability"] = d.Prob,
-					["Wind"] = new JsonObject {
-						["Speed"] = new JsonObject { ["Value"] = Math.Round(metric ? d.Wind : d.Wind * 0.621, 1), ["Unit"] = metric ? "km/h" : "mi/h" },
-						["Direction"] = new JsonObject { ["Degrees"] = d.Deg }
-					}
-				});
-			}
-			return hours;
-		}
-		int days = rest == "/forecasts/v1/daily/1day/" + key ? 1 : rest == "/forecasts/v1/daily/5day/" + key ? 5 : throw new Status(404, "Not found");
-		var daily = new JsonArray();
-		for (int i = 0; i < days; i++) {
-			Day d = DayAt(city.Lat, city.Lon, now.Date.AddDays(i));
-			daily.Add(new JsonObject {
+		if (rest != "/forecasts/v1/daily/1day/" + key) throw new Status(404, "Not found");
+		Day d = DayAt(city.Lat, city.Lon, now.Date);
+		return new JsonObject {
+			["Headline"] = new JsonObject { ["Text"] = Phrase(d.Cond, lang), ["Category"] = Category[d.Cond] },
+			["DailyForecasts"] = new JsonArray(new JsonObject {
 				["Temperature"] = new JsonObject { ["Minimum"] = AccuTemp(d.Min, metric), ["Maximum"] = AccuTemp(d.Max, metric) },
 				["Day"] = new JsonObject { ["IconPhrase"] = Phrase(d.Cond, lang), ["PrecipitationProbability"] = d.Prob }
-			});
-		}
-		int cond = DayAt(city.Lat, city.Lon, now.Date).Cond;
-		return new JsonObject {
-			["Headline"] = new JsonObject { ["Text"] = Phrase(cond, lang), ["Category"] = Category[cond] },
-			["DailyForecasts"] = daily
+			})
 		};
 	}
 
@@ -276,18 +235,7 @@ static class Web {
 		int lang = Lang(Get(q, "lang"));
 		string units = Get(q, "units");
 		int unit = units == "metric" ? 0 : units == "imperial" ? 1 : 2;
-		double lat, lon;
-		if (q.ContainsKey("lat")) {
-			if (!TryD(Get(q, "lat"), out lat) || !TryD(Get(q, "lon"), out lon)) throw new Status(400, "wrong latitude or longitude");
-		}
-		else {
-			string[] p = Get(q, "q").Split(',');
-			string cc = p.Length > 1 ? p[1].Trim() : "";
-			City city = Cities.FirstOrDefault(c => c.Names.Any(n => Same(n, p[0].Trim())) && (cc == "" || c.CC.Equals(cc, StringComparison.OrdinalIgnoreCase)))
-				?? throw new Status(404, "city not found");
-			lat = city.Lat;
-			lon = city.Lon;
-		}
+		if (!TryD(Get(q, "lat"), out double lat) || !TryD(Get(q, "lon"), out double lon)) throw new Status(400, "wrong latitude or longitude");
 		double offset = Offset(lat, lon);
 		DateTime utc = DateTime.UtcNow;
 		DateTime start = utc.Date.AddHours(utc.Hour / 3 * 3 + 3);
@@ -304,17 +252,19 @@ static class Web {
 		return new JsonObject { ["list"] = list };
 	}
 
-	// /forecast/{key}/{lat},{lon}[,{unix time or yyyy-MM-ddTHH:mm:ss}]: the day holding that time, nothing for a future day.
+	// /forecast/{key}/{lat},{lon}[,{unix time}]: the day holding that time, nothing for a future day.
 	static JsonNode Dark(string rest, Dictionary<string, string> q) {
 		string[] ll = rest.Split('/').Length == 4 ? rest.Split('/')[3].Split(',') : new string[0];
 		if (ll.Length < 2 || !TryD(ll[0], out double lat) || !TryD(ll[1], out double lon)) throw new Status(400, "The given location is invalid.");
 		double offset = Offset(lat, lon);
 		DateTime day = LocalNow(offset);
-		if (ll.Length > 2 && long.TryParse(ll[2], out long ts)) day = DateTimeOffset.FromUnixTimeSeconds(ts).UtcDateTime.AddHours(offset);
-		else if (ll.Length > 2 && !DateTime.TryParse(ll[2], Inv, DateTimeStyles.None, out day)) throw new Status(400, "The given time is invalid.");
+		if (ll.Length > 2) {
+			if (!long.TryParse(ll[2], out long ts)) throw new Status(400, "The given time is invalid.");
+			day = DateTimeOffset.FromUnixTimeSeconds(ts).UtcDateTime.AddHours(offset);
+		}
 		day = day.Date;
 		string units = Get(q, "units").ToLowerInvariant();
-		int unit = units == "si" || units == "ca" || units == "uk2" || units == "metric" ? 0 : 1;
+		int unit = units == "si" ? 0 : 1;
 		var data = new JsonArray();
 		if (day <= LocalNow(offset).Date) {
 			Day d = DayAt(lat, lon, day);
