@@ -129,7 +129,9 @@ public static class MainScene
 
 		View<GenericViewController> ("OverlayModal", "OVERLAYMODAL_VIEW", whole);
 		View<TopMenuViewController> ("TitleMenu", "TOPMENU_VIEW", whole, true);
-		Add<BottomMenuViewController> ("BottomMenu", canvas).chatsBadge = Obj ("chatsBadge", canvas, false);
+		BottomMenuViewController bottom = Add<BottomMenuViewController> ("BottomMenu", canvas);
+		bottom.chatsBadge = Obj ("chatsBadge", canvas, false);
+		bottom.gamesBadge = Obj ("gamesBadge", canvas, false);
 		View<LeftMenuViewController> ("LeftMenu", "LEFTMENU_VIEW", whole, true);
 		View<RightMenuViewController> ("RightMenu", "RIGHTMENU_VIEW", whole, true);
 

@@ -77,7 +77,8 @@ public static class HostApp
 				result = Show(rest);
 				break;
 			case "pick":
-				NativeToolkit.NextPick = rest.Length == 0 ? null : Path.GetFullPath(rest);
+				// A file's full path, or else the name of a phone-book entry (a contact pick).
+				NativeToolkit.NextPick = rest.Length == 0 ? null : File.Exists(rest) ? Path.GetFullPath(rest) : rest;
 				result = "next pick: " + (NativeToolkit.NextPick ?? "cancelled") + "\n";
 				break;
 			case "wait":

@@ -25,6 +25,19 @@ public class PartsTests
 		Assert.Equal(12, UnityEngine.Object.FindObjectOfType<TempPanelController>().rawImage.texture.width);
 	}
 
+	[Fact]
+	public void TempPanelPicksAContactByItsPhoneBookName()
+	{
+		string book = App.DataDir + "-book.csv";
+		File.WriteAllText(book, "Ann,600111222\nBob Smith,600 333 444\n");
+		Environment.SetEnvironmentVariable("GAME_CONTACTS", book);
+		App.Start();
+		App.Run("call TempPanel.SetActive true\npick Bob Smith\ncall TempPanelController.OnPickContactPress");
+		ContactDataPanelController row = UnityEngine.Object.FindObjectOfType<ContactDataPanelController>();
+		Assert.Equal("Bob Smith", row.name.text);
+		Assert.Equal("600 333 444", row.phoneNumber.text);
+	}
+
 	class Listener : Singular.MonoBehaviour
 	{
 		public int heard;

@@ -1,13 +1,11 @@
+// Stand-in for the WebGL build's browser bridge (the back office's file dialogs and clipboard): the dialog
+// returns the file the device picker would (NativeToolkit.NextPick) on a later frame; a missing file, one
+// above maxKb kilobytes or an unreadable image answers (false, null, null).
 using UnityEngine;
 using System;
 using System.Collections;
 using System.IO;
 
-/// <summary>
-/// Back office's browser bridge: file dialogs and the clipboard. The dialog returns the file the
-/// device picker would (NativeToolkit.NextPick) on a later frame; a missing file, one above
-/// maxKb kilobytes or an unreadable image answers (false, null, null).
-/// </summary>
 public class WebGlBridge : MonoBehaviour {
 
 	public void SelectImage(int maxKb, string folder, Action<bool, Texture2D, string> onSelected) {
