@@ -351,7 +351,7 @@ public class GamesGroupViewController : MonoBehaviour
                     if (KiiUser.CurrentUser.GetString(group.ID).CompareTo(refreshedObj.GetString("prev_sunday")) <= 0)
                     {
                         int basePointsThing = KiiUser.CurrentUser.GetInt("base_points") + refreshedObj.GetInt("weekly_bonus");
-                        int totalPointsThing = KiiUser.CurrentUser.GetInt("total_points") + refreshedObj.GetInt("weekly_bonus");
+                        int totalPointsThing = KiiUser.CurrentUser.GetInt("total_points", 0) + refreshedObj.GetInt("weekly_bonus");
                         KiiHelper.CustomFields(
                             new string[] { "base_points", "total_points", group.ID },
                             new object[] { basePointsThing, totalPointsThing, refreshedObj.GetString("next_sunday") });
@@ -360,7 +360,7 @@ public class GamesGroupViewController : MonoBehaviour
                 else
                 {
                     int basePointsThing = KiiUser.CurrentUser.GetInt("base_points") + refreshedObj.GetInt("weekly_bonus");
-                    int totalPointsThing = KiiUser.CurrentUser.GetInt("total_points") + refreshedObj.GetInt("weekly_bonus");
+                    int totalPointsThing = KiiUser.CurrentUser.GetInt("total_points", 0) + refreshedObj.GetInt("weekly_bonus");
                     KiiHelper.CustomFields(
                         new string[] { "base_points", "total_points", group.ID},
                         new object[] { basePointsThing, totalPointsThing, refreshedObj.GetString("next_sunday") });

@@ -419,14 +419,14 @@ public class PlayViewController : MonoBehaviour
                     if (KiiUser.CurrentUser.GetString(group.ID).CompareTo(refreshedObj.GetString("prev_sunday")) <= 0)
                     {
                         int val = KiiUser.CurrentUser.GetInt("base_points") + refreshedObj.GetInt("weekly_bonus");
-                        int total = KiiUser.CurrentUser.GetInt("total_points") + refreshedObj.GetInt("weekly_bonus");
+                        int total = KiiUser.CurrentUser.GetInt("total_points", 0) + refreshedObj.GetInt("weekly_bonus");
                         KiiHelper.CustomFields(new string[] { "base_points", "total_points", group.ID }, new object[] { val, total, refreshedObj.GetString("next_sunday") });
                     }
                 }
                 else
                 {
                     int val = KiiUser.CurrentUser.GetInt("base_points") + refreshedObj.GetInt("weekly_bonus");
-                    int total = KiiUser.CurrentUser.GetInt("total_points") + refreshedObj.GetInt("weekly_bonus");
+                    int total = KiiUser.CurrentUser.GetInt("total_points", 0) + refreshedObj.GetInt("weekly_bonus");
                     KiiHelper.CustomFields(new string[] { "base_points", "total_points", group.ID }, new object[] { val, total, refreshedObj.GetString("next_sunday") });
                 }
             }

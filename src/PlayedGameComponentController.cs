@@ -331,7 +331,7 @@ public class PlayedGameComponentController : MonoBehaviour {
 
 											//Si no existe creamos
 											if (result2.Count > 0) {
-												int xd = result2 [0].GetInt ("total_points");
+												int xd = result2 [0].GetInt ("total_points", 0);
 												result2 [0] ["total_points"] = xd + Mathf.RoundToInt(obj.GetInt ("points")  * randomWin);
 												result2 [0] ["group_name"] = refreshedGroup.Name;
 												result2 [0].Save ();

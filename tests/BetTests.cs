@@ -186,16 +186,23 @@ public class BetTests
 	}
 
 	[Fact]
-	public void AWonGroupBetGoesToTheGroupJackpot()
+	public void WonGroupBetsGoToTheGroupJackpot()
 	{
 		SignUp();
-		string uri = SeedGroup(",\"jackpot\":50,\"total_points\":50");
+		MakeGroup();
+		string id = App.Store()["groups"].AsObject().Single().Key, uri = "kiicloud://groups/" + id;
 		var day = PastDay(DateTime.UtcNow.AddDays(-1));
+		var before = PastDay(DateTime.UtcNow.AddDays(-2));
 		SeedBet(Day(-1), day.min, day.max, !day.rain, Madrid, 0, uri);
+		SeedBet(Day(-2), before.min, before.max, !before.rain, Madrid, 0, uri);
 		App.Run("call LeftMenuViewController.GoToGames\ncall GamesRecordViewController.SetGroupMode");
 		ClickBet(Day(-1));
-		Assert.Equal("250 250", GroupInfo()["jackpot"] + " " + GroupInfo()["total_points"]);
 		Assert.Equal(200, (int)Only("buckets/groups")["total_points"]);
+		ClickBet(Day(-2));
+		JsonNode info = App.Records("groups/" + id + "/buckets/info").Single();
+		Assert.Equal("400 400", info["jackpot"] + " " + info["total_points"]);
+		Assert.Equal(400, (int)Only("buckets/groups")["total_points"]);
+		Assert.Equal(2, App.Run("show RecordPanel").Split("Won: 2 of 3 right").Length - 1);
 		Assert.Equal(1000, BasePoints());
 		foreach (string screen in new[] { App.Run("call GamesViewController.SetGroupPanel\nshow GroupPanel"), App.Run("call groupsPanel(Clone).OnClick\nshow GamesPanel") }) {
 			Assert.Contains("finalMinTemperature: " + day.min + "\n", screen);
@@ -286,12 +293,9 @@ public class BetTests
 	{
 		SignUp();
 		SeedGroup(",\"last_played\":\"" + Day(-1) + "\",\"current_tier\":0,\"jackpot\":300,\"next_sunday\":\"" + Day(-3) + "\"");
-		// A player who has won before (CheckUserPoints reads the user's total_points without a fallback).
-		App.EditStore(kii => kii["users"][me]["total_points"] = 40);
-		KiiUser.CurrentUser.Refresh();
 		App.Run("call PlayViewController.SetGroup Friends kiicloud://groups/g1");
 		Assert.Equal("150 0 " + Day(-3), GroupInfo()["weekly_bonus"] + " " + GroupInfo()["jackpot"] + " " + GroupInfo()["prev_sunday"]);
-		Assert.Equal("1150 190", BasePoints() + " " + App.Store()["users"][me]["total_points"]);
+		Assert.Equal("1150 150", BasePoints() + " " + App.Store()["users"][me]["total_points"]);
 		Assert.Equal(DayOfWeek.Sunday, DateTime.Parse((string)GroupInfo()["next_sunday"]).DayOfWeek);
 	}
 }

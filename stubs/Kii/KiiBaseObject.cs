@@ -24,6 +24,8 @@ namespace KiiCorp.Cloud.Storage
 
 		public int GetInt(string key) { return (int)KiiStore.Num(KiiStore.Field(data, key), key); }
 
+		public int GetInt(string key, int fallback) { return Has(key) ? GetInt(key) : fallback; }
+
 		public double GetDouble(string key) { return KiiStore.Num(KiiStore.Field(data, key), key); }
 
 		public System.Uri GetUri(string key) { return new System.Uri(GetString(key)); }
