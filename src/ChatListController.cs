@@ -201,9 +201,9 @@ public class ChatListController : MonoBehaviour {
                 // result replaces them.
                 if (result.Count > 0) {
                     Debug.Log("Destroying chats");
-                    // Clear chats
-                    foreach (GameObject chat in listOfChats) {
-                        Destroy(chat);
+                    // Clear chats, those restored from the disk cache too
+                    foreach (Transform chat in chatPanelParent) {
+                        Destroy(chat.gameObject);
                     }
                     listOfChats.Clear();
                     Debug.Log("Setting chats");

@@ -229,17 +229,26 @@ public class ChatTests
 	}
 
 	[Fact]
-	public void ChatListIsCachedAndReadBackOnTheNextStart()
+	public void ChatListIsCachedAndReadBackOnTheNextStartThenReplacedByTheLiveList()
 	{
 		TwoPlayers();
 		App.Run("call ChatListsViewController.LoadContactView\ncall ContactListDataController.GoToChat");
 		Send("Hello Ann");
 		App.Run("call LeftMenuViewController.GoToChats\ncall ChatListsViewController.ListChats\nwait 3");
-		string created = App.Records("groups/" + App.Records("buckets/Chats").Single()["chat_uri"].ToString().Split('/')[^1] + "/buckets/chat").Single()["_created"].ToString();
+		string chat = App.Records("buckets/Chats").Single()["chat_uri"].ToString().Split('/')[^1];
+		string created = App.Records("groups/" + chat + "/buckets/chat").Single()["_created"].ToString();
+		string rows = "buckets/groups_" + Id(Bob);
+		JsonNode live = App.Store()["buckets"][rows].DeepClone();
+		// The server lists nothing this time: the rows read back from the cache stay.
+		App.EditStore(kii => kii["buckets"].AsObject().Remove(rows));
 		App.Start(null, true);
 		App.Run("call LeftMenuViewController.GoToChats");
 		FriendChatPanelViewController row = Of<FriendChatPanelViewController>(created);
 		Assert.Equal("Ann", row.contactName.text);
 		Assert.Equal("Hello Ann", row.shortMessage.text);
+		App.EditStore(kii => kii["buckets"][rows] = live);
+		App.Start(null, true);
+		App.Run("call LeftMenuViewController.GoToChats\nwait 3");
+		Assert.Single(UnityEngine.Object.FindObjectsOfType<FriendChatPanelViewController>(), r => r.id.text == chat);
 	}
 }
