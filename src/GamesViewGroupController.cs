@@ -146,6 +146,7 @@ public class GamesViewGroupController : GenericViewController {
                     ApplicationController.GetInstance().currentFriend = "group:" + refreshedGroup.ID;
 
                     applicationController.chat.showMenu = true;
+                    applicationController.chatList.AddChatToList(refreshedGroup.Name, refreshedGroup.ID);
 
                     navigationController.GoTo("CHAT_VIEW");
 

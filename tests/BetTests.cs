@@ -215,6 +215,11 @@ public class BetTests
 	{
 		SignUp();
 		MakeGroup();
+		// The new group's chat opens with its menu and title, and plays for the group.
+		Assert.True(GameObject.Find("ChatPanel").transform.Find("topMenu").gameObject.activeSelf);
+		Assert.Contains("titleText: FRIENDS", App.Run("show TitleMenu"));
+		App.Run("call ChatViewController.PlayGroup");
+		Assert.Equal("Friends", UnityEngine.Object.FindObjectOfType<PlayViewController>().currentGroupName.text);
 		JsonNode group = App.Store()["groups"].AsObject().Single().Value;
 		Assert.Equal("Group:Friends " + me + ",bob-id", group["name"] + " " + string.Join(",", group["members"].AsArray()));
 		Assert.Equal("Group:Friends", (string)Only("buckets/groups")["group_name"]);
