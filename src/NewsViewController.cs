@@ -413,6 +413,9 @@ public class NewsViewController : GenericViewController
     }
 
     void ObjectRetrieved(KiiQueryResult<KiiObject> news, string bucketName){
+        if (!bucketName.Equals ("News")) {
+            return;
+        }
         foreach (var component in newsComponents) {
             Destroy (component);
         }

@@ -115,6 +115,18 @@ public class NewsTests
 	}
 
 	[Fact]
+	public void PickingAGroupToPlayKeepsTheNewsOnScreen()
+	{
+		Start(News("Storm week"));
+		App.EditStore(kii => {
+			kii["groups"]["g1"] = JsonNode.Parse("{\"name\":\"Group:Friends\",\"owner\":\"rdr\",\"members\":[\"rdr\"]}");
+			kii["buckets"]["groups/g1/buckets/info"] = JsonNode.Parse("{\"i1\":{\"_id\":\"i1\",\"rdr\":40,\"current_tier\":0,\"last_played\":\"" + DateTime.UtcNow.ToString("yyyy-MM-dd") + "\"}}");
+		});
+		Reader("call LeftMenuViewController.GoToNews\ncall PlayViewController.SetGroup Friends kiicloud://groups/g1");
+		Assert.Equal(new[] { "Storm week" }, Titles());
+	}
+
+	[Fact]
 	public void TheExpertTabShowsOnlyExpertNewsAndTheGeneralTabTheRest()
 	{
 		Start(News("General"), News("For experts", expert: true));
