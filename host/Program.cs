@@ -212,6 +212,8 @@ public static class HostApp
 		if (type == typeof(DateTime))
 			return DateTime.Parse(value, CultureInfo.InvariantCulture);
 		if (typeof(UnityEngine.Object).IsAssignableFrom(type)) {
+			if (value == "null")
+				return null;
 			object o = FindObject(value);
 			GameObject go = o as GameObject ?? ((Component)o).gameObject;
 			return type == typeof(GameObject) ? go : go.GetComponent(type);

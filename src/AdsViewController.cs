@@ -99,12 +99,12 @@ public class AdsViewController : GenericViewController
         KiiHelper.OnObjectPublished += ObjectPublished;
         KiiHelper.OnObjectRetrievedFromAppBucket += ObjectRetrieved;
         AccuWeatherAPIController.AutoCompleteRetrieved += ShowCities;
-        // Destroyed ads stay in the list as destroyed references, because the list is never
-        // cleared.
         foreach (GameObject adComponent in adsComponents)
         { 
             Destroy(adComponent);
         }
+        adsComponents.Clear();
+        ClearFilteredAds();
         if (applicationController.userLogged)
         {
             KiiQuery query = new KiiQuery();
@@ -657,6 +657,7 @@ public class AdsViewController : GenericViewController
         }
         else
         {
+            ClearFilteredAds();
             KiiQuery fullquery = new KiiQuery();
             fullquery.SortByDesc("_modified");
             KiiHelper.RetrieveObjectsFromAppBucket(fullquery, "Ads");
@@ -665,8 +666,9 @@ public class AdsViewController : GenericViewController
 
     private void AdsReceived(KiiQueryResult<KiiObject> obj)
     {
-        // The matched panels show only once itemcount reaches this count. itemcount is never
-        // reset, so a second filter counts on from the first.
+        // The matched panels show only once itemcount reaches this count. The last filter's
+        // panels are removed first.
+        ClearFilteredAds();
         coincidencias = obj.Count;
         foreach (KiiObject item in obj)
         {
@@ -744,12 +746,22 @@ public class AdsViewController : GenericViewController
                 filtered.SetActive(true);
                 filtered.GetComponent<AdComponentController>().code.gameObject.SetActive(true);
             }
-            // The unfiltered panels are destroyed only after the filtered ones are shown, but they
-            // stay in adsComponents as destroyed entries.
+            // The unfiltered panels are destroyed only after the filtered ones are shown.
             foreach (GameObject ad in adsComponents)
             {
                 Destroy(ad);
             }
+            adsComponents.Clear();
         }
+    }
+
+    void ClearFilteredAds()
+    {
+        foreach (GameObject filtered in adsFilteredComponents)
+        {
+            Destroy(filtered);
+        }
+        adsFilteredComponents.Clear();
+        itemcount = 0;
     }
 }
