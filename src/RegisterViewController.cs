@@ -107,6 +107,7 @@ public class RegisterViewController : GenericViewController
         KiiHelper.OnUserLogged += UserLogged;
         KiiHelper.OnUserSigned += UserSigned;
         KiiHelper.OnObjectCreatedInAppBucket += ObjectCreated;
+        KiiHelper.OnGotError += GotError;
 
     }
     void OnDisable()
@@ -114,6 +115,7 @@ public class RegisterViewController : GenericViewController
         KiiHelper.OnUserLogged -= UserLogged;
         KiiHelper.OnUserSigned -= UserSigned;
         KiiHelper.OnObjectCreatedInAppBucket -= ObjectCreated;
+        KiiHelper.OnGotError -= GotError;
     }
 
 	public void OpenCodeView()
@@ -144,6 +146,7 @@ public class RegisterViewController : GenericViewController
         KiiHelper.OnUserLogged -= UserLogged;
         KiiHelper.OnUserSigned -= UserSigned;
         KiiHelper.OnObjectCreatedInAppBucket -= ObjectCreated;
+        KiiHelper.OnGotError -= GotError;
         termsView.SetActive(true);
 	}
 
@@ -152,6 +155,7 @@ public class RegisterViewController : GenericViewController
         KiiHelper.OnUserLogged += UserLogged;
         KiiHelper.OnUserSigned += UserSigned;
         KiiHelper.OnObjectCreatedInAppBucket += ObjectCreated;
+        KiiHelper.OnGotError += GotError;
         termsView.SetActive(false);
 	}
 
