@@ -11,7 +11,7 @@ public class NativeToolkit
 	public static event Action<Texture2D, string> OnImagePicked;
 	public static event Action<string, string, string> OnContactPicked;
 
-	static string Take ()
+	internal static string Take ()
 	{
 		string pick = NextPick;
 		NextPick = null;

@@ -28,8 +28,7 @@ public class WebGlBridge : MonoBehaviour {
 	}
 
 	private IEnumerator Pick(int maxKb, Action<byte[], string> picked, Action cancelled) {
-		string path = NativeToolkit.NextPick;
-		NativeToolkit.NextPick = null;
+		string path = NativeToolkit.Take();
 		yield return null;
 		if (path == null || !File.Exists(path) || new FileInfo(path).Length > maxKb * 1024L) {
 			Debug.Log("File dialog: cancelled");
