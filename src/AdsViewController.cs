@@ -657,6 +657,11 @@ public class AdsViewController : GenericViewController
         }
         else
         {
+            foreach (GameObject adComponent in adsComponents)
+            {
+                Destroy(adComponent);
+            }
+            adsComponents.Clear();
             ClearFilteredAds();
             KiiQuery fullquery = new KiiQuery();
             fullquery.SortByDesc("_modified");
@@ -746,12 +751,12 @@ public class AdsViewController : GenericViewController
                 filtered.SetActive(true);
                 filtered.GetComponent<AdComponentController>().code.gameObject.SetActive(true);
             }
-            // The unfiltered panels are destroyed only after the filtered ones are shown.
+            // The unfiltered panels are hidden only after the filtered ones are shown, so the next
+            // filter still finds them.
             foreach (GameObject ad in adsComponents)
             {
-                Destroy(ad);
+                ad.SetActive(false);
             }
-            adsComponents.Clear();
         }
     }
 

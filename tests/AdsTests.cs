@@ -160,10 +160,11 @@ public class AdsTests
 		string rows = screen.Substring(screen.IndexOf("filterAdInput"));
 		Assert.Equal(new[] { "filterAdInput: []", "code: PROMO7", "title: Umbrellas", "url: umbrellas.example.com", "clicks: 2", "views: 4", "type: banner", "region: All" },
 			rows.Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0 && !l.StartsWith("cpm") && !l.StartsWith("cpc")));
-		// Cleared, then another code; the screen opens again with the full list only.
+		// Another code straight after, cleared twice; the screen opens again with the full list only.
 		Func<string, string> listed = show => string.Join(",", Regex.Matches(show, "(code|title): (.*)").Select(m => m.Groups[2].Value));
-		Assert.Equal("Bus,Umbrellas", listed(App.Run("call AdsViewController.Filter null\nshow Panel_ads")));
 		Assert.Equal("OTHER,Bus", listed(App.Run("set FilterText OTHER\ncall AdsViewController.Filter FilterText\nshow Panel_ads")));
+		Assert.Equal("Bus,Umbrellas", listed(App.Run("call AdsViewController.Filter null\nshow Panel_ads")));
+		Assert.Equal("Bus,Umbrellas", listed(App.Run("call AdsViewController.Filter null\nshow Panel_ads")));
 		Assert.Equal("Bus,Umbrellas", listed(App.Run("call NavigationController.GoTo MENU_VIEW\ncall NavigationController.GoTo ADS_VIEW\nshow Panel_ads")));
 	}
 
