@@ -11,7 +11,7 @@ public class CacheBetsController : MonoBehaviour {
 	    if (bets.Count > 0) {
 			BinaryFormatter bf = new BinaryFormatter ();
 			//Application.persistentDataPath is a string, so if you wanted you can put that into debug.log if you want to know where save games are located
-			FileStream file = File.Create (Application.persistentDataPath + "temp_bets.dat");
+			FileStream file = File.Create (Application.persistentDataPath + "/temp_bets.dat");
 			DataCache data = new DataCache ();
 			data.bets = bets;
 			//serialize the data, converting it to a byte array that we then can write to disk
@@ -22,12 +22,12 @@ public class CacheBetsController : MonoBehaviour {
 
 	public List<GameObject> LoadFromCache(){
 		List<GameObject> betsData = null;
-		if (File.Exists (Application.persistentDataPath + "temp_bets.dat")) {
+		if (File.Exists (Application.persistentDataPath + "/temp_bets.dat")) {
 			BinaryFormatter bf = new BinaryFormatter ();
 			// Only these four types may be read back. A stored type outside the list makes
 			// Deserialize throw, and that exception reaches the caller.
 			bf.Binder = new CacheSerializationBinder (typeof (DataCache), typeof (List<GameObject>), typeof (GameObject), typeof (GameObject[]));
-			FileStream file = File.Open (Application.persistentDataPath + "temp_bets.dat", FileMode.Open);
+			FileStream file = File.Open (Application.persistentDataPath + "/temp_bets.dat", FileMode.Open);
 			DataCache data = (DataCache)bf.Deserialize (file);
 			file.Close ();
 			betsData = data.bets;

@@ -11,7 +11,7 @@ public class CacheChatController : MonoBehaviour {
 	    if (messages.Count > 0) {
 			BinaryFormatter bf = new BinaryFormatter ();
 			//Application.persistentDataPath is a string, so if you wanted you can put that into debug.log if you want to know where save games are located
-			FileStream file = File.Create (Application.persistentDataPath + "temp_chat.dat");
+			FileStream file = File.Create (Application.persistentDataPath + "/temp_chat.dat");
 			DataCache data = new DataCache ();
 			data.chatMessages = messages;
 			//serialize the data, converting it to a byte array that we then can write to disk
@@ -22,12 +22,12 @@ public class CacheChatController : MonoBehaviour {
 
 	public List<GameObject> LoadFromCache(){
 	    List<GameObject> chatMessagesData = null;
-		if (File.Exists (Application.persistentDataPath + "temp_chat.dat")) {
+		if (File.Exists (Application.persistentDataPath + "/temp_chat.dat")) {
 			BinaryFormatter bf = new BinaryFormatter ();
 			// Only these four types may be read back. This nested DataCache is a different type
 			// from the ones in the other cache controllers, each of which has its own file.
 			bf.Binder = new CacheSerializationBinder (typeof (DataCache), typeof (List<GameObject>), typeof (GameObject), typeof (GameObject[]));
-			FileStream file = File.Open (Application.persistentDataPath + "temp_chat.dat", FileMode.Open);
+			FileStream file = File.Open (Application.persistentDataPath + "/temp_chat.dat", FileMode.Open);
 			DataCache data = (DataCache)bf.Deserialize (file);
 			file.Close ();
 			chatMessagesData = data.chatMessages;

@@ -62,6 +62,7 @@ public static class App
 		VoxelBusters.NativePlugins.NotificationService.scheduled.Clear();
 		NativeToolkit.NextPick = null;
 		Contacts.ContactsList.Clear();
+		KiiCorp.Cloud.Storage.KiiStore.RequestsLeft = -1;
 		if (!keep && Directory.Exists(DataDir))
 			Directory.Delete(DataDir, true);
 		Directory.CreateDirectory(DataDir);
@@ -136,6 +137,12 @@ public static class App
 		return Run("call RegisterViewController.GoToSignUpPanel\nset RegisterViewController.emailInput " + email
 			+ "\ncall RegisterViewController.ValidateEmail\nset RegisterViewController.passwordInput " + password
 			+ "\ncall RegisterViewController.ValidatePass\ncall RegisterViewController.SignUp");
+	}
+
+	/// Takes the device's network down after that many more Kii requests (0: at once); the next Start brings it back.
+	public static void Offline(int after = 0)
+	{
+		KiiCorp.Cloud.Storage.KiiStore.RequestsLeft = after;
 	}
 
 	/// Typed commands, one a line; returns what they printed.

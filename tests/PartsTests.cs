@@ -89,7 +89,7 @@ public class PartsTests
 	{
 		App.Start();
 		CacheBetsController bets = new GameObject("cache").AddComponent<CacheBetsController>();
-		File.Delete(Application.persistentDataPath + "temp_bets.dat");
+		File.Delete(Application.persistentDataPath + "/temp_bets.dat");
 		bets.SaveCache(new List<GameObject>());
 		Assert.Null(bets.LoadFromCache());
 		Assert.Null(CacheController.LoadUserData());

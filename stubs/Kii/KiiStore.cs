@@ -13,6 +13,9 @@ namespace KiiCorp.Cloud.Storage
 	internal static class KiiStore
 	{
 		static JsonObject root;
+		// The device's network, which only a test's own call takes down: how many more requests go through before
+		// each later one fails with NetworkException, as with no network (-1: all go through).
+		internal static int RequestsLeft = -1;
 		static DateTime written;
 		static readonly JsonSerializerOptions Pretty = new JsonSerializerOptions { WriteIndented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
@@ -91,9 +94,11 @@ namespace KiiCorp.Cloud.Storage
 		internal static void Run<T>(Func<T> work, Action<T, Exception> callback)
 		{
 			T result = default(T);
-			Exception error = null;
-			try { result = work(); }
-			catch (Exception e) { error = e; }
+			Exception error = RequestsLeft == 0 ? new NetworkException() : null;
+			if (RequestsLeft > 0) RequestsLeft--;
+			if (error == null)
+				try { result = work(); }
+				catch (Exception e) { error = e; }
 			Engine.Post(() => callback(result, error));
 		}
 
