@@ -538,7 +538,15 @@ public class CodesViewController : GenericViewController
 
                 gift.Save((KiiObject savedObj, Exception e) =>
                 {
-                    // The success message is shown whether or not the save reported an exception.
+                    // A failed save keeps the points and the selected user, so the gift can be tried
+                    // again.
+                    if (e != null)
+                    {
+                        applicationController.alertViewController.SetDescription("Gift could not be given");
+                        applicationController.alertViewController.SetButton1("Accept", () => { applicationController.alertViewController.Hide(); });
+                        applicationController.alertViewController.Show();
+                        return;
+                    }
                     applicationController.alertViewController.SetDescription("Gift has been correctly given");
                     StartCoroutine(ShowDialog());
                 });
@@ -556,8 +564,8 @@ public class CodesViewController : GenericViewController
         applicationController.alertViewController.Show();
         yield return new WaitForSeconds((2.5f));
         applicationController.alertViewController.Hide();
-        // Clears the points field after every alert, including the "not selected" and "empty"
-        // cases.
+        // Clears the points field after every alert shown here, including the "not selected" and
+        // "empty" cases.
         SetGift();
     }
 

@@ -701,9 +701,17 @@ public class GroupsViewController  : GenericViewController
                 newGift["points"] = points;
                 newGift["claimed"] = false;
 
-                // The callback shows the success message whether or not e is set.
+                // A failed save keeps the points and the selected user, so the gift can be tried
+                // again.
                 newGift.Save(delegate (KiiObject savedObj, Exception e)
                 { 
+                    if (e != null)
+                    {
+                        applicationController.alertViewController.SetDescription("Gift could not be given");
+                        applicationController.alertViewController.SetButton1("Accept", () => { applicationController.alertViewController.Hide(); });
+                        applicationController.alertViewController.Show();
+                        return;
+                    }
                     applicationController.alertViewController.SetDescription("Gift has been correctly given");
                     StartCoroutine(ShowDialog());
 

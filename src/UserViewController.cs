@@ -629,6 +629,13 @@ public class UserViewController : GenericViewController
                 // Extecute save
                 newGift.Save(delegate (KiiObject savedObj, Exception e)
                 {
+                    if (e != null)
+                    {
+                        applicationController.alertViewController.SetDescription("Gift could not be given");
+                        applicationController.alertViewController.SetButton1("Accept", () => { applicationController.alertViewController.Hide(); });
+                        applicationController.alertViewController.Show();
+                        return;
+                    }
                     applicationController.alertViewController.SetDescription("Gift has been correctly given");
                     StartCoroutine(ShowDialog());
                 });
@@ -652,7 +659,8 @@ public class UserViewController : GenericViewController
         applicationController.alertViewController.Show();
         yield return new WaitForSeconds(waitSeconds);
         applicationController.alertViewController.Hide();
-        // The points input and gift label are reset after every alert, including the warnings.
+        // The points input and gift label are reset after every alert shown here, including the
+        // warnings.
         SetGift();
     }
 

@@ -123,6 +123,21 @@ public class AdminTests
 		Assert.Equal("eve@meteo.cc u5 250 False", gift["email"] + " " + gift["userid"] + " " + gift["points"] + " " + gift["claimed"].GetValue<bool>());
 	}
 
+	// The store does not take the gift: an error shows, and the points stay for another try.
+	[Theory]
+	[InlineData("USER_LIST_VIEW", "User")]
+	[InlineData("CODES_VIEW", "Codes")]
+	[InlineData("GROUPS_LIST_VIEW", "Groups")]
+	public void AGiftThatIsNotSavedIsNotShownAsGiven(string view, string name)
+	{
+		Admin(view);
+		App.Run("set " + name + "ViewController.filterDrop 1\nset " + name + "Search eve\ncall " + name + "ViewController.RefreshListOfUsers " + name + "Search\n" +
+			"call userData(Clone).OnClick\nset " + name + "ViewController.pointsInput 250");
+		App.Offline();
+		Assert.Contains("Gift could not be given", App.Run("call " + name + "ViewController.GenerateGift\nshow AlertView"));
+		Assert.Contains("pointsInput: [250]", App.Run("wait 3\nshow " + name + "Panel"));
+	}
+
 	// No user selected, then a user but no points: a warning each, no gift.
 	[Fact]
 	public void GiftWithoutUserOrPointsIsRefused()
