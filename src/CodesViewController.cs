@@ -437,8 +437,9 @@ public class CodesViewController : GenericViewController
             clonedInfo.GetComponent<UserComponentController>().admin.text = "True";
             clonedInfo.GetComponent<UserComponentController>().role.text = "admin";
             clonedInfo.GetComponent<UserComponentController>().changeRole.gameObject.SetActive(true);
-            // A listener is added every time a user is promoted, and none are removed. Promoting
-            // the same row again therefore runs ChangeAdminRole once per listener.
+            // The row's earlier listeners are removed first, so a row promoted again runs
+            // ChangeAdminRole once per change.
+            clonedInfo.GetComponent<UserComponentController>().changeRole.onValueChanged.RemoveAllListeners();
             clonedInfo.GetComponent<UserComponentController>().changeRole.onValueChanged
                 .AddListener((int a) => ChangeAdminRole(clonedInfo, obj));
         }

@@ -569,8 +569,9 @@ public class GroupsViewController  : GenericViewController
             clonedInfo.GetComponent<UserComponentController>().role.text = "admin";
 
             clonedInfo.GetComponent<UserComponentController>().changeRole.gameObject.SetActive(true);
-            // Each promotion adds one more listener to the same dropdown. Listeners from earlier
-            // promotions stay attached.
+            // The row's earlier listeners are removed first, so a row promoted again runs
+            // ChangeAdminRole once per change.
+            clonedInfo.GetComponent<UserComponentController>().changeRole.onValueChanged.RemoveAllListeners();
             clonedInfo.GetComponent<UserComponentController>().changeRole.onValueChanged.AddListener((int a) => ChangeAdminRole(clonedInfo, obj));
         }
         else if (id == 0)

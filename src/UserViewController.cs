@@ -476,8 +476,9 @@ public class UserViewController : GenericViewController
                 clonedInfo.GetComponent<UserComponentController>().admin.text = "True";
                 clonedInfo.GetComponent<UserComponentController>().role.text = "admin";
                 clonedInfo.GetComponent<UserComponentController>().changeRole.gameObject.SetActive(true);
-                // Each promotion adds another listener to the dropdown, so a row promoted several
-                // times runs ChangeAdminRole once per listener.
+                // The row's earlier listeners are removed first, so a row promoted again runs
+                // ChangeAdminRole once per change.
+                clonedInfo.GetComponent<UserComponentController>().changeRole.onValueChanged.RemoveAllListeners();
                 clonedInfo.GetComponent<UserComponentController>().changeRole.onValueChanged.AddListener((int a) => ChangeAdminRole(clonedInfo, obj));
                 break;
             case idRoleUser:

@@ -96,6 +96,22 @@ public class AdminTests
 		Assert.Contains("role: " + role, App.Run("show usersPanelParent"));
 	}
 
+	// An admin demoted and promoted again: one role change is one save (the store takes one more request).
+	[Theory]
+	[InlineData("USER_LIST_VIEW", "User")]
+	[InlineData("CODES_VIEW", "Codes")]
+	[InlineData("GROUPS_LIST_VIEW", "Groups")]
+	public void ARowPromotedAgainSavesARoleChangeOnce(string view, string name)
+	{
+		Admin(view);
+		App.Run("set " + name + "ViewController.filterDrop 1\nset " + name + "Search carl\ncall " + name + "ViewController.RefreshListOfUsers " + name + "Search\n" +
+			"call userData(Clone).setUserAsAdmin\ncall userData(Clone).setUserAsAdmin");
+		App.Offline(1);
+		App.Run("set userData(Clone).changeRole 1");
+		Assert.Equal("expert", (string)Bucket("Usrs")["r3"]["role"]);
+		Assert.DoesNotContain("Admin change Failed!", App.Output.ToString());
+	}
+
 	[Fact]
 	public void InviteCodesAreMadeWithATagListedOnceAndCopied()
 	{
