@@ -112,6 +112,9 @@ public class AdminPointsViewController : GenericViewController
         {
             if (e != null)
             {
+                applicationController.alertViewController.SetDescription("Tier values not updated");
+                applicationController.alertViewController.SetButton1("Accept", () => { applicationController.alertViewController.Hide(); });
+                return;
             }
             for (int i = 0; i <= 4; i++)
             {
@@ -125,6 +128,9 @@ public class AdminPointsViewController : GenericViewController
             {
                 if (e2 != null)
                 {
+                    applicationController.alertViewController.SetDescription("Tier values not updated");
+                    applicationController.alertViewController.SetButton1("Accept", () => { applicationController.alertViewController.Hide(); });
+                    return;
                 }
                 //User values Updated!
 
@@ -133,6 +139,9 @@ public class AdminPointsViewController : GenericViewController
                 {
                     if (e3 != null)
                     {
+                        applicationController.alertViewController.SetDescription("Tier values not updated");
+                        applicationController.alertViewController.SetButton1("Accept", () => { applicationController.alertViewController.Hide(); });
+                        return;
                     }
 
                     for (int i = 5; i <= 9; i++)
@@ -144,6 +153,9 @@ public class AdminPointsViewController : GenericViewController
                     refreshObj.SaveAllFields(false, (KiiObject upObject, System.Exception e4) => {
                         if (e4 != null)
                         {
+                            applicationController.alertViewController.SetDescription("Tier values not updated");
+                            applicationController.alertViewController.SetButton1("Accept", () => { applicationController.alertViewController.Hide(); });
+                            return;
                         }
 
                         //Tier Values Updated!
@@ -178,6 +190,8 @@ public class AdminPointsViewController : GenericViewController
 
             if (e != null)
             {
+                applicationController.alertViewController.SetDescription("Ticket values not updated");
+                applicationController.alertViewController.SetButton1("Accept", () => { applicationController.alertViewController.Hide(); });
                 return;
             }
 
@@ -204,6 +218,9 @@ public class AdminPointsViewController : GenericViewController
 
                 if (e2 != null)
                 {
+                    applicationController.alertViewController.SetDescription("Ticket values not updated");
+                    applicationController.alertViewController.SetButton1("Accept", () => { applicationController.alertViewController.Hide(); });
+                    return;
                 }
 
                 applicationController.alertViewController.Hide();

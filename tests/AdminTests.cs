@@ -186,4 +186,18 @@ public class AdminTests
 		JsonNode users = App.Store()["users"];
 		Assert.Equal(700, (int)users.AsObject().Single(u => (string)u.Value["emailAddress"] == "new@meteo.cc").Value["base_points"]);
 	}
+
+	// The store does not answer a refresh or takes no save: the notice turns into an error, it does not close as saved.
+	[Theory]
+	[InlineData("SetTicketsValue", 0, "Ticket values not updated")]
+	[InlineData("SetTicketsValue", 1, "Ticket values not updated")]
+	[InlineData("SetTiersValue", 0, "Tier values not updated")]
+	[InlineData("SetTiersValue", 2, "Tier values not updated")]
+	public void SettingsThatAreNotSavedShowAnError(string method, int requests, string error)
+	{
+		Admin("POINTS_VIEW");
+		App.Offline(requests);
+		Assert.Matches("AlertView \\(shown\\)\n  description: " + error, App.Run("call AdminPointsViewController." + method + "\nshow AlertView"));
+		Assert.Contains("AlertView (hidden)", App.Run("call AlertView.button1\nshow AlertView"));
+	}
 }
