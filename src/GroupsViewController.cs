@@ -569,8 +569,9 @@ public class GroupsViewController  : GenericViewController
             clonedInfo.GetComponent<UserComponentController>().role.text = "admin";
 
             clonedInfo.GetComponent<UserComponentController>().changeRole.gameObject.SetActive(true);
-            // Each promotion adds one more listener to the same dropdown. Listeners from earlier
-            // promotions stay attached.
+            // The row's earlier listeners are removed first, so a row promoted again runs
+            // ChangeAdminRole once per change.
+            clonedInfo.GetComponent<UserComponentController>().changeRole.onValueChanged.RemoveAllListeners();
             clonedInfo.GetComponent<UserComponentController>().changeRole.onValueChanged.AddListener((int a) => ChangeAdminRole(clonedInfo, obj));
         }
         else if (id == 0)
@@ -701,9 +702,17 @@ public class GroupsViewController  : GenericViewController
                 newGift["points"] = points;
                 newGift["claimed"] = false;
 
-                // The callback shows the success message whether or not e is set.
+                // A failed save keeps the points and the selected user, so the gift can be tried
+                // again.
                 newGift.Save(delegate (KiiObject savedObj, Exception e)
                 { 
+                    if (e != null)
+                    {
+                        applicationController.alertViewController.SetDescription("Gift could not be given");
+                        applicationController.alertViewController.SetButton1("Accept", () => { applicationController.alertViewController.Hide(); });
+                        applicationController.alertViewController.Show();
+                        return;
+                    }
                     applicationController.alertViewController.SetDescription("Gift has been correctly given");
                     StartCoroutine(ShowDialog());
 

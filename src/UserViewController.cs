@@ -476,8 +476,9 @@ public class UserViewController : GenericViewController
                 clonedInfo.GetComponent<UserComponentController>().admin.text = "True";
                 clonedInfo.GetComponent<UserComponentController>().role.text = "admin";
                 clonedInfo.GetComponent<UserComponentController>().changeRole.gameObject.SetActive(true);
-                // Each promotion adds another listener to the dropdown, so a row promoted several
-                // times runs ChangeAdminRole once per listener.
+                // The row's earlier listeners are removed first, so a row promoted again runs
+                // ChangeAdminRole once per change.
+                clonedInfo.GetComponent<UserComponentController>().changeRole.onValueChanged.RemoveAllListeners();
                 clonedInfo.GetComponent<UserComponentController>().changeRole.onValueChanged.AddListener((int a) => ChangeAdminRole(clonedInfo, obj));
                 break;
             case idRoleUser:
@@ -629,6 +630,13 @@ public class UserViewController : GenericViewController
                 // Extecute save
                 newGift.Save(delegate (KiiObject savedObj, Exception e)
                 {
+                    if (e != null)
+                    {
+                        applicationController.alertViewController.SetDescription("Gift could not be given");
+                        applicationController.alertViewController.SetButton1("Accept", () => { applicationController.alertViewController.Hide(); });
+                        applicationController.alertViewController.Show();
+                        return;
+                    }
                     applicationController.alertViewController.SetDescription("Gift has been correctly given");
                     StartCoroutine(ShowDialog());
                 });
@@ -652,7 +660,8 @@ public class UserViewController : GenericViewController
         applicationController.alertViewController.Show();
         yield return new WaitForSeconds(waitSeconds);
         applicationController.alertViewController.Hide();
-        // The points input and gift label are reset after every alert, including the warnings.
+        // The points input and gift label are reset after every alert shown here, including the
+        // warnings.
         SetGift();
     }
 

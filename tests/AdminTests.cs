@@ -96,6 +96,22 @@ public class AdminTests
 		Assert.Contains("role: " + role, App.Run("show usersPanelParent"));
 	}
 
+	// An admin demoted and promoted again: one role change is one save (the store takes one more request).
+	[Theory]
+	[InlineData("USER_LIST_VIEW", "User")]
+	[InlineData("CODES_VIEW", "Codes")]
+	[InlineData("GROUPS_LIST_VIEW", "Groups")]
+	public void ARowPromotedAgainSavesARoleChangeOnce(string view, string name)
+	{
+		Admin(view);
+		App.Run("set " + name + "ViewController.filterDrop 1\nset " + name + "Search carl\ncall " + name + "ViewController.RefreshListOfUsers " + name + "Search\n" +
+			"call userData(Clone).setUserAsAdmin\ncall userData(Clone).setUserAsAdmin");
+		App.Offline(1);
+		App.Run("set userData(Clone).changeRole 1");
+		Assert.Equal("expert", (string)Bucket("Usrs")["r3"]["role"]);
+		Assert.DoesNotContain("Admin change Failed!", App.Output.ToString());
+	}
+
 	[Fact]
 	public void InviteCodesAreMadeWithATagListedOnceAndCopied()
 	{
@@ -121,6 +137,21 @@ public class AdminTests
 		Assert.Contains("Gift has been correctly given", App.Run("show AlertView"));
 		JsonNode gift = Bucket("Gifts").AsObject().Single().Value;
 		Assert.Equal("eve@meteo.cc u5 250 False", gift["email"] + " " + gift["userid"] + " " + gift["points"] + " " + gift["claimed"].GetValue<bool>());
+	}
+
+	// The store does not take the gift: an error shows, and the points stay for another try.
+	[Theory]
+	[InlineData("USER_LIST_VIEW", "User")]
+	[InlineData("CODES_VIEW", "Codes")]
+	[InlineData("GROUPS_LIST_VIEW", "Groups")]
+	public void AGiftThatIsNotSavedIsNotShownAsGiven(string view, string name)
+	{
+		Admin(view);
+		App.Run("set " + name + "ViewController.filterDrop 1\nset " + name + "Search eve\ncall " + name + "ViewController.RefreshListOfUsers " + name + "Search\n" +
+			"call userData(Clone).OnClick\nset " + name + "ViewController.pointsInput 250");
+		App.Offline();
+		Assert.Contains("Gift could not be given", App.Run("call " + name + "ViewController.GenerateGift\nshow AlertView"));
+		Assert.Contains("pointsInput: [250]", App.Run("wait 3\nshow " + name + "Panel"));
 	}
 
 	// No user selected, then a user but no points: a warning each, no gift.
@@ -154,5 +185,19 @@ public class AdminTests
 		Assert.Contains("PLAY FOR 50 POINTS", App.Run("call PlayViewController.PlayGroupButton\nshow PlayPanelScript"));
 		JsonNode users = App.Store()["users"];
 		Assert.Equal(700, (int)users.AsObject().Single(u => (string)u.Value["emailAddress"] == "new@meteo.cc").Value["base_points"]);
+	}
+
+	// The store does not answer a refresh or takes no save: the notice turns into an error, it does not close as saved.
+	[Theory]
+	[InlineData("SetTicketsValue", 0, "Ticket values not updated")]
+	[InlineData("SetTicketsValue", 1, "Ticket values not updated")]
+	[InlineData("SetTiersValue", 0, "Tier values not updated")]
+	[InlineData("SetTiersValue", 2, "Tier values not updated")]
+	public void SettingsThatAreNotSavedShowAnError(string method, int requests, string error)
+	{
+		Admin("POINTS_VIEW");
+		App.Offline(requests);
+		Assert.Matches("AlertView \\(shown\\)\n  description: " + error, App.Run("call AdminPointsViewController." + method + "\nshow AlertView"));
+		Assert.Contains("AlertView (hidden)", App.Run("call AlertView.button1\nshow AlertView"));
 	}
 }
