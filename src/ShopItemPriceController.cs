@@ -168,12 +168,15 @@ public class ShopItemPriceController : GenericViewController
 				// Handle a response from the server.
 				if (e2 != null)
 				{
+					// The rows stay, with their edits, for another save.
+					applicationController.alertViewController.Hide();
+					return;
 				}
 				else
 				{
 					applicationController.shop = updateObj;
 				}
-				// Rows are removed after saving whether or not the save succeeded.
+				// Rows are removed once the save succeeded.
 				FemSaved();
 			});
 		});
@@ -203,6 +206,8 @@ public class ShopItemPriceController : GenericViewController
 				// Handle a response from the server.
 				if (e2 != null)
 				{
+					applicationController.alertViewController.Hide();
+					return;
 				}
 				else
 				{

@@ -145,13 +145,18 @@ public class AvatarTests
 		Assert.True(Worn("female_shoeL_0"));
 	}
 
-	[Fact]
-	public void AdminEditsAPackPriceInTheShopView()
+	static void ShopView()
 	{
 		SignedUp();
 		App.EditStore(kii => Bucket(kii, "Usrs").First().Value["admin"] = true);
 		App.BackOfficeLogin("ann@test.cc", "secret1");
 		App.Run("call NavigationController.GoTo SHOP_VIEW");
+	}
+
+	[Fact]
+	public void AdminEditsAPackPriceInTheShopView()
+	{
+		ShopView();
 		string rows = App.Run("show ShopPricePanel");
 		Assert.Contains("avatartitle: female_avatar_4\n        price: [100]", rows);
 		Assert.Contains("avatartitle: male_avatar_4", rows);
@@ -164,6 +169,16 @@ public class AvatarTests
 		Assert.DoesNotContain("Exception", App.Output.ToString().Substring(logged));
 		rows = App.Run("call NavigationController.GoTo MENU_VIEW\ncall NavigationController.GoTo SHOP_VIEW\nshow ShopPricePanel");
 		Assert.Contains("avatartitle: female_avatar_1\n        price: [250]", rows);
+	}
+
+	[Fact]
+	public void AFailedPriceSaveKeepsTheEditedRows()
+	{
+		ShopView();
+		App.Offline(1);
+		App.Run("set femPanel(Clone).price 250p\ncall ShopItemPriceController.SaveFemAvatars");
+		Assert.Contains("avatartitle: female_avatar_1\n        price: [250p]", App.Run("show ShopPricePanel"));
+		Assert.Contains("AlertView (hidden)", App.Run("show AlertView"));
 	}
 
 	[Fact]
