@@ -1036,6 +1036,7 @@ public class AvatarCustomizationController : MonoBehaviour
                 // This jacket hides only two specific shirts and leaves all others visible.
                 if(maleJacket[currentMaleJacket].ID.Contains("db8e2cd5-b3bf-48d5-89e9-21e537abcc00")){
                     if(currentMaleShirt != -1){
+                        maleAvatarBody.SetClothingVisibility(maleShirt[currentMaleShirt].ID, true);
                         if(maleShirt[currentMaleShirt].ID.Contains("8e0d27cc-7d22-4f61-981b-08afee7e0639")){
                             maleAvatarBody.SetClothingVisibility(maleShirt[currentMaleShirt].ID, false);
                         }
@@ -1304,8 +1305,8 @@ public class AvatarCustomizationController : MonoBehaviour
         }
         
         // This flag is set before the asynchronous Refresh starts. The cloud record is therefore
-        // fetched at most once per controller instance, even if the call fails or
-        // LoadCustomization schedules it again.
+        // fetched at most once per controller instance, even when LoadCustomization schedules it
+        // again; a failed fetch clears the flag.
         cloudLoaded = true;
 
         if(KiiUser.CurrentUser.Has("AvatarUri")){
@@ -1314,6 +1315,10 @@ public class AvatarCustomizationController : MonoBehaviour
             // The cloud copy is written over the local file and then loaded through
             // LoadCustomization. That makes the cloud record the final state after login.
             newObj.Refresh((refreshedObj, e) => {
+                if(e != null){
+                    cloudLoaded = false;
+                    return;
+                }
                 string temppath = Application.persistentDataPath + "/customization.dat";
                 FileStream file;
                 if(File.Exists(temppath)){
@@ -1353,13 +1358,11 @@ public class AvatarCustomizationController : MonoBehaviour
             
             #region LOAD HAIR
             if(!data.hairID.Equals("-1")){
-                // The loop hides each hair until it reaches the saved one and stops there. Hair
-                // after the match keeps its previous visibility.
+                // The loop shows the saved hair and hides every other one.
                 for(int i = 0; i < attachedFemaleHair.Count; i++){
                     if(attachedFemaleHair[i].ID.Equals(data.hairID)){
                         attachedFemaleHair[i].SetVisibility(true);
                         currentFemaleHair = i;
-                        break;
                     }else{
                         attachedFemaleHair[i].SetVisibility(false);
                     }
@@ -1472,7 +1475,6 @@ public class AvatarCustomizationController : MonoBehaviour
                     if(attachedMaleHair[i].ID.Equals(data.hairID)){
                         attachedMaleHair[i].SetVisibility(true);
                         currentMaleHair = i;
-                        break;
                     }else{
                         attachedMaleHair[i].SetVisibility(false);
                     }

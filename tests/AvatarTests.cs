@@ -81,6 +81,32 @@ public class AvatarTests
 	}
 
 	[Fact]
+	public void TheCloudOutfitReplacesTheLocalHair()
+	{
+		SignedUp();
+		App.Run("call LeftMenuViewController.GoToStore\ncall shop_female_hair_1.OnClick\ncall LeftMenuViewController.GoToCustomize\ncall CustomizeViewController.ChangeHair\ncall LeftMenuViewController.GoToWeather");
+		Restart(dir => App.EditStore(kii => Bucket(kii, "UserAvatar").First().Value["hair"] = "a30d2f75-014f-4d4e-9fbc-106673d0315b"));
+		Assert.True(Worn("a30d2f75-014f-4d4e-9fbc-106673d0315b"));
+		Assert.False(Worn("female_hair_1"));
+	}
+
+	[Fact]
+	public void AFailedCloudReadKeepsTheLocalOutfitAndCanBeReadAgain()
+	{
+		SignedUp();
+		App.Run("call LeftMenuViewController.GoToCustomize\ncall CustomizeViewController.ChangeJacket\ncall LeftMenuViewController.GoToWeather");
+		JsonObject saved = Bucket(App.Store(), "UserAvatar").First().Value.AsObject();
+		Restart(dir => App.EditStore(kii => Bucket(kii, "UserAvatar").Remove((string)saved["_id"])));
+		Assert.DoesNotContain("Exception", App.Output.ToString());
+		Assert.True(Worn("female_jacket_1"));
+		saved["jacket"] = "female_jacket_0";
+		App.EditStore(kii => Bucket(kii, "UserAvatar")[(string)saved["_id"]] = saved.DeepClone());
+		App.Run("call AvatarCustomizationController.LoadCloudCustomization");
+		Assert.True(Worn("female_jacket_0"));
+		Assert.False(Worn("female_jacket_1"));
+	}
+
+	[Fact]
 	public void BuyingAnItemWithPointsUnlocksItInTheCustomizeScreen()
 	{
 		SignedUp();
@@ -143,6 +169,20 @@ public class AvatarTests
 		Assert.False(Worn("female_jacket_0"));
 		Assert.False(Worn("female_pants_0"));
 		Assert.True(Worn("female_shoeL_0"));
+	}
+
+	[Fact]
+	public void AJacketAfterTheShirtHidingOneShowsTheShirtAgain()
+	{
+		SignedUp();
+		// The second male jacket stands for the one that hides only two shirts.
+		UnityEngine.Object.FindObjectsOfType<CostumeItem>(true).First(c => c.ID == "male_jacket_1").name = "db8e2cd5-b3bf-48d5-89e9-21e537abcc00";
+		App.Run("call LeftMenuViewController.GoToStore\ncall shop_male_avatar_2.OnClick\ncall LeftMenuViewController.GoToCustomize\ncall CustomizeViewController.SetMaleAvatar");
+		App.Run("call CustomizeViewController.ChangeJacket\ncall CustomizeViewController.ChangeJacket\ncall CustomizeViewController.ChangeJacket");
+		Assert.False(Worn("male_shirt_0"));
+		App.Run("call CustomizeViewController.ChangePrevJacket");
+		Assert.True(Worn("db8e2cd5-b3bf-48d5-89e9-21e537abcc00"));
+		Assert.True(Worn("male_shirt_0"));
 	}
 
 	static void ShopView()
