@@ -164,10 +164,9 @@ public class ProfileViewController : GenericViewController
     {
         applicationController.alertViewController.SetDescription(I2.Loc.LocalizationManager.GetTranslation("loading"));
         if (KiiUser.CurrentUser.Has ("total_points")) {
-            // 1 + p / (10 * sqrt(p)) equals 1 + sqrt(p) / 10, rounded to the nearest whole league.
-            // For example, 400 points gives 1 + 400 / 200 = 3. The int is divided by a float, so
-            // this is float division.
-            league.text = I2.Loc.LocalizationManager.GetTranslation("league").Replace ("%number%", (Mathf.RoundToInt (1 + KiiUser.CurrentUser.GetInt ("total_points") / (10 * Mathf.Sqrt (KiiUser.CurrentUser.GetInt ("total_points")))).ToString ()));
+            // 1 + sqrt(p) / 10, rounded to the nearest whole league. For example, 400 points gives
+            // 1 + 20 / 10 = 3, and 0 points league 1.
+            league.text = I2.Loc.LocalizationManager.GetTranslation("league").Replace ("%number%", (Mathf.RoundToInt (1 + Mathf.Sqrt (KiiUser.CurrentUser.GetInt ("total_points")) / 10)).ToString ());
 
             points.text = user.GetString ("total_points") + "m";
         } else {
@@ -461,6 +460,11 @@ public class ProfileViewController : GenericViewController
         KiiObject obj = KiiObject.CreateByUri(new Uri(user.GetString("picture_object_uri")));
         obj.Refresh((refreshObj, e) =>
         {
+            if (e != null)
+            {
+                applicationController.alertViewController.Hide ();
+                return;
+            }
             DownloadBody (refreshObj);
             Debug.Log ("METEOG DownloadProfilePicture()");
         });
@@ -485,7 +489,9 @@ public class ProfileViewController : GenericViewController
 
                     if (e2 != null)
                     {
-                        // On a failed download the placeholder texture stays blank.
+                        // On a failed download the placeholder texture stays blank, and the empty
+                        // cache file goes so that the next visit downloads again.
+                        File.Delete (Application.persistentDataPath + "/" + obj.GetString ("_id"));
                         return;
                     }
                     profilePickDownloaded.LoadImage(System.IO.File.ReadAllBytes(Application.persistentDataPath + "/" + obj.GetString ("_id")));
@@ -550,9 +556,10 @@ public class ProfileViewController : GenericViewController
     private void SaveProfileData()
     {
         Debug.Log ("ZZZZZZZZZZZZZ :" + (_birthdayDay.value == 0));
-        // Index 0 in any birthday dropdown counts as not chosen. An empty alias or an unchosen
-        // date skips the whole save without telling the player.
-        if (string.IsNullOrEmpty(_alias.text) || _birthdayDay.value == 0 || _birthdayMonth.value == 0 || _birthdayYear.value == 0) {
+        // Index 0 in any birthday dropdown counts as not chosen. No user (the screen was shown
+        // with no one logged in), an empty alias or an unchosen date skips the whole save without
+        // telling the player.
+        if (user == null || string.IsNullOrEmpty(_alias.text) || _birthdayDay.value == 0 || _birthdayMonth.value == 0 || _birthdayYear.value == 0) {
             
         } else {
             RegisterAnalyticsBasics();
@@ -583,10 +590,10 @@ public class ProfileViewController : GenericViewController
             profileData ["birthday"] = (_birthdayDay.options [dayValue].text + "/" + _birthdayMonth.options [monthValue].text + "/" + _birthdayYear.options [yearValue].text);
             profileData ["gender"] = currentGender;
               
-            if (imagePicked) {
+            if (imagePicked && currentUri != null) {
                 profileData ["picture_uri"] = pictureUri;
-                // The picture fields are written only after an image was picked during this
-                // session. Otherwise the stored values are left as they are.
+                // The picture fields are written only after an image picked during this session
+                // was uploaded. Otherwise the stored values are left as they are.
                 profileData ["picture_object_uri"] = currentUri;
             }
 

@@ -246,6 +246,11 @@ public class AvatarTests
 		Assert.Equal("Male", (string)user["gender"]);
 		Assert.Equal("15/06/1990", (string)user["birthday"]);
 		string id = ((string)user["picture_object_uri"]).Split('/').Last();
+		// A download that fails once leaves no cache file behind: the next visit downloads again.
+		string body = Path.Combine(App.DataDir, "kii_bodies", id);
+		File.Move(body, body + ".away");
+		App.Run("call LeftMenuViewController.GoToProfile\ncall LeftMenuViewController.GoToWeather");
+		File.Move(body + ".away", body);
 
 		screen = App.Run("call LeftMenuViewController.GoToProfile\nshow ProfilePanel");
 		Assert.True(File.Exists(Path.Combine(App.DataDir, id)));
@@ -263,5 +268,45 @@ public class AvatarTests
 		Assert.Contains("description: The date is not valid", App.Run("show AlertView"));
 		Assert.False(User().ContainsKey("birthday"));
 		Assert.False(User().ContainsKey("displayName"));
+	}
+
+	[Fact]
+	public void NoPointsYetIsLeagueOne()
+	{
+		SignedUp();
+		Restart(dir => App.EditStore(kii => kii["users"].AsObject().First().Value["total_points"] = 0));
+		Assert.Contains("league: League 1", App.Run("call LeftMenuViewController.GoToProfile\nshow ProfilePanel"));
+	}
+
+	[Fact]
+	public void AMissingPictureRecordLeavesNoLoadingAlert()
+	{
+		SignedUp();
+		Restart(dir => App.EditStore(kii => kii["users"].AsObject().First().Value["picture_object_uri"] = "kiicloud://buckets/Pictures/objects/gone"));
+		App.Run("call LeftMenuViewController.GoToProfile");
+		Assert.Contains("AlertView (hidden)", App.Run("show AlertView"));
+	}
+
+	[Fact]
+	public void LeavingBeforeThePictureIsUploadedKeepsTheStoredOne()
+	{
+		SignedUp();
+		App.Run("call LeftMenuViewController.GoToProfile\nset ProfilePanel._alias Annie\nset ProfilePanel._birthdayDay 15\n" +
+			"set ProfilePanel._birthdayMonth 6\nset ProfilePanel._birthdayYear 90\npick " + App.Png(40, 30));
+		UnityEngine.Object.FindObjectOfType<ProfileViewController>().OnPickImagePress();
+		// One frame: the picked image arrives, its upload has not started when the player leaves.
+		Engine.Frame();
+		App.Run("call LeftMenuViewController.GoToWeather\ncall LeftMenuViewController.GoToProfile");
+		Assert.False(User().ContainsKey("picture_object_uri"));
+		Assert.DoesNotContain("Exception", App.Output.ToString());
+	}
+
+	[Fact]
+	public void ProfileWithNoOneLoggedInSavesNothingOnLeaving()
+	{
+		App.Start();
+		App.Run("call RightMenuViewController.GoToProfile\nset ProfilePanel._alias Annie\nset ProfilePanel._birthdayDay 15\n" +
+			"set ProfilePanel._birthdayMonth 6\nset ProfilePanel._birthdayYear 90\ncall RightMenuViewController.GoToProfile");
+		Assert.DoesNotContain("Exception", App.Output.ToString());
 	}
 }
