@@ -81,6 +81,32 @@ public class AvatarTests
 	}
 
 	[Fact]
+	public void TheCloudOutfitReplacesTheLocalHair()
+	{
+		SignedUp();
+		App.Run("call LeftMenuViewController.GoToStore\ncall shop_female_hair_1.OnClick\ncall LeftMenuViewController.GoToCustomize\ncall CustomizeViewController.ChangeHair\ncall LeftMenuViewController.GoToWeather");
+		Restart(dir => App.EditStore(kii => Bucket(kii, "UserAvatar").First().Value["hair"] = "a30d2f75-014f-4d4e-9fbc-106673d0315b"));
+		Assert.True(Worn("a30d2f75-014f-4d4e-9fbc-106673d0315b"));
+		Assert.False(Worn("female_hair_1"));
+	}
+
+	[Fact]
+	public void AFailedCloudReadKeepsTheLocalOutfitAndCanBeReadAgain()
+	{
+		SignedUp();
+		App.Run("call LeftMenuViewController.GoToCustomize\ncall CustomizeViewController.ChangeJacket\ncall LeftMenuViewController.GoToWeather");
+		JsonObject saved = Bucket(App.Store(), "UserAvatar").First().Value.AsObject();
+		Restart(dir => App.EditStore(kii => Bucket(kii, "UserAvatar").Remove((string)saved["_id"])));
+		Assert.DoesNotContain("Exception", App.Output.ToString());
+		Assert.True(Worn("female_jacket_1"));
+		saved["jacket"] = "female_jacket_0";
+		App.EditStore(kii => Bucket(kii, "UserAvatar")[(string)saved["_id"]] = saved.DeepClone());
+		App.Run("call AvatarCustomizationController.LoadCloudCustomization");
+		Assert.True(Worn("female_jacket_0"));
+		Assert.False(Worn("female_jacket_1"));
+	}
+
+	[Fact]
 	public void BuyingAnItemWithPointsUnlocksItInTheCustomizeScreen()
 	{
 		SignedUp();
@@ -146,12 +172,31 @@ public class AvatarTests
 	}
 
 	[Fact]
-	public void AdminEditsAPackPriceInTheShopView()
+	public void AJacketAfterTheShirtHidingOneShowsTheShirtAgain()
+	{
+		SignedUp();
+		// The second male jacket stands for the one that hides only two shirts.
+		UnityEngine.Object.FindObjectsOfType<CostumeItem>(true).First(c => c.ID == "male_jacket_1").name = "db8e2cd5-b3bf-48d5-89e9-21e537abcc00";
+		App.Run("call LeftMenuViewController.GoToStore\ncall shop_male_avatar_2.OnClick\ncall LeftMenuViewController.GoToCustomize\ncall CustomizeViewController.SetMaleAvatar");
+		App.Run("call CustomizeViewController.ChangeJacket\ncall CustomizeViewController.ChangeJacket\ncall CustomizeViewController.ChangeJacket");
+		Assert.False(Worn("male_shirt_0"));
+		App.Run("call CustomizeViewController.ChangePrevJacket");
+		Assert.True(Worn("db8e2cd5-b3bf-48d5-89e9-21e537abcc00"));
+		Assert.True(Worn("male_shirt_0"));
+	}
+
+	static void ShopView()
 	{
 		SignedUp();
 		App.EditStore(kii => Bucket(kii, "Usrs").First().Value["admin"] = true);
 		App.BackOfficeLogin("ann@test.cc", "secret1");
 		App.Run("call NavigationController.GoTo SHOP_VIEW");
+	}
+
+	[Fact]
+	public void AdminEditsAPackPriceInTheShopView()
+	{
+		ShopView();
 		string rows = App.Run("show ShopPricePanel");
 		Assert.Contains("avatartitle: female_avatar_4\n        price: [100]", rows);
 		Assert.Contains("avatartitle: male_avatar_4", rows);
@@ -164,6 +209,16 @@ public class AvatarTests
 		Assert.DoesNotContain("Exception", App.Output.ToString().Substring(logged));
 		rows = App.Run("call NavigationController.GoTo MENU_VIEW\ncall NavigationController.GoTo SHOP_VIEW\nshow ShopPricePanel");
 		Assert.Contains("avatartitle: female_avatar_1\n        price: [250]", rows);
+	}
+
+	[Fact]
+	public void AFailedPriceSaveKeepsTheEditedRows()
+	{
+		ShopView();
+		App.Offline(1);
+		App.Run("set femPanel(Clone).price 250p\ncall ShopItemPriceController.SaveFemAvatars");
+		Assert.Contains("avatartitle: female_avatar_1\n        price: [250p]", App.Run("show ShopPricePanel"));
+		Assert.Contains("AlertView (hidden)", App.Run("show AlertView"));
 	}
 
 	[Fact]
@@ -191,6 +246,11 @@ public class AvatarTests
 		Assert.Equal("Male", (string)user["gender"]);
 		Assert.Equal("15/06/1990", (string)user["birthday"]);
 		string id = ((string)user["picture_object_uri"]).Split('/').Last();
+		// A download that fails once leaves no cache file behind: the next visit downloads again.
+		string body = Path.Combine(App.DataDir, "kii_bodies", id);
+		File.Move(body, body + ".away");
+		App.Run("call LeftMenuViewController.GoToProfile\ncall LeftMenuViewController.GoToWeather");
+		File.Move(body + ".away", body);
 
 		screen = App.Run("call LeftMenuViewController.GoToProfile\nshow ProfilePanel");
 		Assert.True(File.Exists(Path.Combine(App.DataDir, id)));
@@ -208,5 +268,45 @@ public class AvatarTests
 		Assert.Contains("description: The date is not valid", App.Run("show AlertView"));
 		Assert.False(User().ContainsKey("birthday"));
 		Assert.False(User().ContainsKey("displayName"));
+	}
+
+	[Fact]
+	public void NoPointsYetIsLeagueOne()
+	{
+		SignedUp();
+		Restart(dir => App.EditStore(kii => kii["users"].AsObject().First().Value["total_points"] = 0));
+		Assert.Contains("league: League 1", App.Run("call LeftMenuViewController.GoToProfile\nshow ProfilePanel"));
+	}
+
+	[Fact]
+	public void AMissingPictureRecordLeavesNoLoadingAlert()
+	{
+		SignedUp();
+		Restart(dir => App.EditStore(kii => kii["users"].AsObject().First().Value["picture_object_uri"] = "kiicloud://buckets/Pictures/objects/gone"));
+		App.Run("call LeftMenuViewController.GoToProfile");
+		Assert.Contains("AlertView (hidden)", App.Run("show AlertView"));
+	}
+
+	[Fact]
+	public void LeavingBeforeThePictureIsUploadedKeepsTheStoredOne()
+	{
+		SignedUp();
+		App.Run("call LeftMenuViewController.GoToProfile\nset ProfilePanel._alias Annie\nset ProfilePanel._birthdayDay 15\n" +
+			"set ProfilePanel._birthdayMonth 6\nset ProfilePanel._birthdayYear 90\npick " + App.Png(40, 30));
+		UnityEngine.Object.FindObjectOfType<ProfileViewController>().OnPickImagePress();
+		// One frame: the picked image arrives, its upload has not started when the player leaves.
+		Engine.Frame();
+		App.Run("call LeftMenuViewController.GoToWeather\ncall LeftMenuViewController.GoToProfile");
+		Assert.False(User().ContainsKey("picture_object_uri"));
+		Assert.DoesNotContain("Exception", App.Output.ToString());
+	}
+
+	[Fact]
+	public void ProfileWithNoOneLoggedInSavesNothingOnLeaving()
+	{
+		App.Start();
+		App.Run("call RightMenuViewController.GoToProfile\nset ProfilePanel._alias Annie\nset ProfilePanel._birthdayDay 15\n" +
+			"set ProfilePanel._birthdayMonth 6\nset ProfilePanel._birthdayYear 90\ncall RightMenuViewController.GoToProfile");
+		Assert.DoesNotContain("Exception", App.Output.ToString());
 	}
 }
