@@ -92,10 +92,17 @@ public class GamesGroupViewController : MonoBehaviour
         {
             actionCallText.SetActive(false);
         }
+        // Each answer replaces the rows of an earlier one; a row is tracked at once, so a reload
+        // meanwhile removes it too.
+        foreach (GameObject bc in betComponents)
+        {
+            Destroy(bc);
+        }
 		foreach (KiiObject obj in bets)
 		{
 			GameObject betComponent = Instantiate(betComponentPrefab, betComponentParent);
 			betComponent.SetActive(false);
+			betComponents.Add(betComponent);
 			CreateObject(betComponent, obj);
 		}
         KiiGroup.CreateByUri(new Uri(group.groupId.text)).ListMembers((members, e) =>
@@ -168,7 +175,11 @@ public class GamesGroupViewController : MonoBehaviour
 	{
 		obj.Refresh((refreshedObj, e) =>
 		{
-            
+            if (betComponent == null)
+            {
+                // A reload removed this row while it was being refreshed.
+                return;
+            }
             betComponent.GetComponent<PlayedGameComponentController>().betMinTemperature.text = refreshedObj.GetString("min_temperature");
             betComponent.GetComponent<PlayedGameComponentController>().betMaxTemperature.text = refreshedObj.GetString("max_temperature");
             betComponent.GetComponent<PlayedGameComponentController>().id.text = refreshedObj.Uri.ToString();
@@ -292,7 +303,6 @@ public class GamesGroupViewController : MonoBehaviour
             }
            
 			betComponent.SetActive(true);
-			betComponents.Add(betComponent);
             CheckSunday();
 		});
 	}

@@ -17,6 +17,8 @@ public class GamesRecordViewController : MonoBehaviour {
     private bool showActionCallText = true;
 
     private List<GameObject> betComponents = new List<GameObject>();
+    // Counts the reloads, so that the answer to an earlier one is dropped.
+    private int reloads = 0;
 
     private void OnEnable()
     {
@@ -47,6 +49,10 @@ public class GamesRecordViewController : MonoBehaviour {
         KiiObject kiiObject = Kii.Bucket("Config").NewKiiObject("7b556600-58d6-11e8-b7a2-06595e3e735b");
         kiiObject.Refresh((refreshedObj, e) =>
         {
+            if (e != null)
+            {
+                return;
+            }
             ApplicationController.GetInstance().min1 = refreshedObj.GetInt("min1");
             ApplicationController.GetInstance().max1 = refreshedObj.GetInt("max1");
             ApplicationController.GetInstance().min2 = refreshedObj.GetInt("min2");
@@ -66,6 +72,7 @@ public class GamesRecordViewController : MonoBehaviour {
         {
             Destroy(betComponent);
         }
+        int reload = ++reloads;
         if(ApplicationController.GetInstance().userLogged)
         {
             KiiQuery query;
@@ -84,9 +91,14 @@ public class GamesRecordViewController : MonoBehaviour {
             query.Limit = 20;
             Kii.Bucket("Bets").Query(query, (result, e) =>
             {
+                if (reload != reloads)
+                {
+                    // A later reload has cleared the list and asked again.
+                    return;
+                }
                 if (e != null)
                 {
-                    Reload();
+                    StartCoroutine(ReloadLater(reload));
                 }
                 else
                 {
@@ -115,9 +127,10 @@ public class GamesRecordViewController : MonoBehaviour {
         foreach (KiiObject bet in bets)
         {
             GameObject betComponent = Instantiate(betComponentPrefab, betComponentParent);
-            // The entry stays hidden until its own refresh has filled every field. It is shown and
-            // tracked for later removal only at the end of that callback.
+            // The entry stays hidden until its own refresh has filled every field, and is shown at
+            // the end of that callback. It is tracked at once, so a reload meanwhile removes it too.
             betComponent.SetActive(false);
+            betComponents.Add(betComponent);
             CreateObject(betComponent, bet);
             // Once any prediction has been listed, the empty-list prompt is not shown again for
             // this controller.
@@ -129,6 +142,11 @@ public class GamesRecordViewController : MonoBehaviour {
     {
         obj.Refresh((refreshedObj, e) =>
         {
+            if (betComponent == null)
+            {
+                // A reload removed this entry while it was being refreshed.
+                return;
+            }
             betComponent.GetComponent<PlayedGameComponentController>().betMinTemperature.text = refreshedObj.GetString("min_temperature");
             betComponent.GetComponent<PlayedGameComponentController>().betMaxTemperature.text = refreshedObj.GetString("max_temperature");
             betComponent.GetComponent<PlayedGameComponentController>().id.text = refreshedObj.Uri.ToString();
@@ -272,8 +290,20 @@ public class GamesRecordViewController : MonoBehaviour {
                 betComponent.GetComponent<PlayedGameComponentController>().locationAndDate.text = refreshedObj.GetString("location") + ", " + refreshedObj.GetString("date").Substring(0, 10);
             }
             betComponent.SetActive(true);
-            betComponents.Add(betComponent);
         });
+    }
+
+    /// <summary>
+    /// Asks again a few seconds after a failed query, unless another reload came first. It stops
+    /// with the panel, whose OnEnable loads the list again.
+    /// </summary>
+    IEnumerator ReloadLater(int reload)
+    {
+        yield return new WaitForSeconds(5);
+        if (reload == reloads)
+        {
+            Reload();
+        }
     }
 
     /// <summary>

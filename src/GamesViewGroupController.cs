@@ -177,18 +177,27 @@ public class GamesViewGroupController : GenericViewController {
 
     /// <summary>
     /// Each component starts inactive and is shown only after its refresh callback fills it, so
-    /// half-filled rows are never visible.
+    /// half-filled rows are never visible. Each answer replaces the rows of an earlier one (two
+    /// countdowns may end together), and a row is tracked at once, so a reload meanwhile removes it.
     /// </summary>
     private void ObjectRetrieved(KiiQueryResult<KiiObject> bets, string bucketName) {
+        foreach (GameObject go in betComponents) {
+            Destroy(go);
+        }
         foreach (KiiObject bet in bets) {
             GameObject go = Instantiate(betComponentPrefab, betComponentParent);
             go.SetActive(false);
+            betComponents.Add(go);
             CreateObject(go, bet);
         }
     }
 
     private void CreateObject(GameObject betComponent, KiiObject obj) {
         obj.Refresh((refreshedObj, e) => {
+            if (betComponent == null) {
+                // A reload removed this row while it was being refreshed.
+                return;
+            }
             betComponent.GetComponent<PlayedGameComponentController>().betMinTemperature.text = refreshedObj.GetString("min_temperature");
             betComponent.GetComponent<PlayedGameComponentController>().betMaxTemperature.text = refreshedObj.GetString("max_temperature");
             betComponent.GetComponent<PlayedGameComponentController>().id.text = refreshedObj.Uri.ToString();
@@ -297,7 +306,6 @@ public class GamesViewGroupController : GenericViewController {
             }
 
             betComponent.SetActive(true);
-            betComponents.Add(betComponent);
         });
     }
 

@@ -145,6 +145,34 @@ public class BetTests
 		Assert.NotEqual(screen.Split('\n').First(l => l.Contains("00d")), later.Split('\n').First(l => l.Contains("00d")));
 		App.Run("call GamesRecordViewController.SetGroupMode");
 		Assert.DoesNotContain("remainingTime", App.Run("show RecordPanel"));
+		// Quick tab switches list only the last tab's bets, before or after the other tab's answer came.
+		GamesRecordViewController records = UnityEngine.Object.FindObjectOfType<GamesRecordViewController>();
+		records.SetIndividualMode();
+		records.SetGroupMode();
+		Engine.RunUntilIdle();
+		Assert.DoesNotContain("remainingTime", App.Run("show RecordPanel"));
+		records.SetIndividualMode();
+		Engine.Frame();
+		records.SetGroupMode();
+		Engine.RunUntilIdle();
+		Assert.DoesNotContain("remainingTime", App.Run("show RecordPanel"));
+	}
+
+	[Fact]
+	public void OfflineTheHistoryOpensWithoutItsSettingsAndAsksAgainSecondsLater()
+	{
+		SignUp();
+		PickCity();
+		App.Run("call PlayViewController.PlayButton\ncall PlayViewController.PlayButton\ncall LeftMenuViewController.GoToGames\ncall GamesViewController.SetGroupPanel");
+		App.Offline();
+		float start = Time.time;
+		App.Run("call GamesRecordViewController.SetIndividualMode");
+		// No settings, no list, and no asking again in a loop: the app settles within seconds.
+		Assert.InRange(Time.time - start, 0, 5);
+		Assert.DoesNotContain("Exception", App.Output.ToString());
+		// The network is back: the list comes a few seconds later.
+		KiiStore.RequestsLeft = -1;
+		Assert.Contains("remainingTime", App.Run("wait 5\nshow RecordPanel"));
 	}
 
 	[Theory]
@@ -207,6 +235,17 @@ public class BetTests
 		foreach (string screen in new[] { App.Run("call GamesViewController.SetGroupPanel\nshow GroupPanel"), App.Run("call groupsPanel(Clone).OnClick\nshow GamesPanel") }) {
 			Assert.Contains("finalMinTemperature: " + day.min + "\n", screen);
 			Assert.Contains("finalMaxTemperature: " + day.max + "\n", screen);
+		}
+		// Each screen opened again before its last answer came lists each bet once.
+		foreach (string open in new[] { "call GamesViewController.SetGroupPanel", "call groupsPanel(Clone).OnClick" }) {
+			App.Run(open);
+			GameObject panel = GameObject.Find("GroupPanel");
+			panel.SetActive(false);
+			panel.SetActive(true);
+			panel.SetActive(false);
+			panel.SetActive(true);
+			Engine.RunUntilIdle();
+			Assert.Equal(2, App.Run("show GroupPanel").Split("finalMinTemperature").Length - 1);
 		}
 	}
 
