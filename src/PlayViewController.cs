@@ -893,6 +893,10 @@ public class PlayViewController : MonoBehaviour
                     if (e1 != null)
                     {
                         //conflict
+                        ApplicationController.GetInstance().alertViewController.Hide();
+                        ApplicationController.GetInstance().customizationController.gameObject.SetActive(true);
+                        KiiHelper.OnObjectCreatedInAppBucket -= BetSent;
+                        return;
                     }
                     ApplicationController.GetInstance().alertViewController.Hide();
                     BetSent(updatedObj);
@@ -975,6 +979,9 @@ public class PlayViewController : MonoBehaviour
                     if (e1 != null)
                     {
                         //conflict
+                        ApplicationController.GetInstance().alertViewController.Hide();
+                        KiiHelper.OnObjectCreatedInAppBucket -= BetSent;
+                        return;
                     }
                     ApplicationController.GetInstance().alertViewController.Hide();
                     BetSent(updatedObj);

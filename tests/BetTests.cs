@@ -101,6 +101,16 @@ public class BetTests
 		return DateTime.UtcNow.Date.AddDays(fromToday).ToString("yyyy-MM-dd");
 	}
 
+	/// From now on the server fails every request on the bets (their records unreadable).
+	static void BreakBets()
+	{
+		App.EditStore(kii => {
+			JsonObject bets = (JsonObject)kii["buckets"]["buckets/Bets"];
+			foreach (string id in bets.Select(p => p.Key).ToList())
+				bets[id] = "unreadable";
+		});
+	}
+
 	[Fact]
 	public void IndividualBetIsPaidFromBasePointsWithAReminder()
 	{
@@ -128,6 +138,25 @@ public class BetTests
 		App.Run("call AlertView.button1\nset PlayViewController.tickets 30\ncall PlayViewController.PlayButton");
 		Assert.Equal("30 300", Only("buckets/Bets")["ticket_number"] + " " + Only("buckets/Bets")["points"]);
 		Assert.Equal(700, BasePoints());
+		// A change the server doesn't save costs nothing and is not reported as added.
+		ClickBet(Day(0));
+		BreakBets();
+		App.Run("set PlayViewController.tickets 40\ncall PlayViewController.PlayButton");
+		Assert.DoesNotContain("added to your plays", Alert());
+		Assert.Equal(700, BasePoints());
+	}
+
+	[Fact]
+	public void AGroupBetChangeTheServerDoesNotSaveCostsTheWalletNothing()
+	{
+		SignUp();
+		string uri = SeedGroup(",\"" + me + "\":300,\"last_played\":\"" + Day(0) + "\",\"current_tier\":0");
+		SeedBet(Day(1), 2, 15, false, Madrid, 0, uri);
+		App.Run("call LeftMenuViewController.GoToGames\ncall GamesRecordViewController.SetGroupMode");
+		ClickBet(Day(1));
+		BreakBets();
+		App.Run("set PlayViewController.tickets 20\ncall PlayViewController.PlayButton");
+		Assert.Equal(300, (int)GroupInfo()[me]);
 	}
 
 	[Fact]
