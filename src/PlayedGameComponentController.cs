@@ -288,6 +288,11 @@ public class PlayedGameComponentController : MonoBehaviour {
 			obj ["final_rain"] = rain;
 			obj ["status"] = guessedCorrectly + " won";
 			obj.Save (delegate(KiiObject savedObj, Exception e1) {
+				if (e1 != null) {
+					//No se guardó: ni resultado ni puntos, la apuesta queda sin resolver
+					ApplicationController.GetInstance ().resultsAlertViewController.Hide ();
+					return;
+				}
 
 				if(!String.IsNullOrEmpty(groupName.text) && guessedCorrectly > 0){
 

@@ -226,6 +226,19 @@ public class BetTests
 	}
 
 	[Fact]
+	public void AResultTheServerDoesNotSaveIsNeitherShownNorPaid()
+	{
+		SignUp();
+		var day = PastDay(DateTime.UtcNow.AddDays(-1));
+		SeedBet(Day(-1), day.min, day.max, day.rain);
+		App.Run("call LeftMenuViewController.GoToGames");
+		BreakBets();
+		ClickBet(Day(-1));
+		Assert.Contains("ResultsAlertView (hidden)", App.Run("show ResultsAlertView"));
+		Assert.Equal(1000, BasePoints());
+	}
+
+	[Fact]
 	public void MissingTemperaturesRefundTwiceThePointsAndNoDataExpiresTheBet()
 	{
 		SignUp();
