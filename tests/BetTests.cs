@@ -101,6 +101,16 @@ public class BetTests
 		return DateTime.UtcNow.Date.AddDays(fromToday).ToString("yyyy-MM-dd");
 	}
 
+	/// From now on the server fails every request on the bets (their records unreadable).
+	static void BreakBets()
+	{
+		App.EditStore(kii => {
+			JsonObject bets = (JsonObject)kii["buckets"]["buckets/Bets"];
+			foreach (string id in bets.Select(p => p.Key).ToList())
+				bets[id] = "unreadable";
+		});
+	}
+
 	[Fact]
 	public void IndividualBetIsPaidFromBasePointsWithAReminder()
 	{
@@ -128,6 +138,25 @@ public class BetTests
 		App.Run("call AlertView.button1\nset PlayViewController.tickets 30\ncall PlayViewController.PlayButton");
 		Assert.Equal("30 300", Only("buckets/Bets")["ticket_number"] + " " + Only("buckets/Bets")["points"]);
 		Assert.Equal(700, BasePoints());
+		// A change the server doesn't save costs nothing and is not reported as added.
+		ClickBet(Day(0));
+		BreakBets();
+		App.Run("set PlayViewController.tickets 40\ncall PlayViewController.PlayButton");
+		Assert.DoesNotContain("added to your plays", Alert());
+		Assert.Equal(700, BasePoints());
+	}
+
+	[Fact]
+	public void AGroupBetChangeTheServerDoesNotSaveCostsTheWalletNothing()
+	{
+		SignUp();
+		string uri = SeedGroup(",\"" + me + "\":300,\"last_played\":\"" + Day(0) + "\",\"current_tier\":0");
+		SeedBet(Day(1), 2, 15, false, Madrid, 0, uri);
+		App.Run("call LeftMenuViewController.GoToGames\ncall GamesRecordViewController.SetGroupMode");
+		ClickBet(Day(1));
+		BreakBets();
+		App.Run("set PlayViewController.tickets 20\ncall PlayViewController.PlayButton");
+		Assert.Equal(300, (int)GroupInfo()[me]);
 	}
 
 	[Fact]
@@ -145,6 +174,34 @@ public class BetTests
 		Assert.NotEqual(screen.Split('\n').First(l => l.Contains("00d")), later.Split('\n').First(l => l.Contains("00d")));
 		App.Run("call GamesRecordViewController.SetGroupMode");
 		Assert.DoesNotContain("remainingTime", App.Run("show RecordPanel"));
+		// Quick tab switches list only the last tab's bets, before or after the other tab's answer came.
+		GamesRecordViewController records = UnityEngine.Object.FindObjectOfType<GamesRecordViewController>();
+		records.SetIndividualMode();
+		records.SetGroupMode();
+		Engine.RunUntilIdle();
+		Assert.DoesNotContain("remainingTime", App.Run("show RecordPanel"));
+		records.SetIndividualMode();
+		Engine.Frame();
+		records.SetGroupMode();
+		Engine.RunUntilIdle();
+		Assert.DoesNotContain("remainingTime", App.Run("show RecordPanel"));
+	}
+
+	[Fact]
+	public void OfflineTheHistoryOpensWithoutItsSettingsAndAsksAgainSecondsLater()
+	{
+		SignUp();
+		PickCity();
+		App.Run("call PlayViewController.PlayButton\ncall PlayViewController.PlayButton\ncall LeftMenuViewController.GoToGames\ncall GamesViewController.SetGroupPanel");
+		App.Offline();
+		float start = Time.time;
+		App.Run("call GamesRecordViewController.SetIndividualMode");
+		// No settings, no list, and no asking again in a loop: the app settles within seconds.
+		Assert.InRange(Time.time - start, 0, 5);
+		Assert.DoesNotContain("Exception", App.Output.ToString());
+		// The network is back: the list comes a few seconds later.
+		KiiStore.RequestsLeft = -1;
+		Assert.Contains("remainingTime", App.Run("wait 5\nshow RecordPanel"));
 	}
 
 	[Theory]
@@ -166,6 +223,19 @@ public class BetTests
 		Assert.Equal(hits * 100, (int)Only("buckets/Usrs")["total_points"]);
 		Assert.Equal(hits + " won", (string)Only("buckets/Bets")["status"]);
 		Assert.Contains("Won: " + hits + " of 3 right", App.Run("show RecordPanel"));
+	}
+
+	[Fact]
+	public void AResultTheServerDoesNotSaveIsNeitherShownNorPaid()
+	{
+		SignUp();
+		var day = PastDay(DateTime.UtcNow.AddDays(-1));
+		SeedBet(Day(-1), day.min, day.max, day.rain);
+		App.Run("call LeftMenuViewController.GoToGames");
+		BreakBets();
+		ClickBet(Day(-1));
+		Assert.Contains("ResultsAlertView (hidden)", App.Run("show ResultsAlertView"));
+		Assert.Equal(1000, BasePoints());
 	}
 
 	[Fact]
@@ -207,6 +277,17 @@ public class BetTests
 		foreach (string screen in new[] { App.Run("call GamesViewController.SetGroupPanel\nshow GroupPanel"), App.Run("call groupsPanel(Clone).OnClick\nshow GamesPanel") }) {
 			Assert.Contains("finalMinTemperature: " + day.min + "\n", screen);
 			Assert.Contains("finalMaxTemperature: " + day.max + "\n", screen);
+		}
+		// Each screen opened again before its last answer came lists each bet once.
+		foreach (string open in new[] { "call GamesViewController.SetGroupPanel", "call groupsPanel(Clone).OnClick" }) {
+			App.Run(open);
+			GameObject panel = GameObject.Find("GroupPanel");
+			panel.SetActive(false);
+			panel.SetActive(true);
+			panel.SetActive(false);
+			panel.SetActive(true);
+			Engine.RunUntilIdle();
+			Assert.Equal(2, App.Run("show GroupPanel").Split("finalMinTemperature").Length - 1);
 		}
 	}
 
