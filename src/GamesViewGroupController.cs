@@ -506,10 +506,9 @@ public class GamesViewGroupController : GenericViewController {
             }
 
             // Only the first "info" object is read, and an empty result would throw. The league is
-            // round(1 + p/(10·√p)), which is 1 + √p/10. For example, 400 points gives 1 + 20/10 =
-            // 3. With zero points the division is by zero.
+            // round(1 + √p/10). For example, 400 points gives 1 + 20/10 = 3, and 0 points league 1.
             if (result[0].Has("total_points")) { 
-                league.text = LocalizationManager.GetTranslation("league").Replace("%number%", Mathf.RoundToInt(1+(result[0].GetInt("total_points")/(10*Mathf.Sqrt(result[0].GetInt("total_points"))))).ToString());
+                league.text = LocalizationManager.GetTranslation("league").Replace("%number%", Mathf.RoundToInt(1+Mathf.Sqrt(result[0].GetInt("total_points"))/10).ToString());
             } else {
                 league.text = LocalizationManager.GetTranslation("league").Replace("%number%", "1");
             }

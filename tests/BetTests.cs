@@ -307,6 +307,8 @@ public class BetTests
 		string list = App.Run("call LeftMenuViewController.GoToGames\ncall GamesViewController.SetGroupPanel\nshow GroupPanel");
 		Assert.Contains("groupName: Friends", list);
 		Assert.Contains("league: League 1", list);
+		App.EditStore(kii => kii["buckets"]["groups/" + App.Store()["groups"].AsObject().Single().Key + "/buckets/info"].AsObject().Single().Value["total_points"] = 0);
+		Assert.Contains("league: League 1", App.Run("call GamesViewController.SetIndividualPanel\ncall GamesViewController.SetGroupPanel\nshow GroupPanel"));
 	}
 
 	/// Phone verified through the chat list (so the phone book is matched), then a group made on the games screen.
