@@ -519,6 +519,15 @@ public class ChatListController : MonoBehaviour {
                     currentPanel.photoSetted = true;
                 }
             }
+            else {
+                // No info object: a group with no message either sorts last, as an empty chat,
+                // and has no photo to wait for.
+                if (!currentPanel.configured) {
+                    currentPanel.gameObject.name = "0";
+                    currentPanel.configured = true;
+                }
+                currentPanel.photoSetted = true;
+            }
         });
     }
 

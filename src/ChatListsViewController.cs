@@ -494,8 +494,6 @@ public class ChatListsViewController : GenericViewController
             }
             else
             {
-                // If "info" is empty, configured and photoSetted are both left unset, which keeps
-                // the first loop in WaitSort waiting.
                 if (result_two.Count > 0)
                 {
                     // A chat with messages already has its sort name from the newest message.
@@ -507,8 +505,8 @@ public class ChatListsViewController : GenericViewController
                         currentPanel.configured         = true;
                     }
 
-                    // Only "image/jpg" bodies are downloaded. Any other type, a missing type, or
-                    // an empty "info" bucket leaves photoSetted as it was, or sets it true here.
+                    // Only "image/jpg" bodies are downloaded. Any other type or a missing type
+                    // sets photoSetted here.
                     if (result_two[0].Has("_bodyType"))
                     {
                         if (result_two[0].GetString("_bodyType").Equals("image/jpg"))
@@ -524,6 +522,17 @@ public class ChatListsViewController : GenericViewController
                     {
                         currentPanel.photoSetted = true;
                     }
+                }
+                else
+                {
+                    // No "info" object: a group with no message either sorts last, as an empty
+                    // chat, and has no photo to wait for, so WaitSort can finish.
+                    if (!currentPanel.configured)
+                    {
+                        currentPanel.gameObject.name    = "0";
+                        currentPanel.configured         = true;
+                    }
+                    currentPanel.photoSetted = true;
                 }
             }
         });

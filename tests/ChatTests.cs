@@ -110,6 +110,18 @@ public class ChatTests
 		Assert.Null(App.Store()["users"][Id(Ann)]["phoneNumber"]);
 	}
 
+	/// A group chat with no message and no info record yet: either listing still sorts it and writes the cache.
+	[Theory]
+	[InlineData("ChatListsViewController.ListChats")]
+	[InlineData("ChatListController.OldListChats")]
+	public void GroupWithoutInfoRecordIsListedAndCached(string listing)
+	{
+		TwoPlayers();
+		LogIn(Bob, () => { Group(Bob); App.EditStore(kii => kii["buckets"].AsObject().Remove("groups/g1/buckets/info")); });
+		App.Run("call " + listing + "\nwait 3");
+		Assert.True(File.Exists(Path.Combine(App.DataDir, "chats")));
+	}
+
 	[Fact]
 	public void PhoneBookIsMatchedToPlayersAndAOneToOneChatIsCreatedThenFoundByTheOther()
 	{
