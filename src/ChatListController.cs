@@ -233,12 +233,21 @@ public class ChatListController : MonoBehaviour {
     }
 
     /// <summary>
-    /// Errors are retried immediately, with no limit and no delay.
+    /// Sends a failed request again after five seconds, so a request that keeps failing, as with
+    /// no network, is not sent again on every frame.
+    /// </summary>
+    private IEnumerator RetryLater(Action request) {
+        yield return new WaitForSeconds(5);
+        request();
+    }
+
+    /// <summary>
+    /// Errors are retried after a pause, with no limit.
     /// </summary>
     private void PrepareUserGroup(KiiGroup group) {
         group.ListMembers((IList<KiiUser> members, Exception e) => {
             if (e != null) {
-                PrepareUserGroup(group);
+                StartCoroutine(RetryLater(() => PrepareUserGroup(group)));
                 return;
             }
 
@@ -256,7 +265,7 @@ public class ChatListController : MonoBehaviour {
     private void ListGroupMembers(KiiGroup group, FriendChatPanelViewController currentPanel) {
         group.ListMembers((IList<KiiUser> members, Exception e) => {
             if (e != null) {
-                ListGroupMembers(group, currentPanel);
+                StartCoroutine(RetryLater(() => ListGroupMembers(group, currentPanel)));
                 return;
             }
 
@@ -358,7 +367,7 @@ public class ChatListController : MonoBehaviour {
         query.SortByDesc("_created");
         group.Bucket("chat").Query(query, (KiiQueryResult<KiiObject> result, Exception e2) => {
             if (e2 != null) {
-                GetGroupInfo(group, panel, currentPanel);
+                StartCoroutine(RetryLater(() => GetGroupInfo(group, panel, currentPanel)));
                 return;
             }
 
@@ -402,7 +411,7 @@ public class ChatListController : MonoBehaviour {
             Kii.Bucket("groups_" + KiiUser.CurrentUser.ID).Query(query, (KiiQueryResult<KiiObject> result, Exception e) => {
                 if (e != null) {
                     Debug.Log(e.Message);
-                    PrepareGetGroupInfo(group);
+                    StartCoroutine(RetryLater(() => PrepareGetGroupInfo(group)));
                     return;
                 }
 
@@ -436,7 +445,7 @@ public class ChatListController : MonoBehaviour {
     private void DownloadBody(FriendChatPanelViewController currentPanel, KiiObject obj) {
         obj.Refresh((KiiObject refreshedObj, Exception e) => {
             if (e != null) {
-                DownloadBody(currentPanel, obj);
+                StartCoroutine(RetryLater(() => DownloadBody(currentPanel, obj)));
                 return;
             }
 
@@ -451,7 +460,7 @@ public class ChatListController : MonoBehaviour {
                     // A failed download leaves a file behind, so the next attempt takes the cached
                     // branch and decodes whatever was written.
                     if (e2 != null) {
-                        DownloadBody(currentPanel, obj);
+                        StartCoroutine(RetryLater(() => DownloadBody(currentPanel, obj)));
                         return;
                     }
 
@@ -494,7 +503,7 @@ public class ChatListController : MonoBehaviour {
         KiiQuery info = new KiiQuery();
         group.Bucket("info").Query(info, (KiiQueryResult<KiiObject> result2, Exception e3) => {
             if (e3 != null) {
-                GetInfo(result, group, currentPanel);
+                StartCoroutine(RetryLater(() => GetInfo(result, group, currentPanel)));
                 return;
             }
 
@@ -535,7 +544,7 @@ public class ChatListController : MonoBehaviour {
         KiiQuery info = new KiiQuery();
         group.Bucket("info").Query(info, (KiiQueryResult<KiiObject> result2, Exception e3) => {
             if (e3 != null) {
-                PrepareGetInfo(result, group, message, date);
+                StartCoroutine(RetryLater(() => PrepareGetInfo(result, group, message, date)));
                 return;
             }
 
@@ -568,7 +577,7 @@ public class ChatListController : MonoBehaviour {
     private void GetUser(KiiGroup group, FriendChatPanelViewController currentPanel, KiiUser user) {
         user.Refresh((KiiUser usr, Exception e1) => {
             if (e1 != null) {
-                GetUser(group, currentPanel, user);
+                StartCoroutine(RetryLater(() => GetUser(group, currentPanel, user)));
                 return;
             }
 
@@ -604,7 +613,7 @@ public class ChatListController : MonoBehaviour {
     private void PrepareGetUser(KiiGroup group, KiiUser user) {
         user.Refresh((KiiUser usr, Exception e1) => {
             if (e1 != null) {
-                PrepareGetUser(group, user);
+                StartCoroutine(RetryLater(() => PrepareGetUser(group, user)));
                 return;
             }
 
@@ -613,7 +622,7 @@ public class ChatListController : MonoBehaviour {
             Kii.Bucket("groups_" + KiiUser.CurrentUser.ID).Query(query, (KiiQueryResult<KiiObject> result, Exception e) => {
                 if (e != null) {
                     Debug.Log(e.Message);
-                    PrepareGetUser(group, user);
+                    StartCoroutine(RetryLater(() => PrepareGetUser(group, user)));
                     return;
                 }
 
@@ -660,7 +669,7 @@ public class ChatListController : MonoBehaviour {
         query.SortByDesc("_created");
         group.Bucket("chat").Query(query, (KiiQueryResult<KiiObject> result, Exception e2) => {
             if (e2 != null) {
-                SetChatInfo(group, currentPanel);
+                StartCoroutine(RetryLater(() => SetChatInfo(group, currentPanel)));
                 return;
             }
 

@@ -441,9 +441,9 @@ public class ChatListsViewController : GenericViewController
         {
             if (e2 != null)
             {
-                // Any error causes an immediate retry with no delay and no limit, so this repeats
-                // for as long as the request keeps failing.
-                GetGroupInfo(group, panel, currentPanel);
+                // Any error causes a retry after a pause, with no limit, so this repeats for as
+                // long as the request keeps failing.
+                StartCoroutine(RetryLater(() => GetGroupInfo(group, panel, currentPanel)));
                 return;
             }
 
@@ -489,8 +489,8 @@ public class ChatListsViewController : GenericViewController
         {
             if (e3 != null)
             {
-                // Retries without delay or limit on error.
-                GetInfo(result, group, currentPanel);
+                // Retries after a pause, without limit, on error.
+                StartCoroutine(RetryLater(() => GetInfo(result, group, currentPanel)));
             }
             else
             {
@@ -536,6 +536,17 @@ public class ChatListsViewController : GenericViewController
                 }
             }
         });
+    }
+
+    /// <summary>
+    /// Sends a failed request again after five seconds, so a request that keeps failing, as with
+    /// no network, is not sent again on every frame.
+    /// </summary>
+    /// <param name="request">Request.</param>
+    IEnumerator RetryLater(Action request)
+    {
+        yield return new WaitForSeconds(5);
+        request();
     }
 
     /// <summary>
@@ -694,7 +705,7 @@ public class ChatListsViewController : GenericViewController
         { 
             if (e != null)
             {
-                ListGroupMembers(group, currentPanel);
+                StartCoroutine(RetryLater(() => ListGroupMembers(group, currentPanel)));
                 return;
             }
 
@@ -718,12 +729,12 @@ public class ChatListsViewController : GenericViewController
     /// <param name="user">User.</param>
     void GetUser(KiiGroup group, FriendChatPanelViewController currentPanel, KiiUser user)
     {
-        // Retries the refresh without delay or limit on error.
+        // Retries the refresh after a pause, without limit, on error.
         user.Refresh(delegate(KiiUser usr, Exception e1) 
         {
             if (e1 != null)
             {
-                GetUser(group, currentPanel, user);
+                StartCoroutine(RetryLater(() => GetUser(group, currentPanel, user)));
             }
             else
             {
@@ -783,7 +794,7 @@ public class ChatListsViewController : GenericViewController
         {
             if (e2 != null)
             {
-                SetChatInfo(group, currentPanel);
+                StartCoroutine(RetryLater(() => SetChatInfo(group, currentPanel)));
                 return;
             }
 
@@ -848,7 +859,7 @@ public class ChatListsViewController : GenericViewController
         {
             if (e != null)
             {
-                DownloadBody(currentPanel, obj);
+                StartCoroutine(RetryLater(() => DownloadBody(currentPanel, obj)));
                 return;
             }
 
@@ -870,7 +881,7 @@ public class ChatListsViewController : GenericViewController
 
                         if(e2 != null)
                         {
-                            DownloadBody(currentPanel, obj);
+                            StartCoroutine(RetryLater(() => DownloadBody(currentPanel, obj)));
                             return;
                         }
 

@@ -62,6 +62,15 @@ public class ChatTests
 		Verify();
 	}
 
+	/// Game seconds the app runs the commands for: the host runs frames until 2 s pass with no Kii answer due
+	/// (for at most 10 s of real time), so a request sent again on every failure keeps it running to that bound.
+	static float Busy(string commands)
+	{
+		float start = Time.time;
+		App.Run(commands);
+		return Time.time - start;
+	}
+
 	static string Send(string text)
 	{
 		return App.Run("set ChatViewController.textToSend " + text + "\ncall ChatViewController.SendMessageToChat\nwait 1\nshow ChatPanel");
@@ -119,6 +128,21 @@ public class ChatTests
 		TwoPlayers();
 		LogIn(Bob, () => { Group(Bob); App.EditStore(kii => kii["buckets"].AsObject().Remove("groups/g1/buckets/info")); });
 		App.Run("call " + listing + "\nwait 3");
+		Assert.True(File.Exists(Path.Combine(App.DataDir, "chats")));
+	}
+
+	/// With no network either listing asks again after a pause, not on every frame, and finishes once back online.
+	[Theory]
+	[InlineData("ChatListsViewController.ListChats")]
+	[InlineData("ChatListController.OldListChats")]
+	public void ListingWithoutNetworkAsksAgainLaterAndFinishesOnline(string listing)
+	{
+		TwoPlayers();
+		LogIn(Bob, () => Group(Bob));
+		App.Offline(1);
+		Assert.True(Busy("call " + listing) < 5);
+		App.Offline(-1); // the network is back
+		App.Run("wait 6");
 		Assert.True(File.Exists(Path.Combine(App.DataDir, "chats")));
 	}
 
