@@ -798,8 +798,8 @@ public class ChatViewController : GenericViewController
         {
             if (e != null)
             {
-                // Retries at once with no limit or backoff while the query keeps failing.
-                RetrieveMessages();
+                // Retries after a pause, with no limit, while the query keeps failing.
+                StartCoroutine(RetryLater(RetrieveMessages));
                 return;
             }
 
@@ -977,7 +977,7 @@ public class ChatViewController : GenericViewController
     private void UpdateMessage(KiiObject obj)
     {
         // Saving the reader's own ID key marks the message read by this user. On a failed save it
-        // retries with no limit, and each successful save triggers MarkAsRead.
+        // retries after a pause, with no limit, and each successful save triggers MarkAsRead.
         obj[KiiUser.CurrentUser.ID] = true;
 
         obj.Save(
@@ -985,7 +985,7 @@ public class ChatViewController : GenericViewController
             {
                 if (error != null)
                 {
-                    UpdateMessage(obj);
+                    StartCoroutine(RetryLater(() => UpdateMessage(obj)));
                     return;
                 }
                 MarkAsRead(KiiUser.CurrentUser);
@@ -1123,9 +1123,9 @@ public class ChatViewController : GenericViewController
 
                 if (error2 != null)
                 {
-                    // Retries with no limit and no delay, so a body that keeps failing will be
-                    // requested again and again.
-                    DownloadBody(obj, image);
+                    // Retries after a pause, with no limit, so a body that keeps failing is
+                    // requested again every few seconds while the chat is open.
+                    StartCoroutine(RetryLater(() => DownloadBody(obj, image)));
                     return;
                 }
 
@@ -1174,6 +1174,17 @@ public class ChatViewController : GenericViewController
 
             applicationController.alertViewController.Hide();
         }
+    }
+
+    /// <summary>
+    /// Sends a failed request again after five seconds, as the chat reloads, so a request that
+    /// keeps failing, as with no network, is not sent again on every frame. Closing the chat stops
+    /// it; opening the chat loads it again.
+    /// </summary>
+    IEnumerator RetryLater(Action request)
+    {
+        yield return new WaitForSeconds(5);
+        request();
     }
 
     IEnumerator GetTexture(RawImage image, string url)

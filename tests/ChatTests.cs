@@ -198,6 +198,19 @@ public class ChatTests
 	}
 
 	[Fact]
+	public void ChatOpenedWithoutNetworkAsksAgainLaterAndShowsTheMessagesOnline()
+	{
+		TwoPlayers();
+		App.Run("call ChatListsViewController.LoadContactView\ncall ContactListDataController.GoToChat");
+		Send("Hello Ann");
+		App.Run("call LeftMenuViewController.GoToChats");
+		App.Offline();
+		Assert.True(Busy("call friendChatPanel(Clone).OnClick") < 5);
+		App.Offline(-1); // the network is back
+		Assert.Contains("chatMessage: Hello Ann", App.Run("wait 6\nshow ChatPanel"));
+	}
+
+	[Fact]
 	public void PushForAnotherChatLightsTheChatsBadgeAndReloadsTheList()
 	{
 		TwoPlayers();
@@ -226,6 +239,11 @@ public class ChatTests
 		Assert.Equal("image/jpg", (string)sent["_bodyType"]);
 		Assert.NotNull(sent["url"]);
 		Assert.Contains("imageToShow: picture 40x20", App.Run("call image\nshow imagePanel"));
+		// The picture is lost on the server and on the device: the chat asks for it again later, not on every frame.
+		foreach (string file in new[] { (string)sent["_id"], Path.Combine("kii_bodies", (string)sent["_id"]) })
+			File.Delete(Path.Combine(App.DataDir, file));
+		App.Run("call LeftMenuViewController.GoToChats");
+		Assert.True(Busy("call friendChatPanel(Clone).OnClick") < 5);
 	}
 
 	[Fact]
