@@ -399,10 +399,12 @@ public class ChatViewController : GenericViewController
                 {
                     // On a failed save, the bubble turns grey and becomes a retry button that
                     // sends the same text again. The button is added only on failure, so its
-                    // presence is how a later success recognises a retry.
+                    // presence is how a later success recognises a retry. A retry that fails
+                    // again replaces the button's listener, so one tap sends the text once.
                     bubble.GetComponentInChildren<Image>().color = new Color(0.3f, 0.3f, 0.3f);
                     bubble.GetComponent<ChatBubbleController>().date.text = LocalizationManager.GetTranslation("retry");
                     bubble.AddComponent<Button>();
+                    bubble.GetComponent<Button>().onClick.RemoveAllListeners();
                     bubble.GetComponent<Button>().onClick.AddListener(() =>
                     {
                         SendMessageF(displayName, text, bubble);

@@ -198,6 +198,21 @@ public class ChatTests
 	}
 
 	[Fact]
+	public void TextNotSentIsSentOnceByItsRetryBubbleAfterRetriesThatFailed()
+	{
+		TwoPlayers();
+		App.Run("call ChatListsViewController.LoadContactView\ncall ContactListDataController.GoToChat");
+		Send("Hello Ann");
+		App.Offline();
+		Assert.Contains("chatMessage: Second\n        date: Not sent. Tap to retry", Send("Second"));
+		App.Run("call rightBubble(Clone)[1]");
+		App.Offline(-1); // the network is back
+		App.Run("call rightBubble(Clone)[1]\nwait 1");
+		string chat = App.Records("buckets/Chats").Single()["chat_uri"].ToString().Split('/')[^1];
+		Assert.Single(App.Records("groups/" + chat + "/buckets/chat"), o => (string)o["message"] == "Second");
+	}
+
+	[Fact]
 	public void ChatOpenedWithoutNetworkAsksAgainLaterAndShowsTheMessagesOnline()
 	{
 		TwoPlayers();
