@@ -1212,11 +1212,9 @@ public class ChatViewController : GenericViewController
 
     void MessageCreated(KiiObject obj)
     {
-        // The input text is captured before clearing it, because it becomes the group info's
-        // last_message. On the image path the field was already cleared, so the value stored there
-        // is empty.
-        string textToSendAux = textToSend.text;
-        textToSend.text = string.Empty;
+        // The saved message's text becomes the group info's last_message; a picture's is empty.
+        // The input was cleared when the message was sent, so what is typed meanwhile stays.
+        string textToSendAux = obj.Has("message") ? obj.GetString("message") : string.Empty;
         if (group != null)
         {
             obj.Refresh(
@@ -1229,8 +1227,10 @@ public class ChatViewController : GenericViewController
                    KiiQuery query = new KiiQuery();
                    group.Bucket("info").Query(query, delegate (KiiQueryResult<KiiObject> result, Exception e)
                    {
-                       // No error check is made before result is read, so a failed query result is
-                       // used as is.
+                       if (e != null)
+                       {
+                           return;
+                       }
                        if (result.Count > 0)
                        {
                            result[0]["last_message"] = textToSendAux;

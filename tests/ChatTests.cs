@@ -198,6 +198,24 @@ public class ChatTests
 	}
 
 	[Fact]
+	public void GroupTextBecomesTheGroupsLastMessageAndWhatIsTypedMeanwhileStays()
+	{
+		TwoPlayers();
+		LogIn(Bob, () => Group(Bob, Ann));
+		App.Run("call friendChatPanel(Clone).OnClick");
+		ChatViewController chat = Of<ChatViewController>("ChatPanel");
+		chat.textToSend.text = "Hi all";
+		chat.SendMessageToChat();
+		chat.textToSend.text = "Next";
+		App.Run("wait 1");
+		Assert.Equal("Next", chat.textToSend.text);
+		Assert.Equal("Hi all", (string)App.Records("groups/g1/buckets/info").Single()["last_message"]);
+		App.Offline(2); // the text is saved and read back, the group's info can't be read
+		Send("Later");
+		Assert.DoesNotContain("NullReferenceException", App.Output.ToString());
+	}
+
+	[Fact]
 	public void TextNotSentIsSentOnceByItsRetryBubbleAfterRetriesThatFailed()
 	{
 		TwoPlayers();
