@@ -453,9 +453,12 @@ public class ChatViewController : GenericViewController
     {
         group.Refresh(delegate (KiiGroup refreshedGroup, Exception error)
         {
+            if (error != null)
+            {
+                return;
+            }
             navigationController.GoTo("HOME_VIEW");
             // The group name starts with "group_", which is stripped before the name is passed on.
-            // The error argument is not checked.
             applicationController.homePlayController.SetGroup(refreshedGroup.Name.Substring("group_".Length), refreshedGroup.Uri.ToString());
             applicationController.homePlayController.PlayButton();
         });

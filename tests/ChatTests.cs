@@ -287,6 +287,10 @@ public class ChatTests
 		Assert.Contains("contactName: Friends", App.Run("show ChatListsPanel"));
 		App.Run("call friendChatPanel(Clone).OnClick");
 		Assert.True(GameObject.Find("ChatPanel").transform.Find("topMenu").gameObject.activeSelf);
+		App.Offline();
+		App.Run("call ChatViewController.PlayGroup");
+		Assert.Equal("CHAT_VIEW", Of<NavigationController>("AppController").currentView.GetComponent<GenericViewController>().viewName);
+		App.Offline(-1); // the network is back
 		App.Run("call ChatViewController.PlayGroup");
 		PlayViewController play = Of<PlayViewController>("PlayPanelScript");
 		Assert.Equal("HOME_VIEW", Of<NavigationController>("AppController").currentView.GetComponent<GenericViewController>().viewName);
