@@ -84,20 +84,17 @@ public class ChatMemberViewController : MonoBehaviour {
                             addButton.SetActive(true);
                         }
 
-                        // groupName and groupID are set only in this callback. If Reload's listing
-                        // finishes first, CreateGroupBucket can run with these still null or left
-                        // over from the previous group.
+                        // groupName and groupID are set only in this callback, and the members are
+                        // listed only after it, so CreateGroupBucket writes this group's record.
                         groupName = refreshedGroup.Name;
                         groupID = refreshedGroup.ID;
+                        Reload();
                     }
                 });
             }
 
 
         }
-
-        // Runs at once, without waiting for the refresh above, so the two requests race.
-        Reload();
     }
 
     void OnDisable()
@@ -146,6 +143,12 @@ public class ChatMemberViewController : MonoBehaviour {
                                 // Each member refreshes on its own, so rows arrive in any order
                                 // and can appear after CreateGroupBucket has already run.
                                 member.Refresh(delegate (KiiUser userRefreshed, Exception e2) {
+
+                                    if (e2 != null)
+                                    {
+                                        Debug.Log(e2.Message);
+                                        return;
+                                    }
 
                                     GameObject go = Instantiate(groupMemberPanel, membersParent);
                                     // A saved local contact name wins over the display name, and
@@ -221,7 +224,11 @@ public class ChatMemberViewController : MonoBehaviour {
 
         KiiQuery query = new KiiQuery(KiiClause.Equals("group_id", groupID));
         Kii.Bucket("groups").Query(query, delegate (KiiQueryResult<KiiObject> result, Exception e1) {
-            // e1 is not checked, so on a failed query this reads a result that may be null.
+            if (e1 != null)
+            {
+                Debug.Log(e1.Message);
+                return;
+            }
             if (result.Count == 0)
             {
                 
@@ -335,6 +342,12 @@ public class ChatMemberViewController : MonoBehaviour {
 
         group.Bucket("info").Query(query, delegate (KiiQueryResult<KiiObject> result, Exception e2) {
 
+            if (e2 != null)
+            {
+                Debug.Log(e2.Message);
+                return;
+            }
+
             if (result.Count > 0)
             {
 
@@ -419,11 +432,23 @@ public class ChatMemberViewController : MonoBehaviour {
         KiiGroup group = KiiGroup.GroupWithID(ApplicationController.GetInstance().currentFriend.Substring(6));
         group.Refresh(delegate (KiiGroup refreshedGroup, Exception e) {
 
+        if (e != null)
+        {
+            Debug.Log(e.Message);
+            return;
+        }
+
         refreshedGroup.AddUser(KiiUser.UserWithID(contact.id.text));
 
         CloseContactsPanel();
 
         refreshedGroup.Save(delegate (KiiGroup savedGroup, Exception e1) {
+
+            if (e1 != null)
+            {
+                Debug.Log(e1.Message);
+                return;
+            }
 
             Debug.Log("METEOG " + contact.id.text);
 

@@ -320,6 +320,22 @@ public class ChatTests
 	}
 
 	[Fact]
+	public void MembersViewWhoseRequestsFailBreaksNothingAndAddsNoContactToAGroupThatIsGone()
+	{
+		TwoPlayers();
+		LogIn(Bob, () => Group(Bob));
+		App.Run("call friendChatPanel(Clone).OnClick");
+		int seen = App.Output.ToString().Length;
+		App.Offline(2); // the group and its members are read, nothing after
+		App.Run("call ChatViewController.SetMembersView\npick " + App.Png(30, 30) + "\ncall ChatMemberViewController.UploadImage\nwait 1");
+		Assert.DoesNotContain("Exception: ", App.Output.ToString().Substring(seen));
+		App.Offline(-1); // the network is back
+		App.EditStore(kii => kii["groups"].AsObject().Remove("g1"));
+		App.Run("call ChatMemberViewController.ShowAddNewContactPanel\ncall contactPanel(Clone).AddNewUserToGroupFromChat");
+		Assert.Empty(App.Records("buckets/groups_" + Id(Ann)));
+	}
+
+	[Fact]
 	public void ChatListIsCachedAndReadBackOnTheNextStartThenReplacedByTheLiveList()
 	{
 		TwoPlayers();
