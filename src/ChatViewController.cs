@@ -475,7 +475,8 @@ public class ChatViewController : GenericViewController
 
     void ImagePicked(Texture2D img, string path)
     {
-        if (group != null)
+        // A picture picked in the members panel is the group's picture, not a message.
+        if (group != null && chatPanel.activeSelf)
         {
             KiiBucket messages = group.Bucket("chat");
             KiiObject obj = messages.NewKiiObject();

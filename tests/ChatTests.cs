@@ -313,6 +313,7 @@ public class ChatTests
 		Assert.Contains("contactName: Ann\n        phone: Last played", members);
 		App.Run("pick " + App.Png(30, 30) + "\ncall ChatMemberViewController.UploadImage\nwait 1");
 		Assert.Equal("image/jpg", (string)App.Records("groups/g1/buckets/info").Single()["_bodyType"]);
+		Assert.Empty(App.Records("groups/g1/buckets/chat"));
 		App.Run("call ChatMemberViewController.SalirGrupo\nwait 1");
 		Assert.DoesNotContain(Id(Bob), App.Store()["groups"]["g1"]["members"].ToJsonString());
 		Assert.Empty(App.Records("buckets/groups_" + Id(Bob)));
