@@ -441,9 +441,9 @@ public class ChatListsViewController : GenericViewController
         {
             if (e2 != null)
             {
-                // Any error causes an immediate retry with no delay and no limit, so this repeats
-                // for as long as the request keeps failing.
-                GetGroupInfo(group, panel, currentPanel);
+                // Any error causes a retry after a pause, with no limit, so this repeats for as
+                // long as the request keeps failing.
+                StartCoroutine(RetryLater(() => GetGroupInfo(group, panel, currentPanel)));
                 return;
             }
 
@@ -489,13 +489,11 @@ public class ChatListsViewController : GenericViewController
         {
             if (e3 != null)
             {
-                // Retries without delay or limit on error.
-                GetInfo(result, group, currentPanel);
+                // Retries after a pause, without limit, on error.
+                StartCoroutine(RetryLater(() => GetInfo(result, group, currentPanel)));
             }
             else
             {
-                // If "info" is empty, configured and photoSetted are both left unset, which keeps
-                // the first loop in WaitSort waiting.
                 if (result_two.Count > 0)
                 {
                     // A chat with messages already has its sort name from the newest message.
@@ -507,8 +505,8 @@ public class ChatListsViewController : GenericViewController
                         currentPanel.configured         = true;
                     }
 
-                    // Only "image/jpg" bodies are downloaded. Any other type, a missing type, or
-                    // an empty "info" bucket leaves photoSetted as it was, or sets it true here.
+                    // Only "image/jpg" bodies are downloaded. Any other type or a missing type
+                    // sets photoSetted here.
                     if (result_two[0].Has("_bodyType"))
                     {
                         if (result_two[0].GetString("_bodyType").Equals("image/jpg"))
@@ -525,8 +523,30 @@ public class ChatListsViewController : GenericViewController
                         currentPanel.photoSetted = true;
                     }
                 }
+                else
+                {
+                    // No "info" object: a group with no message either sorts last, as an empty
+                    // chat, and has no photo to wait for, so WaitSort can finish.
+                    if (!currentPanel.configured)
+                    {
+                        currentPanel.gameObject.name    = "0";
+                        currentPanel.configured         = true;
+                    }
+                    currentPanel.photoSetted = true;
+                }
             }
         });
+    }
+
+    /// <summary>
+    /// Sends a failed request again after five seconds, so a request that keeps failing, as with
+    /// no network, is not sent again on every frame.
+    /// </summary>
+    /// <param name="request">Request.</param>
+    IEnumerator RetryLater(Action request)
+    {
+        yield return new WaitForSeconds(5);
+        request();
     }
 
     /// <summary>
@@ -685,7 +705,7 @@ public class ChatListsViewController : GenericViewController
         { 
             if (e != null)
             {
-                ListGroupMembers(group, currentPanel);
+                StartCoroutine(RetryLater(() => ListGroupMembers(group, currentPanel)));
                 return;
             }
 
@@ -709,12 +729,12 @@ public class ChatListsViewController : GenericViewController
     /// <param name="user">User.</param>
     void GetUser(KiiGroup group, FriendChatPanelViewController currentPanel, KiiUser user)
     {
-        // Retries the refresh without delay or limit on error.
+        // Retries the refresh after a pause, without limit, on error.
         user.Refresh(delegate(KiiUser usr, Exception e1) 
         {
             if (e1 != null)
             {
-                GetUser(group, currentPanel, user);
+                StartCoroutine(RetryLater(() => GetUser(group, currentPanel, user)));
             }
             else
             {
@@ -774,7 +794,7 @@ public class ChatListsViewController : GenericViewController
         {
             if (e2 != null)
             {
-                SetChatInfo(group, currentPanel);
+                StartCoroutine(RetryLater(() => SetChatInfo(group, currentPanel)));
                 return;
             }
 
@@ -839,7 +859,7 @@ public class ChatListsViewController : GenericViewController
         {
             if (e != null)
             {
-                DownloadBody(currentPanel, obj);
+                StartCoroutine(RetryLater(() => DownloadBody(currentPanel, obj)));
                 return;
             }
 
@@ -861,7 +881,7 @@ public class ChatListsViewController : GenericViewController
 
                         if(e2 != null)
                         {
-                            DownloadBody(currentPanel, obj);
+                            StartCoroutine(RetryLater(() => DownloadBody(currentPanel, obj)));
                             return;
                         }
 

@@ -399,10 +399,12 @@ public class ChatViewController : GenericViewController
                 {
                     // On a failed save, the bubble turns grey and becomes a retry button that
                     // sends the same text again. The button is added only on failure, so its
-                    // presence is how a later success recognises a retry.
+                    // presence is how a later success recognises a retry. A retry that fails
+                    // again replaces the button's listener, so one tap sends the text once.
                     bubble.GetComponentInChildren<Image>().color = new Color(0.3f, 0.3f, 0.3f);
                     bubble.GetComponent<ChatBubbleController>().date.text = LocalizationManager.GetTranslation("retry");
                     bubble.AddComponent<Button>();
+                    bubble.GetComponent<Button>().onClick.RemoveAllListeners();
                     bubble.GetComponent<Button>().onClick.AddListener(() =>
                     {
                         SendMessageF(displayName, text, bubble);
@@ -451,9 +453,12 @@ public class ChatViewController : GenericViewController
     {
         group.Refresh(delegate (KiiGroup refreshedGroup, Exception error)
         {
+            if (error != null)
+            {
+                return;
+            }
             navigationController.GoTo("HOME_VIEW");
             // The group name starts with "group_", which is stripped before the name is passed on.
-            // The error argument is not checked.
             applicationController.homePlayController.SetGroup(refreshedGroup.Name.Substring("group_".Length), refreshedGroup.Uri.ToString());
             applicationController.homePlayController.PlayButton();
         });
@@ -470,7 +475,8 @@ public class ChatViewController : GenericViewController
 
     void ImagePicked(Texture2D img, string path)
     {
-        if (group != null)
+        // A picture picked in the members panel is the group's picture, not a message.
+        if (group != null && chatPanel.activeSelf)
         {
             KiiBucket messages = group.Bucket("chat");
             KiiObject obj = messages.NewKiiObject();
@@ -798,8 +804,8 @@ public class ChatViewController : GenericViewController
         {
             if (e != null)
             {
-                // Retries at once with no limit or backoff while the query keeps failing.
-                RetrieveMessages();
+                // Retries after a pause, with no limit, while the query keeps failing.
+                StartCoroutine(RetryLater(RetrieveMessages));
                 return;
             }
 
@@ -977,7 +983,7 @@ public class ChatViewController : GenericViewController
     private void UpdateMessage(KiiObject obj)
     {
         // Saving the reader's own ID key marks the message read by this user. On a failed save it
-        // retries with no limit, and each successful save triggers MarkAsRead.
+        // retries after a pause, with no limit, and each successful save triggers MarkAsRead.
         obj[KiiUser.CurrentUser.ID] = true;
 
         obj.Save(
@@ -985,7 +991,7 @@ public class ChatViewController : GenericViewController
             {
                 if (error != null)
                 {
-                    UpdateMessage(obj);
+                    StartCoroutine(RetryLater(() => UpdateMessage(obj)));
                     return;
                 }
                 MarkAsRead(KiiUser.CurrentUser);
@@ -1123,9 +1129,9 @@ public class ChatViewController : GenericViewController
 
                 if (error2 != null)
                 {
-                    // Retries with no limit and no delay, so a body that keeps failing will be
-                    // requested again and again.
-                    DownloadBody(obj, image);
+                    // Retries after a pause, with no limit, so a body that keeps failing is
+                    // requested again every few seconds while the chat is open.
+                    StartCoroutine(RetryLater(() => DownloadBody(obj, image)));
                     return;
                 }
 
@@ -1176,6 +1182,17 @@ public class ChatViewController : GenericViewController
         }
     }
 
+    /// <summary>
+    /// Sends a failed request again after five seconds, as the chat reloads, so a request that
+    /// keeps failing, as with no network, is not sent again on every frame. Closing the chat stops
+    /// it; opening the chat loads it again.
+    /// </summary>
+    IEnumerator RetryLater(Action request)
+    {
+        yield return new WaitForSeconds(5);
+        request();
+    }
+
     IEnumerator GetTexture(RawImage image, string url)
     {
         using (WWW www = new WWW(url))
@@ -1199,11 +1216,9 @@ public class ChatViewController : GenericViewController
 
     void MessageCreated(KiiObject obj)
     {
-        // The input text is captured before clearing it, because it becomes the group info's
-        // last_message. On the image path the field was already cleared, so the value stored there
-        // is empty.
-        string textToSendAux = textToSend.text;
-        textToSend.text = string.Empty;
+        // The saved message's text becomes the group info's last_message; a picture's is empty.
+        // The input was cleared when the message was sent, so what is typed meanwhile stays.
+        string textToSendAux = obj.Has("message") ? obj.GetString("message") : string.Empty;
         if (group != null)
         {
             obj.Refresh(
@@ -1216,8 +1231,10 @@ public class ChatViewController : GenericViewController
                    KiiQuery query = new KiiQuery();
                    group.Bucket("info").Query(query, delegate (KiiQueryResult<KiiObject> result, Exception e)
                    {
-                       // No error check is made before result is read, so a failed query result is
-                       // used as is.
+                       if (e != null)
+                       {
+                           return;
+                       }
                        if (result.Count > 0)
                        {
                            result[0]["last_message"] = textToSendAux;

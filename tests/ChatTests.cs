@@ -62,6 +62,15 @@ public class ChatTests
 		Verify();
 	}
 
+	/// Game seconds the app runs the commands for: the host runs frames until 2 s pass with no Kii answer due
+	/// (for at most 10 s of real time), so a request sent again on every failure keeps it running to that bound.
+	static float Busy(string commands)
+	{
+		float start = Time.time;
+		App.Run(commands);
+		return Time.time - start;
+	}
+
 	static string Send(string text)
 	{
 		return App.Run("set ChatViewController.textToSend " + text + "\ncall ChatViewController.SendMessageToChat\nwait 1\nshow ChatPanel");
@@ -108,6 +117,33 @@ public class ChatTests
 		SignUp(Ann);
 		Assert.Contains(alert, SetPhone(code, number));
 		Assert.Null(App.Store()["users"][Id(Ann)]["phoneNumber"]);
+	}
+
+	/// A group chat with no message and no info record yet: either listing still sorts it and writes the cache.
+	[Theory]
+	[InlineData("ChatListsViewController.ListChats")]
+	[InlineData("ChatListController.OldListChats")]
+	public void GroupWithoutInfoRecordIsListedAndCached(string listing)
+	{
+		TwoPlayers();
+		LogIn(Bob, () => { Group(Bob); App.EditStore(kii => kii["buckets"].AsObject().Remove("groups/g1/buckets/info")); });
+		App.Run("call " + listing + "\nwait 3");
+		Assert.True(File.Exists(Path.Combine(App.DataDir, "chats")));
+	}
+
+	/// With no network either listing asks again after a pause, not on every frame, and finishes once back online.
+	[Theory]
+	[InlineData("ChatListsViewController.ListChats")]
+	[InlineData("ChatListController.OldListChats")]
+	public void ListingWithoutNetworkAsksAgainLaterAndFinishesOnline(string listing)
+	{
+		TwoPlayers();
+		LogIn(Bob, () => Group(Bob));
+		App.Offline(1);
+		Assert.True(Busy("call " + listing) < 5);
+		App.Offline(-1); // the network is back
+		App.Run("wait 6");
+		Assert.True(File.Exists(Path.Combine(App.DataDir, "chats")));
 	}
 
 	[Fact]
@@ -162,6 +198,52 @@ public class ChatTests
 	}
 
 	[Fact]
+	public void GroupTextBecomesTheGroupsLastMessageAndWhatIsTypedMeanwhileStays()
+	{
+		TwoPlayers();
+		LogIn(Bob, () => Group(Bob, Ann));
+		App.Run("call friendChatPanel(Clone).OnClick");
+		ChatViewController chat = Of<ChatViewController>("ChatPanel");
+		chat.textToSend.text = "Hi all";
+		chat.SendMessageToChat();
+		chat.textToSend.text = "Next";
+		App.Run("wait 1");
+		Assert.Equal("Next", chat.textToSend.text);
+		Assert.Equal("Hi all", (string)App.Records("groups/g1/buckets/info").Single()["last_message"]);
+		App.Offline(2); // the text is saved and read back, the group's info can't be read
+		Send("Later");
+		Assert.DoesNotContain("NullReferenceException", App.Output.ToString());
+	}
+
+	[Fact]
+	public void TextNotSentIsSentOnceByItsRetryBubbleAfterRetriesThatFailed()
+	{
+		TwoPlayers();
+		App.Run("call ChatListsViewController.LoadContactView\ncall ContactListDataController.GoToChat");
+		Send("Hello Ann");
+		App.Offline();
+		Assert.Contains("chatMessage: Second\n        date: Not sent. Tap to retry", Send("Second"));
+		App.Run("call rightBubble(Clone)[1]");
+		App.Offline(-1); // the network is back
+		App.Run("call rightBubble(Clone)[1]\nwait 1");
+		string chat = App.Records("buckets/Chats").Single()["chat_uri"].ToString().Split('/')[^1];
+		Assert.Single(App.Records("groups/" + chat + "/buckets/chat"), o => (string)o["message"] == "Second");
+	}
+
+	[Fact]
+	public void ChatOpenedWithoutNetworkAsksAgainLaterAndShowsTheMessagesOnline()
+	{
+		TwoPlayers();
+		App.Run("call ChatListsViewController.LoadContactView\ncall ContactListDataController.GoToChat");
+		Send("Hello Ann");
+		App.Run("call LeftMenuViewController.GoToChats");
+		App.Offline();
+		Assert.True(Busy("call friendChatPanel(Clone).OnClick") < 5);
+		App.Offline(-1); // the network is back
+		Assert.Contains("chatMessage: Hello Ann", App.Run("wait 6\nshow ChatPanel"));
+	}
+
+	[Fact]
 	public void PushForAnotherChatLightsTheChatsBadgeAndReloadsTheList()
 	{
 		TwoPlayers();
@@ -190,6 +272,11 @@ public class ChatTests
 		Assert.Equal("image/jpg", (string)sent["_bodyType"]);
 		Assert.NotNull(sent["url"]);
 		Assert.Contains("imageToShow: picture 40x20", App.Run("call image\nshow imagePanel"));
+		// The picture is lost on the server and on the device: the chat asks for it again later, not on every frame.
+		foreach (string file in new[] { (string)sent["_id"], Path.Combine("kii_bodies", (string)sent["_id"]) })
+			File.Delete(Path.Combine(App.DataDir, file));
+		App.Run("call LeftMenuViewController.GoToChats");
+		Assert.True(Busy("call friendChatPanel(Clone).OnClick") < 5);
 	}
 
 	[Fact]
@@ -200,6 +287,10 @@ public class ChatTests
 		Assert.Contains("contactName: Friends", App.Run("show ChatListsPanel"));
 		App.Run("call friendChatPanel(Clone).OnClick");
 		Assert.True(GameObject.Find("ChatPanel").transform.Find("topMenu").gameObject.activeSelf);
+		App.Offline();
+		App.Run("call ChatViewController.PlayGroup");
+		Assert.Equal("CHAT_VIEW", Of<NavigationController>("AppController").currentView.GetComponent<GenericViewController>().viewName);
+		App.Offline(-1); // the network is back
 		App.Run("call ChatViewController.PlayGroup");
 		PlayViewController play = Of<PlayViewController>("PlayPanelScript");
 		Assert.Equal("HOME_VIEW", Of<NavigationController>("AppController").currentView.GetComponent<GenericViewController>().viewName);
@@ -222,10 +313,27 @@ public class ChatTests
 		Assert.Contains("contactName: Ann\n        phone: Last played", members);
 		App.Run("pick " + App.Png(30, 30) + "\ncall ChatMemberViewController.UploadImage\nwait 1");
 		Assert.Equal("image/jpg", (string)App.Records("groups/g1/buckets/info").Single()["_bodyType"]);
+		Assert.Empty(App.Records("groups/g1/buckets/chat"));
 		App.Run("call ChatMemberViewController.SalirGrupo\nwait 1");
 		Assert.DoesNotContain(Id(Bob), App.Store()["groups"]["g1"]["members"].ToJsonString());
 		Assert.Empty(App.Records("buckets/groups_" + Id(Bob)));
 		Assert.Equal("CHAT_LISTS_VIEW", Of<NavigationController>("AppController").currentView.GetComponent<GenericViewController>().viewName);
+	}
+
+	[Fact]
+	public void MembersViewWhoseRequestsFailBreaksNothingAndAddsNoContactToAGroupThatIsGone()
+	{
+		TwoPlayers();
+		LogIn(Bob, () => Group(Bob));
+		App.Run("call friendChatPanel(Clone).OnClick");
+		int seen = App.Output.ToString().Length;
+		App.Offline(2); // the group and its members are read, nothing after
+		App.Run("call ChatViewController.SetMembersView\npick " + App.Png(30, 30) + "\ncall ChatMemberViewController.UploadImage\nwait 1");
+		Assert.DoesNotContain("Exception: ", App.Output.ToString().Substring(seen));
+		App.Offline(-1); // the network is back
+		App.EditStore(kii => kii["groups"].AsObject().Remove("g1"));
+		App.Run("call ChatMemberViewController.ShowAddNewContactPanel\ncall contactPanel(Clone).AddNewUserToGroupFromChat");
+		Assert.Empty(App.Records("buckets/groups_" + Id(Ann)));
 	}
 
 	[Fact]
