@@ -139,7 +139,7 @@ public static class App
 			+ "\ncall RegisterViewController.ValidatePass\ncall RegisterViewController.SignUp");
 	}
 
-	/// Takes the device's network down after that many more Kii requests (0: at once); the next Start brings it back.
+	/// Takes the device's network down after that many more Kii requests (0: at once; -1 brings it back, as does the next Start).
 	public static void Offline(int after = 0)
 	{
 		KiiCorp.Cloud.Storage.KiiStore.RequestsLeft = after;
