@@ -403,6 +403,7 @@ public class KiiHelper : MonoBehaviour
     if (e != null)
     {
       DetailedError(e, ActionName.CHANGE_USER_FIELDS);
+      return;
     }
     if (OnUserFieldsChanged != null)
       OnUserFieldsChanged(user);
@@ -413,6 +414,7 @@ public class KiiHelper : MonoBehaviour
     if (e != null)
     {
       DetailedError(e, ActionName.CHANGE_CUSTOM_FIELDS);
+      return;
     }
     if (OnCustomFieldsChanged != null)
       OnCustomFieldsChanged(user);
@@ -2014,6 +2016,8 @@ public class KiiHelper : MonoBehaviour
     {
       if (e != null)
       {
+        DetailedError(e, ActionName.FIND_USER);
+        return;
       }
 
       KiiTopic topic = userRefreshed.Topic(topicName);
@@ -2051,6 +2055,8 @@ public class KiiHelper : MonoBehaviour
     {
       if (e != null)
       {
+        DetailedError(e, ActionName.FIND_USER);
+        return;
       }
       Debug.Log(foundUser.Username);
       KiiTopic topic = foundUser.Topic(topicName);

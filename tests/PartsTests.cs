@@ -25,6 +25,31 @@ public class PartsTests
 		Assert.Equal(12, UnityEngine.Object.FindObjectOfType<TempPanelController>().rawImage.texture.width);
 	}
 
+	// KiiHelper: a lookup of a user who is not there, and updates that fail (no network), raise OnGotError and
+	// nothing else.
+	[Fact]
+	public void KiiHelperReportsAFailedLookupOrUpdateOnlyAsAnError()
+	{
+		App.Start();
+		App.SignUp("helper@example.com");
+		List<KiiHelper.ActionName> errors = new List<KiiHelper.ActionName>();
+		int changed = 0;
+		KiiHelper.OnGotError += (type, action) => errors.Add(action);
+		KiiHelper.OnUserFieldsChanged += user => changed++;
+		KiiHelper.OnCustomFieldsChanged += user => changed++;
+		KiiHelper.SendMessageToUserTopicWithUsername("notifications", "Message", "hi", "nobody", "me");
+		App.Run("wait 1");
+		App.Offline();
+		KiiHelper.ChangeFields(null, null, "Helper", null);
+		KiiHelper.CustomFields(new string[] { "base_points" }, new object[] { 5 });
+		App.Run("wait 1");
+		Assert.DoesNotContain("NullReferenceException", App.Output.ToString());
+		Assert.Equal(0, changed);
+		Assert.Contains(KiiHelper.ActionName.FIND_USER, errors);
+		Assert.Contains(KiiHelper.ActionName.CHANGE_USER_FIELDS, errors);
+		Assert.Contains(KiiHelper.ActionName.CHANGE_CUSTOM_FIELDS, errors);
+	}
+
 	[Fact]
 	public void TempPanelPicksAContactByItsPhoneBookName()
 	{
