@@ -2184,26 +2184,26 @@ public class KiiHelper : MonoBehaviour
       else if (e is ConflictException)
       {
 
-        // For SIGNUP and LOGIN a conflict is only written to the log, and OnGotError is not
-        // raised. Listeners see CONFLICT_EXCEPTION only for other actions.
+        // For SIGNUP and LOGIN a conflict is also written to the log. Listeners see
+        // CONFLICT_EXCEPTION for every action.
         if (action == ActionName.SIGNUP)
           Debug.Log("Registration failed because the user already exists.");
 
         else if (action == ActionName.LOGIN)
           Debug.Log("Conflict error login");
-        else if (OnGotError != null)
+        if (OnGotError != null)
           OnGotError(TypeOfError.CONFLICT_EXCEPTION, action);
       }
       else if (e is CloudException)
       {
 
-        // As with conflicts, SIGNUP and LOGIN cloud errors are only logged. CLOUD_EXCEPTION
-        // reaches OnGotError only for other actions.
+        // As with conflicts, SIGNUP and LOGIN cloud errors are also logged. CLOUD_EXCEPTION
+        // reaches OnGotError for every action.
         if (action == ActionName.SIGNUP)
           Debug.Log("Registration failed.");
         else if (action == ActionName.LOGIN)
           Debug.Log("User/Password not matching");
-        else if (OnGotError != null)
+        if (OnGotError != null)
           OnGotError(TypeOfError.CLOUD_EXCEPTION, action);
       }
       else if (e != null)

@@ -69,6 +69,15 @@ public class AccountTests
 		Assert.False(Shown("HomePanel"));
 	}
 
+	// J2: a stored token the server no longer knows shows user_pass_mismatch instead of loading forever.
+	[Fact]
+	public void AStoredTokenTheServerNoLongerKnowsShowsTheErrorOnTheLoginScreen()
+	{
+		App.Start(dir => File.WriteAllText(Path.Combine(dir, "user.dat"), "{\"token\":\"t-gone\"}"));
+		Assert.Contains("The user name and password don't match", App.Run("show AlertView"));
+		Assert.True(Shown("RegisterPanel"));
+	}
+
 	// J3 with an invite code as CodesViewController writes it (capitals kept): found signs up with the
 	// code; not found shows code_not_found and makes no user.
 	[Theory]
