@@ -35,12 +35,14 @@ public class BackOfficeLoginViewController : GenericViewController
     void OnEnable()
     {
         KiiHelper.OnUserLogged += UserLogged;
+        KiiHelper.OnGotError += GotError;
         OnObjectRetrievedFromAppBucketLogin += ObjectRetrieved;
     }
 
     void OnDisable()
     {
         KiiHelper.OnUserLogged -= UserLogged;
+        KiiHelper.OnGotError -= GotError;
         OnObjectRetrievedFromAppBucketLogin -= ObjectRetrieved;
     }
 
@@ -108,6 +110,12 @@ public class BackOfficeLoginViewController : GenericViewController
             applicationController.OnUserLogged();
             navigationController.GoTo("MENU_VIEW");
         }
+        else
+        {
+            applicationController.alertViewController.SetDescription("The user is not an admin");
+            applicationController.alertViewController.SetButton1("Accept", () => { applicationController.alertViewController.Hide(); });
+            applicationController.alertViewController.Show();
+        }
     }
 
     private void UserLogged(KiiUser user)
@@ -119,6 +127,7 @@ public class BackOfficeLoginViewController : GenericViewController
         {
             if (e != null)
             {
+                GotError(e is NetworkException ? KiiHelper.TypeOfError.NETWORK_ERROR : KiiHelper.TypeOfError.UNEXPECTED_EXCEPTION, KiiHelper.ActionName.RETRIEVE_FROM_BUCKET);
                 return;
             }
 

@@ -148,7 +148,7 @@ public class AccountTests
 		Assert.Equal("ann@example.com", (string)App.Store()["mail"].AsArray().Single()["to"]);
 	}
 
-	// J7: only a user whose Usrs record has admin true reaches MENU_VIEW.
+	// J7: only a user whose Usrs record has admin true reaches MENU_VIEW; another is told so.
 	[Theory]
 	[InlineData(true)]
 	[InlineData(false)]
@@ -158,5 +158,21 @@ public class AccountTests
 		App.BackOfficeLogin("ann@example.com", "secret123");
 		Assert.Equal(admin, Shown("MenuPanel"));
 		Assert.Equal(admin, ApplicationController.GetInstance().adminMode);
+		Assert.Equal(!admin, App.Run("show AlertView").Contains("The user is not an admin"));
+	}
+
+	// J7: a wrong password, or an admin query that fails after the login (no network), shows its error.
+	[Theory]
+	[InlineData("wrong999", "User/Password not matching")]
+	[InlineData("secret123", "Network error")]
+	public void BackOfficeLoginShowsAWrongPasswordOrAFailedAdminQuery(string pass, string error)
+	{
+		App.StartWith(s => AddUser(s, "ann@example.com", "secret123", true));
+		App.Offline(1);
+		App.BackOfficeLogin("ann@example.com", pass);
+		string screen = App.Run("show AlertView");
+		Assert.Contains(error, screen);
+		Assert.DoesNotContain("Checking", screen);
+		Assert.False(Shown("MenuPanel"));
 	}
 }
