@@ -175,6 +175,7 @@ public class RegisterViewController : GenericViewController
 			{
 				if (e != null)
 				{
+					GotError(e is NetworkException ? KiiHelper.TypeOfError.NETWORK_ERROR : KiiHelper.TypeOfError.UNEXPECTED_EXCEPTION, KiiHelper.ActionName.RETRIEVE_FROM_BUCKET);
 					return;
 				}
 				else
@@ -521,7 +522,7 @@ public class RegisterViewController : GenericViewController
         // fill custom fields
         KiiObject kiiobj = Kii.Bucket("Config").NewKiiObject("7b556600-58d6-11e8-b7a2-06595e3e735b");
         kiiobj.Refresh((KiiObject refreshedObj, Exception e) => {
-            if (e != null) { return; }
+            if (e != null) { GotError(e is NetworkException ? KiiHelper.TypeOfError.NETWORK_ERROR : KiiHelper.TypeOfError.UNEXPECTED_EXCEPTION, KiiHelper.ActionName.RETRIEVE_FROM_BUCKET); return; }
 
 			if (codeValid)
 			{

@@ -97,6 +97,22 @@ public class AccountTests
 		}
 	}
 
+	// J3: a code query that fails (no network) or a Config record that cannot be read after the user is made
+	// shows the error instead of the loading alert.
+	[Theory]
+	[InlineData(true, "Network error")]
+	[InlineData(false, "An unexpected error occurred")]
+	public void AFailedCodeQueryOrConfigReadShowsTheErrorInsteadOfLoading(bool offline, string error)
+	{
+		App.StartWith(s => { if (!offline) s["buckets"]["buckets/Config"].AsObject().Remove("7b556600-58d6-11e8-b7a2-06595e3e735b"); });
+		if (offline)
+			App.Offline();
+		string screen = SignUp("bob@example.com", "bobpass99", offline ? "Xy7QbZ2k" : null);
+		Assert.Contains(error, screen);
+		Assert.DoesNotContain("Loading", screen);
+		Assert.False(Shown("HomePanel"));
+	}
+
 	// J3 mistakes: the errorText term, and nothing is signed up.
 	[Theory]
 	[InlineData("bad-mail", "secret123", "The e-mail is not valid")]
