@@ -239,7 +239,7 @@ public class ApplicationController : MonoBehaviour {
         if (File.Exists(Application.persistentDataPath + "/cache.dat")) {
             string versionFile_str = File.ReadAllText(Application.persistentDataPath + "/cache.dat");
             // The file text must parse as a double, e.g. "1.3"; a text like "1.2.3" throws.
-            double fileVer = double.Parse(versionFile_str);
+            double fileVer = double.Parse(versionFile_str, System.Globalization.CultureInfo.InvariantCulture);
             KiiObject minAppVersion = Kii.Bucket("Config").NewKiiObject(idMinAppVersion);
             minAppVersion.Refresh((refreshedObj, e) => {
                 // On a failed fetch the file is not rewritten, so the check runs again next
@@ -247,7 +247,7 @@ public class ApplicationController : MonoBehaviour {
                 if (e != null)
                     return;
                 double serverAppVer = refreshedObj.GetDouble("DeleteCache");
-                if (serverAppVer == double.Parse(Application.version) && serverAppVer > fileVer) {
+                if (serverAppVer == double.Parse(Application.version, System.Globalization.CultureInfo.InvariantCulture) && serverAppVer > fileVer) {
                     DeleteCache();
                 }
                 // Written whether or not anything was deleted.

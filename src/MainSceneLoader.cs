@@ -86,7 +86,7 @@ public class MainSceneLoader : MonoBehaviour
 		if (File.Exists (Application.persistentDataPath + "/cache.dat")) {
 
 			string cacheStr = File.ReadAllText (Application.persistentDataPath + "/cache.dat");
-			double cacheDouble = double.Parse (cacheStr);
+			double cacheDouble = double.Parse (cacheStr, System.Globalization.CultureInfo.InvariantCulture);
 			if (1.59f > cacheDouble) {
 				// old cache
 				ClearCache ();

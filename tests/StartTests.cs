@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 using System.Text.RegularExpressions;
 using UnityEngine;
@@ -18,7 +19,8 @@ public class StartTests
 	}
 
 	// The first start records the version and sets the defaults by language; a later start whose Config DeleteCache
-	// is this version, newer than the one recorded, wipes the prefs and the cached files once.
+	// is this version, newer than the one recorded, wipes the prefs and the cached files once, also on a device
+	// whose culture writes decimals with a comma.
 	[Fact]
 	public void StartSetsDefaultPrefsAndWipesCachesWhenConfigSaysSo()
 	{
@@ -30,11 +32,19 @@ public class StartTests
 		Assert.Equal(1, PlayerPrefs.GetInt("Metrics"));
 		Assert.Equal(0, PlayerPrefs.GetInt("Male"));
 
-		App.StartWith(kii => kii["buckets"]["buckets/Config"]["7bcfed30-58d6-11e8-b7a2-06595e3e735b"]["DeleteCache"] = 1.6, dir => {
-			File.WriteAllText(Path.Combine(dir, "cache.dat"), "1.5");
-			File.WriteAllText(Path.Combine(dir, "user.dat"), "{}");
-			File.WriteAllText(Path.Combine(dir, "chats"), "");
-		});
+		CultureInfo culture = CultureInfo.CurrentCulture;
+		CultureInfo.CurrentCulture = new CultureInfo("es-ES");
+		string screen;
+		try {
+			screen = App.StartWith(kii => kii["buckets"]["buckets/Config"]["7bcfed30-58d6-11e8-b7a2-06595e3e735b"]["DeleteCache"] = 1.6, dir => {
+				File.WriteAllText(Path.Combine(dir, "cache.dat"), "1.5");
+				File.WriteAllText(Path.Combine(dir, "user.dat"), "{}");
+				File.WriteAllText(Path.Combine(dir, "chats"), "");
+			});
+		} finally {
+			CultureInfo.CurrentCulture = culture;
+		}
+		Assert.Contains("Cache cleared successfully", screen);
 		Assert.False(File.Exists(Path.Combine(App.DataDir, "user.dat")));
 		Assert.False(File.Exists(Path.Combine(App.DataDir, "chats")));
 		Assert.Equal("1.6", File.ReadAllText(Path.Combine(App.DataDir, "cache.dat")));
