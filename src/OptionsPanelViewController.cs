@@ -46,9 +46,9 @@ public class OptionsPanelViewController : GenericViewController
 				// A birthday containing "s" is cut to its first 10 characters, the "dd/MM/yyyy"
 				// part; any other value must match that format exactly or ParseExact throws.
 				if (KiiUser.CurrentUser.GetString ("birthday").Contains ("s")) {
-					profileDate = System.DateTime.ParseExact (KiiUser.CurrentUser.GetString ("birthday").Substring (0, 10), format, null);
+					profileDate = System.DateTime.ParseExact (KiiUser.CurrentUser.GetString ("birthday").Substring (0, 10), format, System.Globalization.CultureInfo.InvariantCulture);
 				} else {
-					profileDate = System.DateTime.ParseExact (KiiUser.CurrentUser.GetString ("birthday"), format, null);
+					profileDate = System.DateTime.ParseExact (KiiUser.CurrentUser.GetString ("birthday"), format, System.Globalization.CultureInfo.InvariantCulture);
 				}
 
 				// Dates packed as yyyyMMdd integers make the difference divided by 10000 a count
@@ -219,9 +219,9 @@ public class OptionsPanelViewController : GenericViewController
 
 			System.DateTime profileDate = new System.DateTime();
 			if (KiiUser.CurrentUser.GetString ("birthday").Contains ("s")) {
-				profileDate = System.DateTime.ParseExact (KiiUser.CurrentUser.GetString ("birthday").Substring (0, 10), format, null);
+				profileDate = System.DateTime.ParseExact (KiiUser.CurrentUser.GetString ("birthday").Substring (0, 10), format, System.Globalization.CultureInfo.InvariantCulture);
 			} else {
-				profileDate = System.DateTime.ParseExact (KiiUser.CurrentUser.GetString ("birthday"), format, null);
+				profileDate = System.DateTime.ParseExact (KiiUser.CurrentUser.GetString ("birthday"), format, System.Globalization.CultureInfo.InvariantCulture);
 			}
 
 			int date1 = myDate.Year * 100 * 100 + myDate.Month * 100 + myDate.Day;

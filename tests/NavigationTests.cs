@@ -1,3 +1,6 @@
+using System.Globalization;
+using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 using UnityEngine;
 using Xunit;
 
@@ -70,5 +73,23 @@ public class NavigationTests
 		Assert.Equal(new[] { false, false, true }, new[] { options.spanishToggle.isOn, options.englishToggle.isOn, options.chineseToggle.isOn });
 		Assert.Equal(new[] { true, false }, new[] { options.celsiusToggle.isOn, options.imperialToggle.isOn });
 		Assert.Equal(new[] { false, true }, new[] { options.maleToggle.isOn, options.femaleToggle.isOn });
+	}
+
+	// The options screen and its events report the age from the stored birthday (dd/MM/yyyy) whatever the
+	// device's culture, here Thai (Buddhist calendar).
+	[Fact]
+	public void OptionsReportTheAgeFromTheBirthdayOnAThaiDevice()
+	{
+		string birthday = System.DateTime.Now.AddYears(-30).AddDays(-1).ToString("dd/MM/yyyy", CultureInfo.InvariantCulture);
+		App.StartWith(s => s["users"] = new JsonObject { ["u1"] = new JsonObject { ["emailAddress"] = "thai@example.com", ["userID"] = "u1", ["password"] = "secret123", ["token"] = "t1", ["birthday"] = birthday } });
+		App.LogIn("thai@example.com", "secret123");
+		CultureInfo culture = CultureInfo.CurrentCulture;
+		CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+		try {
+			App.Run("call LeftMenuViewController.GoToOptions\ncall OptionsPanelViewController.SetImperialScale");
+		} finally {
+			CultureInfo.CurrentCulture = culture;
+		}
+		Assert.Equal(2, Regex.Matches(App.Output.ToString(), "cd3=30 ").Count);
 	}
 }
