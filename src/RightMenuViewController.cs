@@ -31,10 +31,12 @@ public class RightMenuViewController : GenericViewController {
     }
 
     /// <summary>
-    /// Clicks are allowed again as soon as the slide-out starts, not when it ends.
+    /// Clicks are allowed again as soon as the slide-out starts, not when it ends, unless another
+    /// panel is still shown.
     /// </summary>
     public void SlideOut(GameObject panel) {
-        applicationController.ignoreClicks = false;
+        if (!System.Array.Exists(panels, p => p != panel && p.activeSelf))
+            applicationController.ignoreClicks = false;
         panel.GetComponent<Animator>().SetBool("slide_out", true);
         StartCoroutine(WaitAnimation(panel));
     }

@@ -47,6 +47,7 @@ public class NavigationTests
 		GameObject news = Object.FindObjectsOfType<NewsViewController>(true)[0].gameObject;
 		Assert.True(news.activeSelf);
 		Assert.True(news.GetComponent<Animator>().GetBool("slide_in"));
+		Assert.True(ApplicationController.GetInstance().ignoreClicks);
 		App.Run("call RightMenuViewController.GoHome\nwait 1");
 		Assert.False(news.activeSelf);
 		Assert.False(ApplicationController.GetInstance().ignoreClicks);
