@@ -71,6 +71,8 @@ public class MainSceneLoader : MonoBehaviour
 			PlayerPrefs.SetInt ("Permissions", -1);
 			LoadScene();
 		}));
+		#else
+		StartCoroutine (LoadMainScene ());
 		#endif
 	}
 
@@ -106,6 +108,11 @@ public class MainSceneLoader : MonoBehaviour
 		}
 
 		yield return (bundleWWW);
+
+		if (!string.IsNullOrEmpty (bundleWWW.error)) {
+			alertView.SetActive (true);
+			yield break;
+		}
 
 		loadingText.text = "Loading...";
 
