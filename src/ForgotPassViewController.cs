@@ -84,8 +84,7 @@ public class ForgotPassViewController : GenericViewController {
 		// GotError then replaces its text.
 		applicationController.alertViewController.SetDescription (LocalizationManager.GetTranslation ("sending_email"));
 		applicationController.alertViewController.Show ();
-		// The address is read from emailText rather than from emailInput.
-		KiiHelper.ResetPassword (emailText.text, KiiUser.NotificationMethod.EMAIL);
+		KiiHelper.ResetPassword (emailInput.text, KiiUser.NotificationMethod.EMAIL);
 	}
 
 	public void GoBack(){
