@@ -236,10 +236,10 @@ public class LeftMenuViewController : GenericViewController, IBeginDragHandler, 
 			System.DateTime todayDate = System.DateTime.Now;
 			System.DateTime myDate;
 			if( KiiUser.CurrentUser.GetString("birthday").Contains("s")) {
-				myDate = System.DateTime.ParseExact(KiiUser.CurrentUser.GetString("birthday").Substring(0,10), format, null);
+				myDate = System.DateTime.ParseExact(KiiUser.CurrentUser.GetString("birthday").Substring(0,10), format, System.Globalization.CultureInfo.InvariantCulture);
 			}
 			else {
-				myDate = System.DateTime.ParseExact(KiiUser.CurrentUser.GetString("birthday"), format, null);
+				myDate = System.DateTime.ParseExact(KiiUser.CurrentUser.GetString("birthday"), format, System.Globalization.CultureInfo.InvariantCulture);
 			}
 			int t = todayDate.Year*100*100 + todayDate.Month*100 + todayDate.Day;
 			int m = myDate.Year*100*100 + myDate.Month*100 + myDate.Day;
