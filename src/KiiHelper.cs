@@ -403,6 +403,7 @@ public class KiiHelper : MonoBehaviour
     if (e != null)
     {
       DetailedError(e, ActionName.CHANGE_USER_FIELDS);
+      return;
     }
     if (OnUserFieldsChanged != null)
       OnUserFieldsChanged(user);
@@ -413,6 +414,7 @@ public class KiiHelper : MonoBehaviour
     if (e != null)
     {
       DetailedError(e, ActionName.CHANGE_CUSTOM_FIELDS);
+      return;
     }
     if (OnCustomFieldsChanged != null)
       OnCustomFieldsChanged(user);
@@ -2014,6 +2016,8 @@ public class KiiHelper : MonoBehaviour
     {
       if (e != null)
       {
+        DetailedError(e, ActionName.FIND_USER);
+        return;
       }
 
       KiiTopic topic = userRefreshed.Topic(topicName);
@@ -2051,6 +2055,8 @@ public class KiiHelper : MonoBehaviour
     {
       if (e != null)
       {
+        DetailedError(e, ActionName.FIND_USER);
+        return;
       }
       Debug.Log(foundUser.Username);
       KiiTopic topic = foundUser.Topic(topicName);
@@ -2178,26 +2184,26 @@ public class KiiHelper : MonoBehaviour
       else if (e is ConflictException)
       {
 
-        // For SIGNUP and LOGIN a conflict is only written to the log, and OnGotError is not
-        // raised. Listeners see CONFLICT_EXCEPTION only for other actions.
+        // For SIGNUP and LOGIN a conflict is also written to the log. Listeners see
+        // CONFLICT_EXCEPTION for every action.
         if (action == ActionName.SIGNUP)
           Debug.Log("Registration failed because the user already exists.");
 
         else if (action == ActionName.LOGIN)
           Debug.Log("Conflict error login");
-        else if (OnGotError != null)
+        if (OnGotError != null)
           OnGotError(TypeOfError.CONFLICT_EXCEPTION, action);
       }
       else if (e is CloudException)
       {
 
-        // As with conflicts, SIGNUP and LOGIN cloud errors are only logged. CLOUD_EXCEPTION
-        // reaches OnGotError only for other actions.
+        // As with conflicts, SIGNUP and LOGIN cloud errors are also logged. CLOUD_EXCEPTION
+        // reaches OnGotError for every action.
         if (action == ActionName.SIGNUP)
           Debug.Log("Registration failed.");
         else if (action == ActionName.LOGIN)
           Debug.Log("User/Password not matching");
-        else if (OnGotError != null)
+        if (OnGotError != null)
           OnGotError(TypeOfError.CLOUD_EXCEPTION, action);
       }
       else if (e != null)

@@ -71,6 +71,8 @@ public class MainSceneLoader : MonoBehaviour
 			PlayerPrefs.SetInt ("Permissions", -1);
 			LoadScene();
 		}));
+		#else
+		StartCoroutine (LoadMainScene ());
 		#endif
 	}
 
@@ -86,7 +88,7 @@ public class MainSceneLoader : MonoBehaviour
 		if (File.Exists (Application.persistentDataPath + "/cache.dat")) {
 
 			string cacheStr = File.ReadAllText (Application.persistentDataPath + "/cache.dat");
-			double cacheDouble = double.Parse (cacheStr);
+			double cacheDouble = double.Parse (cacheStr, System.Globalization.CultureInfo.InvariantCulture);
 			if (1.59f > cacheDouble) {
 				// old cache
 				ClearCache ();
@@ -106,6 +108,11 @@ public class MainSceneLoader : MonoBehaviour
 		}
 
 		yield return (bundleWWW);
+
+		if (!string.IsNullOrEmpty (bundleWWW.error)) {
+			alertView.SetActive (true);
+			yield break;
+		}
 
 		loadingText.text = "Loading...";
 

@@ -69,6 +69,15 @@ public class AccountTests
 		Assert.False(Shown("HomePanel"));
 	}
 
+	// J2: a stored token the server no longer knows shows user_pass_mismatch instead of loading forever.
+	[Fact]
+	public void AStoredTokenTheServerNoLongerKnowsShowsTheErrorOnTheLoginScreen()
+	{
+		App.Start(dir => File.WriteAllText(Path.Combine(dir, "user.dat"), "{\"token\":\"t-gone\"}"));
+		Assert.Contains("The user name and password don't match", App.Run("show AlertView"));
+		Assert.True(Shown("RegisterPanel"));
+	}
+
 	// J3 with an invite code as CodesViewController writes it (capitals kept): found signs up with the
 	// code; not found shows code_not_found and makes no user.
 	[Theory]
@@ -86,6 +95,22 @@ public class AccountTests
 			Assert.Contains("The invitation code was not found", screen);
 			Assert.Empty(App.Store()["users"].AsObject());
 		}
+	}
+
+	// J3: a code query that fails (no network) or a Config record that cannot be read after the user is made
+	// shows the error instead of the loading alert.
+	[Theory]
+	[InlineData(true, "Network error")]
+	[InlineData(false, "An unexpected error occurred")]
+	public void AFailedCodeQueryOrConfigReadShowsTheErrorInsteadOfLoading(bool offline, string error)
+	{
+		App.StartWith(s => { if (!offline) s["buckets"]["buckets/Config"].AsObject().Remove("7b556600-58d6-11e8-b7a2-06595e3e735b"); });
+		if (offline)
+			App.Offline();
+		string screen = SignUp("bob@example.com", "bobpass99", offline ? "Xy7QbZ2k" : null);
+		Assert.Contains(error, screen);
+		Assert.DoesNotContain("Loading", screen);
+		Assert.False(Shown("HomePanel"));
 	}
 
 	// J3 mistakes: the errorText term, and nothing is signed up.
@@ -139,7 +164,7 @@ public class AccountTests
 		Assert.Equal("ann@example.com", (string)App.Store()["mail"].AsArray().Single()["to"]);
 	}
 
-	// J7: only a user whose Usrs record has admin true reaches MENU_VIEW.
+	// J7: only a user whose Usrs record has admin true reaches MENU_VIEW; another is told so.
 	[Theory]
 	[InlineData(true)]
 	[InlineData(false)]
@@ -149,5 +174,21 @@ public class AccountTests
 		App.BackOfficeLogin("ann@example.com", "secret123");
 		Assert.Equal(admin, Shown("MenuPanel"));
 		Assert.Equal(admin, ApplicationController.GetInstance().adminMode);
+		Assert.Equal(!admin, App.Run("show AlertView").Contains("The user is not an admin"));
+	}
+
+	// J7: a wrong password, or an admin query that fails after the login (no network), shows its error.
+	[Theory]
+	[InlineData("wrong999", "User/Password not matching")]
+	[InlineData("secret123", "Network error")]
+	public void BackOfficeLoginShowsAWrongPasswordOrAFailedAdminQuery(string pass, string error)
+	{
+		App.StartWith(s => AddUser(s, "ann@example.com", "secret123", true));
+		App.Offline(1);
+		App.BackOfficeLogin("ann@example.com", pass);
+		string screen = App.Run("show AlertView");
+		Assert.Contains(error, screen);
+		Assert.DoesNotContain("Checking", screen);
+		Assert.False(Shown("MenuPanel"));
 	}
 }
