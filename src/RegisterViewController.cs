@@ -304,7 +304,7 @@ public class RegisterViewController : GenericViewController
         applicationController.alertViewController.Show();
        
 		bool development = true;
-		KiiPushInstallation.DeviceType deviceType = KiiPushInstallation.DeviceType.IOS;
+		KiiPushInstallation.DeviceType deviceType = KiiPushInstallation.DeviceType.ANDROID;
 
 		KiiUser.Builder builder = KiiUser.BuilderWithEmail(emailInput.text);
      	KiiUser user = builder.Build();
@@ -401,7 +401,7 @@ public class RegisterViewController : GenericViewController
 		}
 
         bool development = true;
-		KiiPushInstallation.DeviceType deviceType = KiiPushInstallation.DeviceType.IOS;
+		KiiPushInstallation.DeviceType deviceType = KiiPushInstallation.DeviceType.ANDROID;
 
 		KiiPushPlugin plugin = GameObject.Find("KiiPushPlugin").GetComponent<KiiPushPlugin>();
 		plugin.RegisterPush(delegate (string pushToken, Exception e0) {

@@ -48,6 +48,8 @@ public class AccountTests
 		JsonObject usrs = App.Store()["buckets"]["buckets/Usrs"].AsObject().Single().Value.AsObject();
 		Assert.Equal("ann@example.com", (string)usrs["email"]);
 		Assert.False((bool)usrs["admin"]);
+		// The device's push installation is an Android one, the app's platform.
+		Assert.Equal("ANDROID", (string)App.Store()["installations"].AsObject().Single().Value["deviceType"]);
 		string kii = File.ReadAllText(Path.Combine(App.DataDir, "kii.json")), token = File.ReadAllText(Path.Combine(App.DataDir, "user.dat"));
 		App.Start(dir => { File.WriteAllText(Path.Combine(dir, "kii.json"), kii); File.WriteAllText(Path.Combine(dir, "user.dat"), token); });
 		Assert.True(Shown("HomePanel"));

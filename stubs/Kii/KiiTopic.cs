@@ -110,7 +110,7 @@ namespace KiiCorp.Cloud.Storage
 
 	public class KiiPushInstallation
 	{
-		public enum DeviceType { IOS }
+		public enum DeviceType { ANDROID, IOS }
 
 		string user;
 		bool development;

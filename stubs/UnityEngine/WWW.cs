@@ -29,7 +29,7 @@ namespace UnityEngine
 					Uri uri = new Uri (url);
 					if (uri.IsFile) data = File.ReadAllBytes (uri.LocalPath);
 					else {
-						string rest = url.Substring (url.IndexOf ("://") + 3);
+						string rest = url.Substring (url.IndexOf ("://", StringComparison.Ordinal) + 3);
 						string target = string.IsNullOrEmpty (webUrl) ? url : webUrl.TrimEnd ('/') + "/" + (rest.IndexOfAny (new[] { '/', '?' }) < 0 ? rest + "/" : rest);
 						HttpResponseMessage r = http.GetAsync (target).Result;
 						data = r.Content.ReadAsByteArrayAsync ().Result;
