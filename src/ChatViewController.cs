@@ -73,11 +73,11 @@ public class ChatViewController : GenericViewController
                 // match dd/MM/yyyy.
                 if (KiiUser.CurrentUser.GetString("birthday").Contains("s"))
                 {
-                    birth = DateTime.ParseExact(KiiUser.CurrentUser.GetString("birthday").Substring(0, 10), format2, null);
+                    birth = DateTime.ParseExact(KiiUser.CurrentUser.GetString("birthday").Substring(0, 10), format2, System.Globalization.CultureInfo.InvariantCulture);
                 }
                 else
                 {
-                    birth = DateTime.ParseExact(KiiUser.CurrentUser.GetString("birthday"), format2, null);
+                    birth = DateTime.ParseExact(KiiUser.CurrentUser.GetString("birthday"), format2, System.Globalization.CultureInfo.InvariantCulture);
                 }
                 // Dates are packed as yyyymmdd numbers, so dividing the difference by 10000 gives
                 // whole years. For example, 20240315 - 19900316 = 339999, which gives 33, one day
@@ -1285,11 +1285,11 @@ public class ChatViewController : GenericViewController
             DateTime birth;
             if (KiiUser.CurrentUser.GetString("birthday").Contains("s"))
             {
-                birth = DateTime.ParseExact(KiiUser.CurrentUser.GetString("birthday").Substring(0, 10), format2, null);
+                birth = DateTime.ParseExact(KiiUser.CurrentUser.GetString("birthday").Substring(0, 10), format2, System.Globalization.CultureInfo.InvariantCulture);
             }
             else
             {
-                birth = DateTime.ParseExact(KiiUser.CurrentUser.GetString("birthday"), format2, null);
+                birth = DateTime.ParseExact(KiiUser.CurrentUser.GetString("birthday"), format2, System.Globalization.CultureInfo.InvariantCulture);
             }
             int todayNum = (today.Year * 100 + today.Month) * 100 + today.Day;
 

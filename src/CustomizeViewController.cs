@@ -107,11 +107,11 @@ public class CustomizeViewController : GenericViewController {
 				// part is parsed; any other value must match the format exactly or ParseExact
 				// throws.
 				if(KiiUser.CurrentUser.GetString("birthday").Contains("s")){
-					birthdayDate = DateTime.ParseExact(KiiUser.CurrentUser.GetString("birthday").Substring(0,10),format, null);
+					birthdayDate = DateTime.ParseExact(KiiUser.CurrentUser.GetString("birthday").Substring(0,10),format, System.Globalization.CultureInfo.InvariantCulture);
 				}
 				
 				else{
-					birthdayDate = DateTime.ParseExact(KiiUser.CurrentUser.GetString("birthday"),format, null);
+					birthdayDate = DateTime.ParseExact(KiiUser.CurrentUser.GetString("birthday"),format, System.Globalization.CultureInfo.InvariantCulture);
 				}
 				
 				
@@ -365,11 +365,11 @@ public class CustomizeViewController : GenericViewController {
 			DateTime birthdayDate;
 			
 			if(KiiUser.CurrentUser.GetString("birthday").Contains("s")){
-				birthdayDate = DateTime.ParseExact(KiiUser.CurrentUser.GetString("birthday").Substring(0,10),format, null);
+				birthdayDate = DateTime.ParseExact(KiiUser.CurrentUser.GetString("birthday").Substring(0,10),format, System.Globalization.CultureInfo.InvariantCulture);
 			}
 			
 			else{
-				birthdayDate = DateTime.ParseExact(KiiUser.CurrentUser.GetString("birthday"),format, null);
+				birthdayDate = DateTime.ParseExact(KiiUser.CurrentUser.GetString("birthday"),format, System.Globalization.CultureInfo.InvariantCulture);
 			}
 			
 			

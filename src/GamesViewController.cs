@@ -133,11 +133,11 @@ public class GamesViewController : GenericViewController {
 				DateTime birthdayDate;
 				
 				if(KiiUser.CurrentUser.GetString("birthday").Contains("s")){
-					birthdayDate = DateTime.ParseExact(KiiUser.CurrentUser.GetString("birthday").Substring(0,10),format, null);
+					birthdayDate = DateTime.ParseExact(KiiUser.CurrentUser.GetString("birthday").Substring(0,10),format, System.Globalization.CultureInfo.InvariantCulture);
 				}
 
 				else{
-					birthdayDate = DateTime.ParseExact(KiiUser.CurrentUser.GetString("birthday"),format, null);
+					birthdayDate = DateTime.ParseExact(KiiUser.CurrentUser.GetString("birthday"),format, System.Globalization.CultureInfo.InvariantCulture);
 				}
 
 

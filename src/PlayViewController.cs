@@ -1136,11 +1136,11 @@ public class PlayViewController : MonoBehaviour
             DateTime userDT;
             if (KiiUser.CurrentUser.GetString("birthday").Contains("s"))
             {
-                userDT = DateTime.ParseExact(KiiUser.CurrentUser.GetString("birthday").Substring(0, 10), pattern, null);
+                userDT = DateTime.ParseExact(KiiUser.CurrentUser.GetString("birthday").Substring(0, 10), pattern, System.Globalization.CultureInfo.InvariantCulture);
             }
             else
             {
-                userDT = DateTime.ParseExact(KiiUser.CurrentUser.GetString("birthday"), pattern, null);
+                userDT = DateTime.ParseExact(KiiUser.CurrentUser.GetString("birthday"), pattern, System.Globalization.CultureInfo.InvariantCulture);
             }
             int now = (dt.Year * 100 + dt.Month) * 100 + dt.Day;
             int dob = (userDT.Year * 100 + userDT.Month) * 100 + userDT.Day;

@@ -757,10 +757,10 @@ public class PlayedGameComponentController : MonoBehaviour {
 			//OBTENEMOS
 			System.DateTime oldDate;
 			if (KiiCorp.Cloud.Storage.KiiUser.CurrentUser.GetString ("birthday").Contains ("s")) {
-				oldDate = System.DateTime.ParseExact (KiiCorp.Cloud.Storage.KiiUser.CurrentUser.GetString ("birthday").Substring (0, 10), format, null);
+				oldDate = System.DateTime.ParseExact (KiiCorp.Cloud.Storage.KiiUser.CurrentUser.GetString ("birthday").Substring (0, 10), format, System.Globalization.CultureInfo.InvariantCulture);
 
 			} else {
-				oldDate = System.DateTime.ParseExact (KiiCorp.Cloud.Storage.KiiUser.CurrentUser.GetString ("birthday"), format, null);
+				oldDate = System.DateTime.ParseExact (KiiCorp.Cloud.Storage.KiiUser.CurrentUser.GetString ("birthday"), format, System.Globalization.CultureInfo.InvariantCulture);
 
 			}
 

@@ -186,11 +186,11 @@ public class StoreViewController : GenericViewController
 				// first 10 characters ("dd/MM/yyyy") are parsed.
 				if (KiiUser.CurrentUser.GetString("birthday").Contains("s"))
 				{
-					birthday = DateTime.ParseExact(KiiUser.CurrentUser.GetString("birthday").Substring(0, 10), format, null);
+					birthday = DateTime.ParseExact(KiiUser.CurrentUser.GetString("birthday").Substring(0, 10), format, System.Globalization.CultureInfo.InvariantCulture);
 				}
 				else
 				{
-					birthday = DateTime.ParseExact(KiiUser.CurrentUser.GetString("birthday"), format, null);
+					birthday = DateTime.ParseExact(KiiUser.CurrentUser.GetString("birthday"), format, System.Globalization.CultureInfo.InvariantCulture);
 				}
 				//To avoid a rollover, each date is written in the form of an integer in the format yyyymmdd
 				int now = (today.Year * 100 + today.Month) * 100 + today.Day;
@@ -266,11 +266,11 @@ public class StoreViewController : GenericViewController
 			DateTime birthday;
 			if (KiiUser.CurrentUser.GetString("birthday").Contains("s"))
 			{
-				birthday = DateTime.ParseExact(KiiUser.CurrentUser.GetString("birthday").Substring(0, 10), format, null);
+				birthday = DateTime.ParseExact(KiiUser.CurrentUser.GetString("birthday").Substring(0, 10), format, System.Globalization.CultureInfo.InvariantCulture);
 			}
 			else
 			{
-				birthday = DateTime.ParseExact(KiiUser.CurrentUser.GetString("birthday"), format, null);
+				birthday = DateTime.ParseExact(KiiUser.CurrentUser.GetString("birthday"), format, System.Globalization.CultureInfo.InvariantCulture);
 			}
 			//To avoid a rollover, each date is written in the form of an integer in the format yyyymmdd
 			int now = (today.Year * 100 + today.Month) * 100 + today.Day;
