@@ -70,8 +70,8 @@ public class AdController : MonoBehaviour {
 	}
 
 	/// <summary>
-	/// Polls once a second. The loop ends as soon as the "Tutorial" pref is 1, even when no ad is
-	/// loaded because the daily bonus is still unclaimed.
+	/// Polls once a second until the "Tutorial" pref is 1 and the daily bonus is claimed, then
+	/// loads the ad.
 	/// </summary>
 	IEnumerator WaitToLoadBanner() {
 		while (true) {
@@ -81,8 +81,8 @@ public class AdController : MonoBehaviour {
 				if (ApplicationController.GetInstance ().DailyBonusClaimed) {
 					AdRequest request = new AdRequest.Builder ().Build ();
 					bannerView.LoadAd (request);
+					break;
 				}
-				break;
 			}
 		}
 	}

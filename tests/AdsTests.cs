@@ -13,12 +13,12 @@ public class AdsTests
 	static readonly string[] Weathers = { "All", "Sunny", "Cloudy", "Rainy", "Snowy" };
 	static int modified = 1;
 
-	/// The player logs in, closes the tutorial, does `extra`, then picks the city (the viewer's place, city and
-	/// country, is set by hand: the home screen does not set it yet).
-	static string Player(string city, string country, string extra = "")
+	/// The player logs in, closes the tutorial, then picks the city (the viewer's place, city and country, is set
+	/// by hand: the home screen does not set it yet).
+	static string Player(string city, string country)
 	{
 		App.LogIn("ana@meteo.cc", "ana12345");
-		return App.Run("call HomeViewController.CloseTutorial\n" + extra + "set CountryController.geoCity " + city + "\nset CountryController.geoCountry " + country + "\nset CityInputField " + city +
+		return App.Run("call HomeViewController.CloseTutorial\nset CountryController.geoCity " + city + "\nset CountryController.geoCountry " + country + "\nset CityInputField " + city +
 			"\ncall HomeViewController.SearchCity\ncall cityComponent(Clone).OnClick\nshow Banner");
 	}
 
@@ -169,13 +169,16 @@ public class AdsTests
 	}
 
 	// J32: with no house banner the ad-network banner is requested, and loads once the tutorial is closed and the
-	// group's daily bonus is claimed; each load counts in the day's record; the alert and the left menu hide it.
+	// group's daily bonus is claimed, also when it is claimed later; each load counts in the day's record; the
+	// alert and the left menu hide it.
 	[Fact]
 	public void AdNetworkBannerLoadsWithoutAHouseBannerCountsTheDayAndDialogsAndMenusHideIt()
 	{
 		StartWith();
-		Player("Paris", "FR", "call PlayViewController.SetGroup Sun kiicloud://groups/g1\n");
+		Player("Paris", "FR");
 		App.Run("wait 2");
+		Assert.Empty(App.Records("buckets/Ads"));
+		App.Run("call PlayViewController.SetGroup Sun kiicloud://groups/g1\nwait 2");
 		JsonObject day = Ad("Admob-" + DateTime.Now.ToString("yyyyMMdd"));
 		Assert.Equal(new[] { "admob", "1" }, new[] { day["type"].ToString(), day["views"].ToString() });
 		int from = App.Output.ToString().Length;
