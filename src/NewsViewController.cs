@@ -205,7 +205,7 @@ public class NewsViewController : GenericViewController
             query.Limit = 10;
             Kii.Bucket ("News").Query (query, (result, e) => {
                 if (e != null) {
-                    LoadNews ();
+                    StartCoroutine (LoadAgain (LoadNews));
                     return;
                 }
                 ObjectRetrieved (result, "News");
@@ -229,11 +229,17 @@ public class NewsViewController : GenericViewController
         query.Limit = 10;
         Kii.Bucket("News").Query(query, (result, e) => {
             if(e != null){
-                LoadExpert();
+                StartCoroutine (LoadAgain (LoadExpert));
                 return;
             }
             ObjectRetrieved(result, "News");
         });
+    }
+
+    // A failed query is asked again after a pause; leaving the screen stops it, and opening it loads again.
+    IEnumerator LoadAgain(Action load){
+        yield return new WaitForSeconds (5f);
+        load ();
     }
 
     public void LoadFutureNews(){

@@ -99,12 +99,11 @@ public class TopBannerController : MonoBehaviour
 			UnityEngine.Debug.Log ("Querying all banners");
 
 
-			// A failed query calls the same method again straight away, with no delay and no retry
-			// limit, so a lasting outage keeps re-querying.
+			// A failed query is asked again after a pause (LoadAgain).
 			Kii.Bucket ("Ads").Query (query, (result, e0) => {
 				if (e0 != null) {
 					// error handling
-					LoadBanner ();
+					StartCoroutine (LoadAgain (() => LoadBanner ()));
 
 				} else {
 
@@ -185,7 +184,7 @@ public class TopBannerController : MonoBehaviour
 			Kii.Bucket ("Ads").Query (query, (result, e0) => {
 				if (e0 != null) {
 					// error handling
-					LoadBusAd ();
+					StartCoroutine (LoadAgain (() => LoadBusAd ()));
 
 				} else {
 
@@ -246,7 +245,7 @@ public class TopBannerController : MonoBehaviour
 			Kii.Bucket ("Ads").Query (query, (result, e0) => {
 				if (e0 != null) {
 					// error handling
-					LoadBanner (weather);
+					StartCoroutine (LoadAgain (() => LoadBanner (weather)));
 
 				} else {
 
@@ -320,7 +319,7 @@ public class TopBannerController : MonoBehaviour
 			Kii.Bucket ("Ads").Query (query, (result, e0) => {
 				if (e0 != null) {
 					// error handling
-					LoadBusAd (weather);
+					StartCoroutine (LoadAgain (() => LoadBusAd (weather)));
 
 				} else {
 
@@ -385,7 +384,7 @@ public class TopBannerController : MonoBehaviour
 			Kii.Bucket ("Ads").Query (query, (result, e0) => {
 				if (e0 != null) {
 					// error handling
-					LoadVideo ();
+					StartCoroutine (LoadAgain (() => LoadVideo ()));
 
 				} else {
 
@@ -452,7 +451,7 @@ public class TopBannerController : MonoBehaviour
 			Kii.Bucket ("Ads").Query (query, (result, e0) => {
 				if (e0 != null) {
 					// error handling
-					LoadVideo (weather);
+					StartCoroutine (LoadAgain (() => LoadVideo (weather)));
 
 				} else {
 
@@ -723,6 +722,12 @@ public class TopBannerController : MonoBehaviour
 				}
 			}
 		}
+	}
+
+	IEnumerator LoadAgain (Action load)
+	{
+		yield return new WaitForSeconds (5f);
+		load ();
 	}
 
 	IEnumerator GetTexture (string url)

@@ -145,6 +145,23 @@ public class AdsTests
 		Assert.All(Weathers, w => Assert.Null(Ad(w)["views"]));
 	}
 
+	// J33 outage: a failed ad query is asked again after a pause, not at once, and the ad shows once the server
+	// answers again.
+	[Fact]
+	public void AdsThatFailToLoadAreAskedAgainAfterAPause()
+	{
+		StartWith(s => AddAd(s, "Everywhere", "banner", "All", "", "everywhere.example.com"));
+		Player("Paris", "FR");
+		int views = (int)Ad("Everywhere")["views"];
+		App.Offline();
+		int from = App.Output.ToString().Length;
+		App.Run("call TopBannerController.CheckWeather");
+		Assert.Equal(1, Regex.Matches(App.Output.ToString().Substring(from), "Loading banners for").Count);
+		KiiCorp.Cloud.Storage.KiiStore.RequestsLeft = -1;
+		App.Run("wait 6");
+		Assert.Equal(views + 1, (int)Ad("Everywhere")["views"]);
+	}
+
 	// J34 filter: the promo code's prefix lists that code's views and clicks of each ad, and only those.
 	[Fact]
 	public void PromoCodeFilterListsThatCodesViewsAndClicks()

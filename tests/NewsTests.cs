@@ -126,6 +126,23 @@ public class NewsTests
 		Assert.Equal(new[] { "Storm week" }, Titles());
 	}
 
+	// The news that fail to load (no network) are asked again after a pause, not at once, on either tab.
+	[Fact]
+	public void NewsThatFailToLoadAreAskedAgainAfterAPause()
+	{
+		Start(News("General"), News("For experts", expert: true));
+		Reader("");
+		foreach (string[] tab in new[] { new[] { "LeftMenuViewController.GoToNews", "General" }, new[] { "NewsViewController.LoadExpert", "For experts" } }) {
+			App.Offline();
+			float from = UnityEngine.Time.time;
+			App.Run("call " + tab[0]);
+			Assert.InRange(UnityEngine.Time.time - from, 0, 5);
+			KiiCorp.Cloud.Storage.KiiStore.RequestsLeft = -1;
+			App.Run("wait 6");
+			Assert.Equal(new[] { tab[1] }, Titles());
+		}
+	}
+
 	[Fact]
 	public void TheExpertTabShowsOnlyExpertNewsAndTheGeneralTabTheRest()
 	{
