@@ -626,9 +626,8 @@ public class TopBannerController : MonoBehaviour
 						texture.Apply ();
 
 						// A texture that stays 8 pixels wide or high after LoadImage is treated as
-						// a failed image load; the cached file is deleted and the body downloaded
-						// again. This repeats with no limit for as long as the stored body keeps
-						// loading that way.
+						// a failed image load; the downloaded file is deleted, so the next load
+						// downloads the body again.
 						if (texture.width != 8 && texture.height != 8) {
 
 							bannerImage.texture = texture;
@@ -639,7 +638,6 @@ public class TopBannerController : MonoBehaviour
 							bannerImage.GetComponent<AspectRatioFitter> ().aspectRatio = (float)texture.width / (float)texture.height;
 						} else {
 							File.Delete (Application.persistentDataPath + "/" + obj.GetString ("_id"));
-							DownloadBody (obj);
 						}
 					},
 					(downloadingObj, progress) => {
@@ -658,8 +656,10 @@ public class TopBannerController : MonoBehaviour
 
 					bannerImage.GetComponent<AspectRatioFitter> ().aspectRatio = (float)texture.width / (float)texture.height;
 				} else {
+					// A bad cached file is downloaded afresh; that call also starts the video lookup.
 					File.Delete (Application.persistentDataPath + "/" + obj.GetString ("_id"));
 					DownloadBody (obj);
+					return;
 				}
 			}
 		}
@@ -700,7 +700,6 @@ public class TopBannerController : MonoBehaviour
 							RefreshBanner (obj);
 						} else {
 							File.Delete (Application.persistentDataPath + "/" + obj.GetString ("_id"));
-							DownloadBusAdBody (obj);
 						}
 					},
 					(downloadingObj, progress) => {

@@ -145,6 +145,24 @@ public class AdsTests
 		Assert.All(Weathers, w => Assert.Null(Ad(w)["views"]));
 	}
 
+	// J33: a picture that does not load is downloaded once, not again and again; a cached picture cut short is
+	// downloaded afresh, and the video after it is counted once.
+	[Fact]
+	public void APictureThatDoesNotLoadIsDownloadedOnce()
+	{
+		StartWith(s => {
+			AddAd(s, "Everywhere", "banner", "All", "", "everywhere.example.com");
+			AddAd(s, "Bus", "bushAd", "All", "", "bus.example.com");
+			AddAd(s, "Clip", "video", "All", "", "clip.example.com");
+			File.WriteAllText(Path.Combine(App.DataDir, "kii_bodies", "Bus"), "not a picture");
+			File.WriteAllText(Path.Combine(App.DataDir, "Everywhere"), "");
+		});
+		Assert.Contains("bannerImage: picture 320x50", Player("Paris", "FR"));
+		Assert.Single(Regex.Matches(App.Output.ToString(), "/Bus$", RegexOptions.Multiline));
+		Assert.Null(Ad("Bus")["views"]);
+		Assert.Equal(1, (int)Ad("Clip")["views"]);
+	}
+
 	// J33 outage: a failed ad query is asked again after a pause, not at once, and the ad shows once the server
 	// answers again.
 	[Fact]
@@ -156,7 +174,7 @@ public class AdsTests
 		App.Offline();
 		int from = App.Output.ToString().Length;
 		App.Run("call TopBannerController.CheckWeather");
-		Assert.Equal(1, Regex.Matches(App.Output.ToString().Substring(from), "Loading banners for").Count);
+		Assert.Single(Regex.Matches(App.Output.ToString().Substring(from), "Loading banners for"));
 		KiiCorp.Cloud.Storage.KiiStore.RequestsLeft = -1;
 		App.Run("wait 6");
 		Assert.Equal(views + 1, (int)Ad("Everywhere")["views"]);
