@@ -172,9 +172,6 @@ public class AdsViewController : GenericViewController
             {
                 videoToUpload = videoBytes;
                 this.url = url;
-                // The video path also sets imageUpload, so saving a banner after picking a video
-                // marks bannerCreated and uploads textureToUpload.
-                imageUpload = true;
                 videoUpload = true;
                 StartCoroutine(ShowDialog());
             }

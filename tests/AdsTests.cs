@@ -88,12 +88,14 @@ public class AdsTests
 		Assert.Equal(6, screen.Split('\n').Count(l => l.Trim() == "views: 0" || l.Trim() == "clicks: 0"));
 	}
 
-	// J34 size check: a picture of another size is refused, and the banner is saved without one.
+	// J34 size check: a picture of another size is refused, and the banner is saved without one, also when a
+	// video was picked before.
 	[Fact]
 	public void BannerOfAnotherSizeIsSavedWithoutItsPicture()
 	{
 		StartWith();
-		Admin("set Panel_ads._titlePhoto Square\npick " + App.Png(300, 300) + "\ncall AdsViewController.SelectImage\ncall AdsViewController.UploadBanner\nwait 3");
+		Admin("set Panel_ads._titlePhoto Square\npick " + Path.Combine(App.DataDir, "ad.mp4") + "\ncall AdsViewController.SelectVideo\n" +
+			"pick " + App.Png(300, 300) + "\ncall AdsViewController.SelectImage\ncall AdsViewController.UploadBanner\nwait 3");
 		Assert.Null(Ad("Square")["_bodyType"]);
 		Assert.DoesNotContain("300 by 300", App.Output.ToString());
 		Assert.DoesNotContain("Banner created", App.Output.ToString());
