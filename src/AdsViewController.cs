@@ -286,10 +286,12 @@ public class AdsViewController : GenericViewController
         {
             if (e != null)
             {
-
+                bannerCreated = false;
+                applicationController.alertViewController.SetDescription("Unexpected error");
+                applicationController.alertViewController.SetButton1("Accept", () => { applicationController.alertViewController.Hide(); });
+                applicationController.alertViewController.Show();
+                return;
             }
-            // The save callback runs whether or not e is set, so a failed save still reaches
-            // ObjectCreated when an image was picked.
             if (bannerCreated)
             {
                 // id must be set before ObjectCreated, because it picks the byte buffer and MIME
@@ -297,10 +299,10 @@ public class AdsViewController : GenericViewController
                 id = 0;
                 ObjectCreated(savedObj);
             }
+            // The dialog starts once the save is done, so Reload clears the flags only after the
+            // upload has started.
+            StartCoroutine(ShowDialog());
         });
-        // This runs right after Save returns, not after the save finishes, so Reload can clear the
-        // inputs while the upload is still running.
-        StartCoroutine(ShowDialog());
 
 
     }
@@ -360,7 +362,11 @@ public class AdsViewController : GenericViewController
             Debug.Log("lo salva ");
             if (e != null)
             {
-
+                videoCreated = false;
+                applicationController.alertViewController.SetDescription("Unexpected error");
+                applicationController.alertViewController.SetButton1("Accept", () => { applicationController.alertViewController.Hide(); });
+                applicationController.alertViewController.Show();
+                return;
             }
             if (videoCreated)
             {
@@ -368,9 +374,9 @@ public class AdsViewController : GenericViewController
                 id = 1;
                 ObjectCreated(savedObj);
             }
-        });
 
-        StartCoroutine(ShowDialog());
+            StartCoroutine(ShowDialog());
+        });
     }
 
     /// <summary>

@@ -101,6 +101,25 @@ public class AdsTests
 		Assert.DoesNotContain("Banner created", App.Output.ToString());
 	}
 
+	// J34: a banner or video ad that fails to save (no network) shows the error and keeps the form, so saving
+	// again once the network is back stores the ad with its picture.
+	[Fact]
+	public void AdsThatFailToSaveShowTheErrorAndKeepTheForm()
+	{
+		StartWith();
+		Admin("set Panel_ads._titlePhoto Umbrellas\npick " + App.Png(320, 50) + "\ncall AdsViewController.SelectImage\n" +
+			"set Panel_ads._titleVideo Clip\npick " + Path.Combine(App.DataDir, "ad.mp4") + "\ncall AdsViewController.SelectVideo");
+		App.Offline();
+		foreach (string upload in new[] { "UploadBanner", "UploadAdVideo" }) {
+			Assert.Contains("description: Unexpected error", App.Run("call AdsViewController." + upload + "\nshow AlertView"));
+			App.Run("call AlertViewController.button1\nwait 3");
+		}
+		Assert.DoesNotContain("saved correctly", App.Output.ToString());
+		KiiCorp.Cloud.Storage.KiiStore.RequestsLeft = -1;
+		App.Run("call AdsViewController.UploadBanner\nwait 3");
+		Assert.Equal("image/jpeg", (string)Ad("Umbrellas")["_bodyType"]);
+	}
+
 	// J33: in Madrid the player sees the Madrid banner for today's sky (set by the forecast), the bus ad and the
 	// video for all places; each counts a view on the ad and for the promo code, opening another screen counts
 	// the banner again, and a click counts and opens the ad's link.
