@@ -99,12 +99,18 @@ public class AddNewsViewController : GenericViewController {
 		// The image upload can only start after the save returns, because it needs the saved
 		// object: created, then body uploaded, then published, then url stored.
 		obj.Save (delegate(KiiObject savedObj, Exception e) {
+			if (e != null) {
+				applicationController.alertViewController.SetDescription ("Unexpected error");
+				applicationController.alertViewController.SetButton1 ("Accept", delegate() { applicationController.alertViewController.Hide (); });
+				applicationController.alertViewController.Show ();
+				return;
+			}
 			if(imageUpload) {
 				ObjectCreated(savedObj);
 			}
-		});
 
-		StartCoroutine (ShowDialog ());
+			StartCoroutine (ShowDialog ());
+		});
 	}
 
 	void Reload() {

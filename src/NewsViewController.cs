@@ -356,12 +356,17 @@ public class NewsViewController : GenericViewController
         }
         newObj.Save((savedObj, e) => {
             if (e != null) {
+                newsCreated = false;
+                applicationController.alertViewController.SetDescription ("Unexpected error");
+                applicationController.alertViewController.SetButton1 ("Accept", () => { applicationController.alertViewController.Hide (); });
+                applicationController.alertViewController.Show ();
+                return;
             }
             if(imageUpload){
                 ObjectCreated(savedObj);
             }
+            StartCoroutine (ShowDialog ());
         });
-        StartCoroutine (ShowDialog ());
     }
 
     public void UpdateNews(){
@@ -391,12 +396,17 @@ public class NewsViewController : GenericViewController
             }
             obj2.SaveAllFields (false, (updatedObj, e2) => {
                 if (e2 != null) {
+                    newsUpdated = false;
+                    applicationController.alertViewController.SetDescription ("Unexpected error");
+                    applicationController.alertViewController.SetButton1 ("Accept", () => { applicationController.alertViewController.Hide (); });
+                    applicationController.alertViewController.Show ();
+                    return;
                 }
                 if (imageUpdate) {
                     ObjectUpdatedWithNewImage (obj2);
                 }
+                StartCoroutine (ShowDialog ());
             });
-            StartCoroutine (ShowDialog ());
         });
 
     }

@@ -180,6 +180,28 @@ public class NewsTests
 		Assert.Null(Item("Calm day")["body"]);
 	}
 
+	// A news item that fails to save (no network) on either screen, or an edit whose save fails, shows the error and
+	// keeps the form instead of the saved message.
+	[Fact]
+	public void NewsThatFailToSaveShowTheErrorAndKeepTheForm()
+	{
+		Start(News("Storm week"));
+		Admin("call NavigationController.GoTo NEWS_VIEW\nset NewsViewController.title Calm day\npick " + App.Png(16, 12) + "\ncall NewsViewController.SelectImage");
+		App.Offline();
+		Assert.Contains("description: Unexpected error", App.Run("call NewsViewController.CreateNew\nshow AlertView"));
+		Assert.Contains("title: [Calm day]", App.Run("call AlertViewController.button1\nwait 3\nshow Panel_news"));
+		KiiCorp.Cloud.Storage.KiiStore.RequestsLeft = -1;
+		App.Run("call NewsViewController.OnItemClicked newsPanel(Clone)[0]\nset NewsViewController.title Storm weekend");
+		App.Offline(1);
+		Assert.Contains("description: Unexpected error", App.Run("call NewsViewController.UpdateNews\nshow AlertView"));
+		Assert.Contains("title: [Storm weekend]", App.Run("call AlertViewController.button1\nwait 3\nshow Panel_news"));
+		App.Offline();
+		Assert.Contains("description: Unexpected error", App.Run("call NavigationController.GoTo ADDNEW_VIEW\nset AddNewsViewController.title Old screen news\n"
+			+ "call AddNewsViewController.CreateNew\nshow AlertView"));
+		Assert.Contains("title: [Old screen news]", App.Run("call AlertViewController.button1\nwait 3\nshow AddNewsPanel"));
+		Assert.DoesNotContain("correctly", App.Output.ToString());
+	}
+
 	[Fact]
 	public void TheOldAddNewsScreenWritesNewsThatReachReadersAndTheStepScreensFollowEachOther()
 	{
