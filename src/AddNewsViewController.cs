@@ -118,6 +118,7 @@ public class AddNewsViewController : GenericViewController {
 		description.text	= string.Empty;
 		textfield.text		= string.Empty;
 		region.value		= 0;
+		imageUpload			= false;
 	}
 
 	IEnumerator ShowDialog() {
@@ -181,6 +182,7 @@ public class AddNewsViewController : GenericViewController {
 		image.LoadImageIntoTexture (texture);
 		this.url			= url;
 		textureToUpload		= texture.EncodeToJPG ();
+		imageUpload			= true;
 	}
 
 	/*
