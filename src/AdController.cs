@@ -308,9 +308,9 @@ public class AdController : MonoBehaviour {
 			// A birthday containing "s" carries extra text, so only the first 10 characters
 			// (dd/MM/yyyy) are parsed.
 			if(KiiUser.CurrentUser.GetString ("birthday").Contains ("s")) {
-				birthday = System.DateTime.ParseExact (KiiUser.CurrentUser.GetString("birthday").Substring(0, 10), format, null);
+				birthday = System.DateTime.ParseExact (KiiUser.CurrentUser.GetString("birthday").Substring(0, 10), format, System.Globalization.CultureInfo.InvariantCulture);
 			} else {
-				birthday = System.DateTime.ParseExact (KiiUser.CurrentUser.GetString("birthday"), format, null);
+				birthday = System.DateTime.ParseExact (KiiUser.CurrentUser.GetString("birthday"), format, System.Globalization.CultureInfo.InvariantCulture);
 			}
 			// Dates are packed as yyyyMMdd integers, so dividing the difference by 10000 gives
 			// whole years. For example, 20240315 - 19900520 = 339795, and 339795 / 10000 = 33.

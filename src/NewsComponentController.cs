@@ -89,9 +89,9 @@ public class NewsComponentController : MonoBehaviour
             // When the stored birthday contains "s", only its first 10 characters are parsed as
             // dd/MM/yyyy.
             if (KiiUser.CurrentUser.GetString("birthday").Contains("s")){
-                birthDay = DateTime.ParseExact(KiiUser.CurrentUser.GetString("birthday").Substring(0,10), format, null);
+                birthDay = DateTime.ParseExact(KiiUser.CurrentUser.GetString("birthday").Substring(0,10), format, System.Globalization.CultureInfo.InvariantCulture);
             }else {
-                birthDay = DateTime.ParseExact(KiiUser.CurrentUser.GetString("birthday"), format, null);
+                birthDay = DateTime.ParseExact(KiiUser.CurrentUser.GetString("birthday"), format, System.Globalization.CultureInfo.InvariantCulture);
             }
             
             // Packing dates as yyyyMMdd makes the difference divided by 10000 the completed years,

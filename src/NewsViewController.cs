@@ -569,9 +569,9 @@ public class NewsViewController : GenericViewController
                 DateTime today = DateTime.Now;
                 DateTime birthday;
                 if (KiiUser.CurrentUser.GetString ("birthday").Contains ("s")) {
-                    birthday = DateTime.ParseExact (KiiUser.CurrentUser.GetString ("birthday").Substring (0, 10), format, null);            
+                    birthday = DateTime.ParseExact (KiiUser.CurrentUser.GetString ("birthday").Substring (0, 10), format, System.Globalization.CultureInfo.InvariantCulture);            
                 } else {            
-                    birthday = DateTime.ParseExact (KiiUser.CurrentUser.GetString ("birthday"), format, null);    
+                    birthday = DateTime.ParseExact (KiiUser.CurrentUser.GetString ("birthday"), format, System.Globalization.CultureInfo.InvariantCulture);    
                 }
 
 
@@ -779,9 +779,9 @@ public class NewsViewController : GenericViewController
             DateTime today = DateTime.Now;
             DateTime birthday;
             if (KiiUser.CurrentUser.GetString ("birthday").Contains ("s")) {
-                birthday = DateTime.ParseExact (KiiUser.CurrentUser.GetString ("birthday").Substring (0, 10), format, null);            
+                birthday = DateTime.ParseExact (KiiUser.CurrentUser.GetString ("birthday").Substring (0, 10), format, System.Globalization.CultureInfo.InvariantCulture);            
             } else {            
-                birthday = DateTime.ParseExact (KiiUser.CurrentUser.GetString ("birthday"), format, null);    
+                birthday = DateTime.ParseExact (KiiUser.CurrentUser.GetString ("birthday"), format, System.Globalization.CultureInfo.InvariantCulture);    
             }
 
 

@@ -1168,9 +1168,9 @@ public class TopBannerController : MonoBehaviour
 			// dd/MM/yyyy for ParseExact; any other stored form makes ParseExact throw and no
 			// analytics event is logged.
 			if (KiiUser.CurrentUser.GetString ("birthday").Contains ("s")) {
-				bday = System.DateTime.ParseExact (KiiUser.CurrentUser.GetString ("birthday").Substring(0, 10), format, null);
+				bday = System.DateTime.ParseExact (KiiUser.CurrentUser.GetString ("birthday").Substring(0, 10), format, System.Globalization.CultureInfo.InvariantCulture);
 			} else {
-				bday = System.DateTime.ParseExact (KiiUser.CurrentUser.GetString ("birthday"), format, null);
+				bday = System.DateTime.ParseExact (KiiUser.CurrentUser.GetString ("birthday"), format, System.Globalization.CultureInfo.InvariantCulture);
 			}
 
 			// Age in whole years from dates packed as yyyymmdd integers: 20240315 - 19900316 =
