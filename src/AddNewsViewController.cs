@@ -37,7 +37,7 @@ public class AddNewsViewController : GenericViewController {
 
 	private void InitializeNew() {
 		author.text	= KiiUser.CurrentUser.Email;
-		date.text	= DateTime.Now.ToString ("yyyy/MM/dd");
+		date.text	= DateTime.Now.ToString ("yyyy/MM/dd", System.Globalization.CultureInfo.InvariantCulture);
 	}
 
 	/// <summary>

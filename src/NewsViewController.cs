@@ -105,7 +105,7 @@ public class NewsViewController : GenericViewController
 
     void InitializeNew(){
         author.text = KiiUser.CurrentUser.Email;
-        date.text = DateTime.Now.ToString ("yyyy/MM/dd");
+        date.text = DateTime.Now.ToString ("yyyy/MM/dd", System.Globalization.CultureInfo.InvariantCulture);
     }
 
     void OnEnable(){
@@ -194,7 +194,7 @@ public class NewsViewController : GenericViewController
             KiiHelper.RetrieveObjectsFromAppBucket (query, "News");
         } else {
             var userLocale = applicationController.countryController;
-            var query = new KiiQuery (KiiClause.And (KiiClause.LessThanOrEqual ("date", DateTime.Now.ToString ("yyyy/MM/dd")), KiiClause.Equals ("expert", false), KiiClause.Equals ("language", PlayerPrefs.GetString ("NewsLanguage")),
+            var query = new KiiQuery (KiiClause.And (KiiClause.LessThanOrEqual ("date", DateTime.Now.ToString ("yyyy/MM/dd", System.Globalization.CultureInfo.InvariantCulture)), KiiClause.Equals ("expert", false), KiiClause.Equals ("language", PlayerPrefs.GetString ("NewsLanguage")),
                 KiiClause.Or (
                     KiiClause.And (KiiClause.Equals ("country", string.Empty), KiiClause.Equals ("city", string.Empty), KiiClause.Equals ("administrativeArea", string.Empty)),
                     KiiClause.And (KiiClause.Equals ("city", userLocale.geoCity)),
@@ -218,7 +218,7 @@ public class NewsViewController : GenericViewController
         loadIcon.SetActive (true);
         expertBool = true;
         var userLocale = applicationController.countryController;
-        var query = new KiiQuery (KiiClause.And (KiiClause.LessThanOrEqual ("date", DateTime.Now.ToString ("yyyy/MM/dd")), KiiClause.Equals ("expert", true), KiiClause.Equals ("language", PlayerPrefs.GetString ("NewsLanguage")),
+        var query = new KiiQuery (KiiClause.And (KiiClause.LessThanOrEqual ("date", DateTime.Now.ToString ("yyyy/MM/dd", System.Globalization.CultureInfo.InvariantCulture)), KiiClause.Equals ("expert", true), KiiClause.Equals ("language", PlayerPrefs.GetString ("NewsLanguage")),
             KiiClause.Or (
                 KiiClause.And (KiiClause.Equals ("country", string.Empty), KiiClause.Equals ("city", string.Empty), KiiClause.Equals ("administrativeArea", string.Empty)),
                 KiiClause.And (KiiClause.Equals ("city", userLocale.geoCity)),
@@ -244,7 +244,7 @@ public class NewsViewController : GenericViewController
 
     public void LoadFutureNews(){
         var userLocale = applicationController.countryController;
-        var query = new KiiQuery (KiiClause.And (KiiClause.GreaterThan ("date", DateTime.Now.ToString ("yyyy/MM/dd")), KiiClause.Equals ("expert", false), KiiClause.Equals ("language", PlayerPrefs.GetString ("NewsLanguage")),
+        var query = new KiiQuery (KiiClause.And (KiiClause.GreaterThan ("date", DateTime.Now.ToString ("yyyy/MM/dd", System.Globalization.CultureInfo.InvariantCulture)), KiiClause.Equals ("expert", false), KiiClause.Equals ("language", PlayerPrefs.GetString ("NewsLanguage")),
             KiiClause.Or (
                 KiiClause.And (KiiClause.Equals ("country", string.Empty), KiiClause.Equals ("city", string.Empty), KiiClause.Equals ("administrativeArea", string.Empty)),
                 KiiClause.And (KiiClause.Equals ("city",  userLocale.geoCity)),

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.Json.Nodes;
@@ -9,7 +10,7 @@ using Xunit;
 /// News (J26, J27): the back office writes news items, readers read them by place, language and tab.
 public class NewsTests
 {
-	static readonly string Today = DateTime.Now.ToString("yyyy/MM/dd");
+	static readonly string Today = DateTime.Now.ToString("yyyy/MM/dd", CultureInfo.InvariantCulture);
 
 	static void Admin(string commands) { App.BackOfficeLogin("admin@news.cc", "secret1"); App.Run(commands); }
 
@@ -54,6 +55,14 @@ public class NewsTests
 	static string[] Titles()
 	{
 		return Regex.Matches(App.Run("show newsPanelParent"), "newsTitleText: (.*)").Select(m => m.Groups[1].Value).ToArray();
+	}
+
+	/// Runs the steps on a device whose dates read 14.12.2026 (German).
+	static void German(Action steps)
+	{
+		CultureInfo culture = CultureInfo.CurrentCulture;
+		CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+		try { steps(); } finally { CultureInfo.CurrentCulture = culture; }
 	}
 
 	static int Reminders(string title) { return NotificationService.scheduled.Count(n => n.AndroidProperties.ContentTitle == title); }
@@ -210,12 +219,13 @@ public class NewsTests
 		Assert.Contains("NewsStep2Panel (shown)", App.Run("show NewsStep2Panel"));
 		Assert.Contains("NewsStep1Panel (hidden)", App.Run("show NewsStep1Panel"));
 
-		App.Run("call NavigationController.GoTo ADDNEW_VIEW\nset AddNewsViewController.title Old screen news\ncall AddNewsViewController.CreateNew\nwait 3\n"
-			+ "set AddNewsViewController.title Old screen Paris\nset AddNewsViewController.region 1\ncall AddNewsViewController.CreateNew\nwait 3");
+		// The admin's and the reader's devices are German: the dates are written and asked for as stored.
+		German(() => App.Run("call NavigationController.GoTo ADDNEW_VIEW\nset AddNewsViewController.title Old screen news\ncall AddNewsViewController.CreateNew\nwait 3\n"
+			+ "set AddNewsViewController.title Old screen Paris\nset AddNewsViewController.region 1\ncall AddNewsViewController.CreateNew\nwait 3"));
 		Assert.Equal(Today, (string)Item("Old screen news")["date"]);
 
 		Reopen();
-		Reader("set CountryController.geoCity Paris\ncall LeftMenuViewController.GoToNews");
+		German(() => Reader("set CountryController.geoCity Paris\ncall LeftMenuViewController.GoToNews"));
 		Assert.Equal(new[] { "Old screen news", "Old screen Paris" }, Titles().OrderBy(t => t));
 	}
 }
