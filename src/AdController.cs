@@ -172,7 +172,7 @@ public class AdController : MonoBehaviour {
 
 	/// <summary>
 	/// One record per user code per day in "ClicksViewsPerCode", matched on both code and the daily
-	/// title.
+	/// title; its ad_id is the daily object's, which the admin's promo-code filter pairs it with.
 	/// </summary>
 	private void UpdateViewCode(KiiObject obj) {
 		obj.Refresh (delegate(KiiObject obj2, System.Exception e) {
@@ -184,6 +184,7 @@ public class AdController : MonoBehaviour {
 						KiiObject crcObj = bucket.NewKiiObject ();
 						crcObj ["code"] = KiiUser.CurrentUser.GetString ("code");
 						crcObj ["title"] = "Admob-" + System.DateTime.Now.ToString ("yyyyMMdd");
+						crcObj ["ad_id"] = obj2.GetString ("_id");
 						crcObj ["type"] = "Admob";
 						crcObj ["views"] = 1;
 						crcObj ["clicks"] = 0;
@@ -217,6 +218,7 @@ public class AdController : MonoBehaviour {
 						KiiObject crcObj = bucket.NewKiiObject ();
 						crcObj ["code"] = KiiUser.CurrentUser.GetString ("code");
 						crcObj ["title"] = "Admob-" + System.DateTime.Now.ToString ("yyyyMMdd");
+						crcObj ["ad_id"] = obj2.GetString ("_id");
 						crcObj ["type"] = "Admob";
 						crcObj ["views"] = 1;
 						crcObj ["clicks"] = 1;

@@ -707,8 +707,6 @@ public class AdsViewController : GenericViewController
         //por cada elemento comparo ad_id con mis campo id
         foreach (GameObject item2 in adsComponents)
         {
-            // Every listed ad that matches adds one to itemcount. Two panels with the same id
-            // count twice, and no match counts zero, so the counts can never meet.
             roadCode = item.GetString("ad_id");
             Debug.Log(roadCode);
             Debug.Log(item2.GetComponent<AdComponentController>().id.text);
@@ -737,15 +735,17 @@ public class AdsViewController : GenericViewController
                 filteredComponent.GetComponent<AdComponentController>().url.text = item2.GetComponent<AdComponentController>().url.text;
                 filteredComponent.GetComponent<AdComponentController>().code.text = code;
                 adsFilteredComponents.Add(filteredComponent);
-                itemcount++;
-                Debug.Log(itemcount);
             }
         }
+        // Every record adds one to itemcount once compared, also one whose ad is not listed, so
+        // the counts still meet.
+        itemcount++;
+        Debug.Log(itemcount);
     }
 
     void SetFilteredView()
     {
-        // Nothing is shown until every matching record has been paired with a listed ad.
+        // Nothing is shown until every record has been compared with the listed ads.
         if(itemcount == coincidencias)
         {
             Debug.Log("Estoy colocando la vista");

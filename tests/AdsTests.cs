@@ -224,6 +224,23 @@ public class AdsTests
 		Assert.Equal("Bus,Umbrellas", listed(App.Run("call NavigationController.GoTo MENU_VIEW\ncall NavigationController.GoTo ADS_VIEW\nshow Panel_ads")));
 	}
 
+	// J32, J34: a promo code's player also has ad-network views, counted under the code on the day's record (which
+	// the list does not show); the code's filter still lists its house ads.
+	[Fact]
+	public void PromoCodeFilterListsTheHouseAdsOfACodeWithAdNetworkViews()
+	{
+		StartWith(s => {
+			AddAd(s, "Umbrellas", "banner", "All", "Madrid", "umbrellas.example.com");
+			s["buckets"]["buckets/Ads"]["d1"] = new JsonObject { ["_id"] = "d1", ["title"] = "Admob-" + DateTime.Now.ToString("yyyyMMdd"), ["type"] = "admob", ["views"] = 1 };
+			s["buckets"]["buckets/ClicksViewsPerCode"] = new JsonObject { ["c1"] = new JsonObject { ["_id"] = "c1", ["code"] = "PROMO7", ["ad_id"] = "Umbrellas", ["views"] = 4 } };
+		});
+		Player("Paris", "FR");
+		App.Run("call PlayViewController.SetGroup Sun kiicloud://groups/g1\nwait 2");
+		Assert.Equal(2, App.Records("buckets/ClicksViewsPerCode").Length);
+		string screen = Admin("set FilterText PROMO7\nset Panel_ads.filterDrop 1\ncall AdsViewController.Filter FilterText\nshow Panel_ads");
+		Assert.Equal("code: PROMO7,title: Umbrellas", string.Join(",", Regex.Matches(screen, "(code|title): .*").Select(m => m.Value)));
+	}
+
 	// J32: with no house banner the ad-network banner is requested, and loads once the tutorial is closed and the
 	// group's daily bonus is claimed, also when it is claimed later; each load counts in the day's record; the
 	// alert and the left menu hide it.
