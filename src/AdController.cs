@@ -70,8 +70,8 @@ public class AdController : MonoBehaviour {
 	}
 
 	/// <summary>
-	/// Polls once a second. The loop ends as soon as the "Tutorial" pref is 1, even when no ad is
-	/// loaded because the daily bonus is still unclaimed.
+	/// Polls once a second until the "Tutorial" pref is 1 and the daily bonus is claimed, then
+	/// loads the ad.
 	/// </summary>
 	IEnumerator WaitToLoadBanner() {
 		while (true) {
@@ -81,8 +81,8 @@ public class AdController : MonoBehaviour {
 				if (ApplicationController.GetInstance ().DailyBonusClaimed) {
 					AdRequest request = new AdRequest.Builder ().Build ();
 					bannerView.LoadAd (request);
+					break;
 				}
-				break;
 			}
 		}
 	}
@@ -172,7 +172,7 @@ public class AdController : MonoBehaviour {
 
 	/// <summary>
 	/// One record per user code per day in "ClicksViewsPerCode", matched on both code and the daily
-	/// title.
+	/// title; its ad_id is the daily object's, which the admin's promo-code filter pairs it with.
 	/// </summary>
 	private void UpdateViewCode(KiiObject obj) {
 		obj.Refresh (delegate(KiiObject obj2, System.Exception e) {
@@ -184,6 +184,7 @@ public class AdController : MonoBehaviour {
 						KiiObject crcObj = bucket.NewKiiObject ();
 						crcObj ["code"] = KiiUser.CurrentUser.GetString ("code");
 						crcObj ["title"] = "Admob-" + System.DateTime.Now.ToString ("yyyyMMdd");
+						crcObj ["ad_id"] = obj2.GetString ("_id");
 						crcObj ["type"] = "Admob";
 						crcObj ["views"] = 1;
 						crcObj ["clicks"] = 0;
@@ -217,6 +218,7 @@ public class AdController : MonoBehaviour {
 						KiiObject crcObj = bucket.NewKiiObject ();
 						crcObj ["code"] = KiiUser.CurrentUser.GetString ("code");
 						crcObj ["title"] = "Admob-" + System.DateTime.Now.ToString ("yyyyMMdd");
+						crcObj ["ad_id"] = obj2.GetString ("_id");
 						crcObj ["type"] = "Admob";
 						crcObj ["views"] = 1;
 						crcObj ["clicks"] = 1;
@@ -308,9 +310,9 @@ public class AdController : MonoBehaviour {
 			// A birthday containing "s" carries extra text, so only the first 10 characters
 			// (dd/MM/yyyy) are parsed.
 			if(KiiUser.CurrentUser.GetString ("birthday").Contains ("s")) {
-				birthday = System.DateTime.ParseExact (KiiUser.CurrentUser.GetString("birthday").Substring(0, 10), format, null);
+				birthday = System.DateTime.ParseExact (KiiUser.CurrentUser.GetString("birthday").Substring(0, 10), format, System.Globalization.CultureInfo.InvariantCulture);
 			} else {
-				birthday = System.DateTime.ParseExact (KiiUser.CurrentUser.GetString("birthday"), format, null);
+				birthday = System.DateTime.ParseExact (KiiUser.CurrentUser.GetString("birthday"), format, System.Globalization.CultureInfo.InvariantCulture);
 			}
 			// Dates are packed as yyyyMMdd integers, so dividing the difference by 10000 gives
 			// whole years. For example, 20240315 - 19900520 = 339795, and 339795 / 10000 = 33.

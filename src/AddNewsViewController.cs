@@ -37,7 +37,7 @@ public class AddNewsViewController : GenericViewController {
 
 	private void InitializeNew() {
 		author.text	= KiiUser.CurrentUser.Email;
-		date.text	= DateTime.Now.ToString ("yyyy/MM/dd");
+		date.text	= DateTime.Now.ToString ("yyyy/MM/dd", System.Globalization.CultureInfo.InvariantCulture);
 	}
 
 	/// <summary>
@@ -99,12 +99,18 @@ public class AddNewsViewController : GenericViewController {
 		// The image upload can only start after the save returns, because it needs the saved
 		// object: created, then body uploaded, then published, then url stored.
 		obj.Save (delegate(KiiObject savedObj, Exception e) {
+			if (e != null) {
+				applicationController.alertViewController.SetDescription ("Unexpected error");
+				applicationController.alertViewController.SetButton1 ("Accept", delegate() { applicationController.alertViewController.Hide (); });
+				applicationController.alertViewController.Show ();
+				return;
+			}
 			if(imageUpload) {
 				ObjectCreated(savedObj);
 			}
-		});
 
-		StartCoroutine (ShowDialog ());
+			StartCoroutine (ShowDialog ());
+		});
 	}
 
 	void Reload() {
@@ -112,6 +118,7 @@ public class AddNewsViewController : GenericViewController {
 		description.text	= string.Empty;
 		textfield.text		= string.Empty;
 		region.value		= 0;
+		imageUpload			= false;
 	}
 
 	IEnumerator ShowDialog() {
@@ -175,6 +182,7 @@ public class AddNewsViewController : GenericViewController {
 		image.LoadImageIntoTexture (texture);
 		this.url			= url;
 		textureToUpload		= texture.EncodeToJPG ();
+		imageUpload			= true;
 	}
 
 	/*

@@ -172,9 +172,6 @@ public class AdsViewController : GenericViewController
             {
                 videoToUpload = videoBytes;
                 this.url = url;
-                // The video path also sets imageUpload, so saving a banner after picking a video
-                // marks bannerCreated and uploads textureToUpload.
-                imageUpload = true;
                 videoUpload = true;
                 StartCoroutine(ShowDialog());
             }
@@ -289,10 +286,12 @@ public class AdsViewController : GenericViewController
         {
             if (e != null)
             {
-
+                bannerCreated = false;
+                applicationController.alertViewController.SetDescription("Unexpected error");
+                applicationController.alertViewController.SetButton1("Accept", () => { applicationController.alertViewController.Hide(); });
+                applicationController.alertViewController.Show();
+                return;
             }
-            // The save callback runs whether or not e is set, so a failed save still reaches
-            // ObjectCreated when an image was picked.
             if (bannerCreated)
             {
                 // id must be set before ObjectCreated, because it picks the byte buffer and MIME
@@ -300,10 +299,10 @@ public class AdsViewController : GenericViewController
                 id = 0;
                 ObjectCreated(savedObj);
             }
+            // The dialog starts once the save is done, so Reload clears the flags only after the
+            // upload has started.
+            StartCoroutine(ShowDialog());
         });
-        // This runs right after Save returns, not after the save finishes, so Reload can clear the
-        // inputs while the upload is still running.
-        StartCoroutine(ShowDialog());
 
 
     }
@@ -363,7 +362,11 @@ public class AdsViewController : GenericViewController
             Debug.Log("lo salva ");
             if (e != null)
             {
-
+                videoCreated = false;
+                applicationController.alertViewController.SetDescription("Unexpected error");
+                applicationController.alertViewController.SetButton1("Accept", () => { applicationController.alertViewController.Hide(); });
+                applicationController.alertViewController.Show();
+                return;
             }
             if (videoCreated)
             {
@@ -371,9 +374,9 @@ public class AdsViewController : GenericViewController
                 id = 1;
                 ObjectCreated(savedObj);
             }
-        });
 
-        StartCoroutine(ShowDialog());
+            StartCoroutine(ShowDialog());
+        });
     }
 
     /// <summary>
@@ -704,8 +707,6 @@ public class AdsViewController : GenericViewController
         //por cada elemento comparo ad_id con mis campo id
         foreach (GameObject item2 in adsComponents)
         {
-            // Every listed ad that matches adds one to itemcount. Two panels with the same id
-            // count twice, and no match counts zero, so the counts can never meet.
             roadCode = item.GetString("ad_id");
             Debug.Log(roadCode);
             Debug.Log(item2.GetComponent<AdComponentController>().id.text);
@@ -734,15 +735,17 @@ public class AdsViewController : GenericViewController
                 filteredComponent.GetComponent<AdComponentController>().url.text = item2.GetComponent<AdComponentController>().url.text;
                 filteredComponent.GetComponent<AdComponentController>().code.text = code;
                 adsFilteredComponents.Add(filteredComponent);
-                itemcount++;
-                Debug.Log(itemcount);
             }
         }
+        // Every record adds one to itemcount once compared, also one whose ad is not listed, so
+        // the counts still meet.
+        itemcount++;
+        Debug.Log(itemcount);
     }
 
     void SetFilteredView()
     {
-        // Nothing is shown until every matching record has been paired with a listed ad.
+        // Nothing is shown until every record has been compared with the listed ads.
         if(itemcount == coincidencias)
         {
             Debug.Log("Estoy colocando la vista");

@@ -105,7 +105,7 @@ public class NewsViewController : GenericViewController
 
     void InitializeNew(){
         author.text = KiiUser.CurrentUser.Email;
-        date.text = DateTime.Now.ToString ("yyyy/MM/dd");
+        date.text = DateTime.Now.ToString ("yyyy/MM/dd", System.Globalization.CultureInfo.InvariantCulture);
     }
 
     void OnEnable(){
@@ -194,7 +194,7 @@ public class NewsViewController : GenericViewController
             KiiHelper.RetrieveObjectsFromAppBucket (query, "News");
         } else {
             var userLocale = applicationController.countryController;
-            var query = new KiiQuery (KiiClause.And (KiiClause.LessThanOrEqual ("date", DateTime.Now.ToString ("yyyy/MM/dd")), KiiClause.Equals ("expert", false), KiiClause.Equals ("language", PlayerPrefs.GetString ("NewsLanguage")),
+            var query = new KiiQuery (KiiClause.And (KiiClause.LessThanOrEqual ("date", DateTime.Now.ToString ("yyyy/MM/dd", System.Globalization.CultureInfo.InvariantCulture)), KiiClause.Equals ("expert", false), KiiClause.Equals ("language", PlayerPrefs.GetString ("NewsLanguage")),
                 KiiClause.Or (
                     KiiClause.And (KiiClause.Equals ("country", string.Empty), KiiClause.Equals ("city", string.Empty), KiiClause.Equals ("administrativeArea", string.Empty)),
                     KiiClause.And (KiiClause.Equals ("city", userLocale.geoCity)),
@@ -205,7 +205,7 @@ public class NewsViewController : GenericViewController
             query.Limit = 10;
             Kii.Bucket ("News").Query (query, (result, e) => {
                 if (e != null) {
-                    LoadNews ();
+                    StartCoroutine (LoadAgain (LoadNews));
                     return;
                 }
                 ObjectRetrieved (result, "News");
@@ -218,7 +218,7 @@ public class NewsViewController : GenericViewController
         loadIcon.SetActive (true);
         expertBool = true;
         var userLocale = applicationController.countryController;
-        var query = new KiiQuery (KiiClause.And (KiiClause.LessThanOrEqual ("date", DateTime.Now.ToString ("yyyy/MM/dd")), KiiClause.Equals ("expert", true), KiiClause.Equals ("language", PlayerPrefs.GetString ("NewsLanguage")),
+        var query = new KiiQuery (KiiClause.And (KiiClause.LessThanOrEqual ("date", DateTime.Now.ToString ("yyyy/MM/dd", System.Globalization.CultureInfo.InvariantCulture)), KiiClause.Equals ("expert", true), KiiClause.Equals ("language", PlayerPrefs.GetString ("NewsLanguage")),
             KiiClause.Or (
                 KiiClause.And (KiiClause.Equals ("country", string.Empty), KiiClause.Equals ("city", string.Empty), KiiClause.Equals ("administrativeArea", string.Empty)),
                 KiiClause.And (KiiClause.Equals ("city", userLocale.geoCity)),
@@ -229,16 +229,22 @@ public class NewsViewController : GenericViewController
         query.Limit = 10;
         Kii.Bucket("News").Query(query, (result, e) => {
             if(e != null){
-                LoadExpert();
+                StartCoroutine (LoadAgain (LoadExpert));
                 return;
             }
             ObjectRetrieved(result, "News");
         });
     }
 
+    // A failed query is asked again after a pause; leaving the screen stops it, and opening it loads again.
+    IEnumerator LoadAgain(Action load){
+        yield return new WaitForSeconds (5f);
+        load ();
+    }
+
     public void LoadFutureNews(){
         var userLocale = applicationController.countryController;
-        var query = new KiiQuery (KiiClause.And (KiiClause.GreaterThan ("date", DateTime.Now.ToString ("yyyy/MM/dd")), KiiClause.Equals ("expert", false), KiiClause.Equals ("language", PlayerPrefs.GetString ("NewsLanguage")),
+        var query = new KiiQuery (KiiClause.And (KiiClause.GreaterThan ("date", DateTime.Now.ToString ("yyyy/MM/dd", System.Globalization.CultureInfo.InvariantCulture)), KiiClause.Equals ("expert", false), KiiClause.Equals ("language", PlayerPrefs.GetString ("NewsLanguage")),
             KiiClause.Or (
                 KiiClause.And (KiiClause.Equals ("country", string.Empty), KiiClause.Equals ("city", string.Empty), KiiClause.Equals ("administrativeArea", string.Empty)),
                 KiiClause.And (KiiClause.Equals ("city",  userLocale.geoCity)),
@@ -350,12 +356,17 @@ public class NewsViewController : GenericViewController
         }
         newObj.Save((savedObj, e) => {
             if (e != null) {
+                newsCreated = false;
+                applicationController.alertViewController.SetDescription ("Unexpected error");
+                applicationController.alertViewController.SetButton1 ("Accept", () => { applicationController.alertViewController.Hide (); });
+                applicationController.alertViewController.Show ();
+                return;
             }
             if(imageUpload){
                 ObjectCreated(savedObj);
             }
+            StartCoroutine (ShowDialog ());
         });
-        StartCoroutine (ShowDialog ());
     }
 
     public void UpdateNews(){
@@ -385,12 +396,17 @@ public class NewsViewController : GenericViewController
             }
             obj2.SaveAllFields (false, (updatedObj, e2) => {
                 if (e2 != null) {
+                    newsUpdated = false;
+                    applicationController.alertViewController.SetDescription ("Unexpected error");
+                    applicationController.alertViewController.SetButton1 ("Accept", () => { applicationController.alertViewController.Hide (); });
+                    applicationController.alertViewController.Show ();
+                    return;
                 }
                 if (imageUpdate) {
                     ObjectUpdatedWithNewImage (obj2);
                 }
+                StartCoroutine (ShowDialog ());
             });
-            StartCoroutine (ShowDialog ());
         });
 
     }
@@ -553,9 +569,9 @@ public class NewsViewController : GenericViewController
                 DateTime today = DateTime.Now;
                 DateTime birthday;
                 if (KiiUser.CurrentUser.GetString ("birthday").Contains ("s")) {
-                    birthday = DateTime.ParseExact (KiiUser.CurrentUser.GetString ("birthday").Substring (0, 10), format, null);            
+                    birthday = DateTime.ParseExact (KiiUser.CurrentUser.GetString ("birthday").Substring (0, 10), format, System.Globalization.CultureInfo.InvariantCulture);            
                 } else {            
-                    birthday = DateTime.ParseExact (KiiUser.CurrentUser.GetString ("birthday"), format, null);    
+                    birthday = DateTime.ParseExact (KiiUser.CurrentUser.GetString ("birthday"), format, System.Globalization.CultureInfo.InvariantCulture);    
                 }
 
 
@@ -763,9 +779,9 @@ public class NewsViewController : GenericViewController
             DateTime today = DateTime.Now;
             DateTime birthday;
             if (KiiUser.CurrentUser.GetString ("birthday").Contains ("s")) {
-                birthday = DateTime.ParseExact (KiiUser.CurrentUser.GetString ("birthday").Substring (0, 10), format, null);            
+                birthday = DateTime.ParseExact (KiiUser.CurrentUser.GetString ("birthday").Substring (0, 10), format, System.Globalization.CultureInfo.InvariantCulture);            
             } else {            
-                birthday = DateTime.ParseExact (KiiUser.CurrentUser.GetString ("birthday"), format, null);    
+                birthday = DateTime.ParseExact (KiiUser.CurrentUser.GetString ("birthday"), format, System.Globalization.CultureInfo.InvariantCulture);    
             }
 
 

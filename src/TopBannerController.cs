@@ -99,12 +99,11 @@ public class TopBannerController : MonoBehaviour
 			UnityEngine.Debug.Log ("Querying all banners");
 
 
-			// A failed query calls the same method again straight away, with no delay and no retry
-			// limit, so a lasting outage keeps re-querying.
+			// A failed query is asked again after a pause (LoadAgain).
 			Kii.Bucket ("Ads").Query (query, (result, e0) => {
 				if (e0 != null) {
 					// error handling
-					LoadBanner ();
+					StartCoroutine (LoadAgain (() => LoadBanner ()));
 
 				} else {
 
@@ -185,7 +184,7 @@ public class TopBannerController : MonoBehaviour
 			Kii.Bucket ("Ads").Query (query, (result, e0) => {
 				if (e0 != null) {
 					// error handling
-					LoadBusAd ();
+					StartCoroutine (LoadAgain (() => LoadBusAd ()));
 
 				} else {
 
@@ -246,7 +245,7 @@ public class TopBannerController : MonoBehaviour
 			Kii.Bucket ("Ads").Query (query, (result, e0) => {
 				if (e0 != null) {
 					// error handling
-					LoadBanner (weather);
+					StartCoroutine (LoadAgain (() => LoadBanner (weather)));
 
 				} else {
 
@@ -320,7 +319,7 @@ public class TopBannerController : MonoBehaviour
 			Kii.Bucket ("Ads").Query (query, (result, e0) => {
 				if (e0 != null) {
 					// error handling
-					LoadBusAd (weather);
+					StartCoroutine (LoadAgain (() => LoadBusAd (weather)));
 
 				} else {
 
@@ -385,7 +384,7 @@ public class TopBannerController : MonoBehaviour
 			Kii.Bucket ("Ads").Query (query, (result, e0) => {
 				if (e0 != null) {
 					// error handling
-					LoadVideo ();
+					StartCoroutine (LoadAgain (() => LoadVideo ()));
 
 				} else {
 
@@ -452,7 +451,7 @@ public class TopBannerController : MonoBehaviour
 			Kii.Bucket ("Ads").Query (query, (result, e0) => {
 				if (e0 != null) {
 					// error handling
-					LoadVideo (weather);
+					StartCoroutine (LoadAgain (() => LoadVideo (weather)));
 
 				} else {
 
@@ -627,9 +626,8 @@ public class TopBannerController : MonoBehaviour
 						texture.Apply ();
 
 						// A texture that stays 8 pixels wide or high after LoadImage is treated as
-						// a failed image load; the cached file is deleted and the body downloaded
-						// again. This repeats with no limit for as long as the stored body keeps
-						// loading that way.
+						// a failed image load; the downloaded file is deleted, so the next load
+						// downloads the body again.
 						if (texture.width != 8 && texture.height != 8) {
 
 							bannerImage.texture = texture;
@@ -640,7 +638,6 @@ public class TopBannerController : MonoBehaviour
 							bannerImage.GetComponent<AspectRatioFitter> ().aspectRatio = (float)texture.width / (float)texture.height;
 						} else {
 							File.Delete (Application.persistentDataPath + "/" + obj.GetString ("_id"));
-							DownloadBody (obj);
 						}
 					},
 					(downloadingObj, progress) => {
@@ -659,8 +656,10 @@ public class TopBannerController : MonoBehaviour
 
 					bannerImage.GetComponent<AspectRatioFitter> ().aspectRatio = (float)texture.width / (float)texture.height;
 				} else {
+					// A bad cached file is downloaded afresh; that call also starts the video lookup.
 					File.Delete (Application.persistentDataPath + "/" + obj.GetString ("_id"));
 					DownloadBody (obj);
+					return;
 				}
 			}
 		}
@@ -701,7 +700,6 @@ public class TopBannerController : MonoBehaviour
 							RefreshBanner (obj);
 						} else {
 							File.Delete (Application.persistentDataPath + "/" + obj.GetString ("_id"));
-							DownloadBusAdBody (obj);
 						}
 					},
 					(downloadingObj, progress) => {
@@ -723,6 +721,12 @@ public class TopBannerController : MonoBehaviour
 				}
 			}
 		}
+	}
+
+	IEnumerator LoadAgain (Action load)
+	{
+		yield return new WaitForSeconds (5f);
+		load ();
 	}
 
 	IEnumerator GetTexture (string url)
@@ -1164,9 +1168,9 @@ public class TopBannerController : MonoBehaviour
 			// dd/MM/yyyy for ParseExact; any other stored form makes ParseExact throw and no
 			// analytics event is logged.
 			if (KiiUser.CurrentUser.GetString ("birthday").Contains ("s")) {
-				bday = System.DateTime.ParseExact (KiiUser.CurrentUser.GetString ("birthday").Substring(0, 10), format, null);
+				bday = System.DateTime.ParseExact (KiiUser.CurrentUser.GetString ("birthday").Substring(0, 10), format, System.Globalization.CultureInfo.InvariantCulture);
 			} else {
-				bday = System.DateTime.ParseExact (KiiUser.CurrentUser.GetString ("birthday"), format, null);
+				bday = System.DateTime.ParseExact (KiiUser.CurrentUser.GetString ("birthday"), format, System.Globalization.CultureInfo.InvariantCulture);
 			}
 
 			// Age in whole years from dates packed as yyyymmdd integers: 20240315 - 19900316 =

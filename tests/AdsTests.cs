@@ -13,12 +13,12 @@ public class AdsTests
 	static readonly string[] Weathers = { "All", "Sunny", "Cloudy", "Rainy", "Snowy" };
 	static int modified = 1;
 
-	/// The player logs in, closes the tutorial, does `extra`, then picks the city (the viewer's place, city and
-	/// country, is set by hand: the home screen does not set it yet).
-	static string Player(string city, string country, string extra = "")
+	/// The player logs in, closes the tutorial, then picks the city (the viewer's place, city and country, is set
+	/// by hand: the home screen does not set it yet).
+	static string Player(string city, string country)
 	{
 		App.LogIn("ana@meteo.cc", "ana12345");
-		return App.Run("call HomeViewController.CloseTutorial\n" + extra + "set CountryController.geoCity " + city + "\nset CountryController.geoCountry " + country + "\nset CityInputField " + city +
+		return App.Run("call HomeViewController.CloseTutorial\nset CountryController.geoCity " + city + "\nset CountryController.geoCountry " + country + "\nset CityInputField " + city +
 			"\ncall HomeViewController.SearchCity\ncall cityComponent(Clone).OnClick\nshow Banner");
 	}
 
@@ -88,15 +88,36 @@ public class AdsTests
 		Assert.Equal(6, screen.Split('\n').Count(l => l.Trim() == "views: 0" || l.Trim() == "clicks: 0"));
 	}
 
-	// J34 size check: a picture of another size is refused, and the banner is saved without one.
+	// J34 size check: a picture of another size is refused, and the banner is saved without one, also when a
+	// video was picked before.
 	[Fact]
 	public void BannerOfAnotherSizeIsSavedWithoutItsPicture()
 	{
 		StartWith();
-		Admin("set Panel_ads._titlePhoto Square\npick " + App.Png(300, 300) + "\ncall AdsViewController.SelectImage\ncall AdsViewController.UploadBanner\nwait 3");
+		Admin("set Panel_ads._titlePhoto Square\npick " + Path.Combine(App.DataDir, "ad.mp4") + "\ncall AdsViewController.SelectVideo\n" +
+			"pick " + App.Png(300, 300) + "\ncall AdsViewController.SelectImage\ncall AdsViewController.UploadBanner\nwait 3");
 		Assert.Null(Ad("Square")["_bodyType"]);
 		Assert.DoesNotContain("300 by 300", App.Output.ToString());
 		Assert.DoesNotContain("Banner created", App.Output.ToString());
+	}
+
+	// J34: a banner or video ad that fails to save (no network) shows the error and keeps the form, so saving
+	// again once the network is back stores the ad with its picture.
+	[Fact]
+	public void AdsThatFailToSaveShowTheErrorAndKeepTheForm()
+	{
+		StartWith();
+		Admin("set Panel_ads._titlePhoto Umbrellas\npick " + App.Png(320, 50) + "\ncall AdsViewController.SelectImage\n" +
+			"set Panel_ads._titleVideo Clip\npick " + Path.Combine(App.DataDir, "ad.mp4") + "\ncall AdsViewController.SelectVideo");
+		App.Offline();
+		foreach (string upload in new[] { "UploadBanner", "UploadAdVideo" }) {
+			Assert.Contains("description: Unexpected error", App.Run("call AdsViewController." + upload + "\nshow AlertView"));
+			App.Run("call AlertViewController.button1\nwait 3");
+		}
+		Assert.DoesNotContain("saved correctly", App.Output.ToString());
+		KiiCorp.Cloud.Storage.KiiStore.RequestsLeft = -1;
+		App.Run("call AdsViewController.UploadBanner\nwait 3");
+		Assert.Equal("image/jpeg", (string)Ad("Umbrellas")["_bodyType"]);
 	}
 
 	// J33: in Madrid the player sees the Madrid banner for today's sky (set by the forecast), the bus ad and the
@@ -145,6 +166,41 @@ public class AdsTests
 		Assert.All(Weathers, w => Assert.Null(Ad(w)["views"]));
 	}
 
+	// J33: a picture that does not load is downloaded once, not again and again; a cached picture cut short is
+	// downloaded afresh, and the video after it is counted once.
+	[Fact]
+	public void APictureThatDoesNotLoadIsDownloadedOnce()
+	{
+		StartWith(s => {
+			AddAd(s, "Everywhere", "banner", "All", "", "everywhere.example.com");
+			AddAd(s, "Bus", "bushAd", "All", "", "bus.example.com");
+			AddAd(s, "Clip", "video", "All", "", "clip.example.com");
+			File.WriteAllText(Path.Combine(App.DataDir, "kii_bodies", "Bus"), "not a picture");
+			File.WriteAllText(Path.Combine(App.DataDir, "Everywhere"), "");
+		});
+		Assert.Contains("bannerImage: picture 320x50", Player("Paris", "FR"));
+		Assert.Single(Regex.Matches(App.Output.ToString(), "/Bus$", RegexOptions.Multiline));
+		Assert.Null(Ad("Bus")["views"]);
+		Assert.Equal(1, (int)Ad("Clip")["views"]);
+	}
+
+	// J33 outage: a failed ad query is asked again after a pause, not at once, and the ad shows once the server
+	// answers again.
+	[Fact]
+	public void AdsThatFailToLoadAreAskedAgainAfterAPause()
+	{
+		StartWith(s => AddAd(s, "Everywhere", "banner", "All", "", "everywhere.example.com"));
+		Player("Paris", "FR");
+		int views = (int)Ad("Everywhere")["views"];
+		App.Offline();
+		int from = App.Output.ToString().Length;
+		App.Run("call TopBannerController.CheckWeather");
+		Assert.Single(Regex.Matches(App.Output.ToString().Substring(from), "Loading banners for"));
+		KiiCorp.Cloud.Storage.KiiStore.RequestsLeft = -1;
+		App.Run("wait 6");
+		Assert.Equal(views + 1, (int)Ad("Everywhere")["views"]);
+	}
+
 	// J34 filter: the promo code's prefix lists that code's views and clicks of each ad, and only those.
 	[Fact]
 	public void PromoCodeFilterListsThatCodesViewsAndClicks()
@@ -168,14 +224,34 @@ public class AdsTests
 		Assert.Equal("Bus,Umbrellas", listed(App.Run("call NavigationController.GoTo MENU_VIEW\ncall NavigationController.GoTo ADS_VIEW\nshow Panel_ads")));
 	}
 
+	// J32, J34: a promo code's player also has ad-network views, counted under the code on the day's record (which
+	// the list does not show); the code's filter still lists its house ads.
+	[Fact]
+	public void PromoCodeFilterListsTheHouseAdsOfACodeWithAdNetworkViews()
+	{
+		StartWith(s => {
+			AddAd(s, "Umbrellas", "banner", "All", "Madrid", "umbrellas.example.com");
+			s["buckets"]["buckets/Ads"]["d1"] = new JsonObject { ["_id"] = "d1", ["title"] = "Admob-" + DateTime.Now.ToString("yyyyMMdd"), ["type"] = "admob", ["views"] = 1 };
+			s["buckets"]["buckets/ClicksViewsPerCode"] = new JsonObject { ["c1"] = new JsonObject { ["_id"] = "c1", ["code"] = "PROMO7", ["ad_id"] = "Umbrellas", ["views"] = 4 } };
+		});
+		Player("Paris", "FR");
+		App.Run("call PlayViewController.SetGroup Sun kiicloud://groups/g1\nwait 2");
+		Assert.Equal(2, App.Records("buckets/ClicksViewsPerCode").Length);
+		string screen = Admin("set FilterText PROMO7\nset Panel_ads.filterDrop 1\ncall AdsViewController.Filter FilterText\nshow Panel_ads");
+		Assert.Equal("code: PROMO7,title: Umbrellas", string.Join(",", Regex.Matches(screen, "(code|title): .*").Select(m => m.Value)));
+	}
+
 	// J32: with no house banner the ad-network banner is requested, and loads once the tutorial is closed and the
-	// group's daily bonus is claimed; each load counts in the day's record; the alert and the left menu hide it.
+	// group's daily bonus is claimed, also when it is claimed later; each load counts in the day's record; the
+	// alert and the left menu hide it.
 	[Fact]
 	public void AdNetworkBannerLoadsWithoutAHouseBannerCountsTheDayAndDialogsAndMenusHideIt()
 	{
 		StartWith();
-		Player("Paris", "FR", "call PlayViewController.SetGroup Sun kiicloud://groups/g1\n");
+		Player("Paris", "FR");
 		App.Run("wait 2");
+		Assert.Empty(App.Records("buckets/Ads"));
+		App.Run("call PlayViewController.SetGroup Sun kiicloud://groups/g1\nwait 2");
 		JsonObject day = Ad("Admob-" + DateTime.Now.ToString("yyyyMMdd"));
 		Assert.Equal(new[] { "admob", "1" }, new[] { day["type"].ToString(), day["views"].ToString() });
 		int from = App.Output.ToString().Length;

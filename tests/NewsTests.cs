@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.Json.Nodes;
@@ -9,7 +10,7 @@ using Xunit;
 /// News (J26, J27): the back office writes news items, readers read them by place, language and tab.
 public class NewsTests
 {
-	static readonly string Today = DateTime.Now.ToString("yyyy/MM/dd");
+	static readonly string Today = DateTime.Now.ToString("yyyy/MM/dd", CultureInfo.InvariantCulture);
 
 	static void Admin(string commands) { App.BackOfficeLogin("admin@news.cc", "secret1"); App.Run(commands); }
 
@@ -54,6 +55,14 @@ public class NewsTests
 	static string[] Titles()
 	{
 		return Regex.Matches(App.Run("show newsPanelParent"), "newsTitleText: (.*)").Select(m => m.Groups[1].Value).ToArray();
+	}
+
+	/// Runs the steps on a device whose dates read 14.12.2026 (German).
+	static void German(Action steps)
+	{
+		CultureInfo culture = CultureInfo.CurrentCulture;
+		CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+		try { steps(); } finally { CultureInfo.CurrentCulture = culture; }
 	}
 
 	static int Reminders(string title) { return NotificationService.scheduled.Count(n => n.AndroidProperties.ContentTitle == title); }
@@ -126,6 +135,23 @@ public class NewsTests
 		Assert.Equal(new[] { "Storm week" }, Titles());
 	}
 
+	// The news that fail to load (no network) are asked again after a pause, not at once, on either tab.
+	[Fact]
+	public void NewsThatFailToLoadAreAskedAgainAfterAPause()
+	{
+		Start(News("General"), News("For experts", expert: true));
+		Reader("");
+		foreach (string[] tab in new[] { new[] { "LeftMenuViewController.GoToNews", "General" }, new[] { "NewsViewController.LoadExpert", "For experts" } }) {
+			App.Offline();
+			float from = UnityEngine.Time.time;
+			App.Run("call " + tab[0]);
+			Assert.InRange(UnityEngine.Time.time - from, 0, 5);
+			KiiCorp.Cloud.Storage.KiiStore.RequestsLeft = -1;
+			App.Run("wait 6");
+			Assert.Equal(new[] { tab[1] }, Titles());
+		}
+	}
+
 	[Fact]
 	public void TheExpertTabShowsOnlyExpertNewsAndTheGeneralTabTheRest()
 	{
@@ -163,6 +189,28 @@ public class NewsTests
 		Assert.Null(Item("Calm day")["body"]);
 	}
 
+	// A news item that fails to save (no network) on either screen, or an edit whose save fails, shows the error and
+	// keeps the form instead of the saved message.
+	[Fact]
+	public void NewsThatFailToSaveShowTheErrorAndKeepTheForm()
+	{
+		Start(News("Storm week"));
+		Admin("call NavigationController.GoTo NEWS_VIEW\nset NewsViewController.title Calm day\npick " + App.Png(16, 12) + "\ncall NewsViewController.SelectImage");
+		App.Offline();
+		Assert.Contains("description: Unexpected error", App.Run("call NewsViewController.CreateNew\nshow AlertView"));
+		Assert.Contains("title: [Calm day]", App.Run("call AlertViewController.button1\nwait 3\nshow Panel_news"));
+		KiiCorp.Cloud.Storage.KiiStore.RequestsLeft = -1;
+		App.Run("call NewsViewController.OnItemClicked newsPanel(Clone)[0]\nset NewsViewController.title Storm weekend");
+		App.Offline(1);
+		Assert.Contains("description: Unexpected error", App.Run("call NewsViewController.UpdateNews\nshow AlertView"));
+		Assert.Contains("title: [Storm weekend]", App.Run("call AlertViewController.button1\nwait 3\nshow Panel_news"));
+		App.Offline();
+		Assert.Contains("description: Unexpected error", App.Run("call NavigationController.GoTo ADDNEW_VIEW\nset AddNewsViewController.title Old screen news\n"
+			+ "call AddNewsViewController.CreateNew\nshow AlertView"));
+		Assert.Contains("title: [Old screen news]", App.Run("call AlertViewController.button1\nwait 3\nshow AddNewsPanel"));
+		Assert.DoesNotContain("correctly", App.Output.ToString());
+	}
+
 	[Fact]
 	public void TheOldAddNewsScreenWritesNewsThatReachReadersAndTheStepScreensFollowEachOther()
 	{
@@ -171,12 +219,13 @@ public class NewsTests
 		Assert.Contains("NewsStep2Panel (shown)", App.Run("show NewsStep2Panel"));
 		Assert.Contains("NewsStep1Panel (hidden)", App.Run("show NewsStep1Panel"));
 
-		App.Run("call NavigationController.GoTo ADDNEW_VIEW\nset AddNewsViewController.title Old screen news\ncall AddNewsViewController.CreateNew\nwait 3\n"
-			+ "set AddNewsViewController.title Old screen Paris\nset AddNewsViewController.region 1\ncall AddNewsViewController.CreateNew\nwait 3");
+		// The admin's and the reader's devices are German: the dates are written and asked for as stored.
+		German(() => App.Run("call NavigationController.GoTo ADDNEW_VIEW\nset AddNewsViewController.title Old screen news\ncall AddNewsViewController.CreateNew\nwait 3\n"
+			+ "set AddNewsViewController.title Old screen Paris\nset AddNewsViewController.region 1\ncall AddNewsViewController.CreateNew\nwait 3"));
 		Assert.Equal(Today, (string)Item("Old screen news")["date"]);
 
 		Reopen();
-		Reader("set CountryController.geoCity Paris\ncall LeftMenuViewController.GoToNews");
+		German(() => Reader("set CountryController.geoCity Paris\ncall LeftMenuViewController.GoToNews"));
 		Assert.Equal(new[] { "Old screen news", "Old screen Paris" }, Titles().OrderBy(t => t));
 	}
 }
