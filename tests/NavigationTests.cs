@@ -76,7 +76,7 @@ public class NavigationTests
 		Assert.Equal(new[] { false, true }, new[] { options.maleToggle.isOn, options.femaleToggle.isOn });
 	}
 
-	// The options screen and its events, and the left menu's events, report the age from the stored birthday
+	// The options screen and its events, the left menu's and the store's events report the age from the stored birthday
 	// (dd/MM/yyyy) whatever the device's culture, here Thai (Buddhist calendar).
 	[Fact]
 	public void OptionsReportTheAgeFromTheBirthdayOnAThaiDevice()
@@ -87,10 +87,10 @@ public class NavigationTests
 		CultureInfo culture = CultureInfo.CurrentCulture;
 		CultureInfo.CurrentCulture = new CultureInfo("th-TH");
 		try {
-			App.Run("call LeftMenuViewController.GoToOptions\ncall OptionsPanelViewController.SetImperialScale\ncall LeftMenuViewController.ShowHowToPlay");
+			App.Run("call LeftMenuViewController.GoToOptions\ncall OptionsPanelViewController.SetImperialScale\ncall LeftMenuViewController.ShowHowToPlay\ncall LeftMenuViewController.GoToStore");
 		} finally {
 			CultureInfo.CurrentCulture = culture;
 		}
-		Assert.Equal(3, Regex.Matches(App.Output.ToString(), "cd3=30 ").Count);
+		Assert.Equal(4, Regex.Matches(App.Output.ToString(), "cd3=30 ").Count);
 	}
 }
