@@ -33,6 +33,12 @@ public class AdminTests
 		return App.Run("show MenuPanel\ncall NavigationController.GoTo " + view);
 	}
 
+	/// Lists the users found by that text on a user list (User, Codes or Groups view).
+	static void Search(string name, string who)
+	{
+		App.Run("set " + name + "ViewController.filterDrop 1\nset " + name + "Search " + who + "\ncall " + name + "ViewController.RefreshListOfUsers " + name + "Search");
+	}
+
 	static JsonNode Bucket(string name) { return App.Store()["buckets"]["buckets/" + name]; }
 
 	static string Rows(string list = "usersPanelParent")
@@ -89,7 +95,7 @@ public class AdminTests
 	public void RoleDropdownSetsTheAdminsRole(string view, string name, string values, string role)
 	{
 		Admin(view);
-		App.Run("set " + name + "ViewController.filterDrop 1\nset " + name + "Search carl\ncall " + name + "ViewController.RefreshListOfUsers " + name + "Search");
+		Search(name, "carl");
 		foreach (string v in values.Split(' '))
 			App.Run("set userData(Clone).changeRole " + v);
 		Assert.Equal(role, (string)Bucket("Usrs")["r3"]["role"]);
@@ -104,8 +110,8 @@ public class AdminTests
 	public void ARowPromotedAgainSavesARoleChangeOnce(string view, string name)
 	{
 		Admin(view);
-		App.Run("set " + name + "ViewController.filterDrop 1\nset " + name + "Search carl\ncall " + name + "ViewController.RefreshListOfUsers " + name + "Search\n" +
-			"call userData(Clone).setUserAsAdmin\ncall userData(Clone).setUserAsAdmin");
+		Search(name, "carl");
+		App.Run("call userData(Clone).setUserAsAdmin\ncall userData(Clone).setUserAsAdmin");
 		App.Offline(1);
 		App.Run("set userData(Clone).changeRole 1");
 		Assert.Equal("expert", (string)Bucket("Usrs")["r3"]["role"]);
@@ -147,8 +153,8 @@ public class AdminTests
 	public void AGiftThatIsNotSavedIsNotShownAsGiven(string view, string name)
 	{
 		Admin(view);
-		App.Run("set " + name + "ViewController.filterDrop 1\nset " + name + "Search eve\ncall " + name + "ViewController.RefreshListOfUsers " + name + "Search\n" +
-			"call userData(Clone).OnClick\nset " + name + "ViewController.pointsInput 250");
+		Search(name, "eve");
+		App.Run("call userData(Clone).OnClick\nset " + name + "ViewController.pointsInput 250");
 		App.Offline();
 		Assert.Contains("Gift could not be given", App.Run("call " + name + "ViewController.GenerateGift\nshow AlertView"));
 		Assert.Contains("pointsInput: [250]", App.Run("wait 3\nshow " + name + "Panel"));
