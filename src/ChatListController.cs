@@ -233,21 +233,12 @@ public class ChatListController : MonoBehaviour {
     }
 
     /// <summary>
-    /// Sends a failed request again after five seconds, so a request that keeps failing, as with
-    /// no network, is not sent again on every frame.
-    /// </summary>
-    private IEnumerator RetryLater(Action request) {
-        yield return new WaitForSeconds(5);
-        request();
-    }
-
-    /// <summary>
     /// Errors are retried after a pause, with no limit.
     /// </summary>
     private void PrepareUserGroup(KiiGroup group) {
         group.ListMembers((IList<KiiUser> members, Exception e) => {
             if (e != null) {
-                StartCoroutine(RetryLater(() => PrepareUserGroup(group)));
+                StartCoroutine(KiiHelper.RetryLater(() => PrepareUserGroup(group)));
                 return;
             }
 
@@ -265,7 +256,7 @@ public class ChatListController : MonoBehaviour {
     private void ListGroupMembers(KiiGroup group, FriendChatPanelViewController currentPanel) {
         group.ListMembers((IList<KiiUser> members, Exception e) => {
             if (e != null) {
-                StartCoroutine(RetryLater(() => ListGroupMembers(group, currentPanel)));
+                StartCoroutine(KiiHelper.RetryLater(() => ListGroupMembers(group, currentPanel)));
                 return;
             }
 
@@ -367,7 +358,7 @@ public class ChatListController : MonoBehaviour {
         query.SortByDesc("_created");
         group.Bucket("chat").Query(query, (KiiQueryResult<KiiObject> result, Exception e2) => {
             if (e2 != null) {
-                StartCoroutine(RetryLater(() => GetGroupInfo(group, panel, currentPanel)));
+                StartCoroutine(KiiHelper.RetryLater(() => GetGroupInfo(group, panel, currentPanel)));
                 return;
             }
 
@@ -411,7 +402,7 @@ public class ChatListController : MonoBehaviour {
             Kii.Bucket("groups_" + KiiUser.CurrentUser.ID).Query(query, (KiiQueryResult<KiiObject> result, Exception e) => {
                 if (e != null) {
                     Debug.Log(e.Message);
-                    StartCoroutine(RetryLater(() => PrepareGetGroupInfo(group)));
+                    StartCoroutine(KiiHelper.RetryLater(() => PrepareGetGroupInfo(group)));
                     return;
                 }
 
@@ -445,7 +436,7 @@ public class ChatListController : MonoBehaviour {
     private void DownloadBody(FriendChatPanelViewController currentPanel, KiiObject obj) {
         obj.Refresh((KiiObject refreshedObj, Exception e) => {
             if (e != null) {
-                StartCoroutine(RetryLater(() => DownloadBody(currentPanel, obj)));
+                StartCoroutine(KiiHelper.RetryLater(() => DownloadBody(currentPanel, obj)));
                 return;
             }
 
@@ -460,7 +451,7 @@ public class ChatListController : MonoBehaviour {
                     // A failed download leaves a file behind, so the next attempt takes the cached
                     // branch and decodes whatever was written.
                     if (e2 != null) {
-                        StartCoroutine(RetryLater(() => DownloadBody(currentPanel, obj)));
+                        StartCoroutine(KiiHelper.RetryLater(() => DownloadBody(currentPanel, obj)));
                         return;
                     }
 
@@ -503,7 +494,7 @@ public class ChatListController : MonoBehaviour {
         KiiQuery info = new KiiQuery();
         group.Bucket("info").Query(info, (KiiQueryResult<KiiObject> result2, Exception e3) => {
             if (e3 != null) {
-                StartCoroutine(RetryLater(() => GetInfo(result, group, currentPanel)));
+                StartCoroutine(KiiHelper.RetryLater(() => GetInfo(result, group, currentPanel)));
                 return;
             }
 
@@ -544,7 +535,7 @@ public class ChatListController : MonoBehaviour {
         KiiQuery info = new KiiQuery();
         group.Bucket("info").Query(info, (KiiQueryResult<KiiObject> result2, Exception e3) => {
             if (e3 != null) {
-                StartCoroutine(RetryLater(() => PrepareGetInfo(result, group, message, date)));
+                StartCoroutine(KiiHelper.RetryLater(() => PrepareGetInfo(result, group, message, date)));
                 return;
             }
 
@@ -577,7 +568,7 @@ public class ChatListController : MonoBehaviour {
     private void GetUser(KiiGroup group, FriendChatPanelViewController currentPanel, KiiUser user) {
         user.Refresh((KiiUser usr, Exception e1) => {
             if (e1 != null) {
-                StartCoroutine(RetryLater(() => GetUser(group, currentPanel, user)));
+                StartCoroutine(KiiHelper.RetryLater(() => GetUser(group, currentPanel, user)));
                 return;
             }
 
@@ -613,7 +604,7 @@ public class ChatListController : MonoBehaviour {
     private void PrepareGetUser(KiiGroup group, KiiUser user) {
         user.Refresh((KiiUser usr, Exception e1) => {
             if (e1 != null) {
-                StartCoroutine(RetryLater(() => PrepareGetUser(group, user)));
+                StartCoroutine(KiiHelper.RetryLater(() => PrepareGetUser(group, user)));
                 return;
             }
 
@@ -622,7 +613,7 @@ public class ChatListController : MonoBehaviour {
             Kii.Bucket("groups_" + KiiUser.CurrentUser.ID).Query(query, (KiiQueryResult<KiiObject> result, Exception e) => {
                 if (e != null) {
                     Debug.Log(e.Message);
-                    StartCoroutine(RetryLater(() => PrepareGetUser(group, user)));
+                    StartCoroutine(KiiHelper.RetryLater(() => PrepareGetUser(group, user)));
                     return;
                 }
 
@@ -669,7 +660,7 @@ public class ChatListController : MonoBehaviour {
         query.SortByDesc("_created");
         group.Bucket("chat").Query(query, (KiiQueryResult<KiiObject> result, Exception e2) => {
             if (e2 != null) {
-                StartCoroutine(RetryLater(() => SetChatInfo(group, currentPanel)));
+                StartCoroutine(KiiHelper.RetryLater(() => SetChatInfo(group, currentPanel)));
                 return;
             }
 

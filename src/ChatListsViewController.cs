@@ -443,7 +443,7 @@ public class ChatListsViewController : GenericViewController
             {
                 // Any error causes a retry after a pause, with no limit, so this repeats for as
                 // long as the request keeps failing.
-                StartCoroutine(RetryLater(() => GetGroupInfo(group, panel, currentPanel)));
+                StartCoroutine(KiiHelper.RetryLater(() => GetGroupInfo(group, panel, currentPanel)));
                 return;
             }
 
@@ -490,7 +490,7 @@ public class ChatListsViewController : GenericViewController
             if (e3 != null)
             {
                 // Retries after a pause, without limit, on error.
-                StartCoroutine(RetryLater(() => GetInfo(result, group, currentPanel)));
+                StartCoroutine(KiiHelper.RetryLater(() => GetInfo(result, group, currentPanel)));
             }
             else
             {
@@ -536,17 +536,6 @@ public class ChatListsViewController : GenericViewController
                 }
             }
         });
-    }
-
-    /// <summary>
-    /// Sends a failed request again after five seconds, so a request that keeps failing, as with
-    /// no network, is not sent again on every frame.
-    /// </summary>
-    /// <param name="request">Request.</param>
-    IEnumerator RetryLater(Action request)
-    {
-        yield return new WaitForSeconds(5);
-        request();
     }
 
     /// <summary>
@@ -705,7 +694,7 @@ public class ChatListsViewController : GenericViewController
         { 
             if (e != null)
             {
-                StartCoroutine(RetryLater(() => ListGroupMembers(group, currentPanel)));
+                StartCoroutine(KiiHelper.RetryLater(() => ListGroupMembers(group, currentPanel)));
                 return;
             }
 
@@ -734,7 +723,7 @@ public class ChatListsViewController : GenericViewController
         {
             if (e1 != null)
             {
-                StartCoroutine(RetryLater(() => GetUser(group, currentPanel, user)));
+                StartCoroutine(KiiHelper.RetryLater(() => GetUser(group, currentPanel, user)));
             }
             else
             {
@@ -794,7 +783,7 @@ public class ChatListsViewController : GenericViewController
         {
             if (e2 != null)
             {
-                StartCoroutine(RetryLater(() => SetChatInfo(group, currentPanel)));
+                StartCoroutine(KiiHelper.RetryLater(() => SetChatInfo(group, currentPanel)));
                 return;
             }
 
@@ -859,7 +848,7 @@ public class ChatListsViewController : GenericViewController
         {
             if (e != null)
             {
-                StartCoroutine(RetryLater(() => DownloadBody(currentPanel, obj)));
+                StartCoroutine(KiiHelper.RetryLater(() => DownloadBody(currentPanel, obj)));
                 return;
             }
 
@@ -881,7 +870,7 @@ public class ChatListsViewController : GenericViewController
 
                         if(e2 != null)
                         {
-                            StartCoroutine(RetryLater(() => DownloadBody(currentPanel, obj)));
+                            StartCoroutine(KiiHelper.RetryLater(() => DownloadBody(currentPanel, obj)));
                             return;
                         }
 

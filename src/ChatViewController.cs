@@ -805,7 +805,7 @@ public class ChatViewController : GenericViewController
             if (e != null)
             {
                 // Retries after a pause, with no limit, while the query keeps failing.
-                StartCoroutine(RetryLater(RetrieveMessages));
+                StartCoroutine(KiiHelper.RetryLater(RetrieveMessages));
                 return;
             }
 
@@ -991,7 +991,7 @@ public class ChatViewController : GenericViewController
             {
                 if (error != null)
                 {
-                    StartCoroutine(RetryLater(() => UpdateMessage(obj)));
+                    StartCoroutine(KiiHelper.RetryLater(() => UpdateMessage(obj)));
                     return;
                 }
                 MarkAsRead(KiiUser.CurrentUser);
@@ -1131,7 +1131,7 @@ public class ChatViewController : GenericViewController
                 {
                     // Retries after a pause, with no limit, so a body that keeps failing is
                     // requested again every few seconds while the chat is open.
-                    StartCoroutine(RetryLater(() => DownloadBody(obj, image)));
+                    StartCoroutine(KiiHelper.RetryLater(() => DownloadBody(obj, image)));
                     return;
                 }
 
@@ -1180,17 +1180,6 @@ public class ChatViewController : GenericViewController
 
             applicationController.alertViewController.Hide();
         }
-    }
-
-    /// <summary>
-    /// Sends a failed request again after five seconds, as the chat reloads, so a request that
-    /// keeps failing, as with no network, is not sent again on every frame. Closing the chat stops
-    /// it; opening the chat loads it again.
-    /// </summary>
-    IEnumerator RetryLater(Action request)
-    {
-        yield return new WaitForSeconds(5);
-        request();
     }
 
     IEnumerator GetTexture(RawImage image, string url)

@@ -2151,6 +2151,17 @@ public class KiiHelper : MonoBehaviour
   #endregion
 
   /// <summary>
+  /// Sends a failed request again after five seconds, so a request that keeps failing, as with no
+  /// network, is not sent again on every frame. It runs as a coroutine of the screen that started
+  /// it, so closing that screen stops it; opening the screen loads again.
+  /// </summary>
+  public static IEnumerator RetryLater(Action request)
+  {
+    yield return new WaitForSeconds(5);
+    request();
+  }
+
+  /// <summary>
   /// Maps an SDK exception to a TypeOfError and raises OnGotError with the action that failed. The
   /// order of tests matters. NetworkException is checked first. ConflictException is tested before
   /// CloudException, so a conflict is reported as CONFLICT_EXCEPTION even if it also matches

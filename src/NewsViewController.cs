@@ -205,7 +205,7 @@ public class NewsViewController : GenericViewController
             query.Limit = 10;
             Kii.Bucket ("News").Query (query, (result, e) => {
                 if (e != null) {
-                    StartCoroutine (LoadAgain (LoadNews));
+                    StartCoroutine (KiiHelper.RetryLater (LoadNews));
                     return;
                 }
                 ObjectRetrieved (result, "News");
@@ -229,17 +229,11 @@ public class NewsViewController : GenericViewController
         query.Limit = 10;
         Kii.Bucket("News").Query(query, (result, e) => {
             if(e != null){
-                StartCoroutine (LoadAgain (LoadExpert));
+                StartCoroutine (KiiHelper.RetryLater (LoadExpert));
                 return;
             }
             ObjectRetrieved(result, "News");
         });
-    }
-
-    // A failed query is asked again after a pause; leaving the screen stops it, and opening it loads again.
-    IEnumerator LoadAgain(Action load){
-        yield return new WaitForSeconds (5f);
-        load ();
     }
 
     public void LoadFutureNews(){

@@ -99,11 +99,11 @@ public class TopBannerController : MonoBehaviour
 			UnityEngine.Debug.Log ("Querying all banners");
 
 
-			// A failed query is asked again after a pause (LoadAgain).
+			// A failed query is asked again after a pause (KiiHelper.RetryLater).
 			Kii.Bucket ("Ads").Query (query, (result, e0) => {
 				if (e0 != null) {
 					// error handling
-					StartCoroutine (LoadAgain (() => LoadBanner ()));
+					StartCoroutine (KiiHelper.RetryLater (() => LoadBanner ()));
 
 				} else {
 
@@ -184,7 +184,7 @@ public class TopBannerController : MonoBehaviour
 			Kii.Bucket ("Ads").Query (query, (result, e0) => {
 				if (e0 != null) {
 					// error handling
-					StartCoroutine (LoadAgain (() => LoadBusAd ()));
+					StartCoroutine (KiiHelper.RetryLater (() => LoadBusAd ()));
 
 				} else {
 
@@ -245,7 +245,7 @@ public class TopBannerController : MonoBehaviour
 			Kii.Bucket ("Ads").Query (query, (result, e0) => {
 				if (e0 != null) {
 					// error handling
-					StartCoroutine (LoadAgain (() => LoadBanner (weather)));
+					StartCoroutine (KiiHelper.RetryLater (() => LoadBanner (weather)));
 
 				} else {
 
@@ -319,7 +319,7 @@ public class TopBannerController : MonoBehaviour
 			Kii.Bucket ("Ads").Query (query, (result, e0) => {
 				if (e0 != null) {
 					// error handling
-					StartCoroutine (LoadAgain (() => LoadBusAd (weather)));
+					StartCoroutine (KiiHelper.RetryLater (() => LoadBusAd (weather)));
 
 				} else {
 
@@ -384,7 +384,7 @@ public class TopBannerController : MonoBehaviour
 			Kii.Bucket ("Ads").Query (query, (result, e0) => {
 				if (e0 != null) {
 					// error handling
-					StartCoroutine (LoadAgain (() => LoadVideo ()));
+					StartCoroutine (KiiHelper.RetryLater (() => LoadVideo ()));
 
 				} else {
 
@@ -451,7 +451,7 @@ public class TopBannerController : MonoBehaviour
 			Kii.Bucket ("Ads").Query (query, (result, e0) => {
 				if (e0 != null) {
 					// error handling
-					StartCoroutine (LoadAgain (() => LoadVideo (weather)));
+					StartCoroutine (KiiHelper.RetryLater (() => LoadVideo (weather)));
 
 				} else {
 
@@ -721,12 +721,6 @@ public class TopBannerController : MonoBehaviour
 				}
 			}
 		}
-	}
-
-	IEnumerator LoadAgain (Action load)
-	{
-		yield return new WaitForSeconds (5f);
-		load ();
 	}
 
 	IEnumerator GetTexture (string url)
