@@ -218,8 +218,8 @@ public class LeftMenuViewController : GenericViewController, IBeginDragHandler, 
 			return;
 		}
 
-		string eventC = "LEFT MENU OPTION";
-		string eventA = data;
+		string eventAction = "LEFT MENU OPTION";
+		string eventLabel = data;
 		string dim1 = "User";
 		string dim2 = string.Empty;
 		string dim3 = string.Empty;
@@ -253,8 +253,8 @@ public class LeftMenuViewController : GenericViewController, IBeginDragHandler, 
 		
 		ac.googleAnalytics.LogEvent( new EventHitBuilder()
 		                            .SetEventCategory( "LEFT MENU" )
-		                            .SetEventAction( eventC )
-		                            .SetEventLabel( eventA )
+		                            .SetEventAction( eventAction )
+		                            .SetEventLabel( eventLabel )
 		                            .SetEventValue( 1 )
 		                            .SetCustomDimension (1, dim1)
 		                            .SetCustomDimension (2, dim2)
