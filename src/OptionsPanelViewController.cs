@@ -30,12 +30,12 @@ public class OptionsPanelViewController : GenericViewController
         base.Show(value, string.Empty);
 
 		if (value) {
-			string weatherStation = string.Empty;
+			string code = string.Empty;
 			string userAge = string.Empty;
 			string userGender = string.Empty;
 
 			if (KiiUser.CurrentUser.Has ("code")) {
-				weatherStation = KiiUser.CurrentUser.GetString ("code");
+				code = KiiUser.CurrentUser.GetString ("code");
 			}
 
 			if (KiiUser.CurrentUser.Has ("birthday")) {
@@ -70,7 +70,7 @@ public class OptionsPanelViewController : GenericViewController
 			applicationController.googleAnalytics.LogScreen (new AppViewHitBuilder ()
 				.SetScreenName (viewName)
 				.SetCustomDimension (1, "User")
-				.SetCustomDimension (2, weatherStation)
+				.SetCustomDimension (2, code)
 				.SetCustomDimension (3, userAge)
 				.SetCustomDimension (4, userGender)
 				.SetCustomDimension (5, Application.version)
@@ -203,12 +203,12 @@ public class OptionsPanelViewController : GenericViewController
 		string eventAction = action;
 		string eventLabel = label;
 
-		string weatherStation = string.Empty;
+		string code = string.Empty;
 		string userAge = string.Empty;
 		string userGender = string.Empty;
 
 		if (KiiUser.CurrentUser.Has ("code")) {
-			weatherStation = KiiUser.CurrentUser.GetString ("code");
+			code = KiiUser.CurrentUser.GetString ("code");
 		}
 
 		// This age calculation matches the one in Show, so a change to the birthday format has to
@@ -240,7 +240,7 @@ public class OptionsPanelViewController : GenericViewController
 			.SetEventLabel (eventLabel)
 			.SetEventValue (1)
 			.SetCustomDimension (1, "User")
-			.SetCustomDimension (2, weatherStation)
+			.SetCustomDimension (2, code)
 			.SetCustomDimension (3, userAge)
 			.SetCustomDimension (4, userGender)
 			.SetCustomDimension (5, Application.version)
