@@ -40,7 +40,7 @@ public class OptionsPanelViewController : GenericViewController
 
 			if (KiiUser.CurrentUser.Has ("birthday")) {
 				string format = "dd/MM/yyyy";
-				System.DateTime myDate = System.DateTime.Now;
+				System.DateTime todayDate = System.DateTime.Now;
 
 				System.DateTime profileDate = new System.DateTime();
 				// A birthday containing "s" is cut to its first 10 characters, the "dd/MM/yyyy"
@@ -54,7 +54,7 @@ public class OptionsPanelViewController : GenericViewController
 				// Dates packed as yyyyMMdd integers make the difference divided by 10000 a count
 				// of whole years, e.g. 20240315 - 19900316 = 339999, giving 33 because the
 				// birthday has not yet come that year.
-				int date1 = myDate.Year * 100 * 100 + myDate.Month * 100 + myDate.Day;
+				int date1 = todayDate.Year * 100 * 100 + todayDate.Month * 100 + todayDate.Day;
 				int date2 = profileDate.Year * 100 * 100 + profileDate.Month * 100 + profileDate.Day;
 
 				userAge = ((date1 - date2) / 10000).ToString ();
@@ -215,7 +215,7 @@ public class OptionsPanelViewController : GenericViewController
 		// be made in both places.
 		if (KiiUser.CurrentUser.Has ("birthday")) {
 			string format = "dd/MM/yyyy";
-			System.DateTime myDate = System.DateTime.Now;
+			System.DateTime todayDate = System.DateTime.Now;
 
 			System.DateTime profileDate = new System.DateTime();
 			if (KiiUser.CurrentUser.GetString ("birthday").Contains ("s")) {
@@ -224,7 +224,7 @@ public class OptionsPanelViewController : GenericViewController
 				profileDate = System.DateTime.ParseExact (KiiUser.CurrentUser.GetString ("birthday"), format, System.Globalization.CultureInfo.InvariantCulture);
 			}
 
-			int date1 = myDate.Year * 100 * 100 + myDate.Month * 100 + myDate.Day;
+			int date1 = todayDate.Year * 100 * 100 + todayDate.Month * 100 + todayDate.Day;
 			int date2 = profileDate.Year * 100 * 100 + profileDate.Month * 100 + profileDate.Day;
 
 			userAge = ((date1 - date2) / 10000).ToString ();
