@@ -30,17 +30,17 @@ public class OptionsPanelViewController : GenericViewController
         base.Show(value, string.Empty);
 
 		if (value) {
-			string weatherStation = string.Empty;
+			string code = string.Empty;
 			string userAge = string.Empty;
 			string userGender = string.Empty;
 
 			if (KiiUser.CurrentUser.Has ("code")) {
-				weatherStation = KiiUser.CurrentUser.GetString ("code");
+				code = KiiUser.CurrentUser.GetString ("code");
 			}
 
 			if (KiiUser.CurrentUser.Has ("birthday")) {
 				string format = "dd/MM/yyyy";
-				System.DateTime myDate = System.DateTime.Now;
+				System.DateTime todayDate = System.DateTime.Now;
 
 				System.DateTime profileDate = new System.DateTime();
 				// A birthday containing "s" is cut to its first 10 characters, the "dd/MM/yyyy"
@@ -54,7 +54,7 @@ public class OptionsPanelViewController : GenericViewController
 				// Dates packed as yyyyMMdd integers make the difference divided by 10000 a count
 				// of whole years, e.g. 20240315 - 19900316 = 339999, giving 33 because the
 				// birthday has not yet come that year.
-				int date1 = myDate.Year * 100 * 100 + myDate.Month * 100 + myDate.Day;
+				int date1 = todayDate.Year * 100 * 100 + todayDate.Month * 100 + todayDate.Day;
 				int date2 = profileDate.Year * 100 * 100 + profileDate.Month * 100 + profileDate.Day;
 
 				userAge = ((date1 - date2) / 10000).ToString ();
@@ -70,7 +70,7 @@ public class OptionsPanelViewController : GenericViewController
 			applicationController.googleAnalytics.LogScreen (new AppViewHitBuilder ()
 				.SetScreenName (viewName)
 				.SetCustomDimension (1, "User")
-				.SetCustomDimension (2, weatherStation)
+				.SetCustomDimension (2, code)
 				.SetCustomDimension (3, userAge)
 				.SetCustomDimension (4, userGender)
 				.SetCustomDimension (5, Application.version)
@@ -203,19 +203,19 @@ public class OptionsPanelViewController : GenericViewController
 		string eventAction = action;
 		string eventLabel = label;
 
-		string weatherStation = string.Empty;
+		string code = string.Empty;
 		string userAge = string.Empty;
 		string userGender = string.Empty;
 
 		if (KiiUser.CurrentUser.Has ("code")) {
-			weatherStation = KiiUser.CurrentUser.GetString ("code");
+			code = KiiUser.CurrentUser.GetString ("code");
 		}
 
 		// This age calculation matches the one in Show, so a change to the birthday format has to
 		// be made in both places.
 		if (KiiUser.CurrentUser.Has ("birthday")) {
 			string format = "dd/MM/yyyy";
-			System.DateTime myDate = System.DateTime.Now;
+			System.DateTime todayDate = System.DateTime.Now;
 
 			System.DateTime profileDate = new System.DateTime();
 			if (KiiUser.CurrentUser.GetString ("birthday").Contains ("s")) {
@@ -224,7 +224,7 @@ public class OptionsPanelViewController : GenericViewController
 				profileDate = System.DateTime.ParseExact (KiiUser.CurrentUser.GetString ("birthday"), format, System.Globalization.CultureInfo.InvariantCulture);
 			}
 
-			int date1 = myDate.Year * 100 * 100 + myDate.Month * 100 + myDate.Day;
+			int date1 = todayDate.Year * 100 * 100 + todayDate.Month * 100 + todayDate.Day;
 			int date2 = profileDate.Year * 100 * 100 + profileDate.Month * 100 + profileDate.Day;
 
 			userAge = ((date1 - date2) / 10000).ToString ();
@@ -240,7 +240,7 @@ public class OptionsPanelViewController : GenericViewController
 			.SetEventLabel (eventLabel)
 			.SetEventValue (1)
 			.SetCustomDimension (1, "User")
-			.SetCustomDimension (2, weatherStation)
+			.SetCustomDimension (2, code)
 			.SetCustomDimension (3, userAge)
 			.SetCustomDimension (4, userGender)
 			.SetCustomDimension (5, Application.version)
