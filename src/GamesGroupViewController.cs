@@ -397,8 +397,8 @@ public class GamesGroupViewController : MonoBehaviour
     private void CheckDailyLogin()
     {
 
-        var obj7 = Kii.Bucket("Config").NewKiiObject("7b3533d0-58d6-11e8-abe0-0258171566e9");
-        obj7.Refresh((refreshedObj, e) =>
+        var clockRecord = Kii.Bucket("Config").NewKiiObject("7b3533d0-58d6-11e8-abe0-0258171566e9");
+        clockRecord.Refresh((refreshedObj, e) =>
         {
             if (e != null)
             {
@@ -468,8 +468,8 @@ public class GamesGroupViewController : MonoBehaviour
 
     private void AddPoints(String lastPlayed, int tier, KiiObject newobj)
     {
-        var obj6 = Kii.Bucket("Config").NewKiiObject("7b91d2c0-58d6-11e8-b7a2-06595e3e735b");
-        obj6.Refresh((refreshedObj, e) =>
+        var tierValues = Kii.Bucket("Config").NewKiiObject("7b91d2c0-58d6-11e8-b7a2-06595e3e735b");
+        tierValues.Refresh((refreshedObj, e) =>
         {
             string tierInTable = string.Empty;
             if (tier > 4)
