@@ -243,21 +243,21 @@ public class GamesGroupViewController : MonoBehaviour
                     betComponent.GetComponent<PlayedGameComponentController>().locationAndDate.text = location + ", " + dateTimeBet.ToString("d", new CultureInfo(LocalizationManager.CurrentLanguageCode));
                 }
 
-                DateTime dateToFound;
+                DateTime deadline;
                 if (refreshedObj.Has("time_diff"))
                 {
                     DateTime betStartingTime = DateTime.Parse(refreshedObj.GetString("new_date"));
                     DateTime betEndingTime = betStartingTime.Add(new TimeSpan(23, 59, 59));
-                    dateToFound = betEndingTime.Subtract(new TimeSpan(refreshedObj.GetInt("time_diff"), 0, 0));
+                    deadline = betEndingTime.Subtract(new TimeSpan(refreshedObj.GetInt("time_diff"), 0, 0));
                 }
                 else
                 {
                     DateTime betEndingTime = DateTime.Parse(refreshedObj.GetString("new_date"));
-                    dateToFound = betEndingTime.Add(new TimeSpan(23, 59, 59));
+                    deadline = betEndingTime.Add(new TimeSpan(23, 59, 59));
                 }
-                if (dateToFound > DateTime.Now.Subtract(ApplicationController.GetInstance().timeOffset))
+                if (deadline > DateTime.Now.Subtract(ApplicationController.GetInstance().timeOffset))
                 {
-                    var difference = dateToFound.Subtract(DateTime.Now.Subtract(ApplicationController.GetInstance().timeOffset));
+                    var difference = deadline.Subtract(DateTime.Now.Subtract(ApplicationController.GetInstance().timeOffset));
 
                     StartCoroutine(SubstractRemainingTime(betComponent.GetComponent<PlayedGameComponentController>().remainingTime, difference));
                     betComponent.GetComponent<PlayedGameComponentController>().finished = false;
@@ -360,20 +360,20 @@ public class GamesGroupViewController : MonoBehaviour
                 {
                     if (KiiUser.CurrentUser.GetString(group.ID).CompareTo(refreshedObj.GetString("prev_sunday")) <= 0)
                     {
-                        int basePointsThing = KiiUser.CurrentUser.GetInt("base_points") + refreshedObj.GetInt("weekly_bonus");
-                        int totalPointsThing = KiiUser.CurrentUser.GetInt("total_points", 0) + refreshedObj.GetInt("weekly_bonus");
+                        int basePoints = KiiUser.CurrentUser.GetInt("base_points") + refreshedObj.GetInt("weekly_bonus");
+                        int totalPoints = KiiUser.CurrentUser.GetInt("total_points", 0) + refreshedObj.GetInt("weekly_bonus");
                         KiiHelper.CustomFields(
                             new string[] { "base_points", "total_points", group.ID },
-                            new object[] { basePointsThing, totalPointsThing, refreshedObj.GetString("next_sunday") });
+                            new object[] { basePoints, totalPoints, refreshedObj.GetString("next_sunday") });
                     }
                 }
                 else
                 {
-                    int basePointsThing = KiiUser.CurrentUser.GetInt("base_points") + refreshedObj.GetInt("weekly_bonus");
-                    int totalPointsThing = KiiUser.CurrentUser.GetInt("total_points", 0) + refreshedObj.GetInt("weekly_bonus");
+                    int basePoints = KiiUser.CurrentUser.GetInt("base_points") + refreshedObj.GetInt("weekly_bonus");
+                    int totalPoints = KiiUser.CurrentUser.GetInt("total_points", 0) + refreshedObj.GetInt("weekly_bonus");
                     KiiHelper.CustomFields(
                         new string[] { "base_points", "total_points", group.ID},
-                        new object[] { basePointsThing, totalPointsThing, refreshedObj.GetString("next_sunday") });
+                        new object[] { basePoints, totalPoints, refreshedObj.GetString("next_sunday") });
                 }
             }
         });
@@ -413,8 +413,8 @@ public class GamesGroupViewController : MonoBehaviour
                     {
                         return;
                     }
-                    DateTime dtDateTime = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-                    DateTime currentTime = dtDateTime.AddMilliseconds(Convert.ToDouble(refreshedUpdatedObj.GetString("_modified")));
+                    DateTime epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+                    DateTime currentTime = epoch.AddMilliseconds(Convert.ToDouble(refreshedUpdatedObj.GetString("_modified")));
                     KiiGroup getGroup = KiiGroup.CreateByUri(new Uri(group.groupId.text));
                     KiiQuery query = new KiiQuery();
                     getGroup.Bucket("info").Query(query, (result, e3) =>
@@ -430,8 +430,8 @@ public class GamesGroupViewController : MonoBehaviour
                                 DateTime lastPlayedTime = DateTime.Parse(obj.GetString("last_played"));
                                 String lastPlayedParsed = String.Format("{0:yyyy-MM-dd}", lastPlayedTime);
                                 String currentPlayedParsed = String.Format("{0:yyyy-MM-dd}", currentTime);
-                                String currentPlayedPlusOne = String.Format("{0:yyyy-MM-dd}", lastPlayedTime.AddDays(1));
-                                if (currentPlayedParsed.Equals(currentPlayedPlusOne))
+                                String lastPlayedPlusOne = String.Format("{0:yyyy-MM-dd}", lastPlayedTime.AddDays(1));
+                                if (currentPlayedParsed.Equals(lastPlayedPlusOne))
                                 {
                                     int tier = obj.GetInt("current_tier");
                                     tier++;
