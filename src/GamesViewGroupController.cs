@@ -120,18 +120,18 @@ public class GamesViewGroupController : GenericViewController {
 
                 // This save does not wait for the per-member saves above, so the chat can open
                 // before they finish.
-                KiiObject newObj1 = Kii.Bucket("groups").NewKiiObject();
+                KiiObject groupObj = Kii.Bucket("groups").NewKiiObject();
 
                 JsonArray array = new JsonArray();
                 for (int i = 0; i < membersOfTheGroup.Count; i++) {
                     array.Put(membersOfTheGroup[i].ID);
                 }
 
-                newObj1["group_name"] = refreshedGroup.Name;
-                newObj1["group_id"] = refreshedGroup.ID;
-                newObj1["members"] = array;
+                groupObj["group_name"] = refreshedGroup.Name;
+                groupObj["group_id"] = refreshedGroup.ID;
+                groupObj["members"] = array;
 
-                newObj1.Save((savedObj, e3) => {
+                groupObj.Save((savedObj, e3) => {
                     if (e3 != null) {
                         applicationController.alertViewController.Hide();
                         return;
@@ -236,28 +236,28 @@ public class GamesViewGroupController : GenericViewController {
             if (refreshedObj.Has("new_date")) {
                 betComponent.GetComponent<PlayedGameComponentController>().date.text = refreshedObj.GetString("new_date");
 
-                string locationAndDate = refreshedObj.GetString("location");
-                if (locationAndDate.Contains(",")) {
+                string location = refreshedObj.GetString("location");
+                if (location.Contains(",")) {
                     // Keeps only the text before the first comma, e.g. "Madrid, Spain" becomes
                     // "Madrid".
-                    locationAndDate = locationAndDate.Substring(0, locationAndDate.IndexOf(","));
+                    location = location.Substring(0, location.IndexOf(","));
                 }
                 DateTime parsedDateTime = DateTime.Parse(refreshedObj.GetString("new_date"));
                 // Chinese needs the specific "zh-CN" culture for date formatting. Other codes go
                 // straight into CultureInfo, which throws for a code it does not know.
                 if (LocalizationManager.CurrentLanguageCode.Equals("zh")) {
-                    betComponent.GetComponent<PlayedGameComponentController>().locationAndDate.text = locationAndDate + ", " + parsedDateTime.ToString("d", new CultureInfo("zh-CN"));
+                    betComponent.GetComponent<PlayedGameComponentController>().locationAndDate.text = location + ", " + parsedDateTime.ToString("d", new CultureInfo("zh-CN"));
                 } else {
-                    betComponent.GetComponent<PlayedGameComponentController>().locationAndDate.text = locationAndDate + ", " + parsedDateTime.ToString("d", new CultureInfo(LocalizationManager.CurrentLanguageCode));
+                    betComponent.GetComponent<PlayedGameComponentController>().locationAndDate.text = location + ", " + parsedDateTime.ToString("d", new CultureInfo(LocalizationManager.CurrentLanguageCode));
                 }
 
                 DateTime limitDateTime;
                 // The deadline is the end of the forecast day, 23:59:59, moved back by time_diff
                 // hours. For example, 2024-05-10 with time_diff 3 gives 2024-05-10 20:59:59.
                 if (refreshedObj.Has("time_diff")) {
-                    DateTime newDateTime1 = DateTime.Parse(refreshedObj.GetString("new_date"));
-                    DateTime newDateTime11 = newDateTime1.Add(new TimeSpan(23, 59, 59));
-                    limitDateTime = newDateTime11.Subtract(new TimeSpan(refreshedObj.GetInt("time_diff"), 0, 0));
+                    DateTime newDateTime = DateTime.Parse(refreshedObj.GetString("new_date"));
+                    DateTime endOfDay = newDateTime.Add(new TimeSpan(23, 59, 59));
+                    limitDateTime = endOfDay.Subtract(new TimeSpan(refreshedObj.GetInt("time_diff"), 0, 0));
                 } else {
                     DateTime newDateTime = DateTime.Parse(refreshedObj.GetString("new_date"));
                     limitDateTime = newDateTime.Add(new TimeSpan(23, 59, 59));
