@@ -266,11 +266,11 @@ public class PlayViewController : MonoBehaviour
                             if (gObj.Has("last_played"))
                             {
                                 DateTime savedTime = DateTime.Parse(gObj.GetString("last_played"));
-                                string nextDay = String.Format("{0:yyyy-MM-dd}", savedTime);
+                                string savedDay = String.Format("{0:yyyy-MM-dd}", savedTime);
                                 string currentDay = String.Format("{0:yyyy-MM-dd}", currentTime);
-                                string nextDaySave = String.Format("{0:yyyy-MM-dd}", savedTime.AddDays(1));
-                                Debug.Log(currentDay + "," + nextDaySave);
-                                if (currentDay.Equals(nextDaySave))
+                                string nextDay = String.Format("{0:yyyy-MM-dd}", savedTime.AddDays(1));
+                                Debug.Log(currentDay + "," + nextDay);
+                                if (currentDay.Equals(nextDay))
                                 {
                                     //next day login, add tier 1;
                                     int tier = gObj.GetInt("current_tier");
@@ -278,7 +278,7 @@ public class PlayViewController : MonoBehaviour
                                     //add tier points to wallet
                                     AddPoints(currentDay, tier, gObj);
                                 }
-                                else if (!nextDay.Equals(currentDay))
+                                else if (!savedDay.Equals(currentDay))
                                 {
                                     //3 days logged with pauses or streak broken, add tier 0
                                     //add tier points to wallet
@@ -1094,12 +1094,12 @@ public class PlayViewController : MonoBehaviour
 
     private void RegisterAnalyticsBasics(int data, int change)
     {
-        ApplicationController foul;
+        ApplicationController appController;
         NavigationController nav;
         if (ApplicationController.GetInstance() != null)
         {
-            foul = ApplicationController.GetInstance();
-            nav = foul.navigationController;
+            appController = ApplicationController.GetInstance();
+            nav = appController.navigationController;
         }
         else
         {
@@ -1152,7 +1152,7 @@ public class PlayViewController : MonoBehaviour
             gender = KiiUser.CurrentUser.GetString("gender");
         }
 
-        foul.googleAnalytics.LogEvent(
+        appController.googleAnalytics.LogEvent(
             new EventHitBuilder()
                 .SetEventCategory("BET")
                 .SetEventAction(action)
@@ -1167,8 +1167,8 @@ public class PlayViewController : MonoBehaviour
                 .SetCustomDimension(7, nav.previousView.GetComponent<GenericViewController>().viewName)
                 .SetCustomDimension(8, Application.platform.ToString())
                 .SetCustomDimension(9, KiiUser.CurrentUser.ID)
-                .SetCustomDimension(10, foul.countryController.geoCity)
-                .SetCustomDimension(11, foul.countryController.geoAdArea)
-                .SetCustomDimension(12, foul.countryController.geoCountry));
+                .SetCustomDimension(10, appController.countryController.geoCity)
+                .SetCustomDimension(11, appController.countryController.geoAdArea)
+                .SetCustomDimension(12, appController.countryController.geoCountry));
     }
 }
