@@ -138,7 +138,7 @@ public class PlayViewController : MonoBehaviour
     {
         groupPanel.SetActive(true);
         KiiHelper.OnUserGroupsListed -= GroupListed;
-        GameObject go = Instantiate(groupComponent, groupComponentParent) as GameObject;
+        GameObject go = Instantiate(groupComponent, groupComponentParent);
         GroupComponent gc = go.GetComponent<GroupComponent>();
         gc.groupName.text = LocalizationManager.GetTranslation("individual");
         gc.groupId.text = "0";
@@ -148,7 +148,7 @@ public class PlayViewController : MonoBehaviour
         {
             if (group.Name.Contains("Group"))
             {
-                go = Instantiate(groupComponent, groupComponentParent) as GameObject;
+                go = Instantiate(groupComponent, groupComponentParent);
                 gc = go.GetComponent<GroupComponent>();
                 gc.groupName.text = group.Name.Substring(6);
                 gc.groupId.text = group.Uri + "";

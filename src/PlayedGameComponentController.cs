@@ -717,7 +717,7 @@ public class PlayedGameComponentController : MonoBehaviour {
 		ApplicationController ac;
 		NavigationController nc;
 		if (ApplicationController.GetInstance () != null) {
-			ac = (ApplicationController)ApplicationController.GetInstance ();
+			ac = ApplicationController.GetInstance ();
 			nc = ac.navigationController;
 
 		} else {
