@@ -157,8 +157,8 @@ public class PlayedGameComponentController : MonoBehaviour {
 
 							//SI URI NO EXISTE, NO TIENE PUNTOS ENTONCES TOTALES
 							if (result [0].Has ("total_points")) {
-								int xd = result [0].GetInt ("total_points");
-								result [0] ["total_points"] = xd + Mathf.RoundToInt(refreshedObj.GetInt ("points") * 2);
+								int totalPoints = result [0].GetInt ("total_points");
+								result [0] ["total_points"] = totalPoints + Mathf.RoundToInt(refreshedObj.GetInt ("points") * 2);
 								result [0] ["city"] = ApplicationController.GetInstance ().countryController.geoCity;
 								result [0] ["country"] = ApplicationController.GetInstance ().countryController.geoCountry;
 								result [0] ["display"] = KiiUser.CurrentUser.Displayname;
@@ -174,13 +174,13 @@ public class PlayedGameComponentController : MonoBehaviour {
 								result [0].Save ();
 
 								//Consigue sus puntos base de la ficha de usuario directamente
-								int bp = KiiUser.CurrentUser.GetInt ("base_points") + Mathf.RoundToInt (refreshedObj.GetInt ("points") * 2);
+								int basePoints = KiiUser.CurrentUser.GetInt ("base_points") + Mathf.RoundToInt (refreshedObj.GetInt ("points") * 2);
 
 								//Guarda la información en el usuario
 								KiiHelper.OnCustomFieldsChanged += Reload;
 								KiiHelper.CustomFields (new string[] { "base_points", "total_points" }, new object[] { 
-									bp,  
-									xd + Mathf.RoundToInt (refreshedObj.GetInt ("points") * 2)
+									basePoints,  
+									totalPoints + Mathf.RoundToInt (refreshedObj.GetInt ("points") * 2)
 								});
 							} else {
 								result [0] ["total_points"] = Mathf.RoundToInt (refreshedObj.GetInt ("points") * 2);
@@ -198,12 +198,12 @@ public class PlayedGameComponentController : MonoBehaviour {
 						
 								result [0].Save ();
 
-								int bp = KiiUser.CurrentUser.GetInt ("base_points") + Mathf.RoundToInt (refreshedObj.GetInt ("points") * 2);
+								int basePoints = KiiUser.CurrentUser.GetInt ("base_points") + Mathf.RoundToInt (refreshedObj.GetInt ("points") * 2);
 
 								//Guarda la información en el usuario
 								KiiHelper.OnCustomFieldsChanged += Reload;
 								KiiHelper.CustomFields (new string[] { "base_points", "total_points" }, new object[] {
-									bp,
+									basePoints,
 									Mathf.RoundToInt (refreshedObj.GetInt ("points") * 2)
 								});
 							}
@@ -336,8 +336,8 @@ public class PlayedGameComponentController : MonoBehaviour {
 
 											//Si no existe creamos
 											if (result2.Count > 0) {
-												int xd = result2 [0].GetInt ("total_points", 0);
-												result2 [0] ["total_points"] = xd + Mathf.RoundToInt(obj.GetInt ("points")  * randomWin);
+												int totalPoints = result2 [0].GetInt ("total_points", 0);
+												result2 [0] ["total_points"] = totalPoints + Mathf.RoundToInt(obj.GetInt ("points")  * randomWin);
 												result2 [0] ["group_name"] = refreshedGroup.Name;
 												result2 [0].Save ();
 											} else {
@@ -371,8 +371,8 @@ public class PlayedGameComponentController : MonoBehaviour {
 
 								//SI URI NO EXISTE, NO TIENE PUNTOS ENTONCES TOTALES
 								if (result [0].Has ("total_points")) {
-									int xd = result [0].GetInt ("total_points");
-									result [0] ["total_points"] = xd + Mathf.RoundToInt(obj.GetInt ("points") * randomWin);
+									int totalPoints = result [0].GetInt ("total_points");
+									result [0] ["total_points"] = totalPoints + Mathf.RoundToInt(obj.GetInt ("points") * randomWin);
 									result [0] ["city"] = ApplicationController.GetInstance ().countryController.geoCity;
 									result [0] ["country"] = ApplicationController.GetInstance ().countryController.geoCountry;
 									result [0] ["display"] = KiiUser.CurrentUser.Displayname;
@@ -388,101 +388,101 @@ public class PlayedGameComponentController : MonoBehaviour {
 									result [0].Save ();
 
 									//Consigue sus puntos base de la ficha de usuario directamente
-									int bp = KiiUser.CurrentUser.GetInt ("base_points") + Mathf.RoundToInt (obj.GetInt ("points")  * randomWin);
+									int basePoints = KiiUser.CurrentUser.GetInt ("base_points") + Mathf.RoundToInt (obj.GetInt ("points")  * randomWin);
 
-									int mt_g;
+									int minTempGuesses;
 									if (KiiUser.CurrentUser.Has ("min_temp_guesses")) {
-										mt_g = KiiUser.CurrentUser.GetInt ("min_temp_guesses");
+										minTempGuesses = KiiUser.CurrentUser.GetInt ("min_temp_guesses");
 										if(minTempGuessed){
-											mt_g++;
+											minTempGuesses++;
 										}
 									} else {
 										if(minTempGuessed){
-											mt_g = 1;
+											minTempGuesses = 1;
 										}else{
-											mt_g = 0;
+											minTempGuesses = 0;
 										}
 									}
 
-									int mt_gx;
+									int maxTempGuesses;
 									if (KiiUser.CurrentUser.Has ("max_temp_guesses")) {
-										mt_gx = KiiUser.CurrentUser.GetInt ("max_temp_guesses");
+										maxTempGuesses = KiiUser.CurrentUser.GetInt ("max_temp_guesses");
 										if(maxTempGuessed){
-											mt_gx++;
+											maxTempGuesses++;
 										}
 									} else {
 										if(maxTempGuessed){
-											mt_gx = 1;
+											maxTempGuesses = 1;
 										}else{
-											mt_gx = 0;
+											maxTempGuesses = 0;
 										}
 									}
 
 
-									int mt_gxx;
+									int prepGuesses;
 									if (KiiUser.CurrentUser.Has ("prep_guesses")) {
-										mt_gxx = KiiUser.CurrentUser.GetInt ("prep_guesses");
+										prepGuesses = KiiUser.CurrentUser.GetInt ("prep_guesses");
 										if(prepGuessed){
-											mt_gxx++;
+											prepGuesses++;
 										}
 									} else {
 										if(prepGuessed){
-											mt_gxx = 1;
+											prepGuesses = 1;
 										}else{
-											mt_gxx = 0;
+											prepGuesses = 0;
 										}
 									}
 
-									int tp;
+									int totalPlays;
 									if (KiiUser.CurrentUser.Has ("total_plays")) {
-										tp = KiiUser.CurrentUser.GetInt ("total_plays");
-										tp += 1;
+										totalPlays = KiiUser.CurrentUser.GetInt ("total_plays");
+										totalPlays += 1;
 									} else {
-										tp = 1;
+										totalPlays = 1;
 									}
 
-									int w;
+									int totalWins;
 									if (KiiUser.CurrentUser.Has ("total_wins")) {
-										w = KiiUser.CurrentUser.GetInt ("total_wins");
+										totalWins = KiiUser.CurrentUser.GetInt ("total_wins");
 										if(guessedCorrectly > 0){
-										w+=1;
+										totalWins+=1;
 
 										}
 									} else {
 										if(guessedCorrectly > 0){
-										w = 1;
+										totalWins = 1;
 										}else{
-											w = 0;
+											totalWins = 0;
 										}
 									}
 
 
 
-									int tpw;
+									int tempPerWins;
 									if (KiiUser.CurrentUser.Has ("temp_per_wins")) {
-										tpw = KiiUser.CurrentUser.GetInt ("temp_per_wins");
+										tempPerWins = KiiUser.CurrentUser.GetInt ("temp_per_wins");
 										if(maxTempGuessed || minTempGuessed){
-											tpw ++;
+											tempPerWins ++;
 										}
 									} else {
 										if(maxTempGuessed || minTempGuessed){
-											tpw = 1;
+											tempPerWins = 1;
 										}else{
-											tpw = 0;
+											tempPerWins = 0;
 										}
 									}
 
 									//Guarda la información en el usuario
 									KiiHelper.OnCustomFieldsChanged += Reload;
 									KiiHelper.CustomFields (new string[] { "base_points", "total_points", "min_temp_guesses", "max_temp_guesses", "prep_guesses", "temp_per_wins", "total_plays", "total_wins" }, new object[] { 
-										bp,  
-										xd + Mathf.RoundToInt (obj.GetInt ("points")  * randomWin),
-										mt_g,  
-										mt_gx,
-										mt_gxx,
-										tpw,
-										tp,
-										w
+										basePoints,  
+										totalPoints + Mathf.RoundToInt (obj.GetInt ("points")  * randomWin),
+										minTempGuesses,  
+										maxTempGuesses,
+										prepGuesses,
+										tempPerWins,
+										totalPlays,
+										totalWins
 									});
 								} else {
 									result [0] ["total_points"] = Mathf.RoundToInt (obj.GetInt ("points") * randomWin);
@@ -500,103 +500,103 @@ public class PlayedGameComponentController : MonoBehaviour {
 
 									result [0].Save ();
 
-									int mt_g;
+									int minTempGuesses;
 									if (KiiUser.CurrentUser.Has ("min_temp_guesses")) {
-										mt_g = KiiUser.CurrentUser.GetInt ("min_temp_guesses");
+										minTempGuesses = KiiUser.CurrentUser.GetInt ("min_temp_guesses");
 										if(minTempGuessed){
-											mt_g++;
+											minTempGuesses++;
 										}
 									} else {
 										if(minTempGuessed){
-											mt_g = 1;
+											minTempGuesses = 1;
 										}else{
-											mt_g = 0;
+											minTempGuesses = 0;
 										}
 									}
 
-									int mt_gx;
+									int maxTempGuesses;
 									if (KiiUser.CurrentUser.Has ("max_temp_guesses")) {
-										mt_gx = KiiUser.CurrentUser.GetInt ("max_temp_guesses");
+										maxTempGuesses = KiiUser.CurrentUser.GetInt ("max_temp_guesses");
 										if(maxTempGuessed){
-											mt_gx++;
+											maxTempGuesses++;
 										}
 									} else {
 										if(maxTempGuessed){
-											mt_gx = 1;
+											maxTempGuesses = 1;
 										}else{
-											mt_gx = 0;
+											maxTempGuesses = 0;
 										}
 									}
 
 
-									int mt_gxx;
+									int prepGuesses;
 									if (KiiUser.CurrentUser.Has ("prep_guesses")) {
-										mt_gxx = KiiUser.CurrentUser.GetInt ("prep_guesses");
+										prepGuesses = KiiUser.CurrentUser.GetInt ("prep_guesses");
 										if(prepGuessed){
-											mt_gxx++;
+											prepGuesses++;
 										}
 									} else {
 										if(prepGuessed){
-											mt_gxx = 1;
+											prepGuesses = 1;
 										}else{
-											mt_gxx = 0;
+											prepGuesses = 0;
 										}
 									}
 
-									int tp;
+									int totalPlays;
 									if (KiiUser.CurrentUser.Has ("total_plays")) {
-										tp = KiiUser.CurrentUser.GetInt ("total_plays");
-										tp += 1;
+										totalPlays = KiiUser.CurrentUser.GetInt ("total_plays");
+										totalPlays += 1;
 									} else {
-										tp = 1;
+										totalPlays = 1;
 									}
 
-									int w;
+									int totalWins;
 									if (KiiUser.CurrentUser.Has ("total_wins")) {
-										w = KiiUser.CurrentUser.GetInt ("total_wins");
+										totalWins = KiiUser.CurrentUser.GetInt ("total_wins");
 										if(guessedCorrectly > 0){
-											w+=1;
+											totalWins+=1;
 
 										}
 									} else {
 										if(guessedCorrectly > 0){
-											w = 1;
+											totalWins = 1;
 										}else{
-											w = 0;
+											totalWins = 0;
 										}
 									}
 
 
 
-									int tpw;
+									int tempPerWins;
 									if (KiiUser.CurrentUser.Has ("temp_per_wins")) {
-										tpw = KiiUser.CurrentUser.GetInt ("temp_per_wins");
+										tempPerWins = KiiUser.CurrentUser.GetInt ("temp_per_wins");
 										if(maxTempGuessed || minTempGuessed){
-											tpw ++;
+											tempPerWins ++;
 										}
 									} else {
 										if(maxTempGuessed || minTempGuessed){
-											tpw = 1;
+											tempPerWins = 1;
 										}else{
-											tpw = 0;
+											tempPerWins = 0;
 										}
 									}
 
 
 									//Consigue sus puntos base de la ficha de usuario directamente
-									int bp = KiiUser.CurrentUser.GetInt ("base_points") + Mathf.RoundToInt (obj.GetInt ("points") * randomWin);
+									int basePoints = KiiUser.CurrentUser.GetInt ("base_points") + Mathf.RoundToInt (obj.GetInt ("points") * randomWin);
 
 									//Guarda la información en el usuario
 									KiiHelper.OnCustomFieldsChanged += Reload;
 									KiiHelper.CustomFields (new string[] { "base_points", "total_points", "min_temp_guesses", "max_temp_guesses", "prep_guesses", "temp_per_wins", "total_plays", "total_wins" }, new object[] {
-										bp,
+										basePoints,
 										Mathf.RoundToInt (obj.GetInt ("points") * randomWin),
-										mt_g,  
-										mt_gx,
-										mt_gxx,
-										tpw,
-										tp,
-										w
+										minTempGuesses,  
+										maxTempGuesses,
+										prepGuesses,
+										tempPerWins,
+										totalPlays,
+										totalWins
 									});
 								}
 							}
