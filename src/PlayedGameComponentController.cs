@@ -100,8 +100,8 @@ public class PlayedGameComponentController : MonoBehaviour {
 			ApplicationController.GetInstance ().alertViewController.Show ();
 
 			//Marcar como resuelta
-			KiiObject x = KiiObject.CreateByUri (new Uri (id.text));
-			x.Refresh (delegate(KiiObject refreshedObj, Exception e) { 
+			KiiObject bet = KiiObject.CreateByUri (new Uri (id.text));
+			bet.Refresh (delegate(KiiObject refreshedObj, Exception e) { 
 				refreshedObj ["resolved"] = true;
 				refreshedObj ["status"] = "Expired";
 				refreshedObj.Save ();
@@ -144,8 +144,8 @@ public class PlayedGameComponentController : MonoBehaviour {
 			Debug.Log("Bad temperature");
 
 			//Devolver el doble de los puntos apostados
-			KiiObject x = KiiObject.CreateByUri (new Uri (id.text));
-			x.Refresh (delegate(KiiObject refreshedObj, Exception e) { 
+			KiiObject bet = KiiObject.CreateByUri (new Uri (id.text));
+			bet.Refresh (delegate(KiiObject refreshedObj, Exception e) { 
 				//Encuentro su ficha de usuario en KII
 				KiiQuery query = new KiiQuery (KiiClause.Equals ("userid", KiiUser.CurrentUser.ID));
 				Kii.Bucket ("Usrs").Query (query,
@@ -657,35 +657,35 @@ public class PlayedGameComponentController : MonoBehaviour {
 
 			//Dependiendo del controlador de vista, realizo
 			//determinadas operacioens para poder cambiar el mensaje
-			PlayViewController xy = GameObject.Find("PlayPanelScript").GetComponent<PlayViewController>();
+			PlayViewController playView = GameObject.Find("PlayPanelScript").GetComponent<PlayViewController>();
 
 			ApplicationController.GetInstance().selectedUri = id.text;
 
-			xy.ShowFullWindow ();
-			xy.minTemperatureText.text = betMinTemperature.text;
-			xy.minTemperature = float.Parse(betMinTemperature.text);
-			xy.maxTemperatureText.text = betMaxTemperature.text;
-			xy.maxTemperature = float.Parse(betMaxTemperature.text);
-			xy.ticketText.text = betTickets.text;
-			xy.tickets = int.Parse(betTickets.text);
-			xy.minTickets = int.Parse(betTickets.text);
+			playView.ShowFullWindow ();
+			playView.minTemperatureText.text = betMinTemperature.text;
+			playView.minTemperature = float.Parse(betMinTemperature.text);
+			playView.maxTemperatureText.text = betMaxTemperature.text;
+			playView.maxTemperature = float.Parse(betMaxTemperature.text);
+			playView.ticketText.text = betTickets.text;
+			playView.tickets = int.Parse(betTickets.text);
+			playView.minTickets = int.Parse(betTickets.text);
 
 			if (currentPrecipitationBool) {
-				xy.precipitationRawImage.texture = xy.precipitationOn;
-				xy.currentPrep = true;
+				playView.precipitationRawImage.texture = playView.precipitationOn;
+				playView.currentPrep = true;
 			} else {
-				xy.precipitationRawImage.texture = xy.precipitationOff;
-				xy.currentPrep = false;
+				playView.precipitationRawImage.texture = playView.precipitationOff;
+				playView.currentPrep = false;
 			}
 
 			if(!String.IsNullOrEmpty(groupName.text)){
-				xy.groupBet = true;
-				xy.currentGroupUri = groupUri.text;
-				xy.SetGroupSettings(groupUri.text);
+				playView.groupBet = true;
+				playView.currentGroupUri = groupUri.text;
+				playView.SetGroupSettings(groupUri.text);
 			}else{
-				xy.groupBet = false;
+				playView.groupBet = false;
 			}
-			xy.changeBet = true;
+			playView.changeBet = true;
 
 		}else{
 			//Pasar a realizar el proceso de actualización en tiempo real
