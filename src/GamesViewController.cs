@@ -143,9 +143,9 @@ public class GamesViewController : GenericViewController {
 
 				// Age is the yyyyMMdd difference divided by 10000, e.g. 20240101 - 20001231 =
 				// 230870 gives 23.
-				int iAge =(hoy.Year*100+hoy.Month)*100+hoy.Day;
+				int iToday =(hoy.Year*100+hoy.Month)*100+hoy.Day;
 				int iBirthdayDate =(birthdayDate.Year*100+birthdayDate.Month)*100+birthdayDate.Day;
-				age = ((iAge - iBirthdayDate)/10000).ToString();
+				age = ((iToday - iBirthdayDate)/10000).ToString();
 				
 			}
 			if(KiiUser.CurrentUser.Has("gender")){
