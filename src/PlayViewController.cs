@@ -1092,7 +1092,7 @@ public class PlayViewController : MonoBehaviour
         return _notification;
     }
 
-    private void RegisterAnalyticsBasics(int data, int change)
+    private void RegisterAnalyticsBasics(int group, int change)
     {
         ApplicationController appController;
         NavigationController nav;
@@ -1113,7 +1113,7 @@ public class PlayViewController : MonoBehaviour
             action = "CHANGE BET";
         }
 
-        if (data == 1)
+        if (group == 1)
         {
             label = "GROUP BET";
         }
