@@ -138,7 +138,7 @@ public class PlayViewController : MonoBehaviour
     {
         groupPanel.SetActive(true);
         KiiHelper.OnUserGroupsListed -= GroupListed;
-        GameObject go = Instantiate(groupComponent, groupComponentParent) as GameObject;
+        GameObject go = Instantiate(groupComponent, groupComponentParent);
         GroupComponent gc = go.GetComponent<GroupComponent>();
         gc.groupName.text = LocalizationManager.GetTranslation("individual");
         gc.groupId.text = "0";
@@ -148,7 +148,7 @@ public class PlayViewController : MonoBehaviour
         {
             if (group.Name.Contains("Group"))
             {
-                go = Instantiate(groupComponent, groupComponentParent) as GameObject;
+                go = Instantiate(groupComponent, groupComponentParent);
                 gc = go.GetComponent<GroupComponent>();
                 gc.groupName.text = group.Name.Substring(6);
                 gc.groupId.text = group.Uri + "";
@@ -266,11 +266,11 @@ public class PlayViewController : MonoBehaviour
                             if (gObj.Has("last_played"))
                             {
                                 DateTime savedTime = DateTime.Parse(gObj.GetString("last_played"));
-                                string nextDay = String.Format("{0:yyyy-MM-dd}", savedTime);
+                                string savedDay = String.Format("{0:yyyy-MM-dd}", savedTime);
                                 string currentDay = String.Format("{0:yyyy-MM-dd}", currentTime);
-                                string nextDaySave = String.Format("{0:yyyy-MM-dd}", savedTime.AddDays(1));
-                                Debug.Log(currentDay + "," + nextDaySave);
-                                if (currentDay.Equals(nextDaySave))
+                                string nextDay = String.Format("{0:yyyy-MM-dd}", savedTime.AddDays(1));
+                                Debug.Log(currentDay + "," + nextDay);
+                                if (currentDay.Equals(nextDay))
                                 {
                                     //next day login, add tier 1;
                                     int tier = gObj.GetInt("current_tier");
@@ -278,7 +278,7 @@ public class PlayViewController : MonoBehaviour
                                     //add tier points to wallet
                                     AddPoints(currentDay, tier, gObj);
                                 }
-                                else if (!nextDay.Equals(currentDay))
+                                else if (!savedDay.Equals(currentDay))
                                 {
                                     //3 days logged with pauses or streak broken, add tier 0
                                     //add tier points to wallet
@@ -1092,14 +1092,14 @@ public class PlayViewController : MonoBehaviour
         return _notification;
     }
 
-    private void RegisterAnalyticsBasics(int data, int change)
+    private void RegisterAnalyticsBasics(int group, int change)
     {
-        ApplicationController foul;
+        ApplicationController appController;
         NavigationController nav;
         if (ApplicationController.GetInstance() != null)
         {
-            foul = ApplicationController.GetInstance();
-            nav = foul.navigationController;
+            appController = ApplicationController.GetInstance();
+            nav = appController.navigationController;
         }
         else
         {
@@ -1113,7 +1113,7 @@ public class PlayViewController : MonoBehaviour
             action = "CHANGE BET";
         }
 
-        if (data == 1)
+        if (group == 1)
         {
             label = "GROUP BET";
         }
@@ -1152,7 +1152,7 @@ public class PlayViewController : MonoBehaviour
             gender = KiiUser.CurrentUser.GetString("gender");
         }
 
-        foul.googleAnalytics.LogEvent(
+        appController.googleAnalytics.LogEvent(
             new EventHitBuilder()
                 .SetEventCategory("BET")
                 .SetEventAction(action)
@@ -1167,8 +1167,8 @@ public class PlayViewController : MonoBehaviour
                 .SetCustomDimension(7, nav.previousView.GetComponent<GenericViewController>().viewName)
                 .SetCustomDimension(8, Application.platform.ToString())
                 .SetCustomDimension(9, KiiUser.CurrentUser.ID)
-                .SetCustomDimension(10, foul.countryController.geoCity)
-                .SetCustomDimension(11, foul.countryController.geoAdArea)
-                .SetCustomDimension(12, foul.countryController.geoCountry));
+                .SetCustomDimension(10, appController.countryController.geoCity)
+                .SetCustomDimension(11, appController.countryController.geoAdArea)
+                .SetCustomDimension(12, appController.countryController.geoCountry));
     }
 }
