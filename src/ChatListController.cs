@@ -139,7 +139,7 @@ public class ChatListController : MonoBehaviour {
                     sortedListOfChats = new List<GameObject>();
                     foreach (KiiGroup group in groups) {
                         if (!group.Name.Contains("Group")) {
-                            GameObject instanceCopy = Instantiate(chatPanel, chatPanelParent) as GameObject;
+                            GameObject instanceCopy = Instantiate(chatPanel, chatPanelParent);
                             sortedListOfChats.Add(instanceCopy);
                             FriendChatPanelViewController currentPanel = instanceCopy.GetComponent<FriendChatPanelViewController>();
                             currentPanel.configured = false;
@@ -147,7 +147,7 @@ public class ChatListController : MonoBehaviour {
                             ListGroupMembers(group, currentPanel);
                         }
                         else {
-                            GameObject instanceCopy = Instantiate(chatPanel, chatPanelParent) as GameObject;
+                            GameObject instanceCopy = Instantiate(chatPanel, chatPanelParent);
                             sortedListOfChats.Add(instanceCopy);
                             FriendChatPanelViewController currentPanel = instanceCopy.GetComponent<FriendChatPanelViewController>();
                             currentPanel.configured = false;
@@ -587,7 +587,7 @@ public class ChatListController : MonoBehaviour {
                 currentPanel.shortMessage.text = string.Empty;
             }
             if (user.Has("picture_object_uri")) {
-                DownloadBody(currentPanel, KiiObject.CreateByUri(new System.Uri((string)user.GetString("picture_object_uri"))));
+                DownloadBody(currentPanel, KiiObject.CreateByUri(new System.Uri(user.GetString("picture_object_uri"))));
             }
             else {
                 // With no picture there is nothing to wait for, so WaitSort can finish.
@@ -692,7 +692,7 @@ public class ChatListController : MonoBehaviour {
             // One-to-one records store a phone number or contact name here. Names containing
             // "Group" are shown as group chats.
             if (!obj.GetString("group_name").Contains("Group")) {
-                GameObject instanceCopy = Instantiate(chatPanel, chatPanelParent) as GameObject;
+                GameObject instanceCopy = Instantiate(chatPanel, chatPanelParent);
                 listOfChats.Add(instanceCopy);
                 FriendChatPanelViewController currentPanel = instanceCopy.GetComponent<FriendChatPanelViewController>();
                 if (obj.Has("group_name")) {
@@ -729,7 +729,7 @@ public class ChatListController : MonoBehaviour {
                 instanceCopy.SetActive(true);
             }
             else {
-                GameObject instanceCopy = Instantiate(chatPanel, chatPanelParent) as GameObject;
+                GameObject instanceCopy = Instantiate(chatPanel, chatPanelParent);
                 listOfChats.Add(instanceCopy);
                 FriendChatPanelViewController currentPanel = instanceCopy.GetComponent<FriendChatPanelViewController>();
                 if (obj.Has("group_name")) {
@@ -753,7 +753,7 @@ public class ChatListController : MonoBehaviour {
         }
         // 1 to 1 chat that has never been seen
         else if (obj.Has("group_id")) {
-            GameObject instanceCopy = Instantiate(chatPanel, chatPanelParent) as GameObject;
+            GameObject instanceCopy = Instantiate(chatPanel, chatPanelParent);
             listOfChats.Add(instanceCopy);
             FriendChatPanelViewController currentPanel = instanceCopy.GetComponent<FriendChatPanelViewController>();
             currentPanel.contactName.text = string.Empty;
@@ -798,7 +798,7 @@ public class ChatListController : MonoBehaviour {
                 }
             }
             if (user.Has("picture_object_uri")) {
-                DownloadBody(panel, KiiObject.CreateByUri(new System.Uri((string)user.GetString("picture_object_uri"))));
+                DownloadBody(panel, KiiObject.CreateByUri(new System.Uri(user.GetString("picture_object_uri"))));
             }            
         });
     }

@@ -309,7 +309,7 @@ public class ChatListsViewController : GenericViewController
     {
         foreach (ChatInfo chat in chats)
         {
-            GameObject chatPanelClone           = Instantiate(chatPanel, chatPanelParent) as GameObject;
+            GameObject chatPanelClone           = Instantiate(chatPanel, chatPanelParent);
             chat.SetInfo(chatPanelClone.GetComponent<FriendChatPanelViewController>());
             chatPanelClone.SetActive(true);
         }
@@ -387,7 +387,7 @@ public class ChatListsViewController : GenericViewController
                 // after the other member.
                 if (!group.Name.Contains("Group"))
                 {
-                    GameObject go               = Instantiate(chatPanel, chatPanelParent) as GameObject;
+                    GameObject go               = Instantiate(chatPanel, chatPanelParent);
                     sortedListOfChats.Add(go);
                     FriendChatPanelViewController currentPanel = go.GetComponent<FriendChatPanelViewController>();
                     currentPanel.configured     = false;
@@ -397,7 +397,7 @@ public class ChatListsViewController : GenericViewController
                 }
                 else
                 {
-                    GameObject go               = Instantiate(chatPanel, chatPanelParent) as GameObject;
+                    GameObject go               = Instantiate(chatPanel, chatPanelParent);
                     sortedListOfChats.Add(go);
                     FriendChatPanelViewController currentPanel = go.GetComponent<FriendChatPanelViewController>();
                     currentPanel.configured     = false;
@@ -822,7 +822,7 @@ public class ChatListsViewController : GenericViewController
     /// <param name="id">Id.</param>
     public void AddChatToList(string name, string id)
     {
-        GameObject go                       = Instantiate(chatPanel, chatPanelParent) as GameObject;
+        GameObject go                       = Instantiate(chatPanel, chatPanelParent);
         listOfChats.Add(go);
         go.transform.SetAsFirstSibling();
 
@@ -1125,7 +1125,7 @@ public class ChatListsViewController : GenericViewController
             // The current user is not listed among their own contacts.
             if (!foundUser.ID.Equals(KiiUser.CurrentUser.ID))
             {
-                GameObject go2                      = Instantiate(contactPanel, contactPanelParent) as GameObject;
+                GameObject go2                      = Instantiate(contactPanel, contactPanelParent);
                 ContactListDataController contactController = go2.GetComponent<ContactListDataController>();
                 contactController.contactName.text  = contact.Name;
                 contactController.phone.text        = contact.Phones[0].Number.Replace(" ", string.Empty);
@@ -1143,7 +1143,7 @@ public class ChatListsViewController : GenericViewController
     {
         foreach (ContactData contact in applicationController.contactController.contactList)
         {
-            GameObject go2                      = Instantiate(contactPanel, contactPanelParent) as GameObject;
+            GameObject go2                      = Instantiate(contactPanel, contactPanelParent);
             ContactListDataController contactController = go2.GetComponent<ContactListDataController>();
             contactController.contactName.text  = contact.contactName;
             contactController.phone.text        = contact.contactPhone;
