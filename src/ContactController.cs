@@ -130,13 +130,13 @@ public class ContactController : MonoBehaviour
                 return;
             }
 
-            ContactData contactPath = new ContactData();
-            contactPath.contactName = contact.Name;
+            ContactData contactData = new ContactData();
+            contactData.contactName = contact.Name;
             // This stores the spaced-stripped number without the prefix, which is the form the
             // cache check above compares against.
-            contactPath.contactPhone = contact.Phones[0].Number.Replace(" ", string.Empty);
-            contactPath.contactKiiID = foundUser.ID;
-            contactList.Add(contactPath);
+            contactData.contactPhone = contact.Phones[0].Number.Replace(" ", string.Empty);
+            contactData.contactKiiID = foundUser.ID;
+            contactList.Add(contactData);
         });
     }
 
