@@ -1113,8 +1113,8 @@ public class ChatViewController : GenericViewController
     /// </summary>
     private void DownloadBody(KiiObject obj, RawImage image)
     {
-        Texture2D m_Texture = new Texture2D(100, 100);
-        image.texture = m_Texture;
+        Texture2D texture = new Texture2D(100, 100);
+        image.texture = texture;
         if (!File.Exists(Application.persistentDataPath + "/" + (obj.GetString("_id"))))
         {
             FileStream stream = new System.IO.FileStream(Application.persistentDataPath + "/" + (obj.GetString("_id")), System.IO.FileMode.Create);
@@ -1135,17 +1135,17 @@ public class ChatViewController : GenericViewController
                     return;
                 }
 
-                m_Texture.LoadImage(File.ReadAllBytes(Application.persistentDataPath + "/" + (obj.GetString("_id"))));
+                texture.LoadImage(File.ReadAllBytes(Application.persistentDataPath + "/" + (obj.GetString("_id"))));
 
-                m_Texture.Apply();
+                texture.Apply();
                 
                 // A texture that comes out 8 pixels wide and 8 high is treated as a failed decode,
                 // so the cached file is deleted and the body fetched again. Because the test uses
                 // &&, a texture with only one side equal to 8 counts as valid.
-                if (m_Texture.width != 8 && m_Texture.height != 8)
+                if (texture.width != 8 && texture.height != 8)
                 {
-                    image.GetComponent<AspectRatioFitter>().aspectRatio = (float)m_Texture.width / (float)m_Texture.height;
-                    image.gameObject.AddComponent<Button>().onClick.AddListener(() => LoadImage(m_Texture, (float)m_Texture.width / (float)m_Texture.height));
+                    image.GetComponent<AspectRatioFitter>().aspectRatio = (float)texture.width / (float)texture.height;
+                    image.gameObject.AddComponent<Button>().onClick.AddListener(() => LoadImage(texture, (float)texture.width / (float)texture.height));
                 }
                 else
                 {
@@ -1163,14 +1163,14 @@ public class ChatViewController : GenericViewController
         }
         else
         {
-            m_Texture.LoadImage(File.ReadAllBytes(Application.persistentDataPath + "/" + (obj.GetString("_id"))));
+            texture.LoadImage(File.ReadAllBytes(Application.persistentDataPath + "/" + (obj.GetString("_id"))));
 
-            m_Texture.Apply();
+            texture.Apply();
 
-            if (m_Texture.width != 8 && m_Texture.height != 8)
+            if (texture.width != 8 && texture.height != 8)
             {
-                image.GetComponent<AspectRatioFitter>().aspectRatio = (float)m_Texture.width / (float)m_Texture.height;
-                image.gameObject.AddComponent<Button>().onClick.AddListener(() => LoadImage(m_Texture, (float)m_Texture.width / (float)m_Texture.height));
+                image.GetComponent<AspectRatioFitter>().aspectRatio = (float)texture.width / (float)texture.height;
+                image.gameObject.AddComponent<Button>().onClick.AddListener(() => LoadImage(texture, (float)texture.width / (float)texture.height));
             }
             else
             {
