@@ -1125,13 +1125,13 @@ public class ChatListsViewController : GenericViewController
             // The current user is not listed among their own contacts.
             if (!foundUser.ID.Equals(KiiUser.CurrentUser.ID))
             {
-                GameObject go2                      = Instantiate(contactPanel, contactPanelParent);
-                ContactListDataController contactController = go2.GetComponent<ContactListDataController>();
+                GameObject go                       = Instantiate(contactPanel, contactPanelParent);
+                ContactListDataController contactController = go.GetComponent<ContactListDataController>();
                 contactController.contactName.text  = contact.Name;
                 contactController.phone.text        = contact.Phones[0].Number.Replace(" ", string.Empty);
                 contactController.id.text           = foundUser.ID;
-                go2.SetActive(true);
-                listOfContacts.Add(go2);
+                go.SetActive(true);
+                listOfContacts.Add(go);
             }
         });
     }
@@ -1143,13 +1143,13 @@ public class ChatListsViewController : GenericViewController
     {
         foreach (ContactData contact in applicationController.contactController.contactList)
         {
-            GameObject go2                      = Instantiate(contactPanel, contactPanelParent);
-            ContactListDataController contactController = go2.GetComponent<ContactListDataController>();
+            GameObject go                       = Instantiate(contactPanel, contactPanelParent);
+            ContactListDataController contactController = go.GetComponent<ContactListDataController>();
             contactController.contactName.text  = contact.contactName;
             contactController.phone.text        = contact.contactPhone;
             contactController.id.text           = contact.contactKiiID;
-            go2.SetActive(true);
-            listOfContacts.Add(go2);
+            go.SetActive(true);
+            listOfContacts.Add(go);
         }
     }
 
