@@ -659,8 +659,7 @@ public class ChatViewController : GenericViewController
                                 string friendNumber = applicationController.currentFriendNumber.Replace(" ", string.Empty);
                                 // A number without "+" gets the user's phone_code, or "+34" when
                                 // phone_code is missing, as its prefix. Spaces are removed first,
-                                // so "612 34 56" becomes "+34612 34 56" minus spaces, that is
-                                // "+34612 3456"... precisely "+346123456".
+                                // so "612 34 56" becomes "+346123456".
                                 if (!friendNumber.Contains("+"))
                                 {
                                     if(KiiUser.CurrentUser.Has("phone_code"))
@@ -1141,7 +1140,7 @@ public class ChatViewController : GenericViewController
                 
                 // A texture that comes out 8 pixels wide and 8 high is treated as a failed decode,
                 // so the cached file is deleted and the body fetched again. Because the test uses
-                // &&, a texture with only one side equal to 8 counts as valid.
+                // &&, a texture with only one side equal to 8 is also treated as failed.
                 if (texture.width != 8 && texture.height != 8)
                 {
                     image.GetComponent<AspectRatioFitter>().aspectRatio = (float)texture.width / (float)texture.height;
