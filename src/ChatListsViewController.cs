@@ -78,24 +78,24 @@ public class ChatListsViewController : GenericViewController
             if (KiiUser.CurrentUser.Has("birthday"))
             {
                 var frmt = "dd/MM/yyyy";
-                var Date1 = DateTime.Now;
-                DateTime Date2;
+                var today = DateTime.Now;
+                DateTime birth;
                 // A birthday string containing "s" is cut to its first 10 characters, the
                 // "dd/MM/yyyy" part, before parsing. ParseExact throws on any other format.
                 if (KiiUser.CurrentUser.GetString("birthday").Contains("s"))
                 {
-                    Date2 = DateTime.ParseExact(KiiUser.CurrentUser.GetString("birthday").Substring(0, 10), frmt, System.Globalization.CultureInfo.InvariantCulture);
+                    birth = DateTime.ParseExact(KiiUser.CurrentUser.GetString("birthday").Substring(0, 10), frmt, System.Globalization.CultureInfo.InvariantCulture);
                 }
                 else
                 {
-                    Date2 = DateTime.ParseExact(KiiUser.CurrentUser.GetString("birthday"), frmt, System.Globalization.CultureInfo.InvariantCulture);
+                    birth = DateTime.ParseExact(KiiUser.CurrentUser.GetString("birthday"), frmt, System.Globalization.CultureInfo.InvariantCulture);
                 }
                 // Dates are packed as yyyymmdd integers, so the difference divided by 10000 gives
                 // whole years. For example, 20240315 - 19900316 = 339999, and 339999 / 10000 = 33,
                 // because the birthday has not yet come that year.
-                int d1  = ((Date1.Year * 100) + Date1.Month) * 100 + Date1.Day;
-                int d2  = ((Date2.Year * 100) + Date2.Month) * 100 + Date2.Day;
-                age     = ((d1 - d2)/10000).ToString();
+                int todayNum = ((today.Year * 100) + today.Month) * 100 + today.Day;
+                int birthNum = ((birth.Year * 100) + birth.Month) * 100 + birth.Day;
+                age     = ((todayNum - birthNum)/10000).ToString();
             }
 
             if (KiiUser.CurrentUser.Has("gender"))
