@@ -78,24 +78,24 @@ public class ChatListsViewController : GenericViewController
             if (KiiUser.CurrentUser.Has("birthday"))
             {
                 var frmt = "dd/MM/yyyy";
-                var Date1 = DateTime.Now;
-                DateTime Date2;
+                var today = DateTime.Now;
+                DateTime birth;
                 // A birthday string containing "s" is cut to its first 10 characters, the
                 // "dd/MM/yyyy" part, before parsing. ParseExact throws on any other format.
                 if (KiiUser.CurrentUser.GetString("birthday").Contains("s"))
                 {
-                    Date2 = DateTime.ParseExact(KiiUser.CurrentUser.GetString("birthday").Substring(0, 10), frmt, System.Globalization.CultureInfo.InvariantCulture);
+                    birth = DateTime.ParseExact(KiiUser.CurrentUser.GetString("birthday").Substring(0, 10), frmt, System.Globalization.CultureInfo.InvariantCulture);
                 }
                 else
                 {
-                    Date2 = DateTime.ParseExact(KiiUser.CurrentUser.GetString("birthday"), frmt, System.Globalization.CultureInfo.InvariantCulture);
+                    birth = DateTime.ParseExact(KiiUser.CurrentUser.GetString("birthday"), frmt, System.Globalization.CultureInfo.InvariantCulture);
                 }
                 // Dates are packed as yyyymmdd integers, so the difference divided by 10000 gives
                 // whole years. For example, 20240315 - 19900316 = 339999, and 339999 / 10000 = 33,
                 // because the birthday has not yet come that year.
-                int d1  = ((Date1.Year * 100) + Date1.Month) * 100 + Date1.Day;
-                int d2  = ((Date2.Year * 100) + Date2.Month) * 100 + Date2.Day;
-                age     = ((d1 - d2)/10000).ToString();
+                int todayNum = ((today.Year * 100) + today.Month) * 100 + today.Day;
+                int birthNum = ((birth.Year * 100) + birth.Month) * 100 + birth.Day;
+                age     = ((todayNum - birthNum)/10000).ToString();
             }
 
             if (KiiUser.CurrentUser.Has("gender"))
@@ -309,7 +309,7 @@ public class ChatListsViewController : GenericViewController
     {
         foreach (ChatInfo chat in chats)
         {
-            GameObject chatPanelClone           = Instantiate(chatPanel, chatPanelParent) as GameObject;
+            GameObject chatPanelClone           = Instantiate(chatPanel, chatPanelParent);
             chat.SetInfo(chatPanelClone.GetComponent<FriendChatPanelViewController>());
             chatPanelClone.SetActive(true);
         }
@@ -387,7 +387,7 @@ public class ChatListsViewController : GenericViewController
                 // after the other member.
                 if (!group.Name.Contains("Group"))
                 {
-                    GameObject go               = Instantiate(chatPanel, chatPanelParent) as GameObject;
+                    GameObject go               = Instantiate(chatPanel, chatPanelParent);
                     sortedListOfChats.Add(go);
                     FriendChatPanelViewController currentPanel = go.GetComponent<FriendChatPanelViewController>();
                     currentPanel.configured     = false;
@@ -397,7 +397,7 @@ public class ChatListsViewController : GenericViewController
                 }
                 else
                 {
-                    GameObject go               = Instantiate(chatPanel, chatPanelParent) as GameObject;
+                    GameObject go               = Instantiate(chatPanel, chatPanelParent);
                     sortedListOfChats.Add(go);
                     FriendChatPanelViewController currentPanel = go.GetComponent<FriendChatPanelViewController>();
                     currentPanel.configured     = false;
@@ -822,7 +822,7 @@ public class ChatListsViewController : GenericViewController
     /// <param name="id">Id.</param>
     public void AddChatToList(string name, string id)
     {
-        GameObject go                       = Instantiate(chatPanel, chatPanelParent) as GameObject;
+        GameObject go                       = Instantiate(chatPanel, chatPanelParent);
         listOfChats.Add(go);
         go.transform.SetAsFirstSibling();
 
@@ -1125,13 +1125,13 @@ public class ChatListsViewController : GenericViewController
             // The current user is not listed among their own contacts.
             if (!foundUser.ID.Equals(KiiUser.CurrentUser.ID))
             {
-                GameObject go2                      = Instantiate(contactPanel, contactPanelParent) as GameObject;
-                ContactListDataController contactController = go2.GetComponent<ContactListDataController>();
+                GameObject go                       = Instantiate(contactPanel, contactPanelParent);
+                ContactListDataController contactController = go.GetComponent<ContactListDataController>();
                 contactController.contactName.text  = contact.Name;
                 contactController.phone.text        = contact.Phones[0].Number.Replace(" ", string.Empty);
                 contactController.id.text           = foundUser.ID;
-                go2.SetActive(true);
-                listOfContacts.Add(go2);
+                go.SetActive(true);
+                listOfContacts.Add(go);
             }
         });
     }
@@ -1143,13 +1143,13 @@ public class ChatListsViewController : GenericViewController
     {
         foreach (ContactData contact in applicationController.contactController.contactList)
         {
-            GameObject go2                      = Instantiate(contactPanel, contactPanelParent) as GameObject;
-            ContactListDataController contactController = go2.GetComponent<ContactListDataController>();
+            GameObject go                       = Instantiate(contactPanel, contactPanelParent);
+            ContactListDataController contactController = go.GetComponent<ContactListDataController>();
             contactController.contactName.text  = contact.contactName;
             contactController.phone.text        = contact.contactPhone;
             contactController.id.text           = contact.contactKiiID;
-            go2.SetActive(true);
-            listOfContacts.Add(go2);
+            go.SetActive(true);
+            listOfContacts.Add(go);
         }
     }
 
