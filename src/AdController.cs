@@ -288,10 +288,10 @@ public class AdController : MonoBehaviour {
 			return;
 		}
 
-		string category = "AD VIEW";
-		string action = data;
+		string action = "AD VIEW";
+		string label = data;
 		if (click == 1) {
-			category = "AD CLICK";
+			action = "AD CLICK";
 		}
 
 		// Fields the user doesn't have are sent as empty dimensions.
@@ -327,8 +327,8 @@ public class AdController : MonoBehaviour {
 
 		EventHitBuilder eventBuilder = new EventHitBuilder()
 			.SetEventCategory("ADS")
-			.SetEventAction(category)
-			.SetEventLabel(action)
+			.SetEventAction(action)
+			.SetEventLabel(label)
 			.SetEventValue(1)
 			.SetCustomDimension(1, "User")
 			.SetCustomDimension(2, code)
