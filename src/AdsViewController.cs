@@ -703,17 +703,17 @@ public class AdsViewController : GenericViewController
     /// </summary>
     private void CompareAdId(KiiObject item)
     {
-        string roadCode;
+        string adId;
         //por cada elemento comparo ad_id con mis campo id
         foreach (GameObject item2 in adsComponents)
         {
-            roadCode = item.GetString("ad_id");
-            Debug.Log(roadCode);
+            adId = item.GetString("ad_id");
+            Debug.Log(adId);
             Debug.Log(item2.GetComponent<AdComponentController>().id.text);
-            if (item2.GetComponent<AdComponentController>().id.text.Equals(roadCode))
+            if (item2.GetComponent<AdComponentController>().id.text.Equals(adId))
             {
                 //Si encuentro copio los datos en un nuevo gamobject
-                string viewPoint = item.GetString("views");
+                string views = item.GetString("views");
                 string code = item.GetString("code");
                 GameObject filteredComponent;
 
@@ -728,7 +728,7 @@ public class AdsViewController : GenericViewController
                 }
                 
                 filteredComponent.GetComponent<AdComponentController>().region.text = item2.GetComponent<AdComponentController>().region.text;
-                filteredComponent.GetComponent<AdComponentController>().views.text = viewPoint;
+                filteredComponent.GetComponent<AdComponentController>().views.text = views;
                 filteredComponent.GetComponent<AdComponentController>().type.text = item2.GetComponent<AdComponentController>().type.text;
                 filteredComponent.GetComponent<AdComponentController>().cpc.text = item2.GetComponent<AdComponentController>().cpc.text;
                 filteredComponent.GetComponent<AdComponentController>().cpm.text = item2.GetComponent<AdComponentController>().cpm.text;
