@@ -759,18 +759,18 @@ public class TopBannerController : MonoBehaviour
 
 			RegisterAnalyticsBasics (refreshObj.GetString ("title"), 0);
 
-			refreshObj.Save ((savedObjec, i) => {
+			refreshObj.Save ((savedObj, e2) => {
 				// save the object completed
 				// to handle error
 
-				if (i != null) {
+				if (e2 != null) {
 					// error handling
 				}
 
 				// Per-code counts are updated only for users whose record has a referral "code";
 				// this runs even when the save failed.
 				if (KiiUser.CurrentUser.Has ("code")) {
-					UpdateViewCode (savedObjec);
+					UpdateViewCode (savedObj);
 				}
 
 
@@ -800,16 +800,16 @@ public class TopBannerController : MonoBehaviour
 
 			RegisterAnalyticsBasics (refreshObj.GetString ("title"), 0);
 
-			refreshObj.Save ((savedObjec, i) => {
+			refreshObj.Save ((savedObj, e2) => {
 				// save the object completed
 				// to handle error
 
-				if (i != null) {
+				if (e2 != null) {
 					// error handling
 				}
 
 				if (KiiUser.CurrentUser.Has ("code")) {
-					UpdateViewCode (savedObjec);
+					UpdateViewCode (savedObj);
 				}
 
 			});
@@ -839,16 +839,16 @@ public class TopBannerController : MonoBehaviour
 
 			RegisterAnalyticsBasics (refreshObj.GetString ("title"), 0);
 
-			refreshObj.Save ((savedObjec, i) => {
+			refreshObj.Save ((savedObj, e2) => {
 				// save the object completed
 				// to handle error
 
-				if (i != null) {
+				if (e2 != null) {
 					// error handling
 				}
 
 				if (KiiUser.CurrentUser.Has ("code")) {
-					UpdateViewCode (savedObjec);
+					UpdateViewCode (savedObj);
 				}
 
 			});
@@ -876,16 +876,16 @@ public class TopBannerController : MonoBehaviour
 
 			RegisterAnalyticsBasics (refreshObj.GetString ("title"), 0);
 
-			refreshObj.Save ((savedObjec, i) => {
+			refreshObj.Save ((savedObj, e2) => {
 				// save the object completed
 				// to handle error
 
-				if (i != null) {
+				if (e2 != null) {
 					// error handling
 				}
 
 				if (KiiUser.CurrentUser.Has ("code")) {
-					UpdateViewCode (savedObjec);
+					UpdateViewCode (savedObj);
 				}
 			});
 		});
@@ -922,10 +922,10 @@ public class TopBannerController : MonoBehaviour
 
 			RegisterAnalyticsBasics (obj2.GetString ("title"), 1);
 
-			obj2.Save ((savedObject, i) => {
+			obj2.Save ((savedObject, e2) => {
 				// save the object completed
 				// to handle error
-				if (i != null) {
+				if (e2 != null) {
 					// error handling
 				}
 
