@@ -257,10 +257,10 @@ public class NewsViewController : GenericViewController
 
     private void PrepareNotification(KiiQueryResult<KiiObject> news){
         foreach (var obj in news) {
-            var d3 = DateTime.Parse(obj.GetString("date"));
-            if (!File.Exists (Application.persistentDataPath + "/n" + d3.Year+d3.Month+d3.Day)) {
-                File.Create (Application.persistentDataPath + "/n" + d3.Year+d3.Month+d3.Day).Dispose ();
-                DateTime date = new DateTime (d3.Year, d3.Month, d3.Day,11,0,0);
+            var newsDate = DateTime.Parse(obj.GetString("date"));
+            if (!File.Exists (Application.persistentDataPath + "/n" + newsDate.Year+newsDate.Month+newsDate.Day)) {
+                File.Create (Application.persistentDataPath + "/n" + newsDate.Year+newsDate.Month+newsDate.Day).Dispose ();
+                DateTime date = new DateTime (newsDate.Year, newsDate.Month, newsDate.Day,11,0,0);
                 TimeSpan difference = date.Subtract (DateTime.Now);
                 ScheduleLocalNotification(CreateNotification ((long) difference.TotalSeconds, VoxelBusters.NativePlugins.eNotificationRepeatInterval.NONE, obj.GetString("title"), obj.GetString("description")));
             }
