@@ -723,8 +723,7 @@ public class AdsViewController : GenericViewController
                 filteredComponent.GetComponent<AdComponentController>().title.text = item2.GetComponent<AdComponentController>().title.text;
                 if (item.Has("clicks"))
                 {
-                    string clicks = item.GetString("clicks");
-                    filteredComponent.GetComponent<AdComponentController>().clicks.text = clicks;
+                    filteredComponent.GetComponent<AdComponentController>().clicks.text = item.GetString("clicks");
                 }
                 
                 filteredComponent.GetComponent<AdComponentController>().region.text = item2.GetComponent<AdComponentController>().region.text;
