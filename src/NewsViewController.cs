@@ -257,10 +257,10 @@ public class NewsViewController : GenericViewController
 
     private void PrepareNotification(KiiQueryResult<KiiObject> news){
         foreach (var obj in news) {
-            var d3 = DateTime.Parse(obj.GetString("date"));
-            if (!File.Exists (Application.persistentDataPath + "/n" + d3.Year+d3.Month+d3.Day)) {
-                File.Create (Application.persistentDataPath + "/n" + d3.Year+d3.Month+d3.Day).Dispose ();
-                DateTime date = new DateTime (d3.Year, d3.Month, d3.Day,11,0,0);
+            var newsDate = DateTime.Parse(obj.GetString("date"));
+            if (!File.Exists (Application.persistentDataPath + "/n" + newsDate.Year+newsDate.Month+newsDate.Day)) {
+                File.Create (Application.persistentDataPath + "/n" + newsDate.Year+newsDate.Month+newsDate.Day).Dispose ();
+                DateTime date = new DateTime (newsDate.Year, newsDate.Month, newsDate.Day,11,0,0);
                 TimeSpan difference = date.Subtract (DateTime.Now);
                 ScheduleLocalNotification(CreateNotification ((long) difference.TotalSeconds, VoxelBusters.NativePlugins.eNotificationRepeatInterval.NONE, obj.GetString("title"), obj.GetString("description")));
             }
@@ -584,7 +584,7 @@ public class NewsViewController : GenericViewController
                 .SetCustomDimension(2, code)
                 .SetCustomDimension(3, age)
                 .SetCustomDimension(4, gender)
-                .SetCustomDimension(5, Application.version.ToString())
+                .SetCustomDimension(5, Application.version)
                 .SetCustomDimension(6, navigationController.currentView.GetComponent<GenericViewController>().viewName)
                 .SetCustomDimension(7, (navigationController.previousView.GetComponent<GenericViewController>().viewName))
                 .SetCustomDimension(8, Application.platform.ToString())
@@ -796,7 +796,7 @@ public class NewsViewController : GenericViewController
                 .SetCustomDimension(2, code )
                 .SetCustomDimension(3, age )
                 .SetCustomDimension(4, gender )
-                .SetCustomDimension(5, Application.version.ToString() )
+                .SetCustomDimension(5, Application.version )
                 .SetCustomDimension(6, nav.currentView.GetComponent<GenericViewController>().viewName)
                 .SetCustomDimension(7, (nav.previousView.GetComponent<GenericViewController>().viewName) )
                 .SetCustomDimension(8, Application.platform.ToString() )
