@@ -107,11 +107,11 @@ public class ProfileViewController : GenericViewController
     {
         base.Show(value, string.Empty);
         if (value) {
-            string loginMethod = string.Empty;
-            string birthdayValue = string.Empty;
+            string code = string.Empty;
+            string age = string.Empty;
             string gender = string.Empty;
             if (KiiUser.CurrentUser.Has ("code")) {
-                loginMethod = KiiUser.CurrentUser.GetString ("code");
+                code = KiiUser.CurrentUser.GetString ("code");
             }
 
             if (KiiUser.CurrentUser.Has ("birthday")) {
@@ -131,7 +131,7 @@ public class ProfileViewController : GenericViewController
                 // the year than today yields one year less.
                 int nowValue = (now.Year * 100 + now.Month) * 100 + now.Day;
                 int birthdayCalculate = (dt.Year * 100 + dt.Month) * 100 + dt.Day;
-                birthdayValue = ((nowValue - birthdayCalculate)/10000).ToString();
+                age = ((nowValue - birthdayCalculate)/10000).ToString();
             }
             if (KiiUser.CurrentUser.Has ("gender")) {
                 gender = KiiUser.CurrentUser.GetString ("gender");
@@ -141,8 +141,8 @@ public class ProfileViewController : GenericViewController
             applicationController.googleAnalytics.LogScreen (new AppViewHitBuilder ()
                 .SetScreenName (viewName)
                 .SetCustomDimension (1, "User")
-                .SetCustomDimension (2, loginMethod)
-                .SetCustomDimension (3, birthdayValue)
+                .SetCustomDimension (2, code)
+                .SetCustomDimension (3, age)
                 .SetCustomDimension (4, gender)
                 .SetCustomDimension (5, UnityEngine.Application.version)
                 .SetCustomDimension (6, navigationController.currentView.GetComponent<GenericViewController> ().viewName)
@@ -684,11 +684,11 @@ public class ProfileViewController : GenericViewController
 
         string eventCategory = "CHANGE PROFILE";
         string eventAction = "PROFILE MODIFIED";
-        string loginMethod = string.Empty;
+        string code = string.Empty;
         string age = string.Empty;
         string gender = string.Empty;
         if (KiiUser.CurrentUser.Has ("code")) {
-            loginMethod = KiiUser.CurrentUser.GetString ("code");
+            code = KiiUser.CurrentUser.GetString ("code");
         }
 
         if (KiiUser.CurrentUser.Has ("birthday")) {
@@ -720,7 +720,7 @@ public class ProfileViewController : GenericViewController
             .SetEventLabel (eventAction)
             .SetEventValue (1)
             .SetCustomDimension (1, "User")
-            .SetCustomDimension (2, loginMethod)
+            .SetCustomDimension (2, code)
             .SetCustomDimension (3, age)
             .SetCustomDimension (4, gender)
             .SetCustomDimension (5, UnityEngine.Application.version)
