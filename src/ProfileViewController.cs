@@ -682,8 +682,8 @@ public class ProfileViewController : GenericViewController
             return;
         }
 
-        string eventCategory = "CHANGE PROFILE";
-        string eventAction = "PROFILE MODIFIED";
+        string eventAction = "CHANGE PROFILE";
+        string eventLabel = "PROFILE MODIFIED";
         string code = string.Empty;
         string age = string.Empty;
         string gender = string.Empty;
@@ -716,8 +716,8 @@ public class ProfileViewController : GenericViewController
         // Show.
         applicationController.googleAnalytics.LogEvent (new EventHitBuilder ()
             .SetEventCategory ("PROFILE")
-            .SetEventAction (eventCategory)
-            .SetEventLabel (eventAction)
+            .SetEventAction (eventAction)
+            .SetEventLabel (eventLabel)
             .SetEventValue (1)
             .SetCustomDimension (1, "User")
             .SetCustomDimension (2, code)
