@@ -115,16 +115,16 @@ public class ProfileViewController : GenericViewController
             }
 
             if (KiiUser.CurrentUser.Has ("birthday")) {
-                string x = "dd/MM/yyyy";
+                string format = "dd/MM/yyyy";
                 System.DateTime now = System.DateTime.Now;
                 System.DateTime dt;
                 // A stored birthday containing "s" is cut to its first 10 characters, which must
                 // be dd/MM/yyyy. ParseExact throws on any other layout, so the stored format and
                 // this pattern must stay in step.
                 if (KiiUser.CurrentUser.GetString ("birthday").Contains("s")) {
-                    dt = System.DateTime.ParseExact (KiiUser.CurrentUser.GetString ("birthday").Substring (0, 10), x, System.Globalization.CultureInfo.InvariantCulture);
+                    dt = System.DateTime.ParseExact (KiiUser.CurrentUser.GetString ("birthday").Substring (0, 10), format, System.Globalization.CultureInfo.InvariantCulture);
                 } else {
-                    dt = System.DateTime.ParseExact (KiiUser.CurrentUser.GetString ("birthday"), x, System.Globalization.CultureInfo.InvariantCulture);
+                    dt = System.DateTime.ParseExact (KiiUser.CurrentUser.GetString ("birthday"), format, System.Globalization.CultureInfo.InvariantCulture);
                 }
                 // Packing a date as YYYYMMDD makes the integer difference divided by 10000 count
                 // whole years. The remainder holds the month and day gap, so a birthday later in
@@ -692,15 +692,15 @@ public class ProfileViewController : GenericViewController
         }
 
         if (KiiUser.CurrentUser.Has ("birthday")) {
-            string x = "dd/MM/yyyy";
+            string format = "dd/MM/yyyy";
             System.DateTime now = System.DateTime.Now;
             System.DateTime dt;
             // The first 10 characters must be dd/MM/yyyy, otherwise ParseExact throws and no event
             // is logged.
             if (KiiUser.CurrentUser.GetString ("birthday").Contains("s")) {
-                dt = System.DateTime.ParseExact (KiiUser.CurrentUser.GetString ("birthday").Substring (0, 10), x, System.Globalization.CultureInfo.InvariantCulture);
+                dt = System.DateTime.ParseExact (KiiUser.CurrentUser.GetString ("birthday").Substring (0, 10), format, System.Globalization.CultureInfo.InvariantCulture);
             } else {
-                dt = System.DateTime.ParseExact (KiiUser.CurrentUser.GetString ("birthday"), x, System.Globalization.CultureInfo.InvariantCulture);
+                dt = System.DateTime.ParseExact (KiiUser.CurrentUser.GetString ("birthday"), format, System.Globalization.CultureInfo.InvariantCulture);
             }
             int nowValue = (now.Year * 100 + now.Month) * 100 + now.Day;
             int birthdayCalculate = (dt.Year * 100 + dt.Month) * 100 + dt.Day;
