@@ -107,31 +107,31 @@ public class ProfileViewController : GenericViewController
     {
         base.Show(value, string.Empty);
         if (value) {
-            string loginMethod = string.Empty;
-            string birthdayValue = string.Empty;
+            string code = string.Empty;
+            string age = string.Empty;
             string gender = string.Empty;
             if (KiiUser.CurrentUser.Has ("code")) {
-                loginMethod = KiiUser.CurrentUser.GetString ("code");
+                code = KiiUser.CurrentUser.GetString ("code");
             }
 
             if (KiiUser.CurrentUser.Has ("birthday")) {
-                string x = "dd/MM/yyyy";
+                string format = "dd/MM/yyyy";
                 System.DateTime now = System.DateTime.Now;
                 System.DateTime dt;
                 // A stored birthday containing "s" is cut to its first 10 characters, which must
                 // be dd/MM/yyyy. ParseExact throws on any other layout, so the stored format and
                 // this pattern must stay in step.
                 if (KiiUser.CurrentUser.GetString ("birthday").Contains("s")) {
-                    dt = System.DateTime.ParseExact (KiiUser.CurrentUser.GetString ("birthday").Substring (0, 10), x, System.Globalization.CultureInfo.InvariantCulture);
+                    dt = System.DateTime.ParseExact (KiiUser.CurrentUser.GetString ("birthday").Substring (0, 10), format, System.Globalization.CultureInfo.InvariantCulture);
                 } else {
-                    dt = System.DateTime.ParseExact (KiiUser.CurrentUser.GetString ("birthday"), x, System.Globalization.CultureInfo.InvariantCulture);
+                    dt = System.DateTime.ParseExact (KiiUser.CurrentUser.GetString ("birthday"), format, System.Globalization.CultureInfo.InvariantCulture);
                 }
                 // Packing a date as YYYYMMDD makes the integer difference divided by 10000 count
                 // whole years. The remainder holds the month and day gap, so a birthday later in
                 // the year than today yields one year less.
                 int nowValue = (now.Year * 100 + now.Month) * 100 + now.Day;
                 int birthdayCalculate = (dt.Year * 100 + dt.Month) * 100 + dt.Day;
-                birthdayValue = ((nowValue - birthdayCalculate)/10000).ToString();
+                age = ((nowValue - birthdayCalculate)/10000).ToString();
             }
             if (KiiUser.CurrentUser.Has ("gender")) {
                 gender = KiiUser.CurrentUser.GetString ("gender");
@@ -141,8 +141,8 @@ public class ProfileViewController : GenericViewController
             applicationController.googleAnalytics.LogScreen (new AppViewHitBuilder ()
                 .SetScreenName (viewName)
                 .SetCustomDimension (1, "User")
-                .SetCustomDimension (2, loginMethod)
-                .SetCustomDimension (3, birthdayValue)
+                .SetCustomDimension (2, code)
+                .SetCustomDimension (3, age)
                 .SetCustomDimension (4, gender)
                 .SetCustomDimension (5, UnityEngine.Application.version)
                 .SetCustomDimension (6, navigationController.currentView.GetComponent<GenericViewController> ().viewName)
@@ -682,25 +682,25 @@ public class ProfileViewController : GenericViewController
             return;
         }
 
-        string eventCategory = "CHANGE PROFILE";
-        string eventAction = "PROFILE MODIFIED";
-        string loginMethod = string.Empty;
+        string eventAction = "CHANGE PROFILE";
+        string eventLabel = "PROFILE MODIFIED";
+        string code = string.Empty;
         string age = string.Empty;
         string gender = string.Empty;
         if (KiiUser.CurrentUser.Has ("code")) {
-            loginMethod = KiiUser.CurrentUser.GetString ("code");
+            code = KiiUser.CurrentUser.GetString ("code");
         }
 
         if (KiiUser.CurrentUser.Has ("birthday")) {
-            string x = "dd/MM/yyyy";
+            string format = "dd/MM/yyyy";
             System.DateTime now = System.DateTime.Now;
             System.DateTime dt;
             // The first 10 characters must be dd/MM/yyyy, otherwise ParseExact throws and no event
             // is logged.
             if (KiiUser.CurrentUser.GetString ("birthday").Contains("s")) {
-                dt = System.DateTime.ParseExact (KiiUser.CurrentUser.GetString ("birthday").Substring (0, 10), x, System.Globalization.CultureInfo.InvariantCulture);
+                dt = System.DateTime.ParseExact (KiiUser.CurrentUser.GetString ("birthday").Substring (0, 10), format, System.Globalization.CultureInfo.InvariantCulture);
             } else {
-                dt = System.DateTime.ParseExact (KiiUser.CurrentUser.GetString ("birthday"), x, System.Globalization.CultureInfo.InvariantCulture);
+                dt = System.DateTime.ParseExact (KiiUser.CurrentUser.GetString ("birthday"), format, System.Globalization.CultureInfo.InvariantCulture);
             }
             int nowValue = (now.Year * 100 + now.Month) * 100 + now.Day;
             int birthdayCalculate = (dt.Year * 100 + dt.Month) * 100 + dt.Day;
@@ -716,11 +716,11 @@ public class ProfileViewController : GenericViewController
         // Show.
         applicationController.googleAnalytics.LogEvent (new EventHitBuilder ()
             .SetEventCategory ("PROFILE")
-            .SetEventAction (eventCategory)
-            .SetEventLabel (eventAction)
+            .SetEventAction (eventAction)
+            .SetEventLabel (eventLabel)
             .SetEventValue (1)
             .SetCustomDimension (1, "User")
-            .SetCustomDimension (2, loginMethod)
+            .SetCustomDimension (2, code)
             .SetCustomDimension (3, age)
             .SetCustomDimension (4, gender)
             .SetCustomDimension (5, UnityEngine.Application.version)
