@@ -178,8 +178,8 @@ public class AdminPointsViewController : GenericViewController
 
         // Both ticket inputs are parsed before the store is contacted. Text that is not a number
         // throws here.
-        ticketsUserValue = float.Parse(ticketsUserInput.text.ToString());
-        ticketsGroupValue = float.Parse(ticketsGroupInput.text.ToString());
+        ticketsUserValue = float.Parse(ticketsUserInput.text);
+        ticketsGroupValue = float.Parse(ticketsGroupInput.text);
 
         TestValue();
 
@@ -199,8 +199,8 @@ public class AdminPointsViewController : GenericViewController
             // floats. SetView reads all of them with GetString.
             refreshedObject["ticket_value"] = (ticketsUserValue).ToString();
             refreshedObject["ticket_group_value"] = (ticketsGroupValue).ToString();
-            refreshedObject["base_user_points"] = baseUserInput.text.ToString();
-            refreshedObject["base_group_points"] = baseGroupInput.text.ToString();
+            refreshedObject["base_user_points"] = baseUserInput.text;
+            refreshedObject["base_group_points"] = baseGroupInput.text;
 
             for(int i = 0; i <= 2; i++)
             {

@@ -463,7 +463,7 @@ public class CodesViewController : GenericViewController
     {
         code = string.Empty;
         codeButton.gameObject.SetActive(true);
-        codeText.text = string.Concat("Login Code for: ", tag.text.ToString());
+        codeText.text = string.Concat("Login Code for: ", tag.text);
         codeText.gameObject.SetActive(true);
         // The bound is inclusive, so the loop runs nine times and each code has nine characters
         // drawn from 62 glyphs.
@@ -482,9 +482,9 @@ public class CodesViewController : GenericViewController
         string codeTag = string.Empty;
 
         // An empty tag is stored as "default".
-        if (tag.text.ToString().Length != 0)
+        if (tag.text.Length != 0)
         {
-            codeTag = tag.text.ToString();
+            codeTag = tag.text;
         }
         else
         {

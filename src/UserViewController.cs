@@ -509,7 +509,7 @@ public class UserViewController : GenericViewController
         // the save has completed.
         code = string.Empty;
         codeButton.gameObject.SetActive(true);
-        codeText.text = "Login Code for: " + tag.text.ToString();
+        codeText.text = "Login Code for: " + tag.text;
         codeText.gameObject.SetActive(true);
         // A cryptographic generator is used instead of UnityEngine.Random, so codes are hard to
         // guess.
@@ -548,9 +548,9 @@ public class UserViewController : GenericViewController
     {
         string tagInfo = string.Empty;
         // An empty tag is stored as "default", so every code carries a tag.
-        if (tag.text.ToString().Length != 0)
+        if (tag.text.Length != 0)
         {
-            tagInfo = tag.text.ToString();
+            tagInfo = tag.text;
         }
         else
         {
