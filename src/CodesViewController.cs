@@ -194,8 +194,7 @@ public class CodesViewController : GenericViewController
                 case 1:
                     Debug.Log("Filtrado por email");
                     savedSearchedString = inputString;
-                    string s1 = inputString.text;
-                    var clause1 = KiiClause.And(KiiClause.StartsWith("email", s1));
+                    var clause1 = KiiClause.And(KiiClause.StartsWith("email", inputString.text));
                     var query = new KiiQuery(clause1);
                     query.SortByAsc("email");
 
@@ -214,8 +213,7 @@ public class CodesViewController : GenericViewController
                     savedSearchedString = inputString;
                     if (inputString != null)
                     {
-                        string s2 = inputString.text;
-                        var clause2 = KiiClause.And(KiiClause.StartsWith("role", s2));
+                        var clause2 = KiiClause.And(KiiClause.StartsWith("role", inputString.text));
                         var query2 = new KiiQuery(clause2);
                         query2.SortByAsc("email");
 
@@ -236,8 +234,7 @@ public class CodesViewController : GenericViewController
                     savedSearchedString = inputString;
                     if (inputString != null)
                     {
-                        string s3 = inputString.text;
-                        var clause3 = KiiClause.And(KiiClause.StartsWith("code", s3));
+                        var clause3 = KiiClause.And(KiiClause.StartsWith("code", inputString.text));
                         var query3 = new KiiQuery(clause3);
                         query3.SortByAsc("email");
 

@@ -265,10 +265,9 @@ public class GroupsViewController  : GenericViewController
                 case 1:
                     Debug.Log("Filtrado por email");
                     savedSearchedString = inputString;
-                    string text1 = inputString.text;
                     // StartsWith is a prefix match, and it is case-sensitive as written. An empty
                     // search text matches every user.
-                    KiiClause clause1 = KiiClause.And( KiiClause.StartsWith("email", text1));
+                    KiiClause clause1 = KiiClause.And( KiiClause.StartsWith("email", inputString.text));
                     KiiQuery query1 = new KiiQuery(clause1);
                     // Sorting by email keeps the item order stable between page requests. The
                     // min/max window counts positions in this order.
@@ -291,8 +290,7 @@ public class GroupsViewController  : GenericViewController
                     savedSearchedString = inputString;
                     if (inputString != null)
                     {
-                        string text2 = inputString.text;
-                        KiiClause clause2 = KiiClause.And(KiiClause.StartsWith("role", text2));
+                        KiiClause clause2 = KiiClause.And(KiiClause.StartsWith("role", inputString.text));
                         KiiQuery query2 = new KiiQuery(clause2);
                         query2.SortByAsc("email");
 
@@ -314,8 +312,7 @@ public class GroupsViewController  : GenericViewController
                     savedSearchedString = inputString;
                     if (inputString != null)
                     {
-                        string text3 = inputString.text;
-                        KiiClause clause3 = KiiClause.And(KiiClause.StartsWith("code", text3));
+                        KiiClause clause3 = KiiClause.And(KiiClause.StartsWith("code", inputString.text));
                         KiiQuery query3 = new KiiQuery(clause3);
                         query3.SortByAsc("email");
 

@@ -198,8 +198,7 @@ public class UserViewController : GenericViewController
                 case 1:
                     Debug.Log("Filtrado por email");
                     savedSearchedString = inputString;
-                    string name = inputString.text;
-                    KiiQuery queryEmail = new KiiQuery(KiiClause.And(KiiClause.StartsWith("email", name)));
+                    KiiQuery queryEmail = new KiiQuery(KiiClause.And(KiiClause.StartsWith("email", inputString.text)));
                     queryEmail.SortByAsc("email");
                     Bucket.Query(queryEmail, delegate (KiiQueryResult<KiiObject> result, Exception e)
                     {
@@ -216,8 +215,7 @@ public class UserViewController : GenericViewController
                     savedSearchedString = inputString;
                     if (inputString != null)
                     {
-                        string role = inputString.text;
-                        KiiQuery queryRoll = new KiiQuery(KiiClause.And(KiiClause.StartsWith("role", role)));
+                        KiiQuery queryRoll = new KiiQuery(KiiClause.And(KiiClause.StartsWith("role", inputString.text)));
                         queryRoll.SortByAsc("email");
                         Bucket.Query(queryRoll, delegate (KiiQueryResult<KiiObject> result, Exception e)
                         {
@@ -236,8 +234,7 @@ public class UserViewController : GenericViewController
                     savedSearchedString = inputString;
                     if (inputString != null)
                     {
-                        string code = inputString.text;
-                        KiiQuery queryCode = new KiiQuery(KiiClause.And(KiiClause.StartsWith("code", code)));
+                        KiiQuery queryCode = new KiiQuery(KiiClause.And(KiiClause.StartsWith("code", inputString.text)));
                         queryCode.SortByAsc("email");
                         Bucket.Query(queryCode, delegate (KiiQueryResult<KiiObject> result, Exception e)
                         {
