@@ -98,10 +98,10 @@ public class BackOfficeLoginViewController : GenericViewController
             loginButton.interactable = false;
     }
 
-    private void ObjectRetrieved(KiiQueryResult<KiiObject> isAdmin)
+    private void ObjectRetrieved(KiiQueryResult<KiiObject> adminUsers)
     {
         Debug.Log("object retrieved succesfully");
-        if (isAdmin.Count == 1)
+        if (adminUsers.Count == 1)
         {
             Debug.Log("UserLogged");
             applicationController.alertViewController.Hide();
