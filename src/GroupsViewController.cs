@@ -422,30 +422,30 @@ public class GroupsViewController  : GenericViewController
             Destroy (usersPanelParent.GetChild(j).gameObject);
         }
 
-        foreach (KiiObject kiiB in obj)
+        foreach (KiiObject item in obj)
         {
             i++;
             //Only the users between min and max are shown on the userPanel
             if (i >= min && i <= max)
             {
                 GameObject clonedInfo = Instantiate(userData, usersPanelParent);
-                clonedInfo.GetComponent<UserComponentController>().role.text = kiiB["role"].ToString();
-                clonedInfo.GetComponent<UserComponentController>().email.text = kiiB["email"].ToString();
-                clonedInfo.GetComponent<UserComponentController>().admin.text = kiiB["admin"].ToString();
-                clonedInfo.GetComponent<UserComponentController>().id.text = kiiB["userid"].ToString();
+                clonedInfo.GetComponent<UserComponentController>().role.text = item["role"].ToString();
+                clonedInfo.GetComponent<UserComponentController>().email.text = item["email"].ToString();
+                clonedInfo.GetComponent<UserComponentController>().admin.text = item["admin"].ToString();
+                clonedInfo.GetComponent<UserComponentController>().id.text = item["userid"].ToString();
 
                 // The lambda captures this row and its KiiObject, so each button edits only its
                 // own user.
-                clonedInfo.GetComponent<UserComponentController>().setUserAsAdmin.onClick.AddListener(() => SetUserAsAdmin(clonedInfo, kiiB));
+                clonedInfo.GetComponent<UserComponentController>().setUserAsAdmin.onClick.AddListener(() => SetUserAsAdmin(clonedInfo, item));
 
                 // This compares the text form of the stored admin value. A boolean true prints as
                 // "True", which is the case this branch relies on.
-                if (kiiB["admin"].ToString() == "True")
+                if (item["admin"].ToString() == "True")
                 {
                     clonedInfo.GetComponent<UserComponentController>().changeRole.gameObject.SetActive(true);
                     // The listener ignores the dropdown index it receives. ChangeAdminRole reads
                     // the dropdown value itself.
-                    clonedInfo.GetComponent<UserComponentController>().changeRole.onValueChanged.AddListener((int a) => ChangeAdminRole(clonedInfo, kiiB));
+                    clonedInfo.GetComponent<UserComponentController>().changeRole.onValueChanged.AddListener((int a) => ChangeAdminRole(clonedInfo, item));
                 }
                 else
                 {
