@@ -215,9 +215,9 @@ public class UserViewController : GenericViewController
                     savedSearchedString = inputString;
                     if (inputString != null)
                     {
-                        KiiQuery queryRoll = new KiiQuery(KiiClause.And(KiiClause.StartsWith("role", inputString.text)));
-                        queryRoll.SortByAsc("email");
-                        Bucket.Query(queryRoll, delegate (KiiQueryResult<KiiObject> result, Exception e)
+                        KiiQuery queryRole = new KiiQuery(KiiClause.And(KiiClause.StartsWith("role", inputString.text)));
+                        queryRole.SortByAsc("email");
+                        Bucket.Query(queryRole, delegate (KiiQueryResult<KiiObject> result, Exception e)
                         {
                             if (e != null)
                             {
