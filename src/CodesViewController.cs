@@ -21,7 +21,7 @@ public class CodesViewController : GenericViewController
     private int id;
     private int actualPage = 1;
     private int min = 1;
-    private int max = 5;
+    private int max = MULTIPLIER;
     private bool next;
     private static int MULTIPLIER = 5;
     public Text pageCounter;
@@ -157,7 +157,7 @@ public class CodesViewController : GenericViewController
         savedSearchedString = null;
         actualPage = 1;
         min = 1;
-        max = 5;
+        max = MULTIPLIER;
         RefreshListOfUsers(savedSearchedString);
     }
 
@@ -314,7 +314,7 @@ public class CodesViewController : GenericViewController
         {
             actualPage = 1;
             min = 1;
-            max = 5;
+            max = MULTIPLIER;
         }
 
         pageCounter.text = actualPage.ToString() + "/" + totalPage;

@@ -51,7 +51,7 @@ public class GroupsViewController  : GenericViewController
     private int min = 1;
 
     //Maximum amount of Users that can be in the page in a page
-    private int max = 5;
+    private int max = MULTIPLIER;
 
     public Text pageCounter;
 
@@ -212,7 +212,7 @@ public class GroupsViewController  : GenericViewController
         min = 1;
         // Keep these reset values in step with the field defaults and with the reset in
         // ObjectRetrieved.
-        max = 5;
+        max = MULTIPLIER;
         RefreshListOfUsers(savedSearchedString);
     }
 
@@ -409,7 +409,7 @@ public class GroupsViewController  : GenericViewController
         {
             actualPage = 1;
             min = 1;
-            max = 5;
+            max = MULTIPLIER;
         }
 
         pageCounter.text = "" + actualPage + "/" + pages;

@@ -41,7 +41,7 @@ public class UserViewController : GenericViewController
     private int min = 1;
 
     private static int MULTIPLIER = 5;
-    private int max = 5;
+    private int max = MULTIPLIER;
     public Dropdown filterDrop;
     private int filterDropValue;
     private string code = string.Empty;
@@ -150,7 +150,7 @@ public class UserViewController : GenericViewController
         savedSearchedString = null;
         actualPage = 1;
         min = 1;
-        max = 5;
+        max = MULTIPLIER;
         RefreshListOfUsers(savedSearchedString);
     }
 
@@ -320,7 +320,7 @@ public class UserViewController : GenericViewController
         {
             actualPage = 1;
             min = 1;
-            max = 5;
+            max = MULTIPLIER;
         }
 
         pageCounter.text = actualPage + "/" + pagCount;
