@@ -197,8 +197,8 @@ public class AdminPointsViewController : GenericViewController
 
             // Ticket and base point values are stored as strings, while min and max are stored as
             // floats. SetView reads all of them with GetString.
-            refreshedObject["ticket_value"] = (ticketsUserValue).ToString();
-            refreshedObject["ticket_group_value"] = (ticketsGroupValue).ToString();
+            refreshedObject["ticket_value"] = ticketsUserValue.ToString();
+            refreshedObject["ticket_group_value"] = ticketsGroupValue.ToString();
             refreshedObject["base_user_points"] = baseUserInput.text;
             refreshedObject["base_group_points"] = baseGroupInput.text;
 

@@ -560,7 +560,7 @@ public class CodesViewController : GenericViewController
     IEnumerator ShowDialog()
     {
         applicationController.alertViewController.Show();
-        yield return new WaitForSeconds((2.5f));
+        yield return new WaitForSeconds(2.5f);
         applicationController.alertViewController.Hide();
         // Clears the points field after every alert shown here, including the "not selected" and
         // "empty" cases.

@@ -355,7 +355,7 @@ public class GroupsViewController  : GenericViewController
     /// <param name="obj">KiiQueryResult containing all the Codes from Kii Bucket</param>
     private void CodeRetrieved(KiiQueryResult<KiiObject> obj)
     {
-        Debug.Log("Tamaño obj: " + (obj).Count);
+        Debug.Log("Tamaño obj: " + obj.Count);
         foreach (GameObject g in codeComponents)
         {
             Destroy(g);
@@ -388,7 +388,7 @@ public class GroupsViewController  : GenericViewController
     {
         // Round up so a last partial page still counts. With 12 users and 5 per page this gives 3
         // pages, and with 0 users it gives 0 pages.
-        int pages = (int)Math.Ceiling((obj.Count / (float)MULTIPLIER));
+        int pages = (int)Math.Ceiling(obj.Count / (float)MULTIPLIER);
 
         // Only step forward while users remain past the current window. On the last page the Next
         // button re-shows the same page and never leaves an empty one.
