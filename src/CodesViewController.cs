@@ -21,7 +21,7 @@ public class CodesViewController : GenericViewController
     private int id;
     private int actualPage = 1;
     private int min = 1;
-    private int max = 5;
+    private int max = MULTIPLIER;
     private bool next;
     private static int MULTIPLIER = 5;
     public Text pageCounter;
@@ -157,7 +157,7 @@ public class CodesViewController : GenericViewController
         savedSearchedString = null;
         actualPage = 1;
         min = 1;
-        max = 5;
+        max = MULTIPLIER;
         RefreshListOfUsers(savedSearchedString);
     }
 
@@ -194,8 +194,7 @@ public class CodesViewController : GenericViewController
                 case 1:
                     Debug.Log("Filtrado por email");
                     savedSearchedString = inputString;
-                    string s1 = inputString.text;
-                    var clause1 = KiiClause.And(KiiClause.StartsWith("email", s1));
+                    var clause1 = KiiClause.And(KiiClause.StartsWith("email", inputString.text));
                     var query = new KiiQuery(clause1);
                     query.SortByAsc("email");
 
@@ -214,8 +213,7 @@ public class CodesViewController : GenericViewController
                     savedSearchedString = inputString;
                     if (inputString != null)
                     {
-                        string s2 = inputString.text;
-                        var clause2 = KiiClause.And(KiiClause.StartsWith("role", s2));
+                        var clause2 = KiiClause.And(KiiClause.StartsWith("role", inputString.text));
                         var query2 = new KiiQuery(clause2);
                         query2.SortByAsc("email");
 
@@ -236,8 +234,7 @@ public class CodesViewController : GenericViewController
                     savedSearchedString = inputString;
                     if (inputString != null)
                     {
-                        string s3 = inputString.text;
-                        var clause3 = KiiClause.And(KiiClause.StartsWith("code", s3));
+                        var clause3 = KiiClause.And(KiiClause.StartsWith("code", inputString.text));
                         var query3 = new KiiQuery(clause3);
                         query3.SortByAsc("email");
 
@@ -317,7 +314,7 @@ public class CodesViewController : GenericViewController
         {
             actualPage = 1;
             min = 1;
-            max = 5;
+            max = MULTIPLIER;
         }
 
         pageCounter.text = actualPage.ToString() + "/" + totalPage;
@@ -463,7 +460,7 @@ public class CodesViewController : GenericViewController
     {
         code = string.Empty;
         codeButton.gameObject.SetActive(true);
-        codeText.text = string.Concat("Login Code for: ", tag.text.ToString());
+        codeText.text = string.Concat("Login Code for: ", tag.text);
         codeText.gameObject.SetActive(true);
         // The bound is inclusive, so the loop runs nine times and each code has nine characters
         // drawn from 62 glyphs.
@@ -482,9 +479,9 @@ public class CodesViewController : GenericViewController
         string codeTag = string.Empty;
 
         // An empty tag is stored as "default".
-        if (tag.text.ToString().Length != 0)
+        if (tag.text.Length != 0)
         {
-            codeTag = tag.text.ToString();
+            codeTag = tag.text;
         }
         else
         {
@@ -563,7 +560,7 @@ public class CodesViewController : GenericViewController
     IEnumerator ShowDialog()
     {
         applicationController.alertViewController.Show();
-        yield return new WaitForSeconds((2.5f));
+        yield return new WaitForSeconds(2.5f);
         applicationController.alertViewController.Hide();
         // Clears the points field after every alert shown here, including the "not selected" and
         // "empty" cases.

@@ -51,7 +51,7 @@ public class GroupsViewController  : GenericViewController
     private int min = 1;
 
     //Maximum amount of Users that can be in the page in a page
-    private int max = 5;
+    private int max = MULTIPLIER;
 
     public Text pageCounter;
 
@@ -212,7 +212,7 @@ public class GroupsViewController  : GenericViewController
         min = 1;
         // Keep these reset values in step with the field defaults and with the reset in
         // ObjectRetrieved.
-        max = 5;
+        max = MULTIPLIER;
         RefreshListOfUsers(savedSearchedString);
     }
 
@@ -265,10 +265,9 @@ public class GroupsViewController  : GenericViewController
                 case 1:
                     Debug.Log("Filtrado por email");
                     savedSearchedString = inputString;
-                    string text1 = inputString.text;
                     // StartsWith is a prefix match, and it is case-sensitive as written. An empty
                     // search text matches every user.
-                    KiiClause clause1 = KiiClause.And( KiiClause.StartsWith("email", text1));
+                    KiiClause clause1 = KiiClause.And( KiiClause.StartsWith("email", inputString.text));
                     KiiQuery query1 = new KiiQuery(clause1);
                     // Sorting by email keeps the item order stable between page requests. The
                     // min/max window counts positions in this order.
@@ -291,8 +290,7 @@ public class GroupsViewController  : GenericViewController
                     savedSearchedString = inputString;
                     if (inputString != null)
                     {
-                        string text2 = inputString.text;
-                        KiiClause clause2 = KiiClause.And(KiiClause.StartsWith("role", text2));
+                        KiiClause clause2 = KiiClause.And(KiiClause.StartsWith("role", inputString.text));
                         KiiQuery query2 = new KiiQuery(clause2);
                         query2.SortByAsc("email");
 
@@ -314,8 +312,7 @@ public class GroupsViewController  : GenericViewController
                     savedSearchedString = inputString;
                     if (inputString != null)
                     {
-                        string text3 = inputString.text;
-                        KiiClause clause3 = KiiClause.And(KiiClause.StartsWith("code", text3));
+                        KiiClause clause3 = KiiClause.And(KiiClause.StartsWith("code", inputString.text));
                         KiiQuery query3 = new KiiQuery(clause3);
                         query3.SortByAsc("email");
 
@@ -358,7 +355,7 @@ public class GroupsViewController  : GenericViewController
     /// <param name="obj">KiiQueryResult containing all the Codes from Kii Bucket</param>
     private void CodeRetrieved(KiiQueryResult<KiiObject> obj)
     {
-        Debug.Log("Tamaño obj: " + (obj).Count);
+        Debug.Log("Tamaño obj: " + obj.Count);
         foreach (GameObject g in codeComponents)
         {
             Destroy(g);
@@ -391,7 +388,7 @@ public class GroupsViewController  : GenericViewController
     {
         // Round up so a last partial page still counts. With 12 users and 5 per page this gives 3
         // pages, and with 0 users it gives 0 pages.
-        int pages = (int)Math.Ceiling((obj.Count / (float)MULTIPLIER));
+        int pages = (int)Math.Ceiling(obj.Count / (float)MULTIPLIER);
 
         // Only step forward while users remain past the current window. On the last page the Next
         // button re-shows the same page and never leaves an empty one.
@@ -412,7 +409,7 @@ public class GroupsViewController  : GenericViewController
         {
             actualPage = 1;
             min = 1;
-            max = 5;
+            max = MULTIPLIER;
         }
 
         pageCounter.text = "" + actualPage + "/" + pages;
@@ -425,30 +422,30 @@ public class GroupsViewController  : GenericViewController
             Destroy (usersPanelParent.GetChild(j).gameObject);
         }
 
-        foreach (KiiObject kiiB in obj)
+        foreach (KiiObject item in obj)
         {
             i++;
             //Only the users between min and max are shown on the userPanel
             if (i >= min && i <= max)
             {
                 GameObject clonedInfo = Instantiate(userData, usersPanelParent);
-                clonedInfo.GetComponent<UserComponentController>().role.text = kiiB["role"].ToString();
-                clonedInfo.GetComponent<UserComponentController>().email.text = kiiB["email"].ToString();
-                clonedInfo.GetComponent<UserComponentController>().admin.text = kiiB["admin"].ToString();
-                clonedInfo.GetComponent<UserComponentController>().id.text = kiiB["userid"].ToString();
+                clonedInfo.GetComponent<UserComponentController>().role.text = item["role"].ToString();
+                clonedInfo.GetComponent<UserComponentController>().email.text = item["email"].ToString();
+                clonedInfo.GetComponent<UserComponentController>().admin.text = item["admin"].ToString();
+                clonedInfo.GetComponent<UserComponentController>().id.text = item["userid"].ToString();
 
                 // The lambda captures this row and its KiiObject, so each button edits only its
                 // own user.
-                clonedInfo.GetComponent<UserComponentController>().setUserAsAdmin.onClick.AddListener(() => SetUserAsAdmin(clonedInfo, kiiB));
+                clonedInfo.GetComponent<UserComponentController>().setUserAsAdmin.onClick.AddListener(() => SetUserAsAdmin(clonedInfo, item));
 
                 // This compares the text form of the stored admin value. A boolean true prints as
                 // "True", which is the case this branch relies on.
-                if (kiiB["admin"].ToString() == "True")
+                if (item["admin"].ToString() == "True")
                 {
                     clonedInfo.GetComponent<UserComponentController>().changeRole.gameObject.SetActive(true);
                     // The listener ignores the dropdown index it receives. ChangeAdminRole reads
                     // the dropdown value itself.
-                    clonedInfo.GetComponent<UserComponentController>().changeRole.onValueChanged.AddListener((int a) => ChangeAdminRole(clonedInfo, kiiB));
+                    clonedInfo.GetComponent<UserComponentController>().changeRole.onValueChanged.AddListener((int a) => ChangeAdminRole(clonedInfo, item));
                 }
                 else
                 {

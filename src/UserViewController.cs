@@ -41,7 +41,7 @@ public class UserViewController : GenericViewController
     private int min = 1;
 
     private static int MULTIPLIER = 5;
-    private int max = 5;
+    private int max = MULTIPLIER;
     public Dropdown filterDrop;
     private int filterDropValue;
     private string code = string.Empty;
@@ -150,7 +150,7 @@ public class UserViewController : GenericViewController
         savedSearchedString = null;
         actualPage = 1;
         min = 1;
-        max = 5;
+        max = MULTIPLIER;
         RefreshListOfUsers(savedSearchedString);
     }
 
@@ -198,8 +198,7 @@ public class UserViewController : GenericViewController
                 case 1:
                     Debug.Log("Filtrado por email");
                     savedSearchedString = inputString;
-                    string name = inputString.text;
-                    KiiQuery queryEmail = new KiiQuery(KiiClause.And(KiiClause.StartsWith("email", name)));
+                    KiiQuery queryEmail = new KiiQuery(KiiClause.And(KiiClause.StartsWith("email", inputString.text)));
                     queryEmail.SortByAsc("email");
                     Bucket.Query(queryEmail, delegate (KiiQueryResult<KiiObject> result, Exception e)
                     {
@@ -216,10 +215,9 @@ public class UserViewController : GenericViewController
                     savedSearchedString = inputString;
                     if (inputString != null)
                     {
-                        string role = inputString.text;
-                        KiiQuery queryRoll = new KiiQuery(KiiClause.And(KiiClause.StartsWith("role", role)));
-                        queryRoll.SortByAsc("email");
-                        Bucket.Query(queryRoll, delegate (KiiQueryResult<KiiObject> result, Exception e)
+                        KiiQuery queryRole = new KiiQuery(KiiClause.And(KiiClause.StartsWith("role", inputString.text)));
+                        queryRole.SortByAsc("email");
+                        Bucket.Query(queryRole, delegate (KiiQueryResult<KiiObject> result, Exception e)
                         {
                             if (e != null)
                             {
@@ -236,8 +234,7 @@ public class UserViewController : GenericViewController
                     savedSearchedString = inputString;
                     if (inputString != null)
                     {
-                        string code = inputString.text;
-                        KiiQuery queryCode = new KiiQuery(KiiClause.And(KiiClause.StartsWith("code", code)));
+                        KiiQuery queryCode = new KiiQuery(KiiClause.And(KiiClause.StartsWith("code", inputString.text)));
                         queryCode.SortByAsc("email");
                         Bucket.Query(queryCode, delegate (KiiQueryResult<KiiObject> result, Exception e)
                         {
@@ -323,7 +320,7 @@ public class UserViewController : GenericViewController
         {
             actualPage = 1;
             min = 1;
-            max = 5;
+            max = MULTIPLIER;
         }
 
         pageCounter.text = actualPage + "/" + pagCount;
@@ -509,7 +506,7 @@ public class UserViewController : GenericViewController
         // the save has completed.
         code = string.Empty;
         codeButton.gameObject.SetActive(true);
-        codeText.text = "Login Code for: " + tag.text.ToString();
+        codeText.text = "Login Code for: " + tag.text;
         codeText.gameObject.SetActive(true);
         // A cryptographic generator is used instead of UnityEngine.Random, so codes are hard to
         // guess.
@@ -548,9 +545,9 @@ public class UserViewController : GenericViewController
     {
         string tagInfo = string.Empty;
         // An empty tag is stored as "default", so every code carries a tag.
-        if (tag.text.ToString().Length != 0)
+        if (tag.text.Length != 0)
         {
-            tagInfo = tag.text.ToString();
+            tagInfo = tag.text;
         }
         else
         {
