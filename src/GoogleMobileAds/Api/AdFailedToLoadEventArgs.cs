@@ -1,5 +1,3 @@
-using System;
-
 namespace GoogleMobileAds.Api {
     using System;
     using GoogleMobileAds.Common;
